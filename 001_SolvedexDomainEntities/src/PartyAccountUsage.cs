@@ -1,0 +1,15 @@
+namespace Solvedex.Domain.Entities;
+
+/// <summary>
+/// Value 9 leaves room for new usages; keep the existing numbers.
+/// </summary>
+public enum PartyAccountUsage
+{
+    PorPagar = 0,
+    PorCobrar = 1,
+    GastoCompra = 2,
+    IngresoVenta = 3,
+    Anticipo = 4,
+    Detraccion = 5,
+    Otra = 9
+}
