@@ -8,7 +8,7 @@ namespace Solvedex.Persistence.Sunat;
 
 public partial class SunatSireService : ISunatSireService
 {
-    public async Task<(IReadOnlyList<SireProposalRow> Rows, int ManualIncluded)> WithManualRegistrationsAsync(
+    public async Task<(IReadOnlyList<SireProposalRow> Rows, int ManualIncluded)> WithManualRowsAsync(
         SireBook book,
         string perTributario,
         IReadOnlyList<SireProposalRow> proposal,

@@ -10,10 +10,10 @@ namespace Solvedex.Persistence.Sunat;
 
 public partial class SunatSireService : ISunatSireService
 {
-    public async Task<SireDownloadResult> DownloadProposalAsync(
+    public async Task<SireDownloadResult> LoadSavedProposalAsync(
         SireBook book,
         string perTributario,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // An invalid period returns an empty result before any folder is looked up.
         if (!IsValidPeriod(perTributario))
