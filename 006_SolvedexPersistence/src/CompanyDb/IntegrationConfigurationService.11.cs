@@ -1,7 +1,6 @@
 using System.Data.OleDb;
 using System.Text.Json;
 using Solvedex.Application.Abstractions;
-using Solvedex.Application.Core;
 using Solvedex.Application.Integrations;
 using Solvedex.Domain.Entities;
 using Microsoft.Data.SqlClient;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Solvedex.Application.Abstractions;
-using Solvedex.Application.Admin;
 using Solvedex.Application.Banking;
 using Solvedex.Domain.Entities;
 using Solvedex.Domain.Interfaces;

@@ -10,7 +10,6 @@ using Solvedex.Application.Utilities;
 using Solvedex.Application.Banking;
 using Solvedex.Application.Integrations;
 using Solvedex.Domain.Entities;
-using Solvedex.Domain.ValueObjects;
 using Solvedex.Domain.Interfaces;
 using Solvedex.Persistence.Routing;
 using Microsoft.Data.SqlClient;

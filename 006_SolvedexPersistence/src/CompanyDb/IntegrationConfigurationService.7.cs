@@ -7,7 +7,6 @@ using Solvedex.Domain.Entities;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using MySqlConnector;
-using static Solvedex.Persistence.MultiDatabaseEnumLoader;
 
 namespace Solvedex.Persistence.CompanyDb;
 

@@ -7,7 +7,6 @@ using Solvedex.Application.Integrations;
 using Solvedex.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
-using Solvedex.Domain.Exceptions;
 
 namespace Solvedex.Persistence.CompanyDb;
 

@@ -3,9 +3,6 @@ using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Banking;
-using Solvedex.Application.Common;
-using Solvedex.Application.Tenancy;
-using Solvedex.Persistence.Credentials;
 using MySqlConnector;
 
 namespace Solvedex.Persistence.CompanyDb;

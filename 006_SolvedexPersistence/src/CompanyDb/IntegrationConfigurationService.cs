@@ -1,6 +1,5 @@
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Integrations;
-using Solvedex.Application.Masters;
 using Solvedex.Domain.Entities;
 using Solvedex.Domain.Interfaces;
 using Solvedex.Persistence.Integrations;

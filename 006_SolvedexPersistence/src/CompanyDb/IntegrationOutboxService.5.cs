@@ -1,6 +1,5 @@
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Accounting;
-using Solvedex.Application.Accounting.Abstractions;
 using Solvedex.Application.Banking;
 using Solvedex.Domain.Entities;
 using Microsoft.EntityFrameworkCore;

@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Accounting;
-using Solvedex.Application.Fenrino.Models;
 using Solvedex.Application.Reconciliation;
 using Solvedex.Domain.Entities;
 using Solvedex.Domain.Interfaces;

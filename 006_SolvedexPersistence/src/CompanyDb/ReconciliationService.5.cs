@@ -1,8 +1,6 @@
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Reconciliation;
 using Solvedex.Domain.Entities;
-using Solvedex.Domain.Enums;
-using Solvedex.Domain.Exceptions;
 using Microsoft.EntityFrameworkCore;
 
 namespace Solvedex.Persistence.CompanyDb;

@@ -19,7 +19,6 @@ namespace Solvedex.Persistence.Reports
     using Microsoft.Extensions.Configuration;
     using Serilog;
     using ExcelCell = DocumentFormat.OpenXml.Spreadsheet.Cell;
-    using ExcelStyle = DocumentFormat.OpenXml.Spreadsheet.Style;
 
     public sealed partial class ReportService : IReportService
     {

@@ -1,8 +1,5 @@
 using Solvedex.Application.Reports;
-using Solvedex.Domain.Assets;
 using Solvedex.Domain.Entities;
-using Solvedex.Domain.Reports;
-using Solvedex.Domain.Treasury;
 using Solvedex.Persistence.CompanyDb;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,6 +1,5 @@
 using Solvedex.Application.Reports;
 using Solvedex.Domain.Entities;
-using Solvedex.Domain.Enums;
 using Solvedex.Persistence.CompanyDb;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,7 +1,6 @@
 using Solvedex.Application.Reports;
 using Solvedex.Domain.Entities;
 using Solvedex.Persistence.CompanyDb;
-using Solvedex.Persistence.Reports.Dtos;
 
 using Microsoft.EntityFrameworkCore;
 using System.Data;

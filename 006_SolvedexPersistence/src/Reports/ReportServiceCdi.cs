@@ -1,6 +1,5 @@
 using Solvedex.Application.Reports;
 using Solvedex.Persistence.CompanyDb;
-using Solvedex.Persistence.CompanyDb.Entities;
 using Microsoft.EntityFrameworkCore;
 
 namespace Solvedex.Persistence.Reports;

@@ -1,6 +1,4 @@
-using Solvedex.Application.Reports;
-
-namespace Solvedex.Application.Abstractions;
+namespace Solvedex.Application.Reports;
 
 /// <summary>Reportes predefinidos del área Reportes.</summary>
 public interface IReportService
