@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
-using Solvedex.Application.Documents;
-using Solvedex.Domain.Customers;
-using Solvedex.Domain.Suppliers;
 
 namespace Solvedex.Application.Sunat;
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using Solvedex.Application.Utilities.FenrinoWrite;
-using Solvedex.Application.Utilities.VoucherImporter;
 
 namespace Solvedex.Application.Sunat;
 
