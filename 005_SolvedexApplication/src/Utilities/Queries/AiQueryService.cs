@@ -1,8 +1,3 @@
-using Solvedex.Application.Utilities.Controller;
-using Solvedex.Config.DatabaseConnections;
-using Solvedex.Domain.DataQuerying;
-using Solvedex.Domain.DataQuerying.Interfaces;
-
 namespace Solvedex.Application.Utilities.Queries
 {
     /// <summary>

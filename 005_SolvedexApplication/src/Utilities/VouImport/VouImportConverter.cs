@@ -1,5 +1,4 @@
 using System.Globalization;
-using Solvedex.Domain.Entities.Fenrino;
 using Solvedex.Application.Utilities.FenrinoWrite;
 
 namespace Solvedex.Application.Utilities.VouImport;

@@ -1,0 +1,36 @@
+namespace Solvedex.Application.Utilities.Queries;
+
+/// <summary>Operador de un filtro de consulta o actualización.</summary>
+public enum FilterOperator
+{
+    Equals,
+    NotEquals,
+    GreaterThan,
+    GreaterOrEqual,
+    LessThan,
+    LessOrEqual,
+    Contains,
+    NotContains,
+    StartsWith,
+    Between,
+    IsEmpty,
+    IsNotEmpty,
+    InList,
+    NotInList,
+    LengthEquals,
+    LengthLessThan,
+    LengthGreaterThan,
+    ColumnEquals,
+    ColumnNotEquals,
+    ColumnGreaterThan,
+    ColumnLessThan,
+
+    // Nombres con que la pantalla (Desktop) llama a los mismos operadores.
+    BeginsWith = StartsWith,
+    GreaterThanOrEqual = GreaterOrEqual,
+    LessThanOrEqual = LessOrEqual,
+    EqualsColumn = ColumnEquals,
+    NotEqualsColumn = ColumnNotEquals,
+    GreaterThanColumn = ColumnGreaterThan,
+    LessThanColumn = ColumnLessThan,
+}

@@ -1,0 +1,25 @@
+namespace Solvedex.Application.Utilities.Updates;
+
+/// <summary>Tipo de cambio de una asignación.</summary>
+public enum UpdateMode
+{
+    /// <summary>Poner el valor escrito.</summary>
+    SetLiteral,
+
+    /// <summary>Dejar vacío (cero, fecha vacía de FENRINO, falso o texto en blanco).</summary>
+    SetEmpty,
+
+    /// <summary>Copiar otra columna de la misma fila.</summary>
+    CopyFromColumn,
+
+    /// <summary>Quitar del número el carácter en una posición.</summary>
+    RemoveDigitAt,
+
+    /// <summary>Corregir caracteres de una columna clave.</summary>
+    CorrectChars,
+
+    // Nombres con que la pantalla (Desktop) llama a los mismos modos.
+    SetNull = SetEmpty,
+    CopyColumn = CopyFromColumn,
+    RemoveDigit = RemoveDigitAt,
+}
