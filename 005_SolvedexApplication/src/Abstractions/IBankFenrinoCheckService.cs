@@ -12,7 +12,7 @@ public interface IBankFenrinoCheckService
     /// The tuple items are unnamed, so callers depend on their order: the match map keyed by
     /// movement Guid first, then two counts.
     /// </summary>
-    Task<(IReadOnlyDictionary<Guid, FenrinoMatch>, int, int)> CheckAsync(
+    Task<(IReadOnlyDictionary<Guid, FenrinoMatch> Matches, int Marked, int FenrinoMarked)> CheckAsync(
         Guid bankAccountId,
         IReadOnlyList<BankTransactionDto> movements,
         CancellationToken cancellationToken = default);

@@ -17,7 +17,7 @@ public interface ICompanyAdminService
     Task UpdateLicenseCredentialsAsync(Guid companyId, string apiUrl, string token, CancellationToken cancellationToken = default);
 
     /// <summary>Lee los identificadores de la empresa.</summary>
-    Task<(string Proveedor, string RucDni)> GetCompanyIdentifiersAsync(Guid companyId, CancellationToken cancellationToken = default);
+    Task<(string? Ruc, string? Name)> GetCompanyIdentifiersAsync(Guid companyId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Changes only the razon social. Identifiers are read through GetCompanyIdentifiersAsync.

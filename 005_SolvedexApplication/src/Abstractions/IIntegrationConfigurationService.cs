@@ -31,13 +31,13 @@ public interface IIntegrationConfigurationService
     /// <summary>
     /// Every <c>(CMAP, Descripcion, Tono, Grado)</c> row of the plan de cuentas.
     /// </summary>
-    Task<IReadOnlyList<(string Cmap, string Descripcion, string Tono, string Grado)>>
+    Task<IReadOnlyList<(string Code, string Name, string? LevelCode, string? TypeCode)>>
         FetchFenrinoChartOfAccountsRowsAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Every <c>(Cod, Des)</c> row of the document origins (<c>Origenes</c>).
     /// </summary>
-    Task<IReadOnlyList<(string Code, string Description)>> FetchFenrinoOrigenesRowsAsync(
+    Task<IReadOnlyList<(string Codigo, string Descripcion)>> FetchFenrinoOrigenesRowsAsync(
         CancellationToken cancellationToken = default);
 
     /// <summary>

@@ -11,7 +11,7 @@ public interface ISunatBuzonService
 {
     /// <summary>Agrega las respuestas del lote y devuelve la tabla completa.</summary>
     Task<BuzonResult> SaveAsync(
-        IReadOnlyDictionary<string, (int Status, string Text)> responses,
+        IReadOnlyDictionary<string, (int Status, string Body)> responses,
         CancellationToken cancellationToken = default);
 
     /// <summary>La tabla de comunicados ya guardada.</summary>

@@ -30,7 +30,7 @@ public interface ISunatIgvAgentesService
     /// <summary>Guarda las respuestas de los lotes copiados y recalcula el estado de cada operación.</summary>
     Task<SunatOperationResult> SaveSunatResponsesAsync(
         string perTributario,
-        IReadOnlyDictionary<string, (int Status, string Text)> responses,
+        IReadOnlyDictionary<string, (int StatusCode, string Body)> responses,
         CancellationToken cancellationToken = default);
 
     /// <summary>Comparativo Solvedex ↔ SUNAT ya persistido del período (para mostrar al reabrir).</summary>

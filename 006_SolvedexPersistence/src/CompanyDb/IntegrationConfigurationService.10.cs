@@ -87,7 +87,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         }
     }
 
-    private async Task<IReadOnlyList<FenrinoVoucherRawRow>> QuerySqlServerAsync(
+    private async Task<IReadOnlyList<FenrinoVoucherRawRow>> FetchVoucherRowsSqlServerAsync(
         IntegrationConfiguration config,
         string sql,
         IReadOnlyDictionary<string, object> parameters,

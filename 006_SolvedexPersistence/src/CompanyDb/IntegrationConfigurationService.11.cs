@@ -38,7 +38,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
                     throw new PlatformNotSupportedException("El acceso a bases Access (.mdb) solo funciona en Windows.");
                 // OpenAccess is synchronous, so it runs on the thread pool to keep the caller's
                 // thread free.
-                return await Task.Run(() => OpenAccess(config), cancellationToken);
+                return await Task.Run(() => OpenAccessConnection(config), cancellationToken);
 
             case FenrinoDatabaseType.SqlServer:
             {

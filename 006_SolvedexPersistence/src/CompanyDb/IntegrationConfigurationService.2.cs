@@ -500,60 +500,6 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         }
     }
 
-    private async Task<IReadOnlyList<FenrinoVoucherRawRow>> FetchVoucherRowsSqlServerAsync(
-        IntegrationConfiguration config, string sql, IReadOnlyDictionary<string, object?> parameters,
-        CancellationToken cancellationToken)
-    {
-        var connectionString =
-            $"Server={config.Host},{config.Port};" +
-            $"Database={config.Database};" +
-            $"User Id={config.User};" +
-            $"Password={config.Password};" +
-            "TrustServerCertificate=True;" +
-            "Connection Timeout=10;";
-
-        await using var connection = new Microsoft.Data.SqlClient.SqlConnection(connectionString);
-        await connection.OpenAsync(cancellationToken);
-
-        // T, MESV y VOU se comparan en su forma numérica canónica (ver SqlServerVoucherKeys).
-        var (modifiedSql, modifiedParameters) = SqlServerVoucherKeys(sql, parameters);
-
-        await using var command = connection.CreateCommand();
-        command.CommandText = modifiedSql;
-        foreach (var parameter in modifiedParameters)
-        {
-            command.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);
-        }
-
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        var rows = new List<FenrinoVoucherRawRow>();
-        while (await reader.ReadAsync(cancellationToken))
-        {
-            // Columns are read by position, so every SELECT passed here must keep this column
-            // order. PRE fills MontoEnPesos and MTV fills CuentaMayor. Any extra trailing column,
-            // such as MESC, is not read here.
-            rows.Add(new FenrinoVoucherRawRow(
-                Mesv: reader.IsDBNull(0) ? null : reader.GetValue(0).ToString(),
-                T: reader.IsDBNull(1) ? null : reader.GetValue(1).ToString(),
-                Vou: reader.IsDBNull(2) ? null : reader.GetValue(2).ToString(),
-                Cuenta: reader.IsDBNull(3) ? null : reader.GetValue(3).ToString(),
-                Debe: reader.IsDBNull(4) ? null : Convert.ToDecimal(reader.GetValue(4)),
-                Haber: reader.IsDBNull(5) ? null : Convert.ToDecimal(reader.GetValue(5)),
-                Moneda: reader.IsDBNull(6) ? null : reader.GetValue(6).ToString(),
-                Tc: reader.IsDBNull(7) ? null : Convert.ToDecimal(reader.GetValue(7)),
-                Doc: reader.IsDBNull(8) ? null : reader.GetValue(8).ToString(),
-                Numero: reader.IsDBNull(9) ? null : reader.GetValue(9).ToString(),
-                Fecha: reader.IsDBNull(10) ? null : Convert.ToDateTime(reader.GetValue(10)),
-                Glosa: reader.IsDBNull(11) ? null : reader.GetValue(11).ToString(),
-                MontoEnPesos: reader.IsDBNull(12) ? null : Convert.ToDecimal(reader.GetValue(12)),
-                MedioPago: reader.IsDBNull(13) ? null : reader.GetValue(13).ToString(),
-                Rut: reader.IsDBNull(14) ? null : reader.GetValue(14).ToString(),
-                CuentaMayor: reader.IsDBNull(15) ? null : reader.GetValue(15).ToString(),
-                UsuarioIngreso: reader.IsDBNull(16) ? null : reader.GetValue(16).ToString()));
-        }
-        return rows;
-    }
-
 
     /// <summary>
     /// Traduce una consulta a SQL Server con comparación numérica de T, MESV y VOU. FENRINO guarda VOU

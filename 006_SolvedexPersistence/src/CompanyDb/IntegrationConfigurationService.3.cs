@@ -26,32 +26,6 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     private static readonly ConcurrentDictionary<Guid, bool> MdhVouSchemaValidated = new();
     private static readonly ConcurrentDictionary<Guid, int>  BankLinesVariant      = new();
 
-    private async Task<IReadOnlyList<FenrinoVoucherRawRow>> FetchVoucherRowsMySqlAsync(
-        IntegrationConfiguration config, string sql, IReadOnlyDictionary<string, object> parameters,
-        CancellationToken cancellationToken)
-    {
-        var password = await _credentialStore.GetSecretAsync(config.CredentialKey, cancellationToken) ?? "";
-        var connStr  = $"Server={DatabaseHostHelper.NormalizeHost(config.Host)};Port={config.Port ?? 3306};Database={config.DatabaseName};" +
-                       $"Uid={config.DatabaseUsername};Pwd={password};AllowPublicKeyRetrieval=True;";
-
-        await using var connection = new MySqlConnection(connStr);
-        await connection.OpenAsync(cancellationToken);
-
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        // MySQL binds by name, so the dictionary keys must match the @names in the SQL exactly.
-        foreach (var (name, value) in parameters)
-        {
-            var p = command.CreateParameter();
-            p.ParameterName = name;
-            p.Value = value;
-            command.Parameters.Add(p);
-        }
-
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        return ReadVoucherRows(reader);
-    }
-
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static Task<IReadOnlyList<FenrinoVoucherRawRow>> FetchVoucherRowsAccessAsync(
         IntegrationConfiguration config, string sql, IReadOnlyDictionary<string, object> parameters,
@@ -362,7 +336,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         decimal TcValue(int i) => hasTcCc && !reader.IsDBNull(i) ? Convert.ToDecimal(reader.GetValue(i)) : 0m;
     }
 
-    public async Task<IReadOnlyList<(string Code, string Name)>> FetchFenrinoPartiesRowsAsync(
+    public async Task<IReadOnlyList<(string Rut, string Nom)>> FetchFenrinoPartiesRowsAsync(
         int tipo, CancellationToken cancellationToken = default)
     {
         var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);

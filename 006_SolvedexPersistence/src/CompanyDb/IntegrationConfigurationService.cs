@@ -152,79 +152,6 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     }
 
     /// <summary>
-    /// Opens a connection to the FENRINO database whatever engine it runs on, so the sync can
-    /// read/write FENRINO tables with one code path. For an SQL Server database it is a
-    /// <see cref="SqlConnection"/>; for a MySQL/MariaDB one a <see cref="MySqlConnection"/>; and
-    /// for an Access file an <see cref="OleDbConnection"/> through its ACE provider.
-    /// </summary>
-    public async Task<FenrinoConnection?> OpenFenrinoConnectionAsync(CancellationToken cancellationToken = default)
-    {
-        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        var config = await FenrinoNetworkShare.FirstFenrinoAsync(db.IntegrationConfigurations, cancellationToken);
-        // Returns null, rather than throwing, when there is no FENRINO row or it is disabled, so
-        // callers can treat "not configured" as a normal case.
-        if (config is null || !config.IsEnabled) return null;
-
-        if (config.DatabaseType == FenrinoDatabaseType.SqlServer)
-        {
-            var connectionString = await BuildSqlServerConnectionStringAsync(config, cancellationToken);
-            // The null check is only reached if the builder returns null. The stored password
-            // itself falls back to an empty string before this point.
-            return connectionString is null
-                ? null
-                : new FenrinoConnection(new SqlConnection(connectionString), FenrinoSqlDialect.SqlServer);
-        }
-
-        if (config.DatabaseType == FenrinoDatabaseType.MySql)
-        {
-            // MySQL cannot connect without a host and a database name, so null is returned instead
-            // of a connection that would fail on open.
-            if (string.IsNullOrWhiteSpace(config.Host) || string.IsNullOrWhiteSpace(config.DatabaseName)) return null;
-
-            var password = await _credentialStore.GetSecretAsync(config.CredentialKey, cancellationToken) ?? string.Empty;
-            var builder = new MySqlConnectionStringBuilder
-            {
-                Server = DatabaseHostHelper.NormalizeHost(config.Host),
-                Port = (uint)(config.Port ?? 3306),
-                Database = config.DatabaseName,
-                UserID = config.DatabaseUsername ?? string.Empty,
-                Password = password,
-                AllowPublicKeyRetrieval = true,
-                ConnectionTimeout = 5
-            };
-
-            return new FenrinoConnection(new MySqlConnection(builder.ConnectionString), FenrinoSqlDialect.MySql);
-        }
-
-        // Access path. Reading FENRINO's .mdb needs the ACE OLE DB provider, which is Windows only.
-        if (!OperatingSystem.IsWindows() || string.IsNullOrWhiteSpace(config.FilePath)) return null;
-
-        var file = FenrinoAccessFile.Diagnose(config.FilePath);
-        // Known file problems are raised as a specific exception before ACE is tried, so the
-        // caller sees the diagnosed reason instead of the provider's message.
-        if (file is not null) throw new FenrinoFileUnavailableException(file);
-
-        // This connection string must stay identical to the ones in the test, preview and fetch
-        // methods, or each path would open the file differently.
-        var accessConnection = new OleDbConnection($"Provider=Microsoft.ACE.OLEDB.12.0;Data Source={config.FilePath};Locale Identifier=3082;");
-        try
-        {
-            await accessConnection.OpenAsync(cancellationToken);
-        }
-        catch (Exception ex)
-        {
-            // The connection is disposed here because it is never handed to a FenrinoConnection
-            // when the open fails.
-            accessConnection.Dispose();
-            // The original exception is kept as the inner exception, while the message is
-            // rewritten into a user-facing explanation that includes the file path.
-            throw new InvalidOperationException(FenrinoAccessFile.DescribeOpenError(ex, config.FilePath), ex);
-        }
-
-        return new FenrinoConnection(accessConnection, FenrinoSqlDialect.Access);
-    }
-
-    /// <summary>
     /// Path of the FENRINO Access file (mdb via ACE) saved for this company, or null if
     /// FENRINO is not configured to use a file. When the path is a network share (UNC)
     /// that can't be reached yet, it tries to connect the share first.
@@ -326,67 +253,6 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         return ejercicio is { } year
             ? $" Ejercicio de la base: {year}."
             : " No se pudo leer el ejercicio de la base (MDH_VAR.VAR5).";
-    }
-
-    private async Task<TestConnectionResult> TestSqlServerAsync(IntegrationConfiguration config, CancellationToken cancellationToken)
-    {
-        var connectionString = await BuildSqlServerConnectionStringAsync(config, cancellationToken);
-
-        await using var connection = new SqlConnection(connectionString);
-        await connection.OpenAsync(cancellationToken);
-
-        // A lightweight read to validate access, not just a successful connect.
-        await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT @@VERSION;";
-        var version = await command.ExecuteScalarAsync(cancellationToken) as string;
-
-        // The period database also carries its own ejercicio in MDH_VAR — confirm which one this row points at.
-        await using var varCommand = connection.CreateCommand();
-        varCommand.CommandText = "SELECT TOP 1 VAR5 FROM mdh_var;";
-        var ejercicioText = EjercicioText(await varCommand.ExecuteScalarAsync(cancellationToken));
-
-        return new TestConnectionResult
-        {
-            Succeeded = true,
-            Message = $"Conexión con FENRINO exitosa.{ejercicioText} SQL Server versión: {(version ?? "desconocida").Split('\n')[0].Trim()}"
-        };
-    }
-
-    private async Task<TestConnectionResult> TestMySqlAsync(IntegrationConfiguration config, CancellationToken cancellationToken)
-    {
-        if (string.IsNullOrWhiteSpace(config.Host) || string.IsNullOrWhiteSpace(config.DatabaseName))
-        {
-            return new TestConnectionResult { Succeeded = false, Message = "Falta el servidor o el nombre de la base de datos para MySQL/MariaDB." };
-        }
-
-        var password = await _credentialStore.GetSecretAsync(config.CredentialKey, cancellationToken) ?? string.Empty;
-
-        var builder = new MySqlConnectionStringBuilder
-        {
-            Server = DatabaseHostHelper.NormalizeHost(config.Host),
-            Port = (uint)(config.Port ?? 3306),
-            Database = config.DatabaseName,
-            UserID = config.DatabaseUsername ?? string.Empty,
-            Password = password,
-            AllowPublicKeyRetrieval = true,
-            ConnectionTimeout = 5
-        };
-
-        await using var connection = new MySqlConnection(builder.ConnectionString);
-        await connection.OpenAsync(cancellationToken);
-
-        // The period database also carries its own ejercicio in MDH_VAR — confirm which one this row points at.
-        await using var varCommand = connection.CreateCommand();
-        // MySQL uses LIMIT 1 where SQL Server and Access use TOP 1. The queries are written per
-        // dialect for this reason.
-        varCommand.CommandText = "SELECT VAR5 FROM mdh_var LIMIT 1;";
-        var ejercicioText = EjercicioText(await varCommand.ExecuteScalarAsync(cancellationToken));
-
-        return new TestConnectionResult
-        {
-            Succeeded = true,
-            Message = $"Conexión con FENRINO exitosa.{ejercicioText} Servidor: {connection.ServerVersion}."
-        };
     }
 
     [SupportedOSPlatform("windows")]
@@ -587,7 +453,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     /// Returns the plan de cuentas rows from FENRINO's MDH_PLAN (code, name, nivel and tipo
     /// de cuenta), trimmed, skipping rows without code or name.
     /// </summary>
-    public async Task<IReadOnlyList<(string Code, string Name, string? Level, string? AccountType)>> FetchFenrinoChartOfAccountsRowsAsync(CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<(string Code, string Name, string? LevelCode, string? TypeCode)>> FetchFenrinoChartOfAccountsRowsAsync(CancellationToken cancellationToken = default)
     {
         await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
         var config = await FenrinoNetworkShare.FirstFenrinoAsync(db.IntegrationConfigurations, cancellationToken);
@@ -741,7 +607,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     /// Returns every (CUENTA, ORIGEN) pair from FENRINO's MDH_PLAN where ORIGEN isn't empty —
     /// the accounts the user explicitly tagged "Aplicar Origen" in FENRINO.
     /// </summary>
-    public async Task<IReadOnlyList<(string AccountCode, string Origen)>> FetchFenrinoOrigenesRowsAsync(CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<(string Codigo, string Descripcion)>> FetchFenrinoOrigenesRowsAsync(CancellationToken cancellationToken = default)
     {
         await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
         var config = await FenrinoNetworkShare.FirstFenrinoAsync(db.IntegrationConfigurations, cancellationToken);

@@ -145,14 +145,6 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
         }
     }
 
-    private sealed class MissingFound
-    {
-        public required IntegrationOutbox Outbox { get; init; }
-        public required string Voucher { get; init; }
-        public required string Reason { get; init; }
-        public bool Reverted { get; set; }
-    }
-
     /// <summary>
     /// Returns null on success, or a message for the user. A row that is already Sent or Processed
     /// counts as success with no change made.

@@ -42,7 +42,7 @@ public class CompanyAdminService : ICompanyAdminService
         _databaseProvider = databaseProvider;
     }
 
-    public async Task<(string? RUC, string? RazonSocial)> GetCompanyIdentifiersAsync(
+    public async Task<(string? Ruc, string? Name)> GetCompanyIdentifiersAsync(
         Guid companyId,
         CancellationToken cancellationToken = default)
     {

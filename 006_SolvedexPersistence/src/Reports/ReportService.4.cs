@@ -113,13 +113,6 @@ public sealed partial class ReportService : IReportService
         return result;
     }
 
-    /// <summary>Chart colors.</summary>
-    internal const string Red = "#DC2626";
-    internal const string Blue = "#0265DA";
-    internal const string Sky = "#02A5EA";
-    internal const string Amber = "#F59E0B";
-    internal const string Purple = "#7C3AED";
-
     private async Task<ReportResult> RegisterRankingAsync(ReportDefinition d, ReportFilter f, bool sales, CancellationToken ct)
     {
         var connection = await OpenFenrinoAsync(ct);

@@ -9,8 +9,6 @@ namespace Solvedex.Persistence.Reports;
 
 public sealed partial class ReportService : IReportService
 {
-    private sealed record OpenDoc(string PartyCode, string PartyName, string DocumentNumber, DateTime? IssueDate, DateTime? DueDate, decimal Balance, string CurrencyCode);
-    private sealed record TxRow(Guid BankAccountId, DateTime TransactionDate, decimal Debit, decimal Credit, BankTransactionStatus Status);
     private sealed record OutboxRow(DateTime OccurredAt, IntegrationOutboxStatus Status, string EventType, int? RetryCount, string LastError, DateTime? SentAt);
 
     /// <summary>
