@@ -74,7 +74,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         };
     }
 
-    public async Task<IReadOnlyList<FenrinoOpenItemRow>> FetchOpenItemRowsAsync(
+    public async Task<IReadOnlyList<FenrinoOpenItemRow>> FetchFenrinoOpenItemsRowsAsync(
         string accountCodePrefix,
         CancellationToken cancellationToken = default)
     {
@@ -95,20 +95,18 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
                 cfg.DatabaseType,
                 accountCodePrefix);
 
-            // Unlike the other fetches, accountCodePrefix is only logged and never passed to the
-            // per-database readers, so the result is the same for every prefix.
-            var result = cfg.DatabaseType switch
+            // The TC and CC columns are read when mdh_vou has them; a base without them is read
+            // again without those two columns.
+            IReadOnlyList<FenrinoOpenItemRow> result;
+            try
             {
-                FenrinoDatabaseType.Access => OperatingSystem.IsWindows()
-                    ? await FetchOpenItemRowsAccessAsync(cfg, cancellationToken)
-                    : Array.Empty<FenrinoOpenItemRow>(),
-
-                FenrinoDatabaseType.SqlServer =>
-                    await FetchOpenItemRowsSqlServerAsync(cfg, cancellationToken),
-
-                _ =>
-                    await FetchOpenItemRowsMySqlAsync(cfg, cancellationToken)
-            };
+                result = await FetchOpenItemRowsCoreAsync(cfg, accountCodePrefix, withTcCc: true, cancellationToken);
+            }
+            catch (DbException ex)
+            {
+                Log.Warning(ex, "FENRINO: mdh_vou sin TC/CC; se leen las partidas abiertas sin esas columnas");
+                result = await FetchOpenItemRowsCoreAsync(cfg, accountCodePrefix, withTcCc: false, cancellationToken);
+            }
 
             Log.Information(
                 "FetchFenrinoOpenItemRowsAsync completado — Filas={Rows}, Tiempo={Elapsed} ms",

@@ -13,7 +13,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
     /// Returns a failed result rather than throwing for a missing entry, unreadable or empty lines.
     /// Lines are only changed in memory and never saved here.
     /// </summary>
-    public async Task<JournalPreviewResult> GetPreparedFromOutboxAsync(
+    public async Task<JournalPreviewResult> GetPreparedLinesAsync(
         Guid outboxId, CancellationToken cancellationToken = default)
     {
         await using var ctx = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);

@@ -38,7 +38,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
     /// <summary>
     /// Returns null on success, otherwise a user-facing message explaining the refusal.
     /// </summary>
-    public async Task<string?> MarkAsPendingAsync(Guid outboxId, CancellationToken cancellationToken = default)
+    public async Task<string?> ReopenDetectedAsync(Guid outboxId, CancellationToken cancellationToken = default)
     {
         await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
         var outbox = await db.IntegrationOutboxes.FindAsync(new object[] { outboxId }, cancellationToken);

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Solvedex.Persistence.CompanyDb
 {
-    public class SupplierService : ISupplierService
+    public partial class SupplierService : ISupplierService
     {
         private readonly ICompanyDbContextFactory _dbFactory;
         private readonly ICompanyContext _companyContext;

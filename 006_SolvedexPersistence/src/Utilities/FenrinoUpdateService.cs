@@ -26,7 +26,7 @@ namespace Solvedex.Persistence.Utilities;
 /// el número de filas que informa el motor contra el esperado, hace copia previa del archivo si la base
 /// es Access y deja una bitácora con la foto previa de las filas por lote.
 /// </summary>
-public class FenrinoUpdateService : IFenrinoUpdateService
+public partial class FenrinoUpdateService : IFenrinoUpdateService
 {
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
