@@ -5,7 +5,8 @@ using System.Data.Common;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 
-namespace EntityFrameworkCore.Jet;
+namespace EntityFrameworkCore.Jet
+{
 
 /// <summary>The options that the <c>jet =&gt;</c> lambdas set.</summary>
 public sealed class JetDbContextOptionsBuilder
@@ -20,6 +21,12 @@ public sealed class JetDbContextOptionsBuilder
         return this;
     }
 }
+}
+
+// The package declares its UseJetOleDb extensions in Microsoft.EntityFrameworkCore, like the other providers.
+namespace Microsoft.EntityFrameworkCore
+{
+using global::EntityFrameworkCore.Jet;
 
 public static class JetDbContextOptionsBuilderExtensions
 {
@@ -48,4 +55,5 @@ public static class JetDbContextOptionsBuilderExtensions
         var dataSource = source.TryGetValue("Data Source", out var value) ? value?.ToString() : oleDbConnectionString;
         return $"Data Source={dataSource}";
     }
+}
 }
