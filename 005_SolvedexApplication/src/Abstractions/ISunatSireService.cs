@@ -27,7 +27,6 @@ public interface ISunatSireService
     Task<IReadOnlyList<FenrinoRegisterDoc>?> GetSireDocsAsync(string perTributario, SireBook book, CancellationToken cancellationToken = default);
 
     Task<FenrinoAppDefaults> GetFenrinoDefaultsAsync(SireBook book, string perTributario, CancellationToken cancellationToken = default);
-    Task<FenrinoAppDefaults> GetDefaultsAppAsync(SireBook book, string mes, CancellationToken cancellationToken = default);
     Task ExportComparisonAsync(SireBook book, string perTributario, IReadOnlyList<SireComparisonRow> rows, string filePath, CancellationToken cancellationToken = default);
     Task<SireMissingExportResult> ExportMissingAsync(SireBook book, string perTributario, IReadOnlyList<SireComparisonRow> rows, string filePath, CancellationToken cancellationToken = default);
     Task<SireMissingExportResult> ExportMissingSireFormatAsync(SireBook book, string perTributario, IReadOnlyList<SireComparisonRow> rows, string filePath, CancellationToken cancellationToken = default);

@@ -19,7 +19,7 @@ public partial class SunatSireService : ISunatSireService
     /// part at the default, so the rest still comes from the database. The connection is always
     /// disposed in the finally block.
     /// </summary>
-    public async Task<FenrinoAppDefaults> GetDefaultsAppAsync(SireBook book, string mes, CancellationToken cancellationToken = default)
+    public async Task<FenrinoAppDefaults> LoadFenrinoAppDefaultsAsync(SireBook book, string mes, CancellationToken cancellationToken = default)
     {
         FenrinoConnection? connection = null;
         try
