@@ -28,7 +28,9 @@ public enum BankAccountType
     Corriente = 0,
     Ahorros   = 1,
     CTS       = 2,
-    Otra      = 3
+    Otra      = 3,
+
+    Cts = CTS
 }
 
 /// <summary>Estado de procesamiento de un movimiento bancario.</summary>
@@ -45,7 +47,13 @@ public enum BankTransactionStatus
     Processed = 4,
     Error = 5,
     PartiallyLinked = 6,
-    Sent = 7
+    Sent = 7,
+
+    // Nombres con que otras capas llaman a los mismos estados.
+    Unlinked = Imported,
+    DocumentSuggested = Pending,
+    LinkedPendingEmission = Reconciled,
+    LinkedPartially = PartiallyLinked
 }
 
 /// <summary>Origen de un documento (CxC o CxP) o cuenta contable.</summary>
@@ -76,7 +84,10 @@ public enum ReconciliationTargetType
     /// Decides which table DocumentId points to in links and analysis.
     /// </summary>
     Receivable = 0,
-    Payable = 1
+    Payable = 1,
+
+    AccountReceivable = Receivable,
+    AccountPayable = Payable
 }
 
 /// <summary>Estado del archivo de importación.</summary>

@@ -11,5 +11,11 @@ public enum PartyAccountUsage
     IngresoVenta = 3,
     Anticipo = 4,
     Detraccion = 5,
-    Otra = 9
+    Otra = 9,
+
+    Payable = PorPagar,
+    Receivable = PorCobrar,
+    Expense = GastoCompra,
+    Income = IngresoVenta,
+    Advance = Anticipo
 }

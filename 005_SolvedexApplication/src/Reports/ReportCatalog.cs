@@ -25,9 +25,9 @@ public static class ReportCatalog
             Financieros, "Bancos", "Solid_MoneyBillWave",
             ReportFilterFields.DateRange | ReportFilterFields.BankAccount | ReportFilterFields.Currency,
             ReportDefaultPeriod.Last12Months,
-            RequiresFiscalYear: false,
-            FenriNoTables: new[] { "Bancos", "Vinculaciones", "Movimientos Bancarios" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: false,
+            RequiredNavPath: new[] { "Bancos", "Vinculaciones", "Movimientos Bancarios" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "bancos-saldos",
@@ -36,9 +36,9 @@ public static class ReportCatalog
             Financieros, "Bancos", "Solid_BuildingColumns",
             ReportFilterFields.DateRange | ReportFilterFields.Currency,
             ReportDefaultPeriod.ThisMonth,
-            RequiresFiscalYear: false,
-            FenriNoTables: new[] { "Bancos", "Vinculaciones", "Movimientos Bancarios" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: false,
+            RequiredNavPath: new[] { "Bancos", "Vinculaciones", "Movimientos Bancarios" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "fenrino-resultados",
@@ -47,9 +47,9 @@ public static class ReportCatalog
             Financieros, "Tablas", "Solid_ChartLine",
             ReportFilterFields.DateRange,
             ReportDefaultPeriod.FiscalYear,
-            RequiresFiscalYear: true,
-            FenriNoTables: new[] { "Contabilidad", "Plan de Cuentas" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: true,
+            RequiredNavPath: new[] { "Contabilidad", "Plan de Cuentas" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "sunat-registros",
@@ -58,9 +58,9 @@ public static class ReportCatalog
             Financieros, "Sunat Sire", "Solid_Percent",
             ReportFilterFields.DateRange,
             ReportDefaultPeriod.FiscalYear,
-            RequiresFiscalYear: true,
-            FenriNoTables: new[] { "SUNAT" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: true,
+            RequiredNavPath: new[] { "SUNAT" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "igv-liquidacion",
@@ -69,9 +69,9 @@ public static class ReportCatalog
             Financieros, "Sunat Sire", "Solid_FileInvoiceDollar",
             ReportFilterFields.Month | ReportFilterFields.RentaRate,
             ReportDefaultPeriod.LastMonth,
-            RequiresFiscalYear: true,
-            FenriNoTables: new[] { "SUNAT" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: true,
+            RequiredNavPath: new[] { "SUNAT" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "sunat-detracciones",
@@ -80,9 +80,9 @@ public static class ReportCatalog
             Financieros, "Sunat Sire", "Solid_ScaleBalanced",
             ReportFilterFields.None,
             ReportDefaultPeriod.ThisMonth,
-            RequiresFiscalYear: true,
-            FenriNoTables: new[] { "SUNAT" },
-            NeedsLocalOverrides: true),
+            UsesFenrino: true,
+            RequiredNavPath: new[] { "SUNAT" },
+            EmbedsScreen: true),
 
         new ReportDefinition(
             "sire-cierre",
@@ -91,9 +91,9 @@ public static class ReportCatalog
             Financieros, "Sunat Sire", "Solid_CircleCheck",
             ReportFilterFields.None,
             ReportDefaultPeriod.LastMonth,
-            RequiresFiscalYear: false,
-            FenriNoTables: new[] { "SUNAT" },
-            NeedsLocalOverrides: true),
+            UsesFenrino: false,
+            RequiredNavPath: new[] { "SUNAT" },
+            EmbedsScreen: true),
 
         new ReportDefinition(
             "sire-resumen-ventas",
@@ -102,9 +102,9 @@ public static class ReportCatalog
             Financieros, "Sunat Sire", "Solid_CalendarDays",
             ReportFilterFields.DateRange,
             ReportDefaultPeriod.FiscalYear,
-            RequiresFiscalYear: true,
-            FenriNoTables: new[] { "SUNAT" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: true,
+            RequiredNavPath: new[] { "SUNAT" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "sire-resumen-compras",
@@ -113,9 +113,9 @@ public static class ReportCatalog
             Financieros, "Sunat Sire", "Solid_CalendarDays",
             ReportFilterFields.DateRange,
             ReportDefaultPeriod.FiscalYear,
-            RequiresFiscalYear: true,
-            FenriNoTables: new[] { "SUNAT" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: true,
+            RequiredNavPath: new[] { "SUNAT" },
+            EmbedsScreen: false),
 
         // ---- Gerenciales -------------------------------------------------
         new ReportDefinition(
@@ -125,9 +125,9 @@ public static class ReportCatalog
             Gerenciales, "Tablas", "Solid_HourglassHalf",
             ReportFilterFields.AsOfDate | ReportFilterFields.Currency,
             ReportDefaultPeriod.Today,
-            RequiresFiscalYear: false,
-            FenriNoTables: new[] { "Bancos", "Vinculaciones", "Cuentas por Cobrar" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: false,
+            RequiredNavPath: new[] { "Bancos", "Vinculaciones", "Cuentas por Cobrar" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "cxp-antiguedad",
@@ -136,9 +136,9 @@ public static class ReportCatalog
             Gerenciales, "Tablas", "Solid_HourglassEnd",
             ReportFilterFields.AsOfDate | ReportFilterFields.Currency,
             ReportDefaultPeriod.Today,
-            RequiresFiscalYear: false,
-            FenriNoTables: new[] { "Bancos", "Vinculaciones", "Cuentas por Pagar" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: false,
+            RequiredNavPath: new[] { "Bancos", "Vinculaciones", "Cuentas por Pagar" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "proyeccion-caja",
@@ -147,9 +147,9 @@ public static class ReportCatalog
             Gerenciales, "Tablas", "Solid_CalendarWeek",
             ReportFilterFields.AsOfDate | ReportFilterFields.Currency,
             ReportDefaultPeriod.Today,
-            RequiresFiscalYear: false,
-            FenriNoTables: new[] { "Bancos", "Vinculaciones", "Cuentas por Cobrar" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: false,
+            RequiredNavPath: new[] { "Bancos", "Vinculaciones", "Cuentas por Cobrar" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "fenrino-ventas-cliente",
@@ -158,9 +158,9 @@ public static class ReportCatalog
             Gerenciales, "Tablas", "Solid_UserTie",
             ReportFilterFields.DateRange | ReportFilterFields.TopN,
             ReportDefaultPeriod.FiscalYear,
-            RequiresFiscalYear: true,
-            FenriNoTables: new[] { "Contabilidad", "Plan de Cuentas" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: true,
+            RequiredNavPath: new[] { "Contabilidad", "Plan de Cuentas" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "fenrino-compras-proveedor",
@@ -169,9 +169,9 @@ public static class ReportCatalog
             Gerenciales, "Tablas", "Solid_Truck",
             ReportFilterFields.DateRange | ReportFilterFields.TopN,
             ReportDefaultPeriod.FiscalYear,
-            RequiresFiscalYear: true,
-            FenriNoTables: new[] { "Contabilidad", "Plan de Cuentas" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: true,
+            RequiredNavPath: new[] { "Contabilidad", "Plan de Cuentas" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "fenrino-gastos",
@@ -180,9 +180,9 @@ public static class ReportCatalog
             Gerenciales, "Tablas", "Solid_ChartPie",
             ReportFilterFields.DateRange | ReportFilterFields.TopN,
             ReportDefaultPeriod.FiscalYear,
-            RequiresFiscalYear: true,
-            FenriNoTables: new[] { "Contabilidad", "Plan de Cuentas" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: true,
+            RequiredNavPath: new[] { "Contabilidad", "Plan de Cuentas" },
+            EmbedsScreen: false),
 
         // ---- Administrativos ---------------------------------------------
         new ReportDefinition(
@@ -192,9 +192,9 @@ public static class ReportCatalog
             Administrativos, "Bancos", "Solid_ListCheck",
             ReportFilterFields.DateRange | ReportFilterFields.BankAccount,
             ReportDefaultPeriod.Last12Months,
-            RequiresFiscalYear: false,
-            FenriNoTables: new[] { "Bancos", "Vinculaciones", "Movimientos Bancarios" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: false,
+            RequiredNavPath: new[] { "Bancos", "Vinculaciones", "Movimientos Bancarios" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "cola-integracion",
@@ -203,9 +203,9 @@ public static class ReportCatalog
             Administrativos, "Bancos", "Solid_PaperPlane",
             ReportFilterFields.DateRange,
             ReportDefaultPeriod.Last12Months,
-            RequiresFiscalYear: false,
-            FenriNoTables: new[] { "Contabilidad", "Cola de Integración" },
-            NeedsLocalOverrides: false),
+            UsesFenrino: false,
+            RequiredNavPath: new[] { "Contabilidad", "Cola de Integración" },
+            EmbedsScreen: false),
 
         new ReportDefinition(
             "auditoria-actividad",
@@ -214,8 +214,8 @@ public static class ReportCatalog
             Administrativos, "Sistema", "Solid_UserClock",
             ReportFilterFields.DateRange,
             ReportDefaultPeriod.ThisMonth,
-            RequiresFiscalYear: false,
-            FenriNoTables: new[] { "Configuración", "Auditoría" },
-            NeedsLocalOverrides: false)
+            UsesFenrino: false,
+            RequiredNavPath: new[] { "Configuración", "Auditoría" },
+            EmbedsScreen: false)
     };
 }

@@ -127,11 +127,11 @@ public static class FenrinoAppExport
             if (annulled)
                 ruc = AnuladoCode;
             defaults.LastByRut.TryGetValue(ruc, out var prior);
-            var hasRucDefault = defaults.DefaultByRut.TryGetValue(ruc, out var rucDefault) && rucDefault.Cuenta.Length > 0;
+            var hasRucDefault = defaults.DefaultByRut.TryGetValue(ruc, out var rucDefault) && rucDefault.DefaultCuenta.Length > 0;
             // Account precedence: the account chosen on the row, then the party's last entry, then
             // the party's default (only when non-empty), then the book-wide default.
-            var cuenta = prior?.Cuenta ?? (hasRucDefault ? rucDefault.Cuenta : "");
-            var costCenter = prior?.CentroCosto ?? (hasRucDefault ? rucDefault.CentroCosto : "");
+            var cuenta = prior?.Cuenta ?? (hasRucDefault ? rucDefault.DefaultCuenta : "");
+            var costCenter = prior?.CentroCosto ?? (hasRucDefault ? rucDefault.DefaultCentroCosto : "");
             var edicion = row.CuentaElegida;
             if (edicion is { Length: > 0 })
                 cuenta = row.CuentaElegida!;
@@ -159,8 +159,8 @@ public static class FenrinoAppExport
                     // These notes do not mark the row incomplete; they only tell where an
                     // automatically filled account came from. Nothing is added when the user
                     // picked the account.
-                    if (prior is not null && hasRucDefault && !string.Equals(prior.Cuenta, rucDefault.Cuenta, StringComparison.OrdinalIgnoreCase))
-                        output.Issues.Add($"Cuenta tomada de su último comprobante ({prior.Cuenta}); la predeterminada del {(isSales ? "cliente" : "proveedor")} es {rucDefault.Cuenta}.");
+                    if (prior is not null && hasRucDefault && !string.Equals(prior.Cuenta, rucDefault.DefaultCuenta, StringComparison.OrdinalIgnoreCase))
+                        output.Issues.Add($"Cuenta tomada de su último comprobante ({prior.Cuenta}); la predeterminada del {(isSales ? "cliente" : "proveedor")} es {rucDefault.DefaultCuenta}.");
                     else if (prior is null && cuenta.Length > 0)
                         output.Issues.Add(hasRucDefault
                             ? $"Sin comprobantes anteriores: se usó la cuenta predeterminada del {(isSales ? "cliente" : "proveedor")} ({cuenta})."
