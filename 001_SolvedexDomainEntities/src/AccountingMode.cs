@@ -15,8 +15,10 @@ public enum AccountNature
 {
     /// <summary>Activo, gasto, costo. Saldo deudor normal.</summary>
     Debtor = 0,
+    Debit = Debtor,
     /// <summary>Pasivo, patrimonio, ingreso. Saldo acreedor normal.</summary>
-    Creditor = 1
+    Creditor = 1,
+    Credit = Creditor
 }
 
 /// <summary>Tipo de cuenta banco.</summary>
@@ -30,7 +32,10 @@ public enum BankAccountType
     CTS       = 2,
     Otra      = 3,
 
-    Cts = CTS
+    Cts = CTS,
+    CuentaCorriente = Corriente,
+    Checking = Corriente,
+    Savings = Ahorros
 }
 
 /// <summary>Estado de procesamiento de un movimiento bancario.</summary>
@@ -53,7 +58,42 @@ public enum BankTransactionStatus
     Unlinked = Imported,
     DocumentSuggested = Pending,
     LinkedPendingEmission = Reconciled,
-    LinkedPartially = PartiallyLinked
+    LinkedPartially = PartiallyLinked,
+    Unreconciled = Imported,
+    Ingresado = Imported,
+    Enviar = Imported,
+    PendingReconciliation = Pending,
+    Seleccion = Pending,
+    PorConciliar = Pending,
+    Vinculado = Linked,
+    Matched = Linked,
+    PartiallyReconciled = PartiallyLinked,
+    VinculadoParcial = PartiallyLinked,
+    Parcial = PartiallyLinked,
+    Duplicado = PartiallyLinked,
+    Conciliado = Reconciled,
+    Accounted = Reconciled,
+    PreparedForJournal = Reconciled,
+    DirectAllocation = Reconciled,
+    Validating = Reconciled,
+    Missing = Reconciled,
+    QueuedIntegration = Sent,
+    Queued = Sent,
+    EnCola = Sent,
+    Outbox = Sent,
+    SentToIntegration = Sent,
+    InProcess = Sent,
+    ReadyForFenrino = Sent,
+    Ignorado = Sent,
+    ProcesadoFenrino = Processed,
+    Contabilizado = Processed,
+    Enviado = Processed,
+    SentToErp = Processed,
+    Credited = Processed,
+    Protected = Processed,
+    ConfirmedOnly = Processed,
+    ProcessedFailed = Error,
+    Anulado = Error
 }
 
 /// <summary>Origen de un documento (CxC o CxP) o cuenta contable.</summary>
@@ -64,7 +104,11 @@ public enum DataSource
     /// External.
     /// </summary>
     Erp = 0,
-    External = 1
+    External = 1,
+
+    Imported = Erp,
+    OdbcImport = Erp,
+    Manual = External
 }
 
 /// <summary>Sistema contable externo soportado.</summary>
@@ -87,7 +131,9 @@ public enum ReconciliationTargetType
     Payable = 1,
 
     AccountReceivable = Receivable,
-    AccountPayable = Payable
+    AccountPayable = Payable,
+    CustomerInvoice = Receivable,
+    ReceivableDocument = Receivable
 }
 
 /// <summary>Estado del archivo de importación.</summary>
@@ -98,7 +144,9 @@ public enum ImportBatchStatus
     /// </summary>
     Completed = 0,
     CompletedWithErrors = 1,
-    Failed = 2
+    Failed = 2,
+    /// <summary>The import is still running; the batch gets its final state when it ends.</summary>
+    Processing = 3
 }
 
 /// <summary>Estado del registro para el puente de integración. NotSynced = registered locally only.</summary>
@@ -115,7 +163,21 @@ public enum IntegrationOutboxStatus
     Processed = 4,
     Error = 5,
     Rejected = 6,
-    Cancelled = 7
+    Cancelled = 7,
+
+    NotSynchronized = NotSynced,
+    Ignored = NotSynced,
+    PendingReview = NotSynced,
+    Draft = Pending,
+    Queued = Pending,
+    PendingPayment = Pending,
+    Integrated = Sent,
+    Sending = Processing,
+    Confirmed = Processed,
+    PartiallyPosted = Processed,
+    Failed = Error,
+    PermanentlyFailed = Rejected,
+    OverrideRequired = Cancelled
 }
 
 public enum IntegrationSystemKey
@@ -128,7 +190,8 @@ public enum IntegrationSystemKey
     SunatSire = 2,
     Sunafil = 3,
     SunatRucValidation = 4,
-    DniLookup = 5
+    DniLookup = 5,
+    DecolectaReniec = DniLookup
 }
 
 /// <summary>
@@ -169,6 +232,15 @@ public enum AccountTypeCode
     GastoPorFuncion = 5,    // Gastos por función (tránsito para conciliación 9→6)
     CuentaDeOrden = 6,
     SoloSaldosDeMayor = 7,
+
+    Unknown = Unspecified,
+    Asset = Activo,
+    Liability = Pasivo,
+    Revenue = Resultado,
+    ResultExpense = GastoPorNaturaleza,
+    ExpenseFunction = GastoPorFuncion,
+    Memo = CuentaDeOrden,
+    Equity = SoloSaldosDeMayor,
 }
 
 /// <summary>
@@ -195,4 +267,12 @@ public enum FinancialStatementPresentation
     Ambos = 4,
     CuentasDeOrden = 5,
     SaldosDeMayor = 6,
+
+    None = NotApplicable,
+    FinancialSituation = Balance,
+    StatementOfOperations = EstadoResultadosNaturaleza,
+    Expense = EstadoResultadosFuncion,
+    Revenue = Ambos,
+    Memo = CuentasDeOrden,
+    EquityChange = SaldosDeMayor,
 }

@@ -16,6 +16,9 @@ public enum BackupTargetSource
 
     /// <summary>La estructura de datos de la aplicacion.</summary>
     Integraciones,
+
+    /// <summary>Base que manda la licencia en línea (el mismo valor que Sistema).</summary>
+    License = Sistema,
 }
 
 /// <summary>

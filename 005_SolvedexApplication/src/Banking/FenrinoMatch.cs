@@ -8,6 +8,9 @@ public enum FenrinoMatchKind
     None,
     Full,
     Partial,
+    FenrinoReceipt,
+    TieradoPe,
+    TieradoCaja,
 }
 
 /// <summary>

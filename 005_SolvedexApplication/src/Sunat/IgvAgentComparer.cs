@@ -21,7 +21,12 @@ public enum IgvAgentMatchStatus
     Revertido,
 
     // Está en FENRINO y aún no se bajó lo de SUNAT para ese mes.
-    SinDatosSunat
+    SinDatosSunat,
+
+    Matched = Coincide,
+    AmountMismatch = Diferencia,
+    MissingInFenrino = SoloSunat,
+    OrphanInFenrino = SoloFenrino
 }
 
 public sealed class IgvAgentComparisonRow

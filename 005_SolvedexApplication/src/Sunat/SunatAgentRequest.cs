@@ -19,7 +19,9 @@ public enum IgvAgentKind
 public enum AgentCpeDirection
 {
     Recibido,
-    Emitido
+    Emitido,
+    Received = Recibido,
+    Issued = Emitido
 }
 
 /// <summary>
