@@ -58,7 +58,7 @@ public sealed class ReportResult
     public object?[]? Totals { get; set; }
 
     /// <summary>Agrega una columna (encabezado + tipo).</summary>
-    public void AddColumn(string header, ReportColumnKind kind) => Columns.Add(new ReportColumn(header, kind));
+    public void AddColumn(string header, ReportColumnKind kind = ReportColumnKind.Text) => Columns.Add(new ReportColumn(header, kind));
 
     /// <summary>Avisos bajo la tabla: datos fuera del periodo, filas sin centro de costo, etc.</summary>
     public List<string> Notes { get; } = new();

@@ -10,7 +10,7 @@ namespace Solvedex.Persistence.Reports;
 
 public sealed partial class ReportService : IReportService
 {
-    private async Task<ReportResult> BuildIntegrationQueueAsync(ReportDefinition d, ReportFilter f, CancellationToken ct)
+    private async Task<ReportResult> OutboxAsync(ReportDefinition d, ReportFilter f, CancellationToken ct)
     {
         await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, ct);
 
@@ -54,7 +54,7 @@ public sealed partial class ReportService : IReportService
             {
                 ToLocal(o.CreatedAt),
                 o.Description,
-                StatusLabel(o.Status),
+                OutboxLabel(o.Status),
                 o.ExternalVou?.ToString(CultureInfo.InvariantCulture),
                 o.SentAt is null ? null : ToLocal(o.SentAt.Value),
                 o.ErrorMessage
@@ -70,13 +70,13 @@ public sealed partial class ReportService : IReportService
         var series = statusLabels
             .Select((name, si) => new ReportSeries(name, months
                 .Select(m => (double)items.Count(o => o.CreatedAt.Year == m.Year && o.CreatedAt.Month == m.Month && (int)o.Status == si))
-                .ToArray(), colors[si], IsCurrency: false))
+                .ToArray(), colors[si]))
             .ToList();
 
         // These counts match by label text, so a status whose label is not in statusLabels is left
         // out of every count. counts[i] lines up with statusLabels[i]: 0 is pending, 1 is sent, 2
         // is error.
-        var counts = statusLabels.Select(name => items.Count(o => StatusLabel(o.Status) == name)).ToArray();
+        var counts = statusLabels.Select(name => items.Count(o => OutboxLabel(o.Status) == name)).ToArray();
 
         r.Kpis.Add(new ReportKpi("Asientos preparados", items.Count.ToString("N0", Es)));
         r.Kpis.Add(new ReportKpi("Enviados", counts[1].ToString("N0", Es),

@@ -5,7 +5,7 @@ namespace Solvedex.Persistence.Reports;
 
 public sealed partial class ReportService : IReportService
 {
-    async Task<ReportResult> BuildAsync(ReportDefinition d, ReportFilter f, bool sales, CancellationToken ct)
+    private async Task<ReportResult> RegisterRankingAsync(ReportDefinition d, ReportFilter f, bool sales, CancellationToken ct)
     {
         List<VouRow> rows;
         Dictionary<string, string> names;
@@ -21,10 +21,9 @@ public sealed partial class ReportService : IReportService
 
         var who   = sales ? "Cliente" : "Proveedor";
         // Groups are ordered by total descending, so every Take below picks the largest customers
-        // or suppliers. When the RUT has no row in mdh_pc, the name falls back to the first
-        // document's Razon.
+        // or suppliers. When the RUT has no row in mdh_pc, the RUT itself stands for the name.
         var groups = docs.GroupBy(x => x.Rut)
-                         .Select(g => (rut: g.Key, name: names.GetValueOrDefault(g.Key, g.First().Razon),
+                         .Select(g => (rut: g.Key, name: names.GetValueOrDefault(g.Key, g.Key),
                                        count: g.Count(), net: g.Sum(x => x.Neto), igv: g.Sum(x => x.Igv),
                                        tot: g.Sum(x => x.Neto + x.Igv), last: g.Max(x => x.Fecha)))
                          .OrderByDescending(x => x.tot)
@@ -94,11 +93,11 @@ public sealed partial class ReportService : IReportService
         result.Charts.Add(new ReportChart
         {
             Title = sales ? "Ventas por mes" : "Compras por mes", Kind = ReportChartKind.Line,
-            Categories = months.Select(m => MonthLabel(m.y, m.m)).ToArray(),
+            Categories = months.Select(m => MonthLabel(m.Year, m.Month)).ToArray(),
             Series = new List<ReportSeries>
             {
                 new("Total", months.Select(m => docs
-                        .Where(x => x.Fecha.Year == m.y && x.Fecha.Month == m.m).Sum(x => (double)(x.Neto + x.Igv))).ToArray(),
+                        .Where(x => x.Fecha.Year == m.Year && x.Fecha.Month == m.Month).Sum(x => (double)(x.Neto + x.Igv))).ToArray(),
                     sales ? Blue : Amber)
             }
         });

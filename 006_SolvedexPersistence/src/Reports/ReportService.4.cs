@@ -105,94 +105,11 @@ public sealed partial class ReportService : IReportService
             {
                 new("IGV ventas", [.. salesIgv], Sky),
                 new("IGV compras", [.. purchaseIgv], Purple),
-                new("IGV resultante", [.. netIgv], Red, Overlay: true),
+                new("IGV resultante", [.. netIgv], Red, AsLine: true),
             },
         });
         result.Notes.Add("Registros de ventas (TL = V) y compras (TL = C) de FENRINO; valor = suma de las columnas NETO. Las notas de crédito restan.");
         result.Notes.Add("El IGV resultante es antes del saldo a favor de meses anteriores, retenciones y percepciones.");
-        return result;
-    }
-
-    private async Task<ReportResult> RegisterRankingAsync(ReportDefinition d, ReportFilter f, bool sales, CancellationToken ct)
-    {
-        var connection = await OpenFenrinoAsync(ct);
-        List<VouRow> rows;
-        try { rows = await ReadVouAsync(connection, f.From, f.To, ct); }
-        finally { if (connection is not null) await connection.DisposeAsync(); }
-
-        var docs = RegisterDocs(rows, sales ? "V" : "C");
-        // Parties are grouped by name, falling back to the code when the name is blank; two codes
-        // sharing one name merge into a single row.
-        var grouped = docs
-            .GroupBy(x => new { Party = string.IsNullOrWhiteSpace(x.PartyName) ? x.PartyCode : x.PartyName })
-            .Select(g =>
-            {
-                // Credit notes are counted apart from ordinary documents but still subtract from
-                // both net and IGV, so a party with only credit notes gets a negative total and
-                // sorts last.
-                var op = g.Where(x => !x.IsNotaCredito).ToList();
-                var nc = g.Where(x => x.IsNotaCredito).ToList();
-                var neto = op.Sum(x => x.Neto) - nc.Sum(x => x.Neto);
-                var igv = op.Sum(x => x.Igv) - nc.Sum(x => x.Igv);
-                return new
-                {
-                    g.Key.Party,
-                    Documents = op.Count,
-                    NotaCredito = nc.Count,
-                    Neto = neto,
-                    Igv = igv,
-                    Total = neto + igv,
-                };
-            })
-            .OrderByDescending(x => x.Total)
-            .ToList();
-
-        const int topN = 10;
-        var top = grouped.Take(topN).ToList();
-
-        var result = new ReportResult { Title = d.Title };
-        result.AddColumn("Razón social", ReportColumnKind.Text);
-        result.AddColumn("Comprobantes", ReportColumnKind.Integer);
-        result.AddColumn("Notas de crédito", ReportColumnKind.Integer);
-        result.AddColumn("Valor (neto)", ReportColumnKind.Money);
-        result.AddColumn("IGV", ReportColumnKind.Money);
-        result.AddColumn("Total", ReportColumnKind.Money);
-
-        foreach (var item in top)
-        {
-            result.Rows.Add(new object?[] { item.Party, item.Documents, item.NotaCredito, item.Neto, item.Igv, item.Total });
-        }
-
-        // Totals cover every party, not just the ten rows shown, so they exceed the sum of the
-        // visible rows whenever more than ten parties exist.
-        result.Totals = new object?[]
-        {
-            "Total",
-            grouped.Sum(x => x.Documents),
-            grouped.Sum(x => x.NotaCredito),
-            grouped.Sum(x => x.Neto),
-            grouped.Sum(x => x.Igv),
-            grouped.Sum(x => x.Total),
-        };
-
-        var verb = sales ? "Ventas" : "Compras";
-        result.Kpis.Add(new ReportKpi("Proveedores distintos", $"{grouped.Count:N0}", null, ReportTone.Neutral));
-        result.Kpis.Add(new ReportKpi($"Total {verb.ToLowerInvariant()} (neto de NC)", Money(grouped.Sum(x => x.Total), "S/"), null, sales ? ReportTone.Good : ReportTone.Bad));
-        // With no documents in range the list is empty and no leading-party figure is added.
-        if (top.Count > 0)
-        {
-            result.Kpis.Add(new ReportKpi("Mayor proveedor", top[0].Party, Money(top[0].Total, "S/"), ReportTone.Accent));
-        }
-
-        result.Charts.Add(new ReportChart
-        {
-            Title = $"Top {top.Count} {verb.ToLowerInvariant()} (total con IGV)",
-            Kind = ReportChartKind.Bar,
-            Categories = top.Select(x => Shorten(x.Party, 24)).ToArray(),
-            Series = new List<ReportSeries> { new(verb, top.Select(x => (double)x.Total).ToArray(), sales ? Blue : Amber) },
-        });
-        result.Notes.Add($"Ranking por total (neto + IGV) de {verb.ToLowerInvariant()} en FENRINO; las notas de crédito se muestran aparte y se descuentan del neto e IGV.");
-        result.Notes.Add($"Se muestran los {top.Count} primeros de {grouped.Count:N0}. El detalle completo se exporta a Excel.");
         return result;
     }
 

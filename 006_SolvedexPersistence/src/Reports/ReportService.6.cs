@@ -11,7 +11,7 @@ public sealed partial class ReportService : IReportService
     // 1) CUENTAS POR COBRAR / PAGAR — antigüedad de saldos (aging)
     // ════════════════════════════════════════════════════════════════════════
 
-    private async Task<ReportResult> BuildAgingAsync(ReportDefinition d, ReportFilter f, bool receivable, CancellationToken ct)
+    private async Task<ReportResult> AgingAsync(ReportDefinition d, ReportFilter f, bool receivable, CancellationToken ct)
     {
         var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, ct);
         try
@@ -21,7 +21,7 @@ public sealed partial class ReportService : IReportService
             // Documents dated after the cut-off are dropped. The time part of the filter is
             // removed, so the whole cut-off day is included.
             var docs = (await LoadOpenDocsAsync(db, receivable, ct))
-                .Where(x => x.Date <= asOf)
+                .Where(x => (x.Issue ?? asOf) <= asOf)
                 .ToList();
 
             string who = receivable ? "Cliente" : "Proveedor";

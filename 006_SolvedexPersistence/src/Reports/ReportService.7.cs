@@ -8,7 +8,7 @@ namespace Solvedex.Persistence.Reports;
 public sealed partial class ReportService : IReportService
 {
     /// <summary>Informe de movimientos bancarios por cuenta.</summary>
-    private async Task<ReportResult> BankMovementsAsync(
+    private async Task<ReportResult> BankBalancesAsync(
         ReportDefinition d, ReportFilter f, CancellationToken ct)
     {
         // The context is disposed when the method returns, so every query must finish before that.
@@ -16,8 +16,7 @@ public sealed partial class ReportService : IReportService
 
         // ── Bancos y cuentas ──
         var accounts = (await LoadAccountsAsync(db, ct))
-            .Where(a => (f.CurrencyId is null || a.CurrencyId == f.CurrencyId)
-                && (f.InstitutionId is null || a.InstitutionId == f.InstitutionId))
+            .Where(a => a.Currency == f.Currency)
             .ToList();
         // A set, because every period and balance row is checked against it.
         var accountIds = accounts.Select(a => a.Id).ToHashSet();

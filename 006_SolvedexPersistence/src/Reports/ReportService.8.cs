@@ -11,7 +11,7 @@ public sealed partial class ReportService : IReportService
     /// Builds the monthly VAT and income-tax draft. The rows, KPIs and charts all come from the
     /// same figures worked out at the top.
     /// </summary>
-    private async Task<ReportResult> DeclarationAsync(ReportFilter f, ReportDefinition d, CancellationToken ct)
+    private async Task<ReportResult> IgvSettlementAsync(ReportDefinition d, ReportFilter f, CancellationToken ct)
     {
         // The period is the month of the filter's end date; the start date is not used.
         var year  = f.To.Year;
@@ -130,7 +130,7 @@ public sealed partial class ReportService : IReportService
         result.Charts.Add(new ReportChart { Title = $"Cómo se llega al IGV por pagar ({label})", Kind = ReportChartKind.Bar, Categories = new[] { "IGV ventas", "IGV compras", "Saldo a favor", "Percep. + reten.", "IGV por pagar", "Renta" }, Series = [new ReportSeries("Importe", new double[] { (double)igvSales, (double)igvPurchases, (double)previousCredit, (double)previousPercRet, (double)igvDue, (double)rentaDue }, Blue)] });
         // The yearly chart only runs from January up to the chosen month.
         var yearMonths = Enumerable.Range(1, month).Select(m => m.ToString("00")).ToArray();
-        result.Charts.Add(new ReportChart { Title = $"Débito y crédito fiscal del ejercicio {year}", Kind = ReportChartKind.Bar, Categories = yearMonths, Series = [new ReportSeries("IGV ventas", Enumerable.Range(1, month).Select(m => (double)IgvFor(sales, m)).ToArray(), Sky), new ReportSeries("IGV compras", Enumerable.Range(1, month).Select(m => (double)IgvFor(purchases, m)).ToArray(), Purple), new ReportSeries("Resultante", Enumerable.Range(1, month).Select(m => (double)(IgvFor(sales, m) - IgvFor(purchases, m))).ToArray(), Red, Area: true)] });
+        result.Charts.Add(new ReportChart { Title = $"Débito y crédito fiscal del ejercicio {year}", Kind = ReportChartKind.Bar, Categories = yearMonths, Series = [new ReportSeries("IGV ventas", Enumerable.Range(1, month).Select(m => (double)IgvFor(sales, m)).ToArray(), Sky), new ReportSeries("IGV compras", Enumerable.Range(1, month).Select(m => (double)IgvFor(purchases, m)).ToArray(), Purple), new ReportSeries("Resultante", Enumerable.Range(1, month).Select(m => (double)(IgvFor(sales, m) - IgvFor(purchases, m))).ToArray(), Red, AsLine: true)] });
 
         result.Notes.Add("Es un borrador para revisar antes de declarar: compáralo con la propuesta del SIRE (SUNAT → SIRE Ventas y Compras) y con tu PDT 621.");
         result.Notes.Add("El saldo a favor se arrastra desde la apertura de la 40111 con el IGV resultante de cada mes; si en algún mes declaraste otra cosa (rectificatorias, saldo de otro ejercicio), ajústalo.");
@@ -165,7 +165,7 @@ public sealed partial class ReportService : IReportService
     /// Loads banks and accounts as two separate lists and joins them in memory. An account whose
     /// bank is missing gets empty bank fields, and null text fields become empty strings.
     /// </summary>
-    private static async Task<List<AccountInfo>> BankAccountsAsync(CompanyDbContext db, CancellationToken ct)
+    private static async Task<List<AccountInfo>> LoadAccountsAsync(CompanyDbContext db, CancellationToken ct)
     {
         var banks = await db.Banks
             .Select(b => new { b.Id, b.ShortCode, b.Name })
@@ -179,8 +179,7 @@ public sealed partial class ReportService : IReportService
             .Select(a =>
             {
                 var bank = banks.FirstOrDefault(b => b.Id == a.BankId);
-                return new AccountInfo(a.Id, bank?.Name ?? "", bank?.ShortCode ?? "",
-                                       a.Alias ?? "", a.AccountNumber ?? "", a.Currency ?? "", a.IsActive);
+                return new AccountInfo(a.Id, bank?.Name ?? "", a.Alias ?? "", a.AccountNumber ?? "", a.Currency ?? "");
             })
             .OrderBy(a => a.BankName)
             .ThenBy(a => a.Alias)

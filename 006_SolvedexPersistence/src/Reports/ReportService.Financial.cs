@@ -80,7 +80,7 @@ public sealed partial class ReportService : IReportService
                 // so adding every line in order yields each subtotal. Mesv is compared as a
                 // two-digit month, so months of different years with the same number fall in the
                 // same column.
-                var amounts = months.Select(m => rows.Where(x => x.Mesv == m.Month.ToString("00") && x.Cuenta is { Length: >= 2 } a && line.Accounts.Contains(a[..2])).Sum(x => x.Haber - x.Debe)).ToArray();
+                var amounts = months.Select(m => rows.Where(x => x.Mesv == m.Month.ToString("00") && x.Cuenta is { Length: >= 2 } a && line.Prefixes.Contains(a[..2])).Sum(x => x.Haber - x.Debe)).ToArray();
                 for (var index = 0; index < amounts.Length; index++)
                 {
                     lineTotals[index] += amounts[index];

@@ -231,7 +231,7 @@ public sealed partial class ReportService : IReportService
 
         // Logins are matched by the label text of the Login action, so they depend on ActionLabel
         // holding that same label.
-        int loginCount = entries.Count(e => e.ActionLabel == AuditAction.Login.ToLabel());
+        int loginCount = entries.Count(e => e.ActionLabel == AuditActions.LabelFor(AuditActions.SesionIngreso));
         // With no entries topAction is null, and the KPI shows a dash with no detail.
         var topAction = entries.GroupBy(e => e.ActionLabel).OrderByDescending(g => g.Count()).FirstOrDefault();
         result.Kpis.Add(new ReportKpi("Acciones registradas", entries.Count.ToString("N0", Es)));

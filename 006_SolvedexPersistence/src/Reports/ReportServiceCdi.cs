@@ -14,7 +14,7 @@ namespace Solvedex.Persistence.Reports;
 /// </summary>
 public sealed partial class ReportService : IReportService
 {
-    private async Task<ReportResult> CdiStatusAsync(
+    private async Task<ReportResult> BankReconciliationAsync(
         ReportDefinition d, ReportFilter f, CancellationToken ct = default)
     {
         // The company database is opened per call and disposed on return; every query below uses
@@ -22,11 +22,11 @@ public sealed partial class ReportService : IReportService
         await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, ct);
 
         var accounts = (await LoadAccountsAsync(db, ct))
-            .Where(a => a.Source == CdiSource.Fenrino)
+            .Where(a => f.BankAccountId == null || a.Id == f.BankAccountId)
             .ToList();
         var ids = accounts.Select(a => a.Id).ToHashSet();
-        // The period filter is applied by LoadTransactionsAsync; movements of non-FENRINO accounts
-        // are then dropped, so every total covers FENRINO accounts only.
+        // The period filter is applied by LoadTransactionsAsync; movements of other accounts are
+        // then dropped, so every total covers the chosen accounts only.
         var txs = (await LoadTransactionsAsync(db, f.From, f.To, ct))
             .Where(t => ids.Contains(t.AccountId))
             .ToList();
@@ -54,10 +54,10 @@ public sealed partial class ReportService : IReportService
             // categories and each per-bucket list stay aligned by index.
             if (mine.Count == 0) continue;
 
-            // Each movement counts in the single bucket whose label equals Status(t), so Status
+            // Each movement counts in the single bucket whose label equals TxLabel(t.Status), so TxLabel
             // must return these exact strings; any other value falls in no column and the buckets
             // then sum to less than Movimientos.
-            var counts = buckets.Select(x => mine.Count(t => Status(t) == x))
+            var counts = buckets.Select(x => mine.Count(t => TxLabel(t.Status) == x))
                 .ToArray();
             r.Rows.Add(
             [
@@ -73,9 +73,9 @@ public sealed partial class ReportService : IReportService
         }
 
         // Totals are recounted over all filtered movements, not summed from the rows; they agree
-        // because every movement belongs to exactly one FENRINO account and accounts with zero
+        // because every movement belongs to exactly one account and accounts with zero
         // movements add nothing.
-        var totals = buckets.Select(b => txs.Count(t => Status(t) == b)).ToArray();
+        var totals = buckets.Select(b => txs.Count(t => TxLabel(t.Status) == b)).ToArray();
         // Moneda is left null because the total mixes currencies.
         r.Totals = ["Total", null, txs.Count, .. totals.Cast<object>(), Ratio(totals[3], txs.Count)];
 
