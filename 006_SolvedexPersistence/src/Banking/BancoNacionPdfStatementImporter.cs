@@ -124,8 +124,8 @@ public class BancoNacionPdfStatementImporter : IBankStatementImporter
             TransactionDate: date,
             ValueDate: null,
             Description: description,
-            CounterpartyIdentifier: description.All(char.IsAsciiDigit) ? description : null,
-            ExternalReference: null,
+            Reference: description.All(char.IsAsciiDigit) ? description : null,
+            DocumentNumber: null,
             Amount: signed,
             Balance: saldo,
             SourceRow: sourceRow);

@@ -149,11 +149,11 @@ public class BbvaExcelStatementImporter : IBankStatementImporter
                 ToDate(SpreadsheetStatementSupport.Cell(cells, header.Value.Columns, "FECHA VALOR"), generatedYear, generatedMonth),
                 Regex.Replace(description, @"\s+", " ").Trim(),
                 SpreadsheetStatementSupport.NormalizeOperationNumber(SpreadsheetStatementSupport.Cell(cells, header.Value.Columns, "N° OPER.")),
-                CounterpartyDocument: null,
+                DocumentNumber: null,
                 amount.Value,
                 SpreadsheetStatementSupport.ParseAmount(SpreadsheetStatementSupport.Cell(cells, header.Value.Columns, "SALDO CONTABLE")),
-                InFileOrder: r + 1,
-                FeeAmount: SpreadsheetStatementSupport.ParseAmount(SpreadsheetStatementSupport.Cell(cells, header.Value.Columns, "ITF")) is { } f && f != 0 ? Math.Abs(f) : null));
+                SourceRow: r + 1,
+                ItfAmount: SpreadsheetStatementSupport.ParseAmount(SpreadsheetStatementSupport.Cell(cells, header.Value.Columns, "ITF")) is { } f && f != 0 ? Math.Abs(f) : null));
         }
 
         // A file that has the table but no valid rows fails instead of importing nothing.

@@ -166,15 +166,15 @@ public class BbvaPdfStatementImporter : IBankStatementImporter
                         decimal? itf = match.Groups["itf"].Success ? ParseAmount(match.Groups["itf"].Value) : null;
 
                         rows.Add(new RawBankTransactionRow(
-                            OperationDate: fecha.Value,
+                            TransactionDate: fecha.Value,
                             ValueDate: fechaValor,
                             Description: middle,
-                            OperationNumber: numeroOperacion,
-                            ReferenceNumber: null,
+                            Reference: numeroOperacion,
+                            DocumentNumber: null,
                             Amount: signo,
                             Balance: saldo,
                             SourceRow: counter,
-                            Itf: itf));
+                            ItfAmount: itf));
                     }
                 }
 

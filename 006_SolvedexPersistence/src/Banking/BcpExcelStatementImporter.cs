@@ -146,10 +146,10 @@ public class BcpExcelStatementImporter : IBankStatementImporter
                 description.Trim(),
                 SpreadsheetStatementSupport.NormalizeOperationNumber(SpreadsheetStatementSupport.Cell(cells, header.Value.Columns, "Nº operación")
                     ?? SpreadsheetStatementSupport.Cell(cells, header.Value.Columns, "Operación - Número")),
-                CounterpartyDocument: null,
+                DocumentNumber: null,
                 amount.Value,
                 SpreadsheetStatementSupport.ParseAmount(SpreadsheetStatementSupport.Cell(cells, header.Value.Columns, "Saldo")),
-                InFileOrder: r + 1));
+                SourceRow: r + 1));
         }
 
         if (rows.Count == 0)
@@ -196,7 +196,7 @@ public class BcpExcelStatementImporter : IBankStatementImporter
                 operationDate.Value, null,
                 (SpreadsheetStatementSupport.Cell(cells, columns, "Descripcion") ?? string.Empty).Trim(),
                 SpreadsheetStatementSupport.NormalizeOperationNumber(SpreadsheetStatementSupport.Cell(cells, columns, "Numero de Operacion")),
-                CounterpartyDocument: null, amount.Value, Balance: null, InFileOrder: r + 1));
+                DocumentNumber: null, amount.Value, Balance: null, SourceRow: r + 1));
         }
 
         // Having headers but no parsable rows still counts as a failure.

@@ -251,9 +251,9 @@ public class CajaArequipaPdfStatementImporter : IBankStatementImporter
             ValueDate: null,
             Description: description,
             Reference: null,
-            Branch: null,
+            DocumentNumber: null,
             Amount: deposit - withdrawal,
-            RunningBalance: balance,
+            Balance: balance,
             SourceRow: sourceRow);
     }
 

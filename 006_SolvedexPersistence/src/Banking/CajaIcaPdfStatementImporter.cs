@@ -120,13 +120,13 @@ public class CajaIcaPdfStatementImporter : IBankStatementImporter
 
                         rows.Add(new RawBankTransactionRow(
                             TransactionDate: transactionDate,
-                            DocumentDate: null,
+                            ValueDate: null,
                             Description: description,
                             Reference: null,
-                            AdditionalInfo: null,
+                            DocumentNumber: null,
                             Amount: signedAmount,
                             Balance: balance,
-                            RowNumber: rowNumber));
+                            SourceRow: rowNumber));
                     }
                 }
 

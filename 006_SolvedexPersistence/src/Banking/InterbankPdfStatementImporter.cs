@@ -308,13 +308,13 @@ public class InterbankPdfStatementImporter : IBankStatementImporter
         var fullDescription = string.IsNullOrEmpty(detailText) ? descriptionText : $"{descriptionText} {detailText}".Trim();
 
         return new RawBankTransactionRow(
-            Date: date.Value,
-            PostDate: processDate,
+            TransactionDate: date.Value,
+            ValueDate: processDate,
             Description: fullDescription,
             Reference: reference.Length == 0 ? null : reference.ToString(),
-            Category: null,
-            CargosAmount: cargosAmount,
-            AbonosAmount: abonosAmount,
+            DocumentNumber: null,
+            Amount: cargosAmount,
+            Balance: abonosAmount,
             SourceRow: sourceRow);
     }
 
@@ -483,13 +483,13 @@ public class InterbankPdfStatementImporter : IBankStatementImporter
         var referenceText = reference.ToString();
 
         return new RawBankTransactionRow(
-            Date: date,
-            PostDate: processDate,
+            TransactionDate: date,
+            ValueDate: processDate,
             Description: fullDescription,
             Reference: referenceText.Length == 0 ? null : referenceText,
-            Category: null,
-            CargosAmount: amount,
-            AbonosAmount: balance,
+            DocumentNumber: null,
+            Amount: amount,
+            Balance: balance,
             SourceRow: 0);
     }
 

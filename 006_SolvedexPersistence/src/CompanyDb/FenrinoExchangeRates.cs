@@ -70,7 +70,7 @@ public static class FenrinoExchangeRates
     {
         // Utilitarios → Apariencia → Tipo de cambio: SÍ / NO. En NO todo el circuito queda desactivado (no se busca tipo,
         // el guardado y el T.C. de los paneles guardan/muestran 1.00).
-        if (!await CompanySettingsService.UsesExchangeRateAsync(db, cancellationToken))
+        if (!await Services.CompanySettingsService.UsesExchangeRateAsync(db, cancellationToken))
         {
             // With rates turned off the answer is 1.00 from source SourceNone, and neither the
             // cache nor any outside source is touched.
@@ -179,7 +179,7 @@ public static class FenrinoExchangeRates
         {
             // Web and API rates are rounded to seven decimals, the same scale as the FENRINO rate,
             // so results compare alike whichever source answered.
-            return new Result(Math.Round(fromWeb.Sell, 7), fromWeb.Date, SourceSunatWeb, null);
+            return new Result(Math.Round(fromWeb.Sell, 7), fromWeb.VigenteDesde, SourceSunatWeb, null);
         }
 
         // 3) Si la página de la SUNAT NO respondió (corporativo, sin internet), el Decolecta — mejor un valor que ninguno.

@@ -153,7 +153,7 @@ public static class FenrinoPeriodGuard
         try
         {
             var item = (await integration.ListAsync(cancellationToken))
-                .FirstOrDefault(x => x.Type == IntegrationType.Fenrino);
+                .FirstOrDefault(x => x.SystemKey == IntegrationSystemKey.Fenrino);
             if (item is null) return NoIntegration();
 
             // Access bases are identified by file path and other types by database name. This

@@ -9,7 +9,7 @@ namespace Solvedex.Persistence.CompanyDb;
 
 public partial class IntegrationConfigurationService : IIntegrationConfigurationService
 {
-    public async Task<IReadOnlyList<IntegrationConfigurationDto>> GetIntegrationsAsync(
+    public async Task<IReadOnlyList<IntegrationConfigurationDto>> ListAsync(
         CancellationToken cancellationToken = default)
     {
         // The context is created per call and released in the finally block, so an exception

@@ -145,13 +145,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         IntegrationConfiguration config, string tableName, string codeColumn, string descColumn,
         CancellationToken cancellationToken)
     {
-        var connectionString =
-            $"Server={config.Host},{config.Port};" +
-            $"Database={config.Database};" +
-            $"User Id={config.User};" +
-            $"Password={config.Password};" +
-            "TrustServerCertificate=True;" +
-            "Connection Timeout=10;";
+        var connectionString = await BuildSqlServerConnectionStringAsync(config, cancellationToken);
 
         await using var connection = new Microsoft.Data.SqlClient.SqlConnection(connectionString);
         await connection.OpenAsync(cancellationToken);

@@ -33,7 +33,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     {
         // A file that cannot be opened yields an empty list and a warning instead of an exception,
         // so callers see the same result as a file with no matching rows.
-        var accessProblem = Solvedex.Application.Integrations.FenrinoAccessFile.Diagnose(config.FilePath);
+        var accessProblem = FenrinoAccessFile.Diagnose(config.FilePath);
         if (accessProblem is not null)
         {
             Serilog.Log.Warning("No se puede leer la base Access de FENRINO: {Problem}", accessProblem);
@@ -271,7 +271,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     private static Task<IReadOnlyList<FenrinoOpenItemRow>> FetchOpenItemRowsAccessAsync(
         IntegrationConfiguration config, string accountCodePrefix, bool withTcCc, CancellationToken cancellationToken)
     {
-        var accessProblem = Solvedex.Application.Integrations.FenrinoAccessFile.Diagnose(config.FilePath);
+        var accessProblem = FenrinoAccessFile.Diagnose(config.FilePath);
         if (accessProblem is not null)
         {
             Serilog.Log.Warning("No se puede leer la base Access de FENRINO: {Problem}", accessProblem);
@@ -317,12 +317,12 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
                 Haber: Dec(4),
                 Glosa: Str(5),
                 Doc: Str(6),
-                FechaDoc: Date(7),
-                FechaDven: Date(8),
-                FechaVen: Date(9),
+                Fecha: Date(7),
+                FechaDoc: Date(8),
+                FechaVenc: Date(9),
                 Vou: Str(10),
                 Moneda: Str(11),
-                Rs: Str(12),
+                RazonSocial: Str(12),
                 Tc: TcValue(13),
                 Cc: hasTcCc ? Str(14) : null));
         }
@@ -405,7 +405,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     private static Task<IReadOnlyList<(string Rut, string Name)>> FetchPartiesRowsAccessAsync(
         IntegrationConfiguration config, int tipo, CancellationToken cancellationToken)
     {
-        var accessProblem = Solvedex.Application.Integrations.FenrinoAccessFile.Diagnose(config.FilePath);
+        var accessProblem = FenrinoAccessFile.Diagnose(config.FilePath);
         if (accessProblem is not null)
         {
             Serilog.Log.Warning("No se puede leer la base Access de FENRINO: {Problem}", accessProblem);

@@ -80,7 +80,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
       return "`" + name.Replace("`", "``") + "`";
     }
 
-    private async Task<IReadOnlyList<(string Code, string Description)>> LoadMariaDbCodeDescriptionsAsync(
+    private async Task<IReadOnlyList<(string Code, string Description)>> FetchCodeDescriptionMySqlAsync(
       IntegrationConfiguration config,
       string tableName,
       string codeColumn,
@@ -113,41 +113,6 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
           // Names are quoted, not bound, because identifiers cannot be SQL parameters.
           command.CommandText = $"SELECT {QuoteMySqlIdentifier(codeColumn)}, {QuoteMySqlIdentifier(descColumn)} FROM {QuoteMySqlIdentifier(tableName)};";
           await using (MySqlDataReader reader = await command.ExecuteReaderAsync(cancellationToken))
-            return ReadCodeDescriptionRows(reader);
-        }
-      }
-    }
-
-    private async Task<IReadOnlyList<(string Code, string Description)>> LoadSqlServerCodeDescriptionsAsync(
-      IntegrationConfiguration config,
-      string tableName,
-      string codeColumn,
-      string descColumn,
-      CancellationToken cancellationToken)
-    {
-      string password = await this._credentialStore.GetSecretAsync(config.CredentialKey, cancellationToken) ?? string.Empty;
-      string connectionString = SqlServerDataAccess.BuildConnectionString(config.Host, config.Port, config.DatabaseName, config.DatabaseUsername, password, false);
-      await using (SqlConnection connection = new SqlConnection(connectionString))
-      {
-        await connection.OpenAsync(cancellationToken);
-        await using (SqlCommand command = connection.CreateCommand())
-        {
-          // This lookup does not filter by schema, so a table of the same name in another schema
-          // also adds its columns to the set.
-          command.CommandText = "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @t;";
-          command.Parameters.AddWithValue("@t", (object) tableName);
-          await using (SqlDataReader reader = await command.ExecuteReaderAsync(cancellationToken))
-          {
-            HashSet<string> columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            while (await reader.ReadAsync(cancellationToken))
-              columns.Add(reader.GetString(0));
-            ValidateCodeDescriptionColumns(tableName, codeColumn, descColumn, columns);
-          }
-        }
-        await using (SqlCommand command = connection.CreateCommand())
-        {
-          command.CommandText = $"SELECT {DelimitIdentifier(codeColumn)}, {DelimitIdentifier(descColumn)} FROM {DelimitIdentifier(tableName)};";
-          await using (SqlDataReader reader = await command.ExecuteReaderAsync(cancellationToken))
             return ReadCodeDescriptionRows(reader);
         }
       }

@@ -6,6 +6,7 @@ using Solvedex.Application.Banking;
 using Solvedex.Application.Integrations;
 using Solvedex.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
+using Solvedex.Domain.Exceptions;
 using Serilog;
 
 namespace Solvedex.Persistence.CompanyDb;
@@ -15,37 +16,6 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     // ══════════════════════════════════════════════════════════════════════════
     // INTERFAZ — ExecuteQuery y sus variantes
     // ══════════════════════════════════════════════════════════════════════════
-
-    public async Task<IReadOnlyList<FenrinoVoucherRawRow>> ExecuteQueryAsync(
-        string sql,
-        IReadOnlyDictionary<string, object?> parameters,
-        CancellationToken cancellationToken = default)
-    {
-        // The company database is opened per call for the current company and disposed on exit, so
-        // the configuration is re-read every time and changes take effect without a restart.
-        await using var companyDb = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-
-        var cfg = await companyDb.IntegrationConfigurations.FirstFenrinoAsync(cancellationToken);
-        // A missing configuration, an unset database type, or a disabled integration all return an
-        // empty list instead of throwing, so callers cannot tell "off" from "no data".
-        if (cfg?.DatabaseType is null || !cfg.IsEnabled)
-            return Array.Empty<FenrinoVoucherRawRow>();
-
-        // Any DatabaseType other than Access or SqlServer falls through to MySQL, so a new enum
-        // member would silently be queried as MySQL.
-        var raw = cfg.DatabaseType switch
-        {
-            FenrinoDatabaseType.Access => OperatingSystem.IsWindows()
-                ? await FenrinoVoucherDataService.FetchAccessQueryAsync(cfg, sql, parameters, cancellationToken)
-                : Array.Empty<FenrinoVoucherRawRow>(),
-            FenrinoDatabaseType.SqlServer =>
-                await FenrinoVoucherDataService.FetchSqlServerQueryAsync(cfg, sql, parameters, cancellationToken),
-            _ =>
-                await FenrinoVoucherDataService.FetchMySqlQueryAsync(cfg, sql, parameters, cancellationToken)
-        };
-
-        return raw;
-    }
 
     /// <summary>
     /// Tuple elements are unnamed; their meaning is fixed only by the order each database-specific

@@ -37,24 +37,6 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     private string BuildCredentialKey(IntegrationSystemKey systemKey)
         => $"Solvedex:Integration:{_companyContext.CompanyId}:{systemKey}";
 
-    public async Task<IReadOnlyList<IntegrationConfigurationDto>> ListAsync(CancellationToken cancellationToken = default)
-    {
-        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        var configs = await db.IntegrationConfigurations.OrderBy(i => i.SystemKey).ToListAsync(cancellationToken);
-
-        // For configurations not yet saved, still surface the known systems (FENRINO) so the
-        // UI has something to render before the user first saves.
-        var existingKeys = configs.Select(c => c.SystemKey).ToHashSet();
-        var result = configs.Select(MapToDto).ToList();
-
-        if (!existingKeys.Contains(IntegrationSystemKey.Fenrino))
-        {
-            result.Add(new IntegrationConfigurationDto { SystemKey = IntegrationSystemKey.Fenrino });
-        }
-
-        return result;
-    }
-
     public async Task SaveAsync(SaveIntegrationConfigurationRequest request, CancellationToken cancellationToken = default)
     {
         await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
@@ -212,7 +194,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
             return new TestConnectionResult { Succeeded = false, Message = "La integración con FENRINO no está activada." };
         }
 
-        if (config.AccountingSystem != AccountingSystem.Fenrino)
+        if (config.AccountingSystem != AccountingSystemKey.Fenrino)
         {
             return new TestConnectionResult { Succeeded = false, Message = "El sistema contable configurado no es FENRINO." };
         }
@@ -598,6 +580,21 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
             // Whitespace-only values become empty after trimming and are then stored as null. For
             // example, a BD of "  " gives a Level of null.
             result.Add((code, name, string.IsNullOrEmpty(level) ? null : level, string.IsNullOrEmpty(accountType) ? null : accountType));
+        }
+
+        return result;
+    }
+
+    /// <summary>Code and name pairs from the first two columns; level and type stay null.</summary>
+    private static IReadOnlyList<(string Code, string Name, string? Level, string? AccountType)> ReadCodeNamePairs(DbDataReader reader)
+    {
+        var result = new List<(string Code, string Name, string? Level, string? AccountType)>();
+        while (reader.Read())
+        {
+            var code = reader.IsDBNull(0) ? "" : reader.GetValue(0).ToString()?.Trim() ?? "";
+            var name = reader.IsDBNull(1) ? "" : reader.GetValue(1).ToString()?.Trim() ?? "";
+            if (code.Length == 0 || name.Length == 0) continue;
+            result.Add((code, name, null, null));
         }
 
         return result;
