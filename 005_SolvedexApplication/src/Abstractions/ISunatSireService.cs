@@ -24,7 +24,6 @@ public interface ISunatSireService
     Task<SireComparisonResult> CompareWithFenrinoAsync(SireBook book, string perTributario, IReadOnlyList<SireProposalRow> proposal, CancellationToken cancellationToken = default);
     Task<SireYearSummaryResult> GetYearSummaryAsync(SireBook book, int year, bool downloadMissing, IProgress<string>? progress = null, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<FenrinoRegisterDoc>?> GetYearRegisterAsync(SireBook book, CancellationToken cancellationToken = default);
-    Task<IReadOnlyList<FenrinoRegisterDoc>?> GetSireDocsAsync(string perTributario, SireBook book, CancellationToken cancellationToken = default);
 
     Task<FenrinoAppDefaults> GetFenrinoDefaultsAsync(SireBook book, string perTributario, CancellationToken cancellationToken = default);
     Task ExportComparisonAsync(SireBook book, string perTributario, IReadOnlyList<SireComparisonRow> rows, string filePath, CancellationToken cancellationToken = default);
@@ -38,12 +37,12 @@ public interface ISunatSireService
     Task<IReadOnlyList<SireProposalRow>> GetManualRowsAsync(SireBook book, string perTributario, CancellationToken cancellationToken = default);
     Task SaveManualRowAsync(SireBook book, string perTributario, SireProposalRow row, CancellationToken cancellationToken = default);
     Task RemoveManualRowAsync(SireBook book, string perTributario, string manualId, CancellationToken cancellationToken = default);
+    Task<IReadOnlyDictionary<string, FenrinoCuentaPorRut>> GetFenrinoAccountsByRutAsync(string tl, CancellationToken cancellationToken = default);
     Task<(IReadOnlyList<SireProposalRow> Rows, int ManualIncluded)> WithManualRowsAsync(SireBook book, string perTributario, IReadOnlyList<SireProposalRow> proposal, CancellationToken cancellationToken = default);
 
     Task<SireGlosaSaveResult> SaveGlosasAsync(SireBook book, string perTributario, IReadOnlyDictionary<string, SireGlosaEntry> glosas, CancellationToken cancellationToken = default);
     Task SaveSunatGlosasAsync(SireBook book, string perTributario, IReadOnlyDictionary<string, SireGlosaEntry> glosas, CancellationToken cancellationToken = default);
     /// <summary>Glosas ya declaradas en el registro de FENRINO, como ejemplos.</summary>
-    Task<SirePreviousGlosas> LoadPreviousGlosasAsync(SireBook book, CancellationToken cancellationToken = default);
     Task<SirePreviousGlosas> GetPreviousGlosasFromRegisterAsync(SireBook book, CancellationToken cancellationToken = default);
 
     Task<CpeDownloadResult> DownloadCpeFilesAsync(SireBook book, string perTributario, IReadOnlyList<SireComparisonRow> rows, bool xml, bool pdf, bool cdr, IProgress<string>? progress = null, CancellationToken cancellationToken = default);

@@ -33,7 +33,7 @@ public sealed class SireGlosaService : ISireGlosaService
         }
         // The glosas already declared are the first examples given to the model.
         progress?.Report("Leyendo las glosas anteriores en FENRINO…");
-        var previous = await _sire.LoadPreviousGlosasAsync(book, cancellationToken);
+        var previous = await _sire.GetPreviousGlosasFromRegisterAsync(book, cancellationToken);
         var contexts = targets.Select(r => BuildContext(r, previous, descartadas)).ToList();
         var ventas = book == SireBook.Ventas;
         string? aiProblem = null;

@@ -13,8 +13,8 @@ public partial class SunatSireService : ISunatSireService
     /// voucher comparte muchas líneas entre documentos, y releerlo para cada uno volvía la consulta
     /// varios minutos más lenta. Sin FENRINO disponible devuelve <c>null</c>.
     /// </summary>
-    public async Task<IReadOnlyList<FenrinoRegisterDoc>?> GetSireDocsAsync(
-        string perTributario, SireBook book, CancellationToken cancellationToken = default)
+    private async Task<IReadOnlyList<FenrinoRegisterDoc>?> ReadFenrinoRegisterAsync(
+        SireBook book, string perTributario, CancellationToken cancellationToken = default)
     {
         var sw = Stopwatch.StartNew();
         // Una sola apertura por consulta.

@@ -170,7 +170,7 @@ public partial class SunatSireService : ISunatSireService
         }
     }
 
-    private async Task<IReadOnlyDictionary<string, FenrinoCuentaPorRut>> LoadFenrinoCuentasPorRutAsync(string tl, CancellationToken cancellationToken)
+    public async Task<IReadOnlyDictionary<string, FenrinoCuentaPorRut>> GetFenrinoAccountsByRutAsync(string tl, CancellationToken cancellationToken = default)
     {
         // Lookups by RUC ignore case.
         Dictionary<string, FenrinoCuentaPorRut> porRuc = new Dictionary<string, FenrinoCuentaPorRut>(StringComparer.OrdinalIgnoreCase);

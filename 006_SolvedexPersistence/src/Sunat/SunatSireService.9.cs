@@ -323,6 +323,31 @@ public partial class SunatSireService : ISunatSireService
                 Log.Warning(ex, "SIRE: no se pudo leer mdh_plan");
             }
 
+            // Código y nombre de una tabla de FENRINO; si no se puede leer, la lista queda vacía.
+            async Task<Dictionary<string, string>> GetNamesAsync(string sql, string table)
+            {
+                Dictionary<string, string> names = new(StringComparer.OrdinalIgnoreCase);
+                try
+                {
+                    await using var command = connection.CreateCommand(sql);
+                    await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+                    while (await reader.ReadAsync(cancellationToken))
+                    {
+                        string code = Str(reader, 0);
+                        if (code.Length > 0)
+                        {
+                            names[code] = Str(reader, 1);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Warning(ex, "SIRE: no se pudo leer {Table}", table);
+                }
+
+                return names;
+            }
+
             Dictionary<string, string> centrosCosto = await GetNamesAsync("SELECT CODIGO, NOM FROM mdh_cc", "mdh_cc");
 
             // Destino fijo por cuenta (mdh_plan.TDEBE/THABER) y cuentas con destino por centro de costo
@@ -374,6 +399,39 @@ public partial class SunatSireService : ISunatSireService
                 cuentaOtrosTributos = MostCommon(purchaseDetractionAccounts);
             }
             string cuentaIcbper = NormalizeCuenta(VarPart("VAR50", sede ? 30 : 0));
+
+            // Valores de mdh_var: el texto de la columna (vacío si no está).
+            string VarAny(string key) => varTable.TryGetValue(key, out var value) ? value : string.Empty;
+            // VAR26 y VAR50 guardan varias cuentas en tramos de 10 caracteres (posición 0, 10, 20, 30).
+            string VarPart(string key, int offset) =>
+                varRaw.TryGetValue(key, out var raw) && raw.Length > offset
+                    ? raw.Substring(offset, Math.Min(10, raw.Length - offset)).Trim()
+                    : string.Empty;
+            static string Clean(string? value) => (value ?? string.Empty).Trim();
+            static string NormalizeCuenta(string? value) => new((value ?? string.Empty).Where(char.IsDigit).ToArray());
+            static string MostCommon(IEnumerable<string> values) =>
+                values.Select(v => v.Trim()).Where(v => v.Length > 0)
+                    .GroupBy(v => v).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault() ?? string.Empty;
+            // La cuenta de mdh_var; si no hay, la más usada en los vouchers; si tampoco, la fija.
+            static string FirstAccountOrDefault(string configured, IEnumerable<string> used, string fallback) =>
+                Clean(configured) is { Length: > 0 } account ? account
+                : MostCommon(used) is { Length: > 0 } common ? common
+                : fallback;
+            // Una sola cuenta en la variable.
+            string Single(string key) => NormalizeCuenta(VarAny(key));
+            string String(string key) => Clean(VarAny(key));
+            // Tipo de cambio venta del día o, si ese día no tiene, del último día anterior con tipo.
+            decimal? FindSellRate(DateTime day)
+            {
+                decimal? found = null;
+                foreach (var (date, rate) in rates)
+                {
+                    if (date.Date > day.Date) break;
+                    found = rate;
+                }
+
+                return found;
+            }
 
             // Only the origin and IGV account of the chosen book come from data. The other book
             // gets fixed codes.
