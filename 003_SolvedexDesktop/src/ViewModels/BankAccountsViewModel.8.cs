@@ -14,15 +14,6 @@ namespace Solvedex.Desktop.ViewModels;
 /// </summary>
 public partial class BankAccountsViewModel : ObservableObject
     {
-        [ObservableProperty]
-        private ConfigTypeOption selectedConfigTypeOption = ConfigTypeOption.All;
-
-        [ObservableProperty]
-        private ConfigBankOption selectedConfigBankOption = ConfigBankOption.All;
-
-        [ObservableProperty]
-        private ConfigCurrencyOption selectedConfigCurrencyOption = ConfigCurrencyOption.All;
-
         partial void OnBankSearchTextChanged(string value) => RefreshDisplayedBanks();
 
         partial void OnAccountFormCciChanged(string value)
@@ -41,74 +32,6 @@ public partial class BankAccountsViewModel : ObservableObject
 
         /// <summary>Última fecha consultada en “Consultar fecha”. Se conserva al cambiar de cuenta.</summary>
         private DateTime? _rememberedVoucherLinesDate;
-
-        [ObservableProperty]
-        private int safeSuggestionCount;
-
-        [ObservableProperty]
-        private int readyToSendCount;
-
-        [ObservableProperty]
-        private bool showOnlySafeSuggestions;
-
-        [ObservableProperty]
-        private bool suggestionsLoading;
-
-        /// <summary>
-        /// The maximum feeds both IsBulkRunning and the counter, so both must be re-notified when
-        /// it changes.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsBulkRunning))]
-        [NotifyPropertyChangedFor(nameof(BulkProgressCounter))]
-        private int bulkProgressMaximum;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(BulkProgressCounter))]
-        private int bulkProgressValue;
-
-        [ObservableProperty]
-        private string bulkProgressTitle = "";
-
-        /// <summary>
-        /// A batch counts as running whenever the maximum is positive, so setting
-        /// BulkProgressMaximum back to 0 is what ends the running state in the UI.
-        /// </summary>
-        public bool IsBulkRunning => BulkProgressMaximum > 0;
-
-        /// <summary>
-        /// One-based position for the progress label, capped at the maximum. With a maximum of 5, a
-        /// value of 0 shows 1 and a value of 5 shows 5. A maximum of 0 or less shows 0.
-        /// </summary>
-        public int BulkProgressCounter => BulkProgressMaximum <= 0 ? 0 : Math.Min(BulkProgressValue + 1, BulkProgressMaximum);
-
-        public bool HasSafeSuggestions => SafeSuggestionCount > 0;
-
-        public bool HasReadyToSend => ReadyToSendCount > 0;
-
-        public bool HasAnalyzed => AnalyzedCount > 0;
-
-        [ObservableProperty]
-        private int analyzedCount;
-
-        [ObservableProperty]
-        private bool showOnlyAnalyzed;
-
-        [ObservableProperty]
-        [NotifyCanExecuteChangedFor(nameof(AnalyzeMovementsCommand))]
-        private bool analysisRunning;
-
-        /// <summary>
-        /// Both visibility flags derive from this count and must be re-notified with it.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(HasUnidentifiedMarks))]
-        [NotifyPropertyChangedFor(nameof(ShowUnidentifiedButton))]
-        private int unidentifiedMarkedCount;
-
-        public bool HasUnidentifiedMarks => UnidentifiedMarkedCount > 0;
-
-        public bool ShowUnidentifiedButton => UnidentifiedMarkedCount > 0;
 
         partial void OnSelectedAccountForTransactionsChanged(Guid? value)
         {
@@ -151,12 +74,6 @@ public partial class BankAccountsViewModel : ObservableObject
         partial void OnTransactionReferenceFilterTextChanged(string value) => RefreshDisplayedTransactions();
 
         partial void OnTransactionBalanceFilterTextChanged(string value) => RefreshDisplayedTransactions();
-
-        [RelayCommand]
-        private void ClearTransactionDateFrom() => TransactionDateFrom = null;
-
-        [RelayCommand]
-        private void ClearTransactionDateTo() => TransactionDateTo = null;
 
         partial void OnVoucherDocFilterTextChanged(string value) => RefreshDisplayedVoucherLines();
 
@@ -206,9 +123,6 @@ public partial class BankAccountsViewModel : ObservableObject
             RefreshDisplayedVoucherLines();
         }
 
-        [RelayCommand]
-        private void ClearVoucherDateFilter() => VoucherDateFilter = null;
-
         partial void OnVoucherFechaFilterTextChanged(string value) =>
             RefreshDisplayedVoucherLines();
 
@@ -238,99 +152,4 @@ public partial class BankAccountsViewModel : ObservableObject
         }
 
         partial void OnShowOnlyAnalyzedChanged(bool value) => RefreshDisplayedTransactions();
-
-        [RelayCommand]
-        private async Task LoadVoucherLinesAsync()
-        {
-            // Voucher lines are only loaded in the mode that uses voucher analysis.
-            if (!LoadsVoucherAnalysis)
-                return;
-
-            if (SelectedAccountForTransactions is not { } accountId)
-                return;
-            // A call made while another load is running returns without loading anything.
-            if (IsLoading)
-                return;
-
-            // With no date chosen, today is used. Only the date part is kept for the folder
-            // lookup.
-            var date = voucherLinesDate?.Date ?? DateTime.Today;
-            SetLoading(true);
-            StatusMessage = "Consultando voucher…";
-            // Clear the previous path and server flag so a failed or empty load does not show
-            // stale details.
-            voucherLinesProgressDetailPath = null;
-            voucherLinesKnownOnServer = null;
-            try
-            {
-                // Copy the field into a local so the background lambda uses the instance captured
-                // at this point.
-                var demo = demoSeed;
-                var files = await Task.Run(() =>
-                {
-                    var folder = VoucherLinesPeriodCacheReader.GetFolderPath(accountId, date);
-                    if (!Directory.Exists(folder))
-                        return Array.Empty<string>();
-
-                    // Alias files are left out. The first entry after the descending,
-                    // case-insensitive name sort is the one displayed.
-                    return Directory
-                        .GetFiles(folder, "movimientos_*.json")
-                        .Where(path => !IsCcoAliasMovimientosPath(path))
-                        .OrderByDescending(path => path, StringComparer.OrdinalIgnoreCase)
-                        .ToArray();
-                });
-                var displayPath = files.FirstOrDefault();
-
-                // When the folder has no usable file, fall back to the cached batch info for this
-                // account and date.
-                if (displayPath is null)
-                {
-                    var info = await Task.Run(() => demo.TryGetLatestCachedVoucherBatchInfoAsync(accountId, date));
-                    var latestFile = info is null
-                        ? files.FirstOrDefault()
-                        : VoucherLinesPeriodCacheReader.FindLatestPeriodFile(info.FolderPath);
-                    displayPath = latestFile;
-                }
-
-                if (displayPath is null)
-                {
-                    if (files.Length > 1)
-                        displayPath = files[0];
-                    else
-                    {
-                        voucherLinesKnownOnServer = await Task.Run(() =>
-                            VoucherLinesPeriodCacheReader.KnowsVoucherLinesFileOnServer(accountId, date));
-                        // Clear the lines and their totals so data from the previous account or
-                        // date is not left on screen.
-                        VoucherLines.Clear();
-                        DisplayedVoucherLines.Clear();
-                        ClearVoucherLineAggregates();
-                        // The message differs depending on whether the server is known to lack the
-                        // file, or whether nothing has been downloaded yet.
-                        StatusMessage = voucherLinesKnownOnServer == true
-                            ? $"{VoucherLinesPeriodCacheReader.VoucherLinesServerNoFileMessage} · {Format.CacheLastRefreshLineEs(null)}"
-                            : $"Sin datos en disco para esa cuenta/fecha. Pulse «{RefreshVoucherLinesButtonLabel}» para descargar el voucher.";
-                        return;
-                    }
-                }
-
-                // The path is set before reading so progress details point at the file being read.
-                voucherLinesProgressDetailPath = displayPath;
-                var view = await Task.Run(() =>
-                    VoucherLinesPeriodCacheReader.ReadLatestBatch(displayPath));
-                PopulateVoucherLines(view.Lines, view.ReceivedAt);
-            }
-            catch (Exception ex)
-            {
-                // Failures only update the status text. The current lists are left as they were.
-                StatusMessage = $"Error: {ex.Message}";
-            }
-            finally
-            {
-                // Always release the loading flag, otherwise the IsLoading guard would block every
-                // later load.
-                SetLoading(false);
-            }
-        }
     }

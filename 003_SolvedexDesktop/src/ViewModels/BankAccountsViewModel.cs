@@ -63,7 +63,6 @@ public partial class BankAccountsViewModel : ObservableObject
     // ---- Movimientos bancarios ----
     [ObservableProperty] private Guid? selectedAccountForTransactions;
     [ObservableProperty] private BankTransactionDto? selectedTransaction;
-    [ObservableProperty] public partial string TransactionSearchText { get; set; }
     [ObservableProperty] private DateTime? transactionDateFrom;
     [ObservableProperty] private DateTime? transactionDateTo;
 
