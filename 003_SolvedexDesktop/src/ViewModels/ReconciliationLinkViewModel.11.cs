@@ -10,28 +10,7 @@ namespace Solvedex.Desktop.ViewModels;
 public partial class ReconciliationLinkViewModel : ObservableObject
 {
     [ObservableProperty]
-    public partial bool PanelLinkSucceeded { get; set; }
-
-    [ObservableProperty]
-    public partial decimal PanelBankAmount { get; set; }
-
-    [ObservableProperty]
-    public partial decimal PanelDocumentsTotal { get; set; }
-
-    [ObservableProperty]
-    public partial decimal PanelAdjustmentsAdded { get; set; }
-
-    [ObservableProperty]
-    public partial decimal PanelAdjustmentsSubtracted { get; set; }
-
-    [ObservableProperty]
-    public partial decimal PanelDifference { get; set; }
-
-    [ObservableProperty]
     public partial bool PanelIsExact { get; set; } = true;
-
-    [ObservableProperty]
-    public partial int PanelCheckedCount { get; set; }
 
     [ObservableProperty]
     public partial bool PanelIsBalanced { get; set; } = true;
@@ -40,60 +19,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
     public partial string? PanelBalanceText { get; set; } = "El cálculo se actualiza al seleccionar movimientos.";
 
     [ObservableProperty]
-    public partial string? PanelBestMatchHint { get; set; }
-
-    [ObservableProperty]
-    public partial decimal PanelPreviewDebe { get; set; }
-
-    [ObservableProperty]
-    public partial decimal PanelPreviewHaber { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsPanelLoading { get; set; }
-
-    [ObservableProperty]
-    public partial decimal PanelExchangeRate { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowPartyAnticipoSuggestion))]
-    [NotifyPropertyChangedFor(nameof(PartyAnticipoText))]
-    public partial PartyAccountingAccountDto? PartyAnticipoAccount { get; set; }
-
-    [ObservableProperty]
-    public partial bool IncludeSire { get; set; }
-
-    [ObservableProperty]
-    public partial bool SoloSire { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsSireLoading { get; set; }
-
-    [ObservableProperty]
     public partial string? SireHint { get; set; } = "Activa «Incluir SIRE» y busca por RUC o razón social para ver las ocurrencias del comprador.";
-
-    [ObservableProperty]
-    public partial int SireSelectedCount { get; set; }
-
-    [ObservableProperty]
-    public partial string? SireSelectionText { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsVouPreviewBusy { get; set; }
-
-    [ObservableProperty]
-    public partial string? VouPreviewError { get; set; }
-
-    [ObservableProperty]
-    public partial string? VouPreviewTotalDebe { get; set; }
-
-    [ObservableProperty]
-    public partial string? VouPreviewTotalHaber { get; set; }
-
-    [ObservableProperty]
-    public partial bool VouPreviewUnbalanced { get; set; }
-
-    [ObservableProperty]
-    public partial OpenDocumentSearchResultDto? SelectedSearchResult { get; set; }
 
     partial void OnSelectedSearchResultChanged(OpenDocumentSearchResultDto? value)
     {
@@ -119,9 +45,6 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         LinkAmount = Math.Max(0m, Math.Min(Math.Abs(remainingOpen), remainingBank));
     }
 
-    [ObservableProperty]
-    public partial decimal LinkAmount { get; set; }
-
     /// <summary>
     /// CanCreateLink depends on the amount, so it is re-raised on every change.
     /// </summary>
@@ -131,9 +54,6 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         RefreshAdvancedComputedProperties();
     }
 
-    [ObservableProperty]
-    public partial bool IsBusy { get; set; }
-
     /// <summary>
     /// PanelCanSaveExpense depends on IsBusy, so it is re-raised whenever IsBusy changes.
     /// </summary>
@@ -142,16 +62,10 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         OnPropertyChanged(nameof(PanelCanSaveExpense));
     }
 
-    [ObservableProperty]
-    public partial CatalogOption? AdvancedFlujoEfectivo { get; set; }
-
     partial void OnAdvancedFlujoEfectivoChanged(CatalogOption? value)
     {
         OnPropertyChanged(nameof(PanelEntrySummary));
     }
-
-    [ObservableProperty]
-    public partial CatalogOption? AdvancedMedioPago { get; set; }
 
     partial void OnAdvancedMedioPagoChanged(CatalogOption? value)
     {

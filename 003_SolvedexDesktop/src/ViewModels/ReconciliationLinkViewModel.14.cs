@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Reconciliation;
 using Microsoft.Extensions.DependencyInjection;
@@ -161,7 +162,8 @@ public partial class ReconciliationLinkViewModel : ObservableObject
     /// Panel variant: same one-link-per-document loop, with an optional exchange rate and
     /// adjustments that may include IGV.
     /// </summary>
-    private async Task CreateLinkAsync()
+    [RelayCommand]
+    private async Task PanelLinkAsync()
     {
         PanelLinkSucceeded = false;
         ErrorMessage = string.Empty;

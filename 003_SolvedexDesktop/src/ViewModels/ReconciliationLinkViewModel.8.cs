@@ -18,30 +18,6 @@ namespace Solvedex.Desktop.ViewModels;
 /// </summary>
 public partial class ReconciliationLinkViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private int selectedTabIndex;
-
-    [ObservableProperty]
-    private string searchText = string.Empty;
-
-    [ObservableProperty]
-    private OpenDocumentSearchResultDto? selectedSearchResult;
-
-    [ObservableProperty]
-    private decimal linkAmount;
-
-    [ObservableProperty]
-    private bool isBusy;
-
-    [ObservableProperty]
-    private string busyText = string.Empty;
-
-    [ObservableProperty]
-    private string errorMessage = string.Empty;
-
-    [ObservableProperty]
-    private string statusMessage = string.Empty;
-
     // --- SIRE/RH documents of the movement ---
 
     private decimal SireSelectedBankTotal() => SelectedSireRows.Sum(r => DocumentCurrency.ToBank(r.Total,
