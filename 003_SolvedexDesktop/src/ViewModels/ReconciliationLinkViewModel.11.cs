@@ -9,18 +9,6 @@ namespace Solvedex.Desktop.ViewModels;
 
 public partial class ReconciliationLinkViewModel : ObservableObject
 {
-    [ObservableProperty]
-    public partial bool PanelIsExact { get; set; } = true;
-
-    [ObservableProperty]
-    public partial bool PanelIsBalanced { get; set; } = true;
-
-    [ObservableProperty]
-    public partial string? PanelBalanceText { get; set; } = "El cálculo se actualiza al seleccionar movimientos.";
-
-    [ObservableProperty]
-    public partial string? SireHint { get; set; } = "Activa «Incluir SIRE» y busca por RUC o razón social para ver las ocurrencias del comprador.";
-
     partial void OnSelectedSearchResultChanged(OpenDocumentSearchResultDto? value)
     {
         OnPropertyChanged(nameof(CanCreateLink));

@@ -343,6 +343,9 @@ public partial class ReconciliationLinkViewModel : ObservableObject
     private string panelSearchText = string.Empty;
 
     [ObservableProperty]
+    private string panelBalanceText = string.Empty;
+
+    [ObservableProperty]
     private string panelBestMatchHint = string.Empty;
 
     /// <summary>
@@ -356,6 +359,9 @@ public partial class ReconciliationLinkViewModel : ObservableObject
     public ObservableCollection<QuickAdjustmentOption> PanelQuickAdjustments { get; } = new();
 
     public ObservableCollection<PanelSireRow> PanelSireCandidates { get; } = new();
+
+    [ObservableProperty]
+    private string sireHint = string.Empty;
 
     [ObservableProperty]
     private string sireSelectionText = string.Empty;

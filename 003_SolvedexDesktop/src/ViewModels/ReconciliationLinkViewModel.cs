@@ -65,6 +65,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
     [ObservableProperty] private bool recommendationNearOnly;
 
     [ObservableProperty] private string? directExpenseAccountName;
+    [ObservableProperty] private string? directExpenseAppliedRuleName;
     [ObservableProperty] private AccountingRuleDto? suggestedRule;
     /// <summary>
     /// The accepted rule suggestion is kept outside the observable properties, so applying it does
@@ -111,7 +112,9 @@ public partial class ReconciliationLinkViewModel : ObservableObject
     [ObservableProperty] private decimal panelAdjustmentsAdded;
     [ObservableProperty] private decimal panelAdjustmentsSubtracted;
     [ObservableProperty] private decimal panelDifference;
+    [ObservableProperty] private bool panelIsExact;
     [ObservableProperty] private int panelCheckedCount;
+    [ObservableProperty] private bool panelIsBalanced;
     [ObservableProperty] private decimal panelPreviewDebe;
     [ObservableProperty] private decimal panelPreviewHaber;
     private ListCollectionView? _panelExpenseAccounts;
