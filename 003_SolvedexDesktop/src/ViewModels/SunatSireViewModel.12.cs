@@ -17,29 +17,6 @@ namespace Solvedex.Desktop.ViewModels;
 
 public sealed partial class SunatSireViewModel : ObservableObject
 {
-    [ObservableProperty] private bool hasPresupuesto;
-    [ObservableProperty] private string gridEditMessage = string.Empty;
-    [ObservableProperty] private bool gridEditIsError;
-    [ObservableProperty] private bool showExcluded;
-    [ObservableProperty] private int countExcluded;
-
-    [ObservableProperty] private string paymentLinkNote = string.Empty;
-    [ObservableProperty] private string paymentLinkResult = string.Empty;
-    [ObservableProperty] private bool paymentLinkResultIsError;
-    [ObservableProperty] private bool isLinkingPayment;
-    [ObservableProperty] private bool canLinkPayment;
-    [ObservableProperty] private bool showPaymentLink;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasLinkedTransaction))]
-    private Guid? linkedTransactionId;
-
-    [ObservableProperty] private string linkedJournalText = string.Empty;
-    [ObservableProperty] private string linkedJournalResult = string.Empty;
-    [ObservableProperty] private bool linkedJournalResultIsError;
-    [ObservableProperty] private bool linkedJournalDone;
-    [ObservableProperty] private bool isSendingJournal;
-
     partial void OnCreditAlertCountChanged(int value) => OnPropertyChanged(nameof(CreditAlertSummary));
 
     partial void OnSelectedYearChanged(int value)
