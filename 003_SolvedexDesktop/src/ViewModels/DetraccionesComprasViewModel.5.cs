@@ -165,12 +165,6 @@ public partial class DetraccionesComprasViewModel : ObservableObject
     private string CodigosPath(string period) => Path.Combine(_baseFolder, period, CodigosFile);
     private string LotesPath() => Path.Combine(_baseFolder, LotesFile);
 
-    /// <summary>
-    /// Returns null when the file does not exist, so callers must handle a missing file.
-    /// </summary>
-    private static async Task<T?> ReadJsonAsync<T>(string path) where T : class
-        => File.Exists(path) ? JsonSerializer.Deserialize<T>(await File.ReadAllTextAsync(path)) : null;
-
     private static async Task WriteJsonAsync<T>(string path, T value)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

@@ -58,15 +58,3 @@ public sealed partial class CpeItemRow : ObservableObject
     partial void OnCentroCostoChanged(string value) => _changed.Invoke();
     partial void OnGlosaChanged(string value)       => _changed.Invoke();
 }
-
-/// <summary>
-/// Un campo extraído de la cabecera del CPE para mostrar en el grid izquierdo.
-/// Ej: (Label: "RUC", Value: "...").
-/// </summary>
-public sealed record CpeField(string Label, string Value);
-
-/// <summary>
-/// Una línea del resumen monetario del CPE.
-/// (Concepto: "Subtotal", Importe: "S/ 1,234.56", IsTotal: false)
-/// </summary>
-public sealed record CpeAmountLine(string Concepto, string Importe, bool IsTotal = false);
