@@ -104,6 +104,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
     /// </summary>
     private bool _suspendPanelRefresh;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasBestMatch))] private PanelDocumentRow? bestMatch;
+    public bool HasBestMatch => BestMatch is not null;
     [ObservableProperty] private bool isPanelExpenseMode;
     [ObservableProperty] private bool showEntryDetails;
     [ObservableProperty] private bool panelLinkSucceeded;

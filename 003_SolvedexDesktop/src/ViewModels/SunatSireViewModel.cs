@@ -158,6 +158,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
     [ObservableProperty] private bool showPaymentLink;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasLinkedTransaction))] private Guid? linkedTransactionId;
+    public bool HasLinkedTransaction => LinkedTransactionId is not null;
     [ObservableProperty] private bool linkedJournalResultIsError;
     [ObservableProperty] private bool linkedJournalDone;
     [ObservableProperty] private bool isSendingJournal;
