@@ -17,6 +17,14 @@ public enum EFontAwesomeIcon
     Solid_Eye,
     Solid_EyeSlash,
     Solid_Filter,
+    Solid_CircleQuestion,
+    Solid_TriangleExclamation,
+    Solid_CircleInfo,
+    Solid_ArrowRightArrowLeft,
+    Solid_PaperPlane,
+    Solid_UserCheck,
+    Solid_FileInvoiceDollar,
+    Solid_Sitemap,
 }
 
 public class ImageAwesome : FrameworkElement
