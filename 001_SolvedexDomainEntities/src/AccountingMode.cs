@@ -93,7 +93,11 @@ public enum BankTransactionStatus
     Protected = Processed,
     ConfirmedOnly = Processed,
     ProcessedFailed = Error,
-    Anulado = Error
+    Anulado = Error,
+    Ignored = Error,
+    Duplicate = Error,
+    MatchedPending = Sent,
+    MatchedLocal = Processed
 }
 
 /// <summary>Origen de un documento (CxC o CxP) o cuenta contable.</summary>
@@ -133,6 +137,7 @@ public enum ReconciliationTargetType
     AccountReceivable = Receivable,
     AccountPayable = Payable,
     CustomerInvoice = Receivable,
+    AccountsReceivable = Receivable,
     ReceivableDocument = Receivable
 }
 

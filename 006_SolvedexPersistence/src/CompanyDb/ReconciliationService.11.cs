@@ -7,9 +7,9 @@ namespace Solvedex.Persistence.CompanyDb;
 
 public partial class ReconciliationService : IReconciliationService
 {
-    public async Task<IReadOnlyList<TransactionCandidateDto>> GetTransactionCandidatesAsync(
-        Guid documentId, ReconciliationTargetType targetType,
-        Guid? bankAccountId, int max, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<TransactionCandidateDto>> GetTransactionCandidatesForDocumentAsync(
+        ReconciliationTargetType targetType, Guid documentId,
+        Guid? bankAccountId = null, int max = 50, CancellationToken cancellationToken = default)
     {
         await using var db = await _dbFactory.CreateAsync(
             _companyContext.CompanyId, cancellationToken);

@@ -102,6 +102,23 @@ public partial class ReconciliationService : IReconciliationService
             descriptionWords.Any(d => d.Length >= 4 && d.Length < n.Length && n.StartsWith(d, StringComparison.Ordinal)));
     }
 
+    /// <summary>
+    /// Los candidatos con el saldo que les queda después de los vínculos pendientes; los que ya quedan
+    /// cubiertos (menos de medio céntimo) salen de la lista.
+    /// </summary>
+    private static async Task<IReadOnlyList<SuggestionCandidate>> WithPendingBalanceAsync(
+        CompanyDbContext db, ReconciliationTargetType targetType, IReadOnlyList<SuggestionCandidate> candidates, CancellationToken cancellationToken)
+    {
+        if (candidates.Count == 0)
+            return candidates;
+
+        var linked = await PendingLinkCoverage.SumAsync(db, targetType, null, null, cancellationToken);
+        return candidates
+            .Select(c => c with { Balance = c.Balance - linked.GetValueOrDefault((targetType, c.Id)) })
+            .Where(c => c.Balance > 0.004m)
+            .ToList();
+    }
+
     private static List<SuggestionCandidate> ToCandidates(IReadOnlyList<OpenDocumentSearchResultDto> documents) =>
         documents.Where(d => d.Balance > 0 && !string.IsNullOrEmpty(d.PartyName))
             .Select(d => new SuggestionCandidate(d.DocumentId, d.PartyCode ?? string.Empty, d.PartyName!,

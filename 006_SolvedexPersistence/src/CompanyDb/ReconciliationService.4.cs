@@ -17,7 +17,7 @@ public partial class ReconciliationService : IReconciliationService
     /// Evalúa los documentos candidatos frente a un movimiento bancario y genera sugerencias
     /// según RUC, cuenta bancaria registrada, DNI, coincidencia de nombre y monto.
     /// </summary>
-    private static IEnumerable<ReconciliationSuggestionDto> MatchCandidates(
+    private static IEnumerable<ReconciliationSuggestionDto> ComputeSuggestionMatches(
         Guid bankTransactionId,
         DateTime transactionDate,
         string description,

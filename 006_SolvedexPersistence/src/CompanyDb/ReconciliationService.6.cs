@@ -12,7 +12,7 @@ namespace Solvedex.Persistence.CompanyDb;
 /// </summary>
 public partial class ReconciliationService : IReconciliationService
 {
-    public async Task<IReadOnlyList<ReconciliationLinkDto>> GetLinksAsync(
+    public async Task<IReadOnlyList<ReconciliationLinkDto>> GetLinksForTransactionAsync(
         Guid bankTransactionId, CancellationToken cancellationToken = default)
     {
         // Usa el companyId del CurrentCompanyContext, no del token
@@ -60,23 +60,40 @@ public partial class ReconciliationService : IReconciliationService
             .ToDictionaryAsync(a => a.Code, a => a.Name, cancellationToken);
 
         // A deduction whose account code has no chart-of-accounts entry shows the code itself as
-        // its name, so a deleted or mistyped account still displays. Description, date and pending
+        // its name, so a deleted or mistyped account still displays. Party, document, due date and
         // balance come from whichever dictionary matches the link's target type.
-        return links.Select(l => new ReconciliationLinkDto(
-            l.Id,
-            l.BankTransactionId,
-            l.TargetType,
-            l.DocumentId,
-            l.Amount,
-            l.CreatedAt,
-            l.CreatedBy,
-            l.Deductions.Select(d => new ReconciliationDeductionDto(
-                d.Id, d.AccountCode, d.Amount, d.Comment,
-                chartAccountNames.TryGetValue(d.AccountCode, out var name) ? name : d.AccountCode
-            )).ToList(),
-            GetDocumentDescription(l.TargetType, receivables, payables, l.DocumentId),
-            GetDocumentDate(l.TargetType, receivables, payables, l.DocumentId),
-            GetDocumentPending(l.TargetType, receivables, payables, l.DocumentId)
-        )).ToList();
+        return links.Select(l =>
+        {
+            var ar = l.TargetType == ReconciliationTargetType.AccountReceivable ? receivables.GetValueOrDefault(l.DocumentId) : null;
+            var ap = l.TargetType == ReconciliationTargetType.AccountPayable ? payables.GetValueOrDefault(l.DocumentId) : null;
+            return new ReconciliationLinkDto
+            {
+                Id = l.Id,
+                BankTransactionId = l.BankTransactionId,
+                TargetType = l.TargetType,
+                DocumentId = l.DocumentId,
+                Amount = l.Amount,
+                Notes = l.Notes,
+                CreatedAt = l.CreatedAt,
+                PartyName = ar?.CustomerName ?? ap?.SupplierName ?? string.Empty,
+                PartyCode = ar?.CustomerCode ?? ap?.SupplierCode ?? string.Empty,
+                DocumentTypeCode = ar?.DocumentTypeCode ?? ap?.DocumentTypeCode ?? string.Empty,
+                DocumentNumber = ar?.DocumentNumber ?? ap?.DocumentNumber ?? string.Empty,
+                DueDate = ar?.DueDate ?? ap?.DueDate,
+                Balance = ar?.Balance ?? ap?.Balance ?? 0m,
+                CurrencyCode = ar?.CurrencyCode ?? ap?.CurrencyCode,
+                Deductions = l.Deductions.Select(d => new DeductionDto
+                {
+                    Id = d.Id,
+                    AccountCode = d.AccountCode,
+                    AccountName = chartAccountNames.TryGetValue(d.AccountCode, out var name) ? name : d.AccountCode,
+                    Description = d.Description,
+                    Amount = d.Amount,
+                    IncludesIgv = d.IncludesIgv,
+                    IgvRate = d.IgvRate,
+                    IsCredit = d.IsCredit,
+                }).ToList(),
+            };
+        }).ToList();
     }
 }

@@ -7,10 +7,10 @@ namespace Solvedex.Persistence.CompanyDb;
 
 public partial class ReconciliationService : IReconciliationService
 {
-    public async Task<IReadOnlyList<TransactionCandidateDto>> GetCandidateTransactionsAsync(
+    public async Task<IReadOnlyList<TransactionCandidateDto>> GetPendingMovementsAsync(
         ReconciliationTargetType targetType,
-        Guid? bankAccountId,
-        int max,
+        Guid? bankAccountId = null,
+        int max = 2000,
         CancellationToken cancellationToken = default)
     {
         await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);

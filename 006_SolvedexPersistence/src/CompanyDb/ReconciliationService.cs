@@ -63,9 +63,16 @@ public partial class ReconciliationService : IReconciliationService
             // With no cut-off, the date 9999-01-01 acts as an upper bound that every real issue
             // date falls below. Documents without an issue date are always kept.
             DateTime cut = issuedBefore ?? new DateTime(9999, 1, 1);
-            List<OpenDocumentSearchResultDto> all = (await OpenDocumentCaches
-                .GetDocumentsAsync(db, _companyContext.CompanyId, restrictToType, cancellationToken))
-                .entries.Where(a => !a.IssueDate.HasValue || a.IssueDate.Value < cut).ToList();
+            // Without a type filter both receivables and payables are searched.
+            var types = restrictToType is { } only
+                ? new[] { only }
+                : new[] { ReconciliationTargetType.Receivable, ReconciliationTargetType.Payable };
+            List<OpenDocumentSearchResultDto> all = new();
+            foreach (var type in types)
+            {
+                all.AddRange((await OpenDocumentCaches.GetDocumentsAsync(db, _companyContext.CompanyId, type, cancellationToken))
+                    .Rows.Where(a => !a.IssueDate.HasValue || a.IssueDate.Value < cut));
+            }
             // The early return avoids loading the beneficiary rows when there are no documents to
             // filter.
             if (all.Count == 0)
@@ -75,161 +82,22 @@ public partial class ReconciliationService : IReconciliationService
         // A blank search means no filter, so the 500 most recently issued documents are returned.
         string? normalized = string.IsNullOrWhiteSpace(searchText) ? null : NormalizeForMatching(searchText.Trim());
 
-            // Una sola consulta de beneficiarios de cuenta para todos los documentos.
-            IReadOnlyList<(string PartyKind, string Names)> accountRows =
+            // Una sola consulta de cuentas bancarias de terceros para todos los documentos: un número
+            // de cuenta escrito en la búsqueda trae los documentos de su titular.
+            IReadOnlyList<(string Digits, string PartyCode)> accountRows =
                 await PartyBankAccountMatcher.LoadAsync(db, cancellationToken);
+            var partiesByAccount = PartyBankAccountMatcher.PartiesInDescription(searchText, accountRows);
 
             return all
                 .Where(d => normalized is null ||
                             NormalizeForMatching(d.DocumentNumber).Contains(normalized) ||
                             NormalizeForMatching(d.PartyName).Contains(normalized) ||
-                            // Aun cuando la razón social no contenga lo que escribió, también se busca en los
-                            // nombres de beneficiario de las cuentas del tercero (PersonNamePaths).
-                            (!string.IsNullOrEmpty(d.PartyKind) && d.PartyId is not null && PersonNamePaths.Count(accountRows, d.PartyKind, d.PartyId.Value) is { } namePaths &&
-                             PersonNamePaths.Matches(namePaths, normalized)))
+                            // Aun cuando la razón social no contenga lo que escribió, también se busca por
+                            // las cuentas bancarias del tercero.
+                            partiesByAccount.Contains(d.PartyCode))
                 .OrderByDescending(d => d.IssueDate)
                 .Take(500)
                 .ToList();
-        }
-        finally
-        {
-            await db.DisposeAsync();
-        }
-    }
-
-    public async Task<IReadOnlyDictionary<Guid, string>> GetDocumentAccountCodesAsync(
-        IReadOnlyCollection<Guid> receivableIds, IReadOnlyCollection<Guid> payableIds, CancellationToken cancellationToken = default)
-    {
-        var codes = new Dictionary<Guid, string>();
-        // With both lists empty, the method returns an empty dictionary without opening a context.
-        if (receivableIds.Count == 0 && payableIds.Count == 0)
-        {
-            return codes;
-        }
-
-        CompanyDbContext db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        try
-        {
-            // Una consulta por lado; de cada documento se toma la primera cuenta encontrada.
-            if (receivableIds.Count > 0)
-            {
-                // An incoming List is reused without copying. Any other collection is materialised
-                // so the query can translate Contains.
-                List<Guid> arIds = receivableIds as List<Guid> ?? receivableIds.ToList();
-                List<(Guid DocumentId, string ChartAccountCode)> arRows =
-                    (await db.AccountingEntryLines
-                        .Where(line => line.TargetType == EntryLineTargetType.AccountReceivable &&
-                                       line.TargetDocumentId != null &&
-                                       arIds.Contains(line.TargetDocumentId.Value) &&
-                                       line.ChartAccountCode != "" && line.HyperlinkPath != "SELLADO")
-                        .Select(line => new { line.TargetDocumentId, line.ChartAccountCode })
-                        .ToListAsync(cancellationToken))
-                    .Select(row => (DocumentId: row.TargetDocumentId!.Value, row.ChartAccountCode)).ToList();
-
-                foreach ((Guid documentId, string accountCode) in arRows)
-                {
-                    // The first code seen for a document wins. No ordering is applied, so when a
-                    // document has several lines, which one counts first depends on the database.
-                    if (codes.TryGetValue(documentId, out _))
-                    {
-                        continue;
-                    }
-                    codes[documentId] = accountCode;
-                }
-            }
-
-            if (payableIds.Count > 0)
-            {
-                List<Guid> apIds = payableIds as List<Guid> ?? payableIds.ToList();
-                List<(Guid DocumentId, string ChartAccountCode)> apRows =
-                    (await db.AccountingEntryLines
-                        .Where(line => line.TargetType == EntryLineTargetType.AccountPayable &&
-                                       line.TargetDocumentId != null &&
-                                       apIds.Contains(line.TargetDocumentId.Value) &&
-                                       line.ChartAccountCode != "" && line.HyperlinkPath != "SELLADO")
-                        .Select(line => new { line.TargetDocumentId, line.ChartAccountCode })
-                        .ToListAsync(cancellationToken))
-                    .Select(row => (DocumentId: row.TargetDocumentId!.Value, row.ChartAccountCode)).ToList();
-
-                foreach ((Guid documentId, string accountCode) in apRows)
-                {
-                    // Receivable codes were already filled in, so when a Guid appears on both
-                    // sides, the receivable code is kept.
-                    if (codes.TryGetValue(documentId, out _))
-                    {
-                        continue;
-                    }
-                    codes[documentId] = accountCode;
-                }
-            }
-        }
-        finally
-        {
-            await db.DisposeAsync();
-        }
-
-        return codes;
-    }
-
-    public async Task<IReadOnlyList<TransactionCandidateDto>> GetTransactionCandidatesForDocumentAsync(
-        ReconciliationTargetType targetType, Guid documentId, Guid? bankAccountId = null, int max = 50, CancellationToken cancellationToken = default)
-    {
-        CompanyDbContext db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        try
-        {
-            decimal documentBalance;
-            DateTime? issueDate;
-            IQueryable<BankReconciliationLink> existingLinks;
-            string documentCurrency;
-            string? documentPartyName;
-            string? documentBeneficiaryName;
-            if (targetType == ReconciliationTargetType.AccountReceivable)
-            {
-                AccountReceivable document = await db.AccountsReceivable.FindAsync([documentId], cancellationToken)
-                    ?? throw new InvalidOperationException("El documento de Cuentas por Cobrar no existe.");
-                documentBalance = document.Balance;
-                issueDate = document.IssueDate;
-                documentCurrency = document.CurrencyCode;
-                documentPartyName = document.CustomerName;
-                documentBeneficiaryName = null;
-                existingLinks = db.BankReconciliationLinks.Where(l => l.TargetType == targetType);
-            }
-            else
-            {
-                AccountPayable document = await db.AccountsPayable.FindAsync([documentId], cancellationToken)
-                    ?? throw new InvalidOperationException("El documento de Cuentas por Pagar no existe.");
-                documentBalance = document.Balance;
-                issueDate = document.IssueDate;
-                documentCurrency = document.CurrencyCode;
-                documentPartyName = document.SupplierName;
-                documentBeneficiaryName = null;
-                existingLinks = db.BankReconciliationLinks.Where(l => l.TargetType == targetType);
-            }
-
-            // The cast to decimal? makes the sum of an empty set come back as null, which then
-            // becomes 0.
-            decimal alreadyLinked = await existingLinks.Where(l => l.DocumentId == documentId).SumAsync(l => (decimal?)l.Amount, cancellationToken) ?? 0m;
-
-            return await GetBankMovementsForLinkingAsync(db, targetType, aPagar: targetType == ReconciliationTargetType.AccountPayable,
-                bankAccountId, max, cancellationToken, pinIssueDate: issueDate, documentBalance: documentBalance, documentCurrency: documentCurrency, documentPartyName: documentPartyName, documentBeneficiaryName: documentBeneficiaryName, remainingToLink: documentBalance - alreadyLinked);
-        }
-        finally
-        {
-            await db.DisposeAsync();
-        }
-    }
-
-    public async Task<IReadOnlyList<TransactionCandidateDto>> GetPendingMovementsAsync(
-        ReconciliationTargetType targetType,
-        Guid? bankAccountId = null,
-        int max = 2000,
-        CancellationToken cancellationToken = default)
-    {
-        CompanyDbContext db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        try
-        {
-            return await GetBankMovementsForLinkingAsync(db, targetType,
-                aPagar: targetType == ReconciliationTargetType.AccountPayable, bankAccountId, max, cancellationToken);
         }
         finally
         {
@@ -291,7 +159,7 @@ public partial class ReconciliationService : IReconciliationService
             DateTime cut = issuedBefore ?? new DateTime(9999, 1, 1);
             List<OpenDocumentSearchResultDto> allDocuments = (await OpenDocumentCaches
                 .GetDocumentsAsync(db, _companyContext.CompanyId, targetType, cancellationToken))
-                .entries
+                .Rows
                 .Where(a => !a.IssueDate.HasValue || a.IssueDate.Value < cut)
                 .ToList();
             if (allDocuments.Count == 0)
@@ -302,7 +170,7 @@ public partial class ReconciliationService : IReconciliationService
             // Monto ya vinculado por documento — una sola consulta agrupada y cacheada.
             Dictionary<Guid, decimal> linkedByDoc = (await OpenDocumentCaches
                 .GetCoverageAsync(db, _companyContext.CompanyId, targetType, cancellationToken))
-                .ToDictionary(x => x.Key.Id, x => x.Value);
+                .ToDictionary(x => x.Key.DocumentId, x => x.Value);
 
             // Terceros nombrados en la descripción a través de los beneficiarios de sus cuentas bancarias.
             string description = bankDescription ?? string.Empty;
@@ -379,53 +247,7 @@ public partial class ReconciliationService : IReconciliationService
         {
             // La misma cobertura de vínculos que usan el modal y el «Pendiente por vincular» de la Lista.
             var amounts = await PendingLinkCoverage.SumAsync(db, targetType, null, null, cancellationToken);
-            return amounts.ToDictionary(x => x.Key.Id, x => x.Value);
-        }
-        finally
-        {
-            await db.DisposeAsync();
-        }
-    }
-
-    public async Task<IReadOnlyList<ReconciliationLinkDto>> GetLinksForTransactionAsync(Guid bankTransactionId, CancellationToken cancellationToken = default)
-    {
-        CompanyDbContext db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        try
-        {
-            // Dos consultas simples + cruce en memoria.
-            List<BankReconciliationLink> links = await db.BankReconciliationLinks
-                .Where(l => l.BankTransactionId == bankTransactionId)
-                .OrderBy(l => l.CreatedAt)
-                .ToListAsync(cancellationToken);
-
-            Dictionary<Guid, BankReconciliationLinkDeduction> deductionsByLink =
-                (await db.BankReconciliationLinkDeductions.ToListAsync(cancellationToken))
-                .ToDictionary(d => d.BankReconciliationLinkId);
-
-            var dtos = new List<ReconciliationLinkDto>();
-            foreach (BankReconciliationLink link in links)
-            {
-                var dto = new ReconciliationLinkDto(
-                    link.Id,
-                    link.TargetType,
-                    link.DocumentId,
-                    link.Amount,
-                    link.Notes,
-                    DocumentNumber: null,
-                    PartyName: null);
-
-                if (deductionsByLink.TryGetValue(link.Id, out BankReconciliationLinkDeduction? d))
-                {
-                    dto.DeductionAccountCode = d.AccountCode;
-                    dto.DeductionDescription = d.Description;
-                    dto.DeductionAmount = d.Amount;
-                    dto.DeductionIncludesIgv = d.IncludesIgv;
-                    dto.DeductionIgvRate = d.IgvRate;
-                    dto.DeductionIsCredit = d.IsCredit;
-                }
-                dtos.Add(dto);
-            }
-            return dtos;
+            return amounts.ToDictionary(x => x.Key.DocumentId, x => x.Value);
         }
         finally
         {
