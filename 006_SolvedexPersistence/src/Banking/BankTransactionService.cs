@@ -125,7 +125,7 @@ public class BankTransactionService : IBankTransactionService
         var targetAccountNumber = string.IsNullOrWhiteSpace(account.AccountNumber) ? null : account.AccountNumber;
         // The first parse uses no password. Only a result flagged RequiresPassword leads to the
         // retries below.
-        var parseResult = await importer.ParseAsync(fileBytes, password: null, companyDocumentVariants: variants, expectedAccountNumber: targetAccountNumber, cancellationToken);
+        var parseResult = await importer.ParseAsync(fileBytes, password: null, expectedCompanyNames: variants, expectedAccountNumber: targetAccountNumber, cancellationToken);
 
         // Si el archivo venía protegido con contraseña, se intenta desbloquear con el RUC de la empresa,
         // en silencio, sin pedirle nada al usuario.
@@ -150,7 +150,7 @@ public class BankTransactionService : IBankTransactionService
                 if (string.IsNullOrWhiteSpace(suggested)) continue;
                 // The retries pass no company name variants, only the password and the expected
                 // account number.
-                parseResult = await importer.ParseAsync(fileBytes, password: suggested, companyDocumentVariants: null, expectedAccountNumber: targetAccountNumber, cancellationToken);
+                parseResult = await importer.ParseAsync(fileBytes, password: suggested, expectedCompanyNames: null, expectedAccountNumber: targetAccountNumber, cancellationToken);
                 if (parseResult.Succeeded) break;
             }
         }
@@ -553,13 +553,17 @@ public class BankTransactionService : IBankTransactionService
         var documents = new Dictionary<Guid, string>();
         if (documentIds.Count > 0)
         {
-            // The document label is "series-number". A link whose document is not found falls back
-            // to "CxC" for receivables and "CxP" otherwise.
-            documents = (await db.TransactionDocuments.AsNoTracking()
+            // The document label is its number. A link whose document is not found falls back to
+            // "CxC" for receivables and "CxP" otherwise.
+            documents = (await db.AccountsReceivable.AsNoTracking()
                     .Where(d => documentIds.Contains(d.Id))
-                    .Select(d => new { d.Id, d.DocumentSeries, d.DocumentNumber })
+                    .Select(d => new { d.Id, d.DocumentNumber })
                     .ToListAsync(cancellationToken))
-                .ToDictionary(d => d.Id, d => $"{d.DocumentSeries}-{d.DocumentNumber}");
+                .Concat(await db.AccountsPayable.AsNoTracking()
+                    .Where(d => documentIds.Contains(d.Id))
+                    .Select(d => new { d.Id, d.DocumentNumber })
+                    .ToListAsync(cancellationToken))
+                .ToDictionary(d => d.Id, d => d.DocumentNumber);
         }
 
         // Etiqueta del estado actual de cada movimiento ya existente, derivada ahora en vez de copiada
@@ -576,26 +580,19 @@ public class BankTransactionService : IBankTransactionService
             // Completado-style labels.
             var isFinal = s is BankTransactionStatus.Processed or BankTransactionStatus.Linked
                               or BankTransactionStatus.PartiallyLinked || hasRule || hasQueue;
-            if (!isFinal) return SolvedexStatusLabel(s, t?.DirectExpenseRuleName);
-            // Un movimiento cancelado o con reversión pendiente se muestra con esa leyenda.
-            if (t?.IsCancelled == true) return "Completado / En Reversión";
-            if (t?.IsReversionPending == true) return "Completado / Revertir";
-            var state = MovementListAppearance.ProcessedState(
-                t ?? new BankTransaction { Status = s, Debit = 0, Amount = 0, DirectExpenseRuleName = null },
-                synchronization: null, hasLiveRule: hasRule);
-            // The "Completado" value from ProcessedState is widened to "Completado /
-            // Contabilizado". Any other value passes through unchanged.
-            return state.Hour == "Completado" ? "Completado / Contabilizado" : state.Hour;
+            // A final movement reads "Completado / " followed by its own status label.
+            return isFinal
+                ? "Completado / " + SolvedexStatusLabel(s, t?.DirectExpenseRuleName)
+                : SolvedexStatusLabel(s, t?.DirectExpenseRuleName);
         }
 
-        // Only items whose stored movement is found, with a non-empty account number on its
-        // BankAccount, become audit rows. The sort by date and then source row keeps the file
+        // Only items whose stored movement is found become audit rows. The sort by date and then source row keeps the file
         // order within a day.
         foreach (var item in repeated.Select(x => new
         {
             Row = x.Row,
             Id = x.ExistingId,
-            Account = transactions.TryGetValue(x.ExistingId, out var t) ? t.BankAccount?.AccountNumber ?? string.Empty : string.Empty
+            Account = transactions.ContainsKey(x.ExistingId) ? x.ExistingId.ToString() : string.Empty
         }).Where(x => !string.IsNullOrEmpty(x.Account)).OrderBy(x => x.Row.TransactionDate).ThenBy(x => x.Row.SourceRow))
         {
             var tx = transactions[item.Id];
@@ -615,14 +612,9 @@ public class BankTransactionService : IBankTransactionService
             items.Add(new BankImportAuditItem
             {
                 TransactionDate = item.Row.TransactionDate,
-                BankAccountId = item.Account,
                 ExistingTransactionId = tx.Id,
-                ExistingDescription = tx.Description,
-                ExistingReference = tx.Reference,
-                ExistingDocumentNumber = tx.DocumentNumber,
-                ExistingValueDate = tx.ValueDate,
-                ExistingBalance = tx.Balance,
-                ExistingItfAmount = tx.ItfAmount,
+                Description = tx.Description,
+                Reference = tx.Reference,
                 FileDescription = item.Row.Description,
                 FileReference = item.Row.Reference,
                 FileDocumentNumber = item.Row.DocumentNumber,
@@ -631,7 +623,7 @@ public class BankTransactionService : IBankTransactionService
                 FileItfAmount = item.Row.ItfAmount,
                 FileSourceRow = item.Row.SourceRow,
                 State = state,
-                Reason = state switch
+                Advice = state switch
                 {
                     BankImportAuditState.Untouched => "Ya existía y sigue sin procesar — se verificó contra los datos del archivo.",
                     BankImportAuditState.Linked => "Ya estaba vinculado; no se cambiaron enlaces ni documentos. " +
@@ -645,7 +637,7 @@ public class BankTransactionService : IBankTransactionService
                          "Para cambiarlo hay que borrarlo a mano en Importar Movimientos, y vuelve a importarse " +
                          "la próxima vez que se suba.",
                 },
-                ExistingStatus = SolvedexStatus(tx.Status, tx.Id),
+                SolvedexStatusLabel = SolvedexStatus(tx.Status, tx.Id),
             });
         }
         // The final sort adds the existing id as a tie-breaker, so two items with the same date
@@ -893,20 +885,17 @@ public class BankTransactionService : IBankTransactionService
             .Select(t => new { t.Id, t.ImportBatchId })
             .ToListAsync(cancellationToken))
             .GroupBy(x => x.ImportBatchId)
-            .Where(g => g.Key is not null
+            .Where(g => g.Key != Guid.Empty
                 && g.Select(x => x.Id).All(id => activeOr.Any(e => e.Id == id)))
             .SelectMany(g => g.Select(x => x.Id))
             .ToHashSet();
         // Batches referenced by a Pending outbox entry or by any reconciliation link are never
         // deleted, even when they end up empty.
-        var usedBatchIds = (await db.IntegrationOutboxes
-            .Where(o => o.BatchImportId != null && !sentStatuses.Contains(o.Status))
-            .Select(o => o.BatchImportId!.Value).Distinct()
-            .ToListAsync(cancellationToken));
-        usedBatchIds.AddRange((await db.BankReconciliationLinks
-            .Where(l => l.ImportBatchId != null)
-            .Select(l => l.ImportBatchId!.Value).Distinct()
-            .ToListAsync(cancellationToken)));
+        var usedBatchIds = await db.BankTransactions
+            .Where(t => db.IntegrationOutboxes.Any(o => o.BankTransactionId == t.Id && !sentStatuses.Contains(o.Status))
+                        || db.BankReconciliationLinks.Any(l => l.BankTransactionId == t.Id))
+            .Select(t => t.ImportBatchId).Distinct()
+            .ToListAsync(cancellationToken);
         // Only this account's movements are deleted. Direct-expense lines go first in each block
         // of 100 so that no line is left pointing to a deleted movement.
         var removable = await db.BankTransactions.Where(t => t.BankAccountId == bankAccountId && !keep.Contains(t.Id)).Select(t => t.Id).ToListAsync(cancellationToken);
@@ -932,7 +921,7 @@ public class BankTransactionService : IBankTransactionService
                 AuditTrail.Record("Bancos.EliminarImportado", $"Lote vacío eliminado (quedó sin movimientos): {batch.FileName}", batch.Id.ToString());
         }
 
-        AuditTrail.Record("Bancos.EliminarTodo", $"Se eliminaron todos los movimientos importados de la cuenta {account?.AccountNumber} ({account?.BankCode})", bankAccountId.ToString());
+        AuditTrail.Record("Bancos.EliminarTodo", $"Se eliminaron todos los movimientos importados de la cuenta {account?.AccountNumber} ({account?.Alias})", bankAccountId.ToString());
         // The count is the number of movements selected for deletion, not the number of batches.
         return removable.Count;
     }

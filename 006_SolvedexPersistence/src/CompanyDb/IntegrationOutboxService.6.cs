@@ -8,7 +8,7 @@ namespace Solvedex.Persistence.CompanyDb;
 
 public partial class IntegrationOutboxService : IIntegrationOutboxService
 {
-    public async Task<IReadOnlyList<OutboxGroup>> GroupMovementsAsync(
+    public async Task<IReadOnlyList<OutboxGroup>> GroupAsync(
         IReadOnlyList<Guid> outboxIds, CancellationToken cancellationToken = default)
     {
         // An empty request returns no groups without opening a database context.
@@ -91,46 +91,4 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
         return results;
     }
 
-    public async Task<IReadOnlyList<IntegrationOutboxDto>> GetPendingAsync(
-        Guid? bankAccountId = null, CancellationToken cancellationToken = default)
-    {
-        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-
-        var allPending = await db.IntegrationOutboxes
-            .Where(o => o.Status == Solvedex.Domain.Enums.OutboxStatus.PendingReview)
-            .Select(o => new
-            {
-                Outbox = o,
-                BankAccountId = db.BankTransactions
-                    .Where(t => t.Id == o.BankTransactionId)
-                    .Select(t => t.BankAccountId)
-                    .FirstOrDefault()
-            })
-            .ToListAsync(cancellationToken);
-
-        // The bank account filter runs in memory after every pending row is loaded; a missing
-        // transaction yields Guid.Empty, which matches no real account.
-        var filtered = bankAccountId.HasValue
-            ? allPending.Where(p => p.BankAccountId == bankAccountId.Value).ToList()
-            : allPending;
-
-        return filtered
-            .OrderBy(p => p.Outbox.GroupKey ?? p.Outbox.Id)
-            .Select(p => OutboxDtoMapper.ToDto(p.Outbox))
-            .ToList();
-    }
-
-    public async Task<OutboxReviewInfo?> GetReviewDetailAsync(Guid outboxId, CancellationToken cancellationToken = default)
-    {
-        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-
-        return await getOutboxMovementDataQuery(db, new IntegrationOutbox { Id = outboxId })
-            .Where(o => o.Id == outboxId)
-            .Select(o => new OutboxReviewInfo(
-                o.Id, o.BankTransactionId, o.Source.ToString(), o.SourceId,
-                o.MovementAmount, o.MovementDescription, o.Status.ToString(), o.FlexibilityLevel.ToString(), o.ErrorMessage,
-                OutboxDtoMapper.GetAccount(o), OutboxDtoMapper.GetCards(o)
-            ))
-            .FirstOrDefaultAsync(cancellationToken);
-    }
 }

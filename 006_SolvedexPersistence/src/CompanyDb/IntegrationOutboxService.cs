@@ -191,19 +191,6 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
 		return new OutboxRevertResult(Success: true, RuleRemoved: ruleRemoved, LinksRemoved: linksRemoved);
 	}
 
-	public async Task<IReadOnlyList<OutboxGroup>> GroupAsync(IReadOnlyList<Guid> outboxIds, CancellationToken cancellationToken = default)
-	{
-		await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-		var outboxes = await db.IntegrationOutboxes.Where(o => outboxIds.Contains(o.Id))
-			.Select(o => new { o.Id, o.ExternalVou, o.Status })
-			.ToListAsync(cancellationToken);
-
-		return outboxes
-			.Select(o => new OutboxGroup(o.Id, o.ExternalVou,
-				o.Status == IntegrationOutboxStatus.Sent || o.Status == IntegrationOutboxStatus.Confirmed))
-			.ToList();
-	}
-
 	public async Task<IReadOnlyList<IntegrationOutboxDto>> ListDeletedInFenrinoAsync(Guid? bankAccountId, CancellationToken cancellationToken = default)
 	{
 		await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
