@@ -15,6 +15,9 @@ internal static class FenrinoAlreadyPosted
     // Traer las líneas de FENRINO pesa algo más que una consulta, y la cola, el modal y los
     // nombres de cuenta tocan seguido la misma cuenta bancaria. Se guardan un instante.
     private static readonly TimeSpan LinesTtl = TimeSpan.FromSeconds(45);
+
+    /// <summary>Días antes y después del movimiento en que se busca su línea de FENRINO en la revisión.</summary>
+    internal const int DateWindowDays = 10;
     private static readonly object Gate = new();
     private static readonly Dictionary<Guid, (DateTime Loaded, IReadOnlyList<FenrinoVoucherRawRow> Lines)>
         LinesCache = [];

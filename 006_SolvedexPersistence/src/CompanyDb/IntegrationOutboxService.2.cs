@@ -146,6 +146,30 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
     }
 
     /// <summary>
+    /// Un envío que quedó «Procesando» sin nadie que lo termine (lease vencido) pasa a Error con su
+    /// aviso, para revisarlo como cualquier otra operación por enviar.
+    /// </summary>
+    private async Task RepairStaleSentAsync(CancellationToken cancellationToken)
+    {
+        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
+        var stale = (await db.IntegrationOutboxes
+                .Where(o => o.Status == IntegrationOutboxStatus.Processing)
+                .ToListAsync(cancellationToken))
+            .Where(OutboxSendLease.IsStale)
+            .ToList();
+        if (stale.Count == 0) return;
+
+        foreach (var outbox in stale)
+        {
+            outbox.Status = IntegrationOutboxStatus.Error;
+            outbox.ErrorMessage = "El envío a FENRINO se interrumpió antes de terminar: revisa si el asiento quedó en FENRINO.";
+            outbox.UpdatedAt = DateTime.UtcNow;
+        }
+
+        await db.SaveChangesAsync(cancellationToken);
+    }
+
+    /// <summary>
     /// Returns null on success, or a message for the user. A row that is already Sent or Processed
     /// counts as success with no change made.
     /// </summary>

@@ -32,6 +32,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
             {
                 Kind = OutboxReviewKind.Unknown,
                 OutboxId = outboxId,
+                BankAccountId = transaction?.BankAccountId ?? Guid.Empty,
                 Message = "La operación o su movimiento ya no existen.",
             };
         }
@@ -84,18 +85,17 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
             // DateWindowDays either side of the movement day, ends included. For example, a window
             // of 3 on the 10th keeps lines dated the 7th through the 13th.
             var lines = rows
-                .Where(r => (isIncome ? r.Debit : r.Credit) == amount
-                            && r.BookDate.Date >= day.AddDays(-FenrinoAlreadyPosted.DateWindowDays)
-                            && r.BookDate.Date <= day.AddDays(FenrinoAlreadyPosted.DateWindowDays))
-                .Select(r => new OutboxReviewLine
-                {
-                    VoucherNumber = string.IsNullOrWhiteSpace(r.Voucher) ? null : r.Voucher.Trim(),
-                    Date = r.BookDate,
-                    Description = r.VoucherDescription,
-                    Detail = r.LineDescription,
-                    Amount = amount,
-                    IsIncome = isIncome,
-                })
+                .Where(r => (isIncome ? r.Debe : r.Haber) == amount
+                            && r.Fecha is { } fecha
+                            && fecha.Date >= day.AddDays(-FenrinoAlreadyPosted.DateWindowDays)
+                            && fecha.Date <= day.AddDays(FenrinoAlreadyPosted.DateWindowDays))
+                .Select(r => new OutboxReviewLine(
+                    $"{r.Mesv}-{r.T}-{r.Vou}".Trim('-'),
+                    r.Fecha,
+                    amount,
+                    string.IsNullOrWhiteSpace(r.Numero) ? null : r.Numero.Trim(),
+                    r.Glosa,
+                    r.IsFromSolvedex))
                 .ToList();
 
             // Los vecinos: lo que ya está en Solvedex el mismo día con el mismo importe. Ayuda a
@@ -112,15 +112,9 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
             // Sorting by IsThis puts this movement first. The others keep the order the query
             // returned them in.
             var movements = moves
-                .Select(t => new OutboxReviewMovement
-                {
-                    BankTransactionId = t.Id,
-                    Date = t.TransactionDate,
-                    Description = t.Description,
-                    Reference = t.Reference,
-                    Status = t.Status.ToString(),
-                    IsThis = t.Id == transaction.Id,
-                })
+                .Select(t => new OutboxReviewMovement(
+                    t.Id, t.TransactionDate, t.Description, t.Reference ?? string.Empty, amount,
+                    t.Status.ToString(), t.Id == transaction.Id))
                 .OrderByDescending(m => m.IsThis)
                 .ToList();
 
@@ -152,18 +146,20 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
                 null, null, null);
         }
 
-        // Null lists become empty collections, so callers never see null in Lines, Movements or
-        // Suggestions.
+        // Null lists become empty collections, so callers never see null in FenrinoLines,
+        // SameMovements or AccountSuggestions.
         OutboxReviewInfo Review(OutboxReviewKind kind, string message, IReadOnlyList<OutboxReviewLine>? reviewLines,
             IReadOnlyList<OutboxReviewMovement>? reviewMovements, IReadOnlyList<OutboxAccountSuggestion>? suggestions) => new()
         {
             Kind = kind,
             OutboxId = outboxId,
+            BankAccountId = transaction.BankAccountId,
+            BankAccountName = account?.Alias ?? string.Empty,
             Message = message,
             MovementText = movementText,
-            Lines = reviewLines ?? [],
-            Movements = reviewMovements ?? [],
-            Suggestions = suggestions ?? [],
+            FenrinoLines = reviewLines ?? [],
+            SameMovements = reviewMovements ?? [],
+            AccountSuggestions = suggestions ?? [],
         };
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Accounting;
@@ -142,7 +143,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
 
 			var transaction = await db.BankTransactions.FindAsync(new object[] { bankTransactionId }, cancellationToken);
 			if (transaction is null)
-				return new OutboxRevertResult(Success: true, RuleRemoved: false, LinksRemoved: 0);
+				return new OutboxRevertResult(Reverted: true, RuleRemoved: false, LinksRemoved: 0, SkippedReason: string.Empty);
 
 			// Only these statuses are recomputed. Any other status on the transaction is left as
 			// it is.
@@ -188,7 +189,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
 		// This runs even when no rule or link was removed, because the queue item itself may have
 		// changed.
 		_changeNotifier.NotifyChanged();
-		return new OutboxRevertResult(Success: true, RuleRemoved: ruleRemoved, LinksRemoved: linksRemoved);
+		return new OutboxRevertResult(Reverted: true, RuleRemoved: ruleRemoved, LinksRemoved: linksRemoved, SkippedReason: string.Empty);
 	}
 
 	public async Task<IReadOnlyList<IntegrationOutboxDto>> ListDeletedInFenrinoAsync(Guid? bankAccountId, CancellationToken cancellationToken = default)
@@ -299,14 +300,26 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
 
 			if (only is not null) sent = sent.Where(o => only.Contains(o.Id)).ToList();
 
+			// The voucher is identified by FENRINO's origin, the month of the bank movement and
+			// ExternalVou.
+			var movementIds = sent.Select(o => o.BankTransactionId).Distinct().ToList();
+			var dates = await db.BankTransactions.AsNoTracking()
+				.Where(t => movementIds.Contains(t.Id))
+				.ToDictionaryAsync(t => t.Id, t => t.TransactionDate, cancellationToken);
+
 			var step = 0;
 			var statusChanged = false;
 			foreach (var o in sent)
 			{
-				// Only entries of the form year-month-number with a non-empty number are checked;
-				// an ExternalVou with none of them is skipped and never reported or reverted.
-				var vou = VouchersOfTransaction(o.ExternalVou!);
-				if (vou.Count == 0) continue;
+				// Only entries with an origin and a bank movement are checked; any other is skipped
+				// and never reported or reverted.
+				var origen = OriginOf(o);
+				if (string.IsNullOrEmpty(origen) || !dates.TryGetValue(o.BankTransactionId, out var date)) continue;
+				var number = o.ExternalVou!.Value.ToString(CultureInfo.InvariantCulture);
+				var vou = new List<(string Text, string Year, string Month, string Number)>
+				{
+					($"{origen}-{date:MM}-{number}", date.Year.ToString(CultureInfo.InvariantCulture), date.ToString("MM", CultureInfo.InvariantCulture), number)
+				};
 
 				// A transaction can hold several vouchers. Each failing voucher adds its own
 				// entry, so one outbox can appear more than once in the result.
@@ -318,7 +331,18 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
 					// A result of true means the voucher exists. False means it is gone, and null
 					// means the check itself failed; the branch below treats both as missing but
 					// records different text.
-					var exists = await BankTransactionsController.VoucherExists(vou[i].Year, vou[i].Month, vou[i].Number, null, cancellationToken);
+					bool? exists;
+					string? checkFailure = null;
+					try
+					{
+						var keys = await _integrationConfigurationService.FetchExistingFenrinoVoucherKeysAsync(origen, [vou[i].Number], cancellationToken);
+						exists = keys.Contains(IIntegrationConfigurationService.VoucherKey(origen, vou[i].Month, vou[i].Number));
+					}
+					catch (Exception ex) when (ex is not OperationCanceledException)
+					{
+						exists = null;
+						checkFailure = ex.Message;
+					}
 
 					if (exists is not true)
 					{
@@ -327,7 +351,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
 						// query.
 						lastFailure = exists == false
 							? $"el comprobante {vou[i].Year}-{vou[i].Month}-{vou[i].Number} ya no existe en FENRINO"
-							: $"{BankTransactionsController.LastVoucherCheckFailure ?? $"FENRINO no pudo confirmar el comprobante {vou[i].Year}-{vou[i].Month}-{vou[i].Number}"}";
+							: $"{checkFailure ?? $"FENRINO no pudo confirmar el comprobante {vou[i].Year}-{vou[i].Month}-{vou[i].Number}"}";
 						found.Add(new MissingFound(o, vou[i].Text, lastFailure, false));
 
 						if (apply)
@@ -352,31 +376,6 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
 						}
 
 						continue;
-					}
-
-					var status = await BankTransactionsController.VoucherStatus(vou[i].Year, vou[i].Month, vou[i].Number, null, cancellationToken);
-					// A voucher that exists but whose status reports ashnum "0" is treated the
-					// same as a missing one.
-					if (status?.ashnum == "0")
-					{
-						var reason = $"voucher con error en FENRINO: {status.astext}";
-						found.Add(new MissingFound(o, vou[i].Text, reason, false));
-
-						if (apply)
-						{
-							await CancelOutboxAsync(db, o, cancellationToken);
-							Solvedex.Application.Auditing.AuditTrail.Record("Integracion.RevertirFenriNoMissing",
-								reason, o.Id.ToString());
-							found[^1] = found[^1] with { Reverted = true };
-						}
-						else
-						{
-							if (o.ErrorMessage?.StartsWith(DeletedInFenrinoNote) != true)
-							{
-								o.ErrorMessage = $"{DeletedInFenrinoNote} (comprobante {vou[i].Text}, {status.astext})";
-								o.UpdatedAt = DateTime.UtcNow;
-							}
-						}
 					}
 				}
 

@@ -11,12 +11,12 @@ internal static class UtcDates
     /// default(DateTime) means "no value" and is returned unchanged instead of being shifted by the
     /// local offset.
     /// </summary>
-    public static DateTime ToLocal(DateTime utc) => utc == default
+    public static DateTime ToLocal(this DateTime utc) => utc == default
         ? utc
         : DateTime.SpecifyKind(utc, DateTimeKind.Utc).ToLocalTime();
 
     /// <summary>
     /// Null stays null.
     /// </summary>
-    public static DateTime? ToLocal(DateTime? utc) => utc is { } value ? ToLocal(value) : null;
+    public static DateTime? ToLocal(this DateTime? utc) => utc is { } value ? ToLocal(value) : null;
 }
