@@ -73,7 +73,7 @@ public class AccountPayableService(
 
         var normalized = rows.Select(r => new NormalizedPartyDocumentRow(
             r.PartyCode, r.PartyName, r.ChartAccountCode, r.DocumentTypeCode, r.DocumentNumber,
-            r.IssueDate, r.DueDate, r.VoucherDate, r.VoucherNumber, r.Glosa, null, r.Balance)).ToList();
+            r.IssueDate, r.DueDate, r.VoucherDate, r.VoucherNumber, r.Glosa, null, r.Balance, null)).ToList();
         // File imports are checked against the known suppliers and never close missing documents.
         return ImportRowsAsync(normalized, warnings, validateAgainstMaster: true, forceImport, cancellationToken);
     }

@@ -1,12 +1,12 @@
 using System.Text;
 
-namespace Solvedex.Persistence.CompanyDb;
+namespace Solvedex.Application.Utilities;
 
 /// <summary>
 /// Arregla textos de FENRINO que llegan con tildes rotas: UTF-8 leído como Windows-1252
 /// ("CompaÃ±Ã­a" → "Compañía"). Un texto que no tiene esa forma se devuelve igual.
 /// </summary>
-internal static class TextEncodingRepair
+public static class TextEncodingRepair
 {
     private static readonly Encoding Windows1252;
     private static readonly Encoding StrictUtf8 = new UTF8Encoding(false, true);
