@@ -3,9 +3,6 @@ using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Banking;
-using Solvedex.Application.Common;
-using Solvedex.Application.Tenancy;
-using Solvedex.Persistence.Credentials;
 using MySqlConnector;
 
 namespace Solvedex.Persistence.CompanyDb;
@@ -93,58 +90,4 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         return ReadVoucherRows(r);
     }
 
-    private async Task<IReadOnlyList<FenrinoVoucherRawRow>> FetchVoucherRowsSqlServerAsync(
-        IntegrationConfiguration config,
-        string sql,
-        IReadOnlyDictionary<string, object> parameters,
-        CancellationToken cancellationToken)
-    {
-        var password = await _credentialStore.GetSecretAsync(config.CredentialKey, cancellationToken) ?? string.Empty;
-        var builder = new SqlConnectionStringBuilder
-        {
-            DataSource = BuildSqlServerDataSource(config),
-            InitialCatalog = config.DatabaseName,
-            UserID = config.DatabaseUsername,
-            Password = password,
-            ConnectTimeout = 30,
-            TrustServerCertificate = true,
-            Encrypt = true
-        };
-        await using var conn = new SqlConnection(builder.ConnectionString);
-        await conn.OpenAsync(cancellationToken);
-
-        await using (var schemaCmd = conn.CreateCommand())
-        {
-            if (!MdhVouSchemaValidated.ContainsKey(config.Id))
-            {
-                // OBJECT_ID returns NULL when dbo.mdh_vou does not exist, so the query yields no
-                // rows and validation sees an empty column set.
-                schemaCmd.CommandText = "SELECT c.name FROM sys.columns c WHERE c.object_id = OBJECT_ID(N'dbo.mdh_vou');";
-                try
-                {
-                    await using (var reader = await schemaCmd.ExecuteReaderAsync(cancellationToken))
-                    {
-                        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                        while (await reader.ReadAsync(cancellationToken))
-                            columns.Add(reader.GetString(0));
-                        ValidateMdhVouColumns(columns);
-                        MdhVouSchemaValidated[config.Id] = true;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    throw new InvalidOperationException(
-                        $"No se pudo validar el esquema de mdh_vou en SQL Server. Detalle: {ex.Message}", ex);
-                }
-            }
-        }
-
-        await using var cmd = conn.CreateCommand();
-        cmd.CommandText = sql;
-        foreach (var (key, value) in parameters)
-            cmd.Parameters.AddWithValue(key, value);
-
-        await using var r = await cmd.ExecuteReaderAsync(cancellationToken);
-        return ReadVoucherRows(r);
-    }
 }
