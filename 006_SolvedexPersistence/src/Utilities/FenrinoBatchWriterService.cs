@@ -399,11 +399,11 @@ public class FenrinoBatchWriterService : IFenrinoBatchWriterService
         return created;
     }
 
-    private sealed record OriginCounter(object Tov, Dictionary<string, int> Numbers);
+    internal sealed record OriginCounter(object Tov, Dictionary<string, int> Numbers);
 
     /// <summary>Los contadores NUMERO00..NUMERO13 de mdh_to, por origen normalizado.</summary>
-    private static async Task<Dictionary<string, OriginCounter>> ReadCountersAsync(
-        FenrinoConnection connection, DbTransaction transaction, CancellationToken cancellationToken)
+    internal static async Task<Dictionary<string, OriginCounter>> ReadCountersAsync(
+        FenrinoConnection connection, DbTransaction? transaction, CancellationToken cancellationToken)
     {
         var counters = new Dictionary<string, OriginCounter>(StringComparer.Ordinal);
         await using var command = connection.CreateCommand("SELECT * FROM mdh_to");
