@@ -174,7 +174,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
     }
 
     /// <summary>Lee el tipo de movimiento ("11", "53", …) del asiento, para contar ese archivo.</summary>
-    private static string? OriginOf(IntegrationOutbox outbox)
+    internal static string? OriginOf(IntegrationOutbox outbox)
     {
         try
         {
