@@ -399,9 +399,9 @@ public class FenrinoBatchWriterService : IFenrinoBatchWriterService
         return created;
     }
 
-    internal sealed record OriginCounter(object Tov, Dictionary<string, int> Numbers);
+    internal sealed record OriginCounter(object Tov, string Name, Dictionary<string, int> Numbers);
 
-    /// <summary>Los contadores NUMERO00..NUMERO13 de mdh_to, por origen normalizado.</summary>
+    /// <summary>Los orígenes de mdh_to con sus contadores NUMERO00..NUMERO13, por código normalizado.</summary>
     internal static async Task<Dictionary<string, OriginCounter>> ReadCountersAsync(
         FenrinoConnection connection, DbTransaction? transaction, CancellationToken cancellationToken)
     {
@@ -419,6 +419,7 @@ public class FenrinoBatchWriterService : IFenrinoBatchWriterService
             var tov = reader.GetValue(tovOrd);
             if (Text(tov).Length == 0) continue;
             counters[FenrinoWritePlanner.NormalizeOrigin(Text(tov))] = new OriginCounter(tov,
+                map.TryGetValue("ORIGEN", out var nameOrd) ? Text(reader.GetValue(nameOrd)) : string.Empty,
                 months.ToDictionary(m => m.Key[6..], m => (int)Dec(reader.GetValue(m.Value)), StringComparer.Ordinal));
         }
 

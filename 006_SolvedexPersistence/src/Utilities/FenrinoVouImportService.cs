@@ -162,15 +162,11 @@ public class FenrinoVouImportService : IFenrinoVouImportService
     {
         try
         {
-            var origins = await _integrationService.FetchFenrinoOrigenesRowsAsync(cancellationToken);
             await using var connection = await _integrationService.OpenFenrinoConnectionAsync(cancellationToken);
             if (connection is null)
                 return FenrinoVouLookups.Offline("La integración con FENRINO no está habilitada (Utilitarios → Integraciones).");
 
             var lookups = new FenrinoVouLookups { IsConnected = true };
-            foreach (var (codigo, descripcion) in origins)
-                lookups.Origins[FenrinoWritePlanner.NormalizeOrigin(codigo)] = descripcion.Trim();
-
             async Task ReadAsync(string sql, Action<object, object?> row)
             {
                 await using var command = connection.CreateCommand(sql);
@@ -205,6 +201,7 @@ public class FenrinoVouImportService : IFenrinoVouImportService
 
             foreach (var (origen, counter) in await FenrinoBatchWriterService.ReadCountersAsync(connection, null, cancellationToken))
             {
+                lookups.Origins[origen] = counter.Name;
                 foreach (var (mes, number) in counter.Numbers)
                     lookups.LastVoucher[(origen, mes)] = Math.Max(lookups.LastVoucher.GetValueOrDefault((origen, mes)), number);
             }
