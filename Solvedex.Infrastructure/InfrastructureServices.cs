@@ -5,7 +5,7 @@ using Solvedex.Infrastructure.Security;
 
 namespace Solvedex.Infrastructure;
 
-public static class DependencyInjection
+public static class InfrastructureServices
 {
     /// <summary>
     /// One session context for the whole application, served both as itself and as
