@@ -16,4 +16,10 @@ public class User : AuditableEntity
     public string PasswordHash { get; set; } = string.Empty;
 
     public bool IsActive { get; set; }
+
+    /// <summary>Correo del usuario: la recuperación de contraseña lo busca y envía ahí el código.</summary>
+    public string? Email { get; set; }
+
+    /// <summary>Hash (formato de IPasswordHasher) del código de recuperación personal; null si no tiene.</summary>
+    public string? RecoveryCodeHash { get; set; }
 }
