@@ -390,6 +390,22 @@ public class AccountingRuleService : IAccountingRuleService
     private static string SuggestionKey(string description)
         => Regex.Replace(Regex.Replace(description.ToUpperInvariant(), @"[0-9]+", " "), @"\s+", " ").Trim();
 
+    private static AccountingRuleDto ToDto(AccountingRule rule) => new()
+    {
+        Id = rule.Id,
+        Name = rule.Name,
+        DescriptionContains = rule.DescriptionContains,
+        AccountCode = rule.AccountCode,
+        Priority = rule.Priority,
+        IsActive = rule.IsActive,
+        FlujoEfectivoCode = rule.FlujoEfectivoCode,
+        MedioPagoCode = rule.MedioPagoCode,
+        SharedRuleId = rule.SharedRuleId,
+        BankShortCode = rule.BankShortCode,
+        BankAccountTypeFilter = rule.BankAccountTypeFilter,
+        GroupIntoSingleEntry = rule.GroupIntoSingleEntry,
+    };
+
     private static DateTime Stamp(AccountingRule rule) => rule.UpdatedAt ?? rule.CreatedAt;
 
     /// <summary>Todo lo compartido de la regla; la cuenta no, que es del plan de cada empresa.</summary>
