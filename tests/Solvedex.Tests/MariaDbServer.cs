@@ -49,14 +49,10 @@ public sealed class MariaDbServer : IDisposable
                 throw new InvalidOperationException("mariadbd did not start");
             Thread.Sleep(200);
         }
-<<<<<<< HEAD
-        Run("mariadb", $"--no-defaults -uroot -S {_dataDir}/sock -e \"CREATE USER '{User}'@'%' IDENTIFIED BY '{Password}'; GRANT ALL ON *.* TO '{User}'@'%' WITH GRANT OPTION; CREATE USER '{User}'@'localhost' IDENTIFIED BY '{Password}'; GRANT ALL ON *.* TO '{User}'@'localhost' WITH GRANT OPTION;\"");
-=======
         // The anonymous ''@'localhost' that mariadb-install-db makes would win over '{User}'@'%' for
         // connections from 127.0.0.1, so the user is made for 'localhost' as well.
         foreach (var host in new[] { "%", "localhost" })
             Run("mariadb", $"--no-defaults -uroot -S {_dataDir}/sock -e \"CREATE USER '{User}'@'{host}' IDENTIFIED BY '{Password}'; GRANT ALL ON *.* TO '{User}'@'{host}' WITH GRANT OPTION;\"");
->>>>>>> s2
     }
 
     public string ConnectionString(string database)
