@@ -49,7 +49,7 @@ public sealed class MariaDbServer : IDisposable
                 throw new InvalidOperationException("mariadbd did not start");
             Thread.Sleep(200);
         }
-        Run("mariadb", $"--no-defaults -uroot -S {_dataDir}/sock -e \"CREATE USER '{User}'@'%' IDENTIFIED BY '{Password}'; GRANT ALL ON *.* TO '{User}'@'%' WITH GRANT OPTION;\"");
+        Run("mariadb", $"--no-defaults -uroot -S {_dataDir}/sock -e \"CREATE USER '{User}'@'%' IDENTIFIED BY '{Password}'; GRANT ALL ON *.* TO '{User}'@'%' WITH GRANT OPTION; CREATE USER '{User}'@'localhost' IDENTIFIED BY '{Password}'; GRANT ALL ON *.* TO '{User}'@'localhost' WITH GRANT OPTION;\"");
     }
 
     public string ConnectionString(string database)
