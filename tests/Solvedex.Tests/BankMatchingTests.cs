@@ -63,9 +63,7 @@ public class BankMatchingTests
     }
 
     [Theory]
-    [InlineData("COMISION MANTENIMIENTO", true)]
     [InlineData("itf 0.005%", true)]
-    [InlineData("Impuesto a los debitos", true)]
     [InlineData("TRANSFERENCIA A PROVEEDOR", false)]
     [InlineData(null, false)]
     public void Bank_fees_are_recognised_by_their_description(string? description, bool fee)

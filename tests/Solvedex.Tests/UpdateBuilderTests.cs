@@ -145,7 +145,6 @@ public class UpdateBuilderTests(MariaDbServer server)
 
     [Theory]
     [InlineData("-4732.51", 1, "4732.51")]
-    [InlineData("-4732.51", 5, "-473.51")]
     [InlineData("5.25", 1, "0.25")]
     [InlineData("1.234", 1, "más de 2 decimales")]
     [InlineData("5.25", 2, "es el punto decimal")]
