@@ -15,11 +15,11 @@ public enum UpdateMode
     /// <summary>Quitar del número el carácter en una posición.</summary>
     RemoveDigitAt,
 
-    /// <summary>Corregir caracteres de una columna clave.</summary>
-    CorrectChars,
-
     // Nombres con que la pantalla (Desktop) llama a los mismos modos.
     SetNull = SetEmpty,
     CopyColumn = CopyFromColumn,
     RemoveDigit = RemoveDigitAt,
+
+    /// <summary>Nombre con que la ejecución agrupada (Persistence) lee la corrección de caracteres.</summary>
+    CorrectChars = RemoveDigitAt,
 }
