@@ -31,11 +31,6 @@ public enum BankAccountType
     Ahorros   = 1,
     CTS       = 2,
     Otra      = 3,
-
-    Cts = CTS,
-    CuentaCorriente = Corriente,
-    Checking = Corriente,
-    Savings = Ahorros
 }
 
 /// <summary>Estado de procesamiento de un movimiento bancario.</summary>

@@ -123,8 +123,8 @@ public partial class AccountingRulesViewModel : ObservableObject
     public IReadOnlyList<RuleAccountTypeOption> AccountTypeScopeOptions { get; } = new[]
     {
         RuleAccountTypeOption.Any,
-        new RuleAccountTypeOption(BankAccountType.Checking, "Corriente"),
-        new RuleAccountTypeOption(BankAccountType.Savings, "Ahorros"),
+        new RuleAccountTypeOption(BankAccountType.Corriente, "Corriente"),
+        new RuleAccountTypeOption(BankAccountType.Ahorros, "Ahorros"),
         new RuleAccountTypeOption(BankAccountType.CTS, "CTS"),
         new RuleAccountTypeOption(BankAccountType.Other, "Otra"),
     };

@@ -442,7 +442,7 @@ public partial class BankAccountsViewModel : ObservableObject
         AccountFormEditingId = null;
         AccountFormBankId = null;
         AccountFormNumber = AccountFormCci = AccountFormAlias = string.Empty;
-        AccountFormType = BankAccountType.Savings;
+        AccountFormType = BankAccountType.Ahorros;
         // New accounts default to a savings account in PEN.
         AccountFormCurrency = "PEN";
         AccountFormChartAccountCode = string.Empty;

@@ -85,7 +85,7 @@ public class AccountingRuleDto
     {
         BankAccountType.Corriente => "Corriente",
         BankAccountType.Ahorros => "Ahorros",
-        BankAccountType.Cts => "CTS",
+        BankAccountType.CTS => "CTS",
         _ => "Otra",
     };
 }

@@ -960,9 +960,9 @@ public class BankTransactionService : IBankTransactionService
 
     private static string AccountTypeLabel(BankAccountType type) => type switch
     {
-        BankAccountType.CuentaCorriente => "Cuenta Corriente",
+        BankAccountType.Corriente => "Cuenta Corriente",
         BankAccountType.Ahorros => "Ahorros",
-        BankAccountType.Cts => "CTS",
+        BankAccountType.CTS => "CTS",
         _ => "otro tipo",
     };
 

@@ -205,7 +205,7 @@ public class BcpPdfStatementImporter : IBankStatementImporter
 
                 // Only a savings header leads to the column parser. If no header is recognized
                 // (null), the file is read as a current account.
-                if (detectedAccountType == BankAccountType.Savings)
+                if (detectedAccountType == BankAccountType.Ahorros)
                 {
                     return ParseSavings(document);
                 }
@@ -325,20 +325,20 @@ public class BcpPdfStatementImporter : IBankStatementImporter
     /// Lee qué libro de cuentas trae el PDF según su encabezado.
     /// </summary>
     /// <returns>
-    /// <see cref="BankAccountType.Savings"/> si el documento dice "ESTADO DE CUENTA DE AHORROS",
-    /// <see cref="BankAccountType.Checking"/> si dice "ESTADO DE CUENTA CORRIENTE", o
+    /// <see cref="BankAccountType.Ahorros"/> si el documento dice "ESTADO DE CUENTA DE AHORROS",
+    /// <see cref="BankAccountType.Corriente"/> si dice "ESTADO DE CUENTA CORRIENTE", o
     /// <c>null</c> si no se reconoce ninguno de los dos.
     /// </returns>
     public static BankAccountType? DetectAccountType(string normalizedDocument)
     {
         if (normalizedDocument.Contains("ESTADODECUENTADEAHORROS", StringComparison.Ordinal))
         {
-            return BankAccountType.Savings;
+            return BankAccountType.Ahorros;
         }
 
         if (normalizedDocument.Contains("ESTADODECUENTACORRIENTE", StringComparison.Ordinal))
         {
-            return BankAccountType.Checking;
+            return BankAccountType.Corriente;
         }
 
         return null;
@@ -467,7 +467,7 @@ public class BcpPdfStatementImporter : IBankStatementImporter
             return new BankStatementParseResult
             {
                 Succeeded = false,
-                DetectedAccountType = BankAccountType.Savings,
+                DetectedAccountType = BankAccountType.Ahorros,
                 ErrorMessage = "No se pudo determinar el periodo del estado de cuenta (encabezado 'DEL.../AL...' no encontrado)."
             };
         }
@@ -573,7 +573,7 @@ public class BcpPdfStatementImporter : IBankStatementImporter
                 return new BankStatementParseResult
                 {
                     Succeeded = false,
-                    DetectedAccountType = BankAccountType.Savings,
+                    DetectedAccountType = BankAccountType.Ahorros,
                     ErrorMessage = $"Los movimientos leídos no cuadran con los totales del PDF " +
                                    $"(cargos leídos {readCargos:N2} vs {statedTotalCargos:N2}; " +
                                    $"abonos leídos {readAbonos:N2} vs {statedTotalAbonos:N2}). " +
@@ -586,7 +586,7 @@ public class BcpPdfStatementImporter : IBankStatementImporter
         {
             Succeeded = true,
             Rows = rows,
-            DetectedAccountType = BankAccountType.Savings
+            DetectedAccountType = BankAccountType.Ahorros
         };
     }
 
