@@ -15,10 +15,8 @@ public enum AccountNature
 {
     /// <summary>Activo, gasto, costo. Saldo deudor normal.</summary>
     Debtor = 0,
-    Debit = Debtor,
     /// <summary>Pasivo, patrimonio, ingreso. Saldo acreedor normal.</summary>
-    Creditor = 1,
-    Credit = Creditor
+    Creditor = 1
 }
 
 /// <summary>Tipo de cuenta banco.</summary>
@@ -30,7 +28,7 @@ public enum BankAccountType
     Corriente = 0,
     Ahorros   = 1,
     CTS       = 2,
-    Otra      = 3,
+    Otra      = 3
 }
 
 /// <summary>Estado de procesamiento de un movimiento bancario.</summary>

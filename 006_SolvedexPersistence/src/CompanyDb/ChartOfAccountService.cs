@@ -401,9 +401,9 @@ public class ChartOfAccountService(
     /// </summary>
     private static AccountNature DecodeNature(AccountTypeCode type) => type switch
     {
-        AccountTypeCode.Asset or AccountTypeCode.ResultExpense or AccountTypeCode.ExpenseFunction => AccountNature.Debit,
-        AccountTypeCode.Liability or AccountTypeCode.Revenue => AccountNature.Credit,
-        _ => AccountNature.Debit,
+        AccountTypeCode.Asset or AccountTypeCode.ResultExpense or AccountTypeCode.ExpenseFunction => AccountNature.Debtor,
+        AccountTypeCode.Liability or AccountTypeCode.Revenue => AccountNature.Creditor,
+        _ => AccountNature.Debtor,
     };
 
     /// <summary>
