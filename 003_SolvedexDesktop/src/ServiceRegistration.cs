@@ -1,0 +1,147 @@
+using System.Net.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Solvedex.Application.Abstractions;
+using Solvedex.Application.Auditing;
+using Solvedex.Application.Banking;
+using Solvedex.Application.Reports;
+using Solvedex.Desktop.ViewModels;
+using Solvedex.Desktop.Views;
+using Solvedex.Infrastructure;
+using Solvedex.LicenseServer.StandIn;
+using Solvedex.Persistence;
+using Solvedex.Persistence.Backups;
+using Solvedex.Persistence.Banking;
+using Solvedex.Persistence.CompanyDb;
+using Solvedex.Persistence.Master;
+using Solvedex.Persistence.Reports;
+using Solvedex.Persistence.Routing;
+using Solvedex.Persistence.Services;
+using Solvedex.Persistence.Sunat;
+using Solvedex.Persistence.Utilities;
+
+namespace Solvedex.Desktop;
+
+/// <summary>
+/// El contenedor de servicios del programa: la sesión, la base maestra, los servicios de la empresa
+/// abierta (uno por scope), las pantallas y sus view models. Los hosts que no están (el servidor de
+/// licencias) van con su sustituto, que siempre rechaza.
+/// </summary>
+public static class ServiceRegistration
+{
+    public static IServiceCollection AddSolvedex(this IServiceCollection services, DatabaseProvider provider,
+        Action<DbContextOptionsBuilder> masterOptions)
+    {
+        services.AddInfrastructure();
+        services.AddSingleton(typeof(DatabaseProvider), provider);
+        services.AddDbContext<MasterDbContext>(masterOptions);
+        services.AddSingleton(new HttpClient());
+        services.AddSingleton<IBankTransactionsChangeNotifier, BankTransactionsChangeNotifier>();
+        services.AddSingleton<ILicenseValidationService, RefusingLicenseValidationService>();
+        services.AddSingleton<ILicenseNotificationService, RefusingLicenseNotificationService>();
+        services.AddSingleton<ILicenseBackupCatalogService, RefusingLicenseBackupCatalogService>();
+
+        // Base maestra.
+        services.AddScoped<IAuthenticationService, AuthenticationService>();
+        services.AddScoped<ICompanyAdminService, CompanyAdminService>();
+        services.AddScoped<IUserAdminService, UserAdminService>();
+        services.AddScoped<IRoleAdminService, RoleAdminService>();
+        services.AddScoped<IPasswordRecoveryService, PasswordRecoveryService>();
+        services.AddScoped<ICompanyDbContextFactory, CompanyDbContextFactory>();
+
+        // Empresa abierta.
+        services.AddScoped<IAccountPayableService, AccountPayableService>();
+        services.AddScoped<IAccountReceivableService, AccountReceivableService>();
+        services.AddScoped<IAccountingRuleService, AccountingRuleService>();
+        services.AddScoped<IAttachmentReader, AttachmentReader>();
+        services.AddScoped<IAuditLogService, AuditLogService>();
+        services.AddScoped<IBackupService, BackupService>();
+        services.AddScoped<IBankFenrinoCheckService, BankFenrinoCheckService>();
+        services.AddScoped<IBankTransactionService, BankTransactionService>();
+        services.AddScoped<IBankVoucherAnalysisService, BankVoucherAnalysisService>();
+        services.AddScoped<IBankingService, BankingService>();
+        services.AddScoped<IChartOfAccountService, ChartOfAccountService>();
+        services.AddScoped<ICompanySettingsService, CompanySettingsService>();
+        services.AddScoped<ICustomerService, CustomerService>();
+        services.AddScoped<IDashboardService, DashboardService>();
+        services.AddScoped<IDniLookupService, DniLookupService>();
+        services.AddScoped<IExchangeRateService, ExchangeRateService>();
+        services.AddScoped<IFenrinoAiQueryService, FenrinoAiQueryService>();
+        services.AddScoped<IFenrinoBatchWriterService, FenrinoBatchWriterService>();
+        services.AddScoped<IFenrinoPresupuestoService, FenrinoPresupuestoService>();
+        services.AddScoped<IFenrinoQueryService, FenrinoQueryService>();
+        services.AddScoped<IFenrinoSalesImportService, FenrinoSalesImportService>();
+        services.AddScoped<IFenrinoUpdateService, FenrinoUpdateService>();
+        services.AddScoped<IFenrinoVouImportService, FenrinoVouImportService>();
+        services.AddScoped<IFenrinoVouWriterService, FenrinoVouWriterService>();
+        services.AddScoped<IIntegrationConfigurationService, IntegrationConfigurationService>();
+        services.AddScoped<IIntegrationOutboxService, IntegrationOutboxService>();
+        services.AddScoped<IJournalPreparationService, JournalPreparationService>();
+        services.AddScoped<IPartyBankAccountService, PartyBankAccountService>();
+        services.AddScoped<IPartyProfileService, PartyProfileService>();
+        services.AddScoped<IReconciliationService, ReconciliationService>();
+        services.AddScoped<IReportService, ReportService>();
+        services.AddScoped<ISireGlosaService, SireGlosaService>();
+        services.AddScoped<ISunatBuzonService, SunatBuzonService>();
+        services.AddScoped<ISunatDetraccionesService, SunatDetraccionesService>();
+        services.AddScoped<ISunatHonorariosService, SunatHonorariosService>();
+        services.AddScoped<ISunatIgvAgentesService, SunatIgvAgentesService>();
+        services.AddScoped<ISunatPleService, SunatPleService>();
+        services.AddScoped<ISunatSireService, SunatSireService>();
+        services.AddScoped<ISupplierService, SupplierService>();
+        foreach (var importer in new[]
+                 {
+                     typeof(BcpPdfStatementImporter), typeof(BcpExcelStatementImporter), typeof(BbvaPdfStatementImporter),
+                     typeof(BbvaExcelStatementImporter), typeof(InterbankPdfStatementImporter),
+                     typeof(ScotiabankPdfStatementImporter), typeof(ScotiabankExcelStatementImporter),
+                     typeof(BancoNacionPdfStatementImporter), typeof(CajaArequipaPdfStatementImporter),
+                     typeof(CajaIcaPdfStatementImporter),
+                 })
+        {
+            services.AddScoped(typeof(IBankStatementImporter), importer);
+        }
+
+        // Pantallas y view models. Las pantallas de Bancos comparten un view model por empresa
+        // abierta (el scope de la sesión).
+        services.AddScoped<BankAccountsViewModel>();
+        foreach (var type in new[]
+                 {
+                     typeof(LoginViewModel), typeof(LoginWindow),
+                     typeof(HomeDashboardViewModel), typeof(HomeDashboardView),
+                     typeof(BankAccountsView), typeof(BankMovementsView), typeof(BankAnalysisView),
+                     typeof(AccountingRulesViewModel), typeof(AccountingRulesView),
+                     typeof(ChartOfAccountViewModel), typeof(ChartOfAccountsView),
+                     typeof(CustomersViewModel), typeof(CustomersView), typeof(SuppliersViewModel), typeof(SuppliersView),
+                     typeof(AccountReceivableViewModel), typeof(AccountReceivableView),
+                     typeof(AccountPayableViewModel), typeof(AccountPayableView),
+                     typeof(IntegrationOutboxViewModel), typeof(IntegrationOutboxView),
+                     typeof(IntegrationsViewModel), typeof(IntegrationsView),
+                     typeof(FenrinoOrigenesViewModel), typeof(FenrinoOrigenesView),
+                     typeof(FenrinoPartiesViewModel), typeof(FenrinoPartiesView),
+                     typeof(FenrinoUpdateViewModel), typeof(FenrinoUpdateView),
+                     typeof(PresupuestoViewModel), typeof(PresupuestoWindow),
+                     typeof(QueryBuilderViewModel), typeof(QueryBuilderView),
+                     typeof(SalesImportViewModel), typeof(VouImportViewModel), typeof(VouImportView),
+                     typeof(ReportesViewModel), typeof(ReportesView), typeof(AuditLogViewModel), typeof(AuditLogView),
+                     typeof(BackupsViewModel), typeof(BackupsView),
+                     typeof(CompaniesAdminViewModel), typeof(CompaniesAdminView),
+                     typeof(UsersAdminViewModel), typeof(UsersAdminView), typeof(RolesAdminViewModel), typeof(RolesAdminView),
+                     typeof(CompanySettingsViewModel), typeof(CompanySettingsView),
+                     typeof(AppearanceSettingsViewModel), typeof(AppearanceSettingsView),
+                     typeof(DatabaseSettingsViewModel), typeof(DatabaseSettingsView),
+                     typeof(LogViewerViewModel), typeof(LogViewerView),
+                     typeof(SunatSireViewModel), typeof(SunatPleViewModel), typeof(SunatPleView),
+                     typeof(SunatBuzonViewModel), typeof(SunatBuzonView),
+                     typeof(SunatDetraccionesViewModel), typeof(SunatDetraccionesView),
+                     typeof(DetraccionesComprasViewModel), typeof(DetraccionesComprasView),
+                     typeof(DetraccionesVentasViewModel), typeof(DetraccionesVentasView),
+                     typeof(SunatHonorariosViewModel), typeof(SunatHonorariosView),
+                     typeof(SunatIgvAgentesViewModel), typeof(SunatIgvAgentesView),
+                 })
+        {
+            services.AddTransient(type);
+        }
+
+        return services;
+    }
+}
