@@ -39,11 +39,11 @@ public partial class App : System.Windows.Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        AppPaths.EnsureDataDirectory();
         Log.Logger = new LoggerConfiguration()
             .WriteTo.File(Path.Combine(AppPaths.DataDirectory, "logs", "solvedex-.log"),
                 rollingInterval: RollingInterval.Day, retainedFileCountLimit: 60, shared: true)
             .CreateLogger();
+        AppPaths.EnsureDataDirectory();
 
         // La tarea del Programador de Windows (BackupScheduler) llama al programa con --backup {empresa}.
         if (e.Args is [BackupScheduler.RunArgument, var companyId])
@@ -52,8 +52,8 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        _singleInstance = new Mutex(true, SingleInstanceName, out var first);
-        if (!first)
+        ReacquireSingleInstance();
+        if (_singleInstance is null)
         {
             MessageBox.Show("Solvedex ya está abierto en esta PC.", "Solvedex ERP");
             Shutdown();

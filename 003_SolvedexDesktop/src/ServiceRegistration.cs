@@ -38,7 +38,6 @@ public static class ServiceRegistration
         services.AddSingleton(new HttpClient());
         services.AddSingleton<IBankTransactionsChangeNotifier, BankTransactionsChangeNotifier>();
         services.AddSingleton<ILicenseValidationService, RefusingLicenseValidationService>();
-        services.AddSingleton<ILicenseNotificationService, RefusingLicenseNotificationService>();
         services.AddSingleton<ILicenseBackupCatalogService, RefusingLicenseBackupCatalogService>();
 
         // Base maestra.
@@ -121,7 +120,7 @@ public static class ServiceRegistration
                      typeof(FenrinoUpdateViewModel), typeof(FenrinoUpdateView),
                      typeof(PresupuestoViewModel), typeof(PresupuestoWindow),
                      typeof(QueryBuilderViewModel), typeof(QueryBuilderView),
-                     typeof(SalesImportViewModel), typeof(VouImportViewModel), typeof(VouImportView),
+                     typeof(VouImportViewModel), typeof(VouImportView),
                      typeof(ReportesViewModel), typeof(ReportesView), typeof(AuditLogViewModel), typeof(AuditLogView),
                      typeof(BackupsViewModel), typeof(BackupsView),
                      typeof(CompaniesAdminViewModel), typeof(CompaniesAdminView),
@@ -130,7 +129,7 @@ public static class ServiceRegistration
                      typeof(AppearanceSettingsViewModel), typeof(AppearanceSettingsView),
                      typeof(DatabaseSettingsViewModel), typeof(DatabaseSettingsView),
                      typeof(LogViewerViewModel), typeof(LogViewerView),
-                     typeof(SunatSireViewModel), typeof(SunatPleViewModel), typeof(SunatPleView),
+                     typeof(SunatPleViewModel), typeof(SunatPleView),
                      typeof(SunatBuzonViewModel), typeof(SunatBuzonView),
                      typeof(SunatDetraccionesViewModel), typeof(SunatDetraccionesView),
                      typeof(DetraccionesComprasViewModel), typeof(DetraccionesComprasView),
