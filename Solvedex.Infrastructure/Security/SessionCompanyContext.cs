@@ -15,7 +15,7 @@ public sealed class SessionCompanyContext : ICompanyContext
     public int CurrentFiscalYear { get; set; }
 
     public string? Username { get; set; }
-    public string? CompanyRazonSocial { get; set; }
+    public string CompanyRazonSocial { get; set; } = string.Empty;
 
     /// <summary>URL del servidor de licencias de la empresa abierta.</summary>
     public string? LicenseApiUrl { get; set; }
