@@ -8,8 +8,8 @@ using Xunit;
 namespace Solvedex.Tests;
 
 /// <summary>
-/// Users, roles and password recovery over a master database on the test MariaDB. No master
-/// migrations are shipped yet, so the schema comes from EnsureCreatedAsync.
+/// Users, roles and password recovery over a master database on the test MariaDB, created by its
+/// migrations.
 /// </summary>
 [Collection(MariaDbCollection.Name)]
 public sealed class MasterAccountTests(MariaDbServer server)
@@ -21,7 +21,7 @@ public sealed class MasterAccountTests(MariaDbServer server)
         var cs = server.ConnectionString("master_" + Guid.NewGuid().ToString("N")[..8]);
         var db = new MasterDbContext(new DbContextOptionsBuilder<MasterDbContext>()
             .UseMySql(cs, ServerVersion.AutoDetect(cs)).Options);
-        await db.Database.EnsureCreatedAsync();
+        await db.Database.MigrateAsync();
         return db;
     }
 
