@@ -106,8 +106,9 @@ public class CompanyDbContext : DbContext
 
         // Seeds the single settings row with Id 1 so a new company database starts with a PEN base
         // currency and a fiscal year. Code that reads settings can rely on this row existing after
-        // migrations run.
-        modelBuilder.Entity<CompanySettings>().HasData(new CompanySettings { Id = 1, BaseCurrency = "PEN", CurrentFiscalYear = DateTime.UtcNow.Year, HiddenModuleKeys = "" });
+        // migrations run. The year is fixed: a seed read from the clock would differ from the
+        // migrations' snapshot every new year, and MigrateAsync refuses a model with pending changes.
+        modelBuilder.Entity<CompanySettings>().HasData(new CompanySettings { Id = 1, BaseCurrency = "PEN", CurrentFiscalYear = 2026, HiddenModuleKeys = "" });
 
         // IntegrationConfiguration: un registro por sistema de origen (SystemKey único).
         modelBuilder.Entity<IntegrationConfiguration>()
