@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.EntityFrameworkCore;
+using Solvedex.Persistence.Master;
 using Xunit;
 
 namespace Solvedex.Tests;
@@ -54,6 +56,16 @@ public sealed class MariaDbServer : IDisposable
 
     public string ConnectionString(string database)
         => $"Server=127.0.0.1;Port={Port};Database={database};User ID={User};Password={Password};";
+
+    /// <summary>A new master database on this server, created by its migrations.</summary>
+    public async Task<MasterDbContext> NewMasterAsync()
+    {
+        var cs = ConnectionString("master_" + Guid.NewGuid().ToString("N")[..8]);
+        var db = new MasterDbContext(new DbContextOptionsBuilder<MasterDbContext>()
+            .UseMySql(cs, ServerVersion.AutoDetect(cs)).Options);
+        await db.Database.MigrateAsync();
+        return db;
+    }
 
     private static void Run(string file, string args, params (string Key, string Value)[] env)
     {

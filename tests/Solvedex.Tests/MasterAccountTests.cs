@@ -16,13 +16,39 @@ public sealed class MasterAccountTests(MariaDbServer server)
 {
     private readonly Pbkdf2PasswordHasher _hasher = new();
 
-    private async Task<MasterDbContext> NewMasterAsync()
+    private Task<MasterDbContext> NewMasterAsync() => server.NewMasterAsync();
+
+    [Fact]
+    public async Task SeededAdmin_SignsInOnANewMaster()
     {
-        var cs = server.ConnectionString("master_" + Guid.NewGuid().ToString("N")[..8]);
-        var db = new MasterDbContext(new DbContextOptionsBuilder<MasterDbContext>()
-            .UseMySql(cs, ServerVersion.AutoDetect(cs)).Options);
-        await db.Database.MigrateAsync();
-        return db;
+        await using var db = await NewMasterAsync();
+
+        var result = await new AuthenticationService(db, _hasher).AuthenticateAsync("admin", "admin");
+
+        Assert.True(result.Success);
+        Assert.Equal(MasterDbContext.AdminUserId, result.UserId);
+    }
+
+    [Fact]
+    public async Task WrongPassword_IsRefused()
+    {
+        await using var db = await NewMasterAsync();
+
+        var result = await new AuthenticationService(db, _hasher).AuthenticateAsync("admin", "admin1");
+
+        Assert.False(result.Success);
+        Assert.Equal("Usuario o contraseña incorrectos.", result.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task InactiveUser_IsRefusedWithTheRightPassword()
+    {
+        await using var db = await NewMasterAsync();
+        await new UserAdminService(db, _hasher).DeactivateUserAsync(MasterDbContext.AdminUserId);
+
+        var result = await new AuthenticationService(db, _hasher).AuthenticateAsync("admin", "admin");
+
+        Assert.False(result.Success);
     }
 
     [Fact]
