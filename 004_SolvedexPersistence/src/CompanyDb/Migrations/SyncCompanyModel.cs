@@ -9,8 +9,9 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Solvedex.Persistence.CompanyDb.Migrations
 {
     /// <summary>
-    /// Lleva la cadena al modelo actual de <see cref="CompanyDbContext"/>: crea las tablas que las
-    /// migraciones anteriores no crean.
+    /// Lleva la cadena al modelo actual de <see cref="CompanyDbContext"/>: da a las columnas de
+    /// SharedRuleTombstones los nombres del modelo y crea las tablas que las migraciones anteriores
+    /// no crean.
     /// </summary>
     [DbContext(typeof(CompanyDbContext))]
     [Migration("20261213120000_SyncCompanyModel")]

@@ -576,7 +576,6 @@ namespace Solvedex.Persistence.Migrations.Access.Company.Migrations
                 name: "IX_Suppliers_Code",
                 table: "Suppliers",
                 column: "Code");
-        
         }
 
         /// <summary>

@@ -570,7 +570,6 @@ namespace Solvedex.Persistence.Migrations.SqlServer.Company.Migrations
                 name: "IX_Suppliers_Code",
                 table: "Suppliers",
                 column: "Code");
-        
         }
 
         /// <inheritdoc />
