@@ -14,9 +14,15 @@ namespace Solvedex.Tests;
 /// CompanyDbContextFactory opens it, both migrating it to the current model.
 /// </summary>
 [Collection(MariaDbCollection.Name)]
-public sealed class CompanyDatabaseTests(MariaDbServer server)
+public sealed class CompanyDatabaseTests(MariaDbServer server) : IDisposable
 {
-    private readonly FileCredentialStore _store = new(Path.Combine(Path.GetTempPath(), "solvedex-creds-" + Guid.NewGuid().ToString("N")[..8]));
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "solvedex-creds-" + Guid.NewGuid().ToString("N")[..8]);
+    private FileCredentialStore Store => new(_folder);
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
+    }
 
     private CreateCompanyRequest Request(string ruc) => new()
     {
@@ -33,9 +39,9 @@ public sealed class CompanyDatabaseTests(MariaDbServer server)
     public async Task NewCompany_OpensWithItsSeededSettings()
     {
         await using var master = await server.NewMasterAsync();
-        var companyId = await new CompanyAdminService(master, _store, DatabaseProvider.MariaDb).CreateCompanyAsync(Request("20100000001"));
+        var companyId = await new CompanyAdminService(master, Store, DatabaseProvider.MariaDb).CreateCompanyAsync(Request("20100000001"));
 
-        await using var company = await new CompanyDbContextFactory(master, _store, DatabaseProvider.MariaDb).CreateAsync(companyId);
+        await using var company = await new CompanyDbContextFactory(master, Store, DatabaseProvider.MariaDb).CreateAsync(companyId);
 
         var settings = await company.Settings.SingleAsync();
         Assert.Equal((1, "PEN"), (settings.Id, settings.BaseCurrency));
@@ -45,7 +51,7 @@ public sealed class CompanyDatabaseTests(MariaDbServer server)
     public async Task SecondCompanyWithTheSameRuc_IsRefused()
     {
         await using var master = await server.NewMasterAsync();
-        var admin = new CompanyAdminService(master, _store, DatabaseProvider.MariaDb);
+        var admin = new CompanyAdminService(master, Store, DatabaseProvider.MariaDb);
         var firstId = await admin.CreateCompanyAsync(Request("20100000002"));
 
         var refused = await Assert.ThrowsAsync<CompanyAlreadyRegisteredException>(() => admin.CreateCompanyAsync(Request("20100000002")));
@@ -58,9 +64,11 @@ public sealed class CompanyDatabaseTests(MariaDbServer server)
 /// The Access paths through the Jet stand-in: a master file created by its migrations, and a
 /// company whose Access database the company chain creates.
 /// </summary>
-public sealed class AccessDatabaseTests
+public sealed class AccessDatabaseTests : IDisposable
 {
     private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "solvedex-access-" + Guid.NewGuid().ToString("N")[..8])).FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
 
     private async Task<MasterDbContext> NewMasterAsync()
     {
