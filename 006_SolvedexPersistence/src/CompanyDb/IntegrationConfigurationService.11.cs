@@ -1,7 +1,6 @@
 using System.Data.OleDb;
 using System.Text.Json;
 using Solvedex.Application.Abstractions;
-using Solvedex.Application.Core;
 using Solvedex.Application.Integrations;
 using Solvedex.Domain.Entities;
 using Microsoft.Data.SqlClient;
@@ -39,7 +38,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
                     throw new PlatformNotSupportedException("El acceso a bases Access (.mdb) solo funciona en Windows.");
                 // OpenAccess is synchronous, so it runs on the thread pool to keep the caller's
                 // thread free.
-                return await Task.Run(() => OpenAccess(config), cancellationToken);
+                return await Task.Run(() => OpenAccessConnection(config), cancellationToken);
 
             case FenrinoDatabaseType.SqlServer:
             {

@@ -10,7 +10,6 @@ using Solvedex.Application.Utilities;
 using Solvedex.Application.Banking;
 using Solvedex.Application.Integrations;
 using Solvedex.Domain.Entities;
-using Solvedex.Domain.ValueObjects;
 using Solvedex.Domain.Interfaces;
 using Solvedex.Persistence.Routing;
 using Microsoft.Data.SqlClient;
@@ -27,32 +26,6 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     private static readonly ConcurrentDictionary<Guid, bool> MdhVouSchemaValidated = new();
     private static readonly ConcurrentDictionary<Guid, int>  BankLinesVariant      = new();
 
-    private async Task<IReadOnlyList<FenrinoVoucherRawRow>> FetchVoucherRowsMySqlAsync(
-        IntegrationConfiguration config, string sql, IReadOnlyDictionary<string, object> parameters,
-        CancellationToken cancellationToken)
-    {
-        var password = await _credentialStore.GetSecretAsync(config.CredentialKey, cancellationToken) ?? "";
-        var connStr  = $"Server={DatabaseHostHelper.NormalizeHost(config.Host)};Port={config.Port ?? 3306};Database={config.DatabaseName};" +
-                       $"Uid={config.DatabaseUsername};Pwd={password};AllowPublicKeyRetrieval=True;";
-
-        await using var connection = new MySqlConnection(connStr);
-        await connection.OpenAsync(cancellationToken);
-
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        // MySQL binds by name, so the dictionary keys must match the @names in the SQL exactly.
-        foreach (var (name, value) in parameters)
-        {
-            var p = command.CreateParameter();
-            p.ParameterName = name;
-            p.Value = value;
-            command.Parameters.Add(p);
-        }
-
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        return ReadVoucherRows(reader);
-    }
-
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static Task<IReadOnlyList<FenrinoVoucherRawRow>> FetchVoucherRowsAccessAsync(
         IntegrationConfiguration config, string sql, IReadOnlyDictionary<string, object> parameters,
@@ -60,7 +33,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     {
         // A file that cannot be opened yields an empty list and a warning instead of an exception,
         // so callers see the same result as a file with no matching rows.
-        var accessProblem = Solvedex.Application.Integrations.FenrinoAccessFile.Diagnose(config.FilePath);
+        var accessProblem = FenrinoAccessFile.Diagnose(config.FilePath);
         if (accessProblem is not null)
         {
             Serilog.Log.Warning("No se puede leer la base Access de FENRINO: {Problem}", accessProblem);
@@ -298,7 +271,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     private static Task<IReadOnlyList<FenrinoOpenItemRow>> FetchOpenItemRowsAccessAsync(
         IntegrationConfiguration config, string accountCodePrefix, bool withTcCc, CancellationToken cancellationToken)
     {
-        var accessProblem = Solvedex.Application.Integrations.FenrinoAccessFile.Diagnose(config.FilePath);
+        var accessProblem = FenrinoAccessFile.Diagnose(config.FilePath);
         if (accessProblem is not null)
         {
             Serilog.Log.Warning("No se puede leer la base Access de FENRINO: {Problem}", accessProblem);
@@ -344,12 +317,12 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
                 Haber: Dec(4),
                 Glosa: Str(5),
                 Doc: Str(6),
-                FechaDoc: Date(7),
-                FechaDven: Date(8),
-                FechaVen: Date(9),
+                Fecha: Date(7),
+                FechaDoc: Date(8),
+                FechaVenc: Date(9),
                 Vou: Str(10),
                 Moneda: Str(11),
-                Rs: Str(12),
+                RazonSocial: Str(12),
                 Tc: TcValue(13),
                 Cc: hasTcCc ? Str(14) : null));
         }
@@ -363,7 +336,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         decimal TcValue(int i) => hasTcCc && !reader.IsDBNull(i) ? Convert.ToDecimal(reader.GetValue(i)) : 0m;
     }
 
-    public async Task<IReadOnlyList<(string Code, string Name)>> FetchFenrinoPartiesRowsAsync(
+    public async Task<IReadOnlyList<(string Rut, string Nom)>> FetchFenrinoPartiesRowsAsync(
         int tipo, CancellationToken cancellationToken = default)
     {
         var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
@@ -432,7 +405,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     private static Task<IReadOnlyList<(string Rut, string Name)>> FetchPartiesRowsAccessAsync(
         IntegrationConfiguration config, int tipo, CancellationToken cancellationToken)
     {
-        var accessProblem = Solvedex.Application.Integrations.FenrinoAccessFile.Diagnose(config.FilePath);
+        var accessProblem = FenrinoAccessFile.Diagnose(config.FilePath);
         if (accessProblem is not null)
         {
             Serilog.Log.Warning("No se puede leer la base Access de FENRINO: {Problem}", accessProblem);

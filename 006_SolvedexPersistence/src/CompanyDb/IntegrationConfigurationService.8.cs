@@ -6,8 +6,8 @@ using Solvedex.Application.Banking;
 using Solvedex.Application.Integrations;
 using Solvedex.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
-using Serilog;
 using Solvedex.Domain.Exceptions;
+using Serilog;
 
 namespace Solvedex.Persistence.CompanyDb;
 
@@ -16,37 +16,6 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     // ══════════════════════════════════════════════════════════════════════════
     // INTERFAZ — ExecuteQuery y sus variantes
     // ══════════════════════════════════════════════════════════════════════════
-
-    public async Task<IReadOnlyList<FenrinoVoucherRawRow>> ExecuteQueryAsync(
-        string sql,
-        IReadOnlyDictionary<string, object?> parameters,
-        CancellationToken cancellationToken = default)
-    {
-        // The company database is opened per call for the current company and disposed on exit, so
-        // the configuration is re-read every time and changes take effect without a restart.
-        await using var companyDb = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-
-        var cfg = await companyDb.IntegrationConfigurations.FirstFenrinoAsync(cancellationToken);
-        // A missing configuration, an unset database type, or a disabled integration all return an
-        // empty list instead of throwing, so callers cannot tell "off" from "no data".
-        if (cfg?.DatabaseType is null || !cfg.IsEnabled)
-            return Array.Empty<FenrinoVoucherRawRow>();
-
-        // Any DatabaseType other than Access or SqlServer falls through to MySQL, so a new enum
-        // member would silently be queried as MySQL.
-        var raw = cfg.DatabaseType switch
-        {
-            FenrinoDatabaseType.Access => OperatingSystem.IsWindows()
-                ? await FenrinoVoucherDataService.FetchAccessQueryAsync(cfg, sql, parameters, cancellationToken)
-                : Array.Empty<FenrinoVoucherRawRow>(),
-            FenrinoDatabaseType.SqlServer =>
-                await FenrinoVoucherDataService.FetchSqlServerQueryAsync(cfg, sql, parameters, cancellationToken),
-            _ =>
-                await FenrinoVoucherDataService.FetchMySqlQueryAsync(cfg, sql, parameters, cancellationToken)
-        };
-
-        return raw;
-    }
 
     /// <summary>
     /// Tuple elements are unnamed; their meaning is fixed only by the order each database-specific
@@ -75,7 +44,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         };
     }
 
-    public async Task<IReadOnlyList<FenrinoOpenItemRow>> FetchOpenItemRowsAsync(
+    public async Task<IReadOnlyList<FenrinoOpenItemRow>> FetchFenrinoOpenItemsRowsAsync(
         string accountCodePrefix,
         CancellationToken cancellationToken = default)
     {
@@ -96,20 +65,18 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
                 cfg.DatabaseType,
                 accountCodePrefix);
 
-            // Unlike the other fetches, accountCodePrefix is only logged and never passed to the
-            // per-database readers, so the result is the same for every prefix.
-            var result = cfg.DatabaseType switch
+            // The TC and CC columns are read when mdh_vou has them; a base without them is read
+            // again without those two columns.
+            IReadOnlyList<FenrinoOpenItemRow> result;
+            try
             {
-                FenrinoDatabaseType.Access => OperatingSystem.IsWindows()
-                    ? await FetchOpenItemRowsAccessAsync(cfg, cancellationToken)
-                    : Array.Empty<FenrinoOpenItemRow>(),
-
-                FenrinoDatabaseType.SqlServer =>
-                    await FetchOpenItemRowsSqlServerAsync(cfg, cancellationToken),
-
-                _ =>
-                    await FetchOpenItemRowsMySqlAsync(cfg, cancellationToken)
-            };
+                result = await FetchOpenItemRowsCoreAsync(cfg, accountCodePrefix, withTcCc: true, cancellationToken);
+            }
+            catch (DbException ex)
+            {
+                Log.Warning(ex, "FENRINO: mdh_vou sin TC/CC; se leen las partidas abiertas sin esas columnas");
+                result = await FetchOpenItemRowsCoreAsync(cfg, accountCodePrefix, withTcCc: false, cancellationToken);
+            }
 
             Log.Information(
                 "FetchFenrinoOpenItemRowsAsync completado — Filas={Rows}, Tiempo={Elapsed} ms",

@@ -145,12 +145,28 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
         }
     }
 
-    private sealed class MissingFound
+    /// <summary>
+    /// Un envío que quedó «Procesando» sin nadie que lo termine (lease vencido) pasa a Error con su
+    /// aviso, para revisarlo como cualquier otra operación por enviar.
+    /// </summary>
+    private async Task RepairStaleSentAsync(CancellationToken cancellationToken)
     {
-        public required IntegrationOutbox Outbox { get; init; }
-        public required string Voucher { get; init; }
-        public required string Reason { get; init; }
-        public bool Reverted { get; set; }
+        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
+        var stale = (await db.IntegrationOutboxes
+                .Where(o => o.Status == IntegrationOutboxStatus.Processing)
+                .ToListAsync(cancellationToken))
+            .Where(OutboxSendLease.IsStale)
+            .ToList();
+        if (stale.Count == 0) return;
+
+        foreach (var outbox in stale)
+        {
+            outbox.Status = IntegrationOutboxStatus.Error;
+            outbox.ErrorMessage = "El envío a FENRINO se interrumpió antes de terminar: revisa si el asiento quedó en FENRINO.";
+            outbox.UpdatedAt = DateTime.UtcNow;
+        }
+
+        await db.SaveChangesAsync(cancellationToken);
     }
 
     /// <summary>
@@ -182,7 +198,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
     }
 
     /// <summary>Lee el tipo de movimiento ("11", "53", …) del asiento, para contar ese archivo.</summary>
-    private static string? OriginOf(IntegrationOutbox outbox)
+    internal static string? OriginOf(IntegrationOutbox outbox)
     {
         try
         {
