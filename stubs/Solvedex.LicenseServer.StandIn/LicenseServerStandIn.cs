@@ -1,7 +1,9 @@
 // Stand-in for the licence server, an outside host that is not here. Every call answers as when no
 // licence server can be reached: validation fails, access is refused, no status is ever recorded,
-// heartbeats fail and notifications cannot be read. No key is made and nothing passes the check.
+// heartbeats fail, notifications and the licence's backup databases cannot be read. No key is made and
+// nothing passes the check.
 using Solvedex.Application.Abstractions;
+using Solvedex.Application.Backups;
 using Solvedex.Application.Licensing;
 
 namespace Solvedex.LicenseServer.StandIn;
@@ -38,4 +40,10 @@ public sealed class RefusingLicenseNotificationService : ILicenseNotificationSer
 
     public Task MarkAllAsReadAsync(string apiUrl, string token, CancellationToken cancellationToken = default)
         => throw new HttpRequestException(RefusingLicenseValidationService.Unreachable);
+}
+
+public sealed class RefusingLicenseBackupCatalogService : ILicenseBackupCatalogService
+{
+    public Task<LicensedDatabasesResult> GetDatabasesAsync(string apiUrl, string token, CancellationToken cancellationToken = default)
+        => Task.FromResult(new LicensedDatabasesResult { Success = false, ErrorMessage = RefusingLicenseValidationService.Unreachable });
 }
