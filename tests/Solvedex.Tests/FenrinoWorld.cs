@@ -19,6 +19,8 @@ internal sealed class FenrinoWorld
     public required string FenrinoDatabase { get; init; }
     public required TestCompanyContext Company { get; init; }
     public required IIntegrationConfigurationService Integration { get; init; }
+    public required ICompanyDbContextFactory Companies { get; init; }
+    public required ICredentialStore Credentials { get; init; }
 
     public static async Task<FenrinoWorld> CreateAsync(MariaDbServer server, bool enabled = true)
     {
@@ -37,13 +39,14 @@ internal sealed class FenrinoWorld
             await new MySqlCommand(schema, connection).ExecuteNonQueryAsync();
             await new MySqlCommand(
                 "INSERT INTO mdh_var (VAR1, VAR5, VAR30, VAR33) VALUES (1, '2026', 'EMPRESA DE PRUEBA SAC', '20999999991');" +
-                "INSERT INTO mdh_to (TOV, ORIGEN, NUMERO03) VALUES ('05', 'COMPRAS', 10), ('21', 'BANCOS', 0);" +
-                "INSERT INTO mdh_plan (CUENTA, NOMBRE) VALUES ('6011', 'MERCADERIAS'), ('40111', 'IGV'), ('42121', 'FACTURAS POR PAGAR'), ('1041', 'BANCO');" +
+                "INSERT INTO mdh_to (TOV, ORIGEN, NUMERO03) VALUES ('05', 'COMPRAS', 10), ('21', 'BANCOS', 0), ('02', 'VENTAS', 0);" +
+                "INSERT INTO mdh_plan (CUENTA, NOMBRE) VALUES ('6011', 'MERCADERIAS'), ('40111', 'IGV'), ('42121', 'FACTURAS POR PAGAR'), ('1041', 'BANCO'), ('70121', 'VENTAS'), ('12121', 'FACTURAS POR COBRAR'), ('12122', 'FACTURAS POR COBRAR ME');" +
                 "INSERT INTO mdh_td (TD, DOC) VALUES ('01', 'FACTURA');" +
                 "INSERT INTO mdh_tc (FECHA, TC, TV) VALUES ('2026-03-15', 3.70, 3.72);", connection).ExecuteNonQueryAsync();
         }
 
         var company = new TestCompanyContext();
+        var credentials = new TestCredentialStore();
         var factory = new TestCompanyDbFactory(server.ConnectionString("company_" + suffix));
         await using (var db = await factory.CreateAsync(company.CompanyId))
         {
@@ -70,8 +73,27 @@ internal sealed class FenrinoWorld
             Server = server,
             FenrinoDatabase = fenrino,
             Company = company,
-            Integration = new IntegrationConfigurationService(factory, company, new TestCredentialStore()),
+            Companies = factory,
+            Credentials = credentials,
+            Integration = new IntegrationConfigurationService(factory, company, credentials),
         };
+    }
+
+    /// <summary>A pending movement of a PEN current account (chart account 1041) in the company's database.</summary>
+    public async Task<BankTransaction> AddMovementAsync(string description, decimal debit, DateTime date)
+    {
+        await using var db = await Companies.CreateAsync(Company.CompanyId);
+        var bank = new Bank { Id = Guid.NewGuid(), Name = "BANCO DE CREDITO", ShortCode = "BCP" };
+        var account = new BankAccount { Id = Guid.NewGuid(), BankId = bank.Id, AccountNumber = "191-0000000-0-01", Alias = "BCP soles", ChartAccountCode = "1041" };
+        var batch = new ImportBatch { Id = Guid.NewGuid(), BankAccountId = account.Id, FileName = "extracto.xlsx", FileHash = Guid.NewGuid().ToString("N") };
+        var movement = new BankTransaction
+        {
+            Id = Guid.NewGuid(), BankAccountId = account.Id, ImportBatchId = batch.Id, TransactionDate = date,
+            Description = description, Debit = debit, Amount = -debit, ItfAmount = 0m, Status = BankTransactionStatus.Pending,
+        };
+        db.AddRange(bank, account, batch, movement);
+        await db.SaveChangesAsync();
+        return movement;
     }
 
     /// <summary>Rows of a FENRINO table, read straight from MariaDB.</summary>
@@ -106,12 +128,18 @@ internal sealed class FenrinoWorld
 
     private sealed class TestCredentialStore : ICredentialStore
     {
+        private readonly Dictionary<string, string> _secrets = new() { ["fenrino-test"] = MariaDbServer.Password };
+
         public Task<string?> GetSecretAsync(string key, CancellationToken cancellationToken = default)
-            => Task.FromResult<string?>(key == "fenrino-test" ? MariaDbServer.Password : null);
+            => Task.FromResult(_secrets.GetValueOrDefault(key));
 
-        public Task SetSecretAsync(string key, string secret, CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task SetSecretAsync(string key, string secret, CancellationToken cancellationToken = default)
+        {
+            _secrets[key] = secret;
+            return Task.CompletedTask;
+        }
 
-        public Task DeleteSecretAsync(string key, CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task DeleteSecretAsync(string key, CancellationToken cancellationToken = default) => Task.FromResult(_secrets.Remove(key));
     }
 }
 

@@ -94,4 +94,16 @@ public sealed class MasterAccountTests(MariaDbServer server)
 
         Assert.False(decision.Allowed);
     }
+
+    [Fact]
+    public async Task LicenceNotifications_AreRefusedWithoutALicenceServer()
+    {
+        ILicenseNotificationService notifications = new RefusingLicenseNotificationService();
+
+        var result = await notifications.GetNotificationsAsync("https://licencias.invalid", "token");
+
+        Assert.False(result.Success);
+        Assert.Empty(result.Notificaciones);
+        await Assert.ThrowsAsync<HttpRequestException>(() => notifications.MarkAllAsReadAsync("https://licencias.invalid", "token"));
+    }
 }

@@ -1,0 +1,177 @@
+using System.Text.Json;
+using ClosedXML.Excel;
+using Microsoft.EntityFrameworkCore;
+using Solvedex.Application.Accounting;
+using Solvedex.Application.Integrations;
+using Solvedex.Application.Parties;
+using Solvedex.Application.Utilities.FenrinoWrite;
+using Solvedex.Application.Utilities.SalesImport;
+using Solvedex.Domain.Entities;
+using Solvedex.DniLookup.StandIn;
+using Solvedex.Persistence.CompanyDb;
+using Solvedex.Persistence.Utilities;
+using Xunit;
+
+namespace Solvedex.Tests;
+
+/// <summary>
+/// The company's services over its database and its FENRINO on the test MariaDB: accounting rules,
+/// party profiles, exchange rates, the outbox sent into FENRINO, the sales sheet, and the DNI/RUC
+/// lookup against the Decolecta stand-in.
+/// </summary>
+[Collection(MariaDbCollection.Name)]
+public sealed class CompanyServiceTests(MariaDbServer server)
+{
+    private static readonly DateTime March15 = new(2026, 3, 15);
+
+    [Fact]
+    public async Task Saved_rule_matches_a_pending_bank_movement_by_its_text()
+    {
+        var world = await FenrinoWorld.CreateAsync(server);
+        await using var master = await server.NewMasterAsync();
+        var rules = new AccountingRuleService(world.Companies, world.Company, master);
+        var movement = await world.AddMovementAsync("COMISION MANTENIMIENTO CTA 0042", 25m, March15);
+
+        var saved = await rules.SaveAsync(new SaveAccountingRuleRequest { Name = "", DescriptionContains = " mantenimiento ", AccountCode = "6391" });
+        var group = Assert.Single(await rules.GetUnprocessedMatchesAsync());
+
+        Assert.True(saved.Succeeded);
+        Assert.Equal(("mantenimiento", "6391"), (group.Rule.Name, group.Rule.AccountCode));
+        Assert.Equal(movement.Id, Assert.Single(group.Candidates).BankTransactionId);
+        Assert.Equal("6391", (await rules.MatchRuleForTransactionAsync(movement.Id))?.AccountCode);
+    }
+
+    [Fact]
+    public async Task Party_account_and_tax_profile_are_saved_and_a_sunat_check_keeps_the_name()
+    {
+        var world = await FenrinoWorld.CreateAsync(server);
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            db.ChartOfAccounts.Add(new ChartOfAccount { Id = Guid.NewGuid(), Code = "42121", Name = "FACTURAS POR PAGAR" });
+            await db.SaveChangesAsync();
+        }
+        var parties = new PartyProfileService(world.Companies, world.Company);
+
+        await parties.SaveAccountAsync(new SavePartyAccountingAccountRequest { PartyCode = " 20100000001 ", AccountCode = "42121", Usage = PartyAccountUsage.PorPagar, Currency = " " });
+        await parties.SaveProfileAsync(new SavePartyTaxProfileRequest { PartyCode = "20100000001", PartyName = "PROVEEDOR SAC", IsDetraccionSubject = true, DetraccionCode = "037", DetraccionPercent = 12m });
+        await parties.UpdateFromSunatAsync("20100000001", "OTRO NOMBRE", "ACTIVO", "HABIDO", true, null);
+
+        var account = Assert.Single(await parties.ListAccountsByPartyAsync("20100000001"));
+        Assert.Equal(("42121", "FACTURAS POR PAGAR", (string?)null), (account.AccountCode, account.AccountName, account.Currency));
+        var profile = await parties.GetProfileAsync("20100000001");
+        Assert.Equal(("PROVEEDOR SAC", "037", 12m, "ACTIVO", "HABIDO", true, false),
+            (profile.PartyName, profile.DetraccionCode, profile.DetraccionPercent, profile.SunatState, profile.SunatCondition, profile.IsRetentionAgent, profile.IsPerceptionAgent));
+        Assert.Equal(Guid.Empty, (await parties.GetProfileAsync("20100000002")).Id);
+    }
+
+    [Fact]
+    public async Task Sell_rate_of_a_day_without_one_is_the_latest_earlier_rate_in_fenrino()
+    {
+        var world = await FenrinoWorld.CreateAsync(server);
+        var rates = new ExchangeRateService(world.Companies, world.Company, world.Integration,
+            new DniLookupService(world.Companies, world.Company, world.Credentials));
+
+        var rate = await rates.GetSellRateAsync(new DateTime(2026, 3, 17, 9, 30, 0));
+
+        Assert.Equal((3.72m, March15, FenrinoExchangeRates.SourceFenrino), (rate.Rate, rate.RateDate, rate.Source));
+    }
+
+    [Fact]
+    public async Task Outbox_entry_is_sent_into_fenrino_and_keeps_its_voucher_and_line_numbers()
+    {
+        var world = await FenrinoWorld.CreateAsync(server);
+        var movement = await world.AddMovementAsync("PAGO PROVEEDOR SAC", 118m, March15);
+        List<IntegrationOutboxLine> lines =
+        [
+            new() { AccountCode = "42121", Debit = 118m, Glosa = "PAGO F001-5", MovementTypeCode = "21", PartyCode = "20100000001", DocumentTypeCode = "01", DocumentNumber = "F001-5" },
+            new() { AccountCode = "1041", Credit = 118m, Glosa = "PAGO F001-5", MovementTypeCode = "21" },
+        ];
+        var outbox = new IntegrationOutbox
+        {
+            Id = Guid.NewGuid(), BankTransactionId = movement.Id, Status = IntegrationOutboxStatus.Pending, Description = movement.Description,
+            IdempotencyKey = movement.Id.ToString(), LinesJson = JsonSerializer.Serialize(lines),
+        };
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            db.IntegrationOutboxes.Add(outbox);
+            await db.SaveChangesAsync();
+        }
+        var writer = new FenrinoVouWriterService(world.Companies, world.Company, world.Integration,
+            new FenrinoBatchWriterService(world.Integration, world.Company), new BankTransactionsChangeNotifier());
+
+        var result = await writer.SendAsync(outbox.Id);
+
+        Assert.True(result.Succeeded, result.ErrorMessage);
+        Assert.Equal(1, result.ExternalVou);
+        var written = await world.RowsAsync("SELECT MTV, CUENTA, DEBE, HABER, RUT, FECHA FROM mdh_vou WHERE T = '21' AND MESV = '03' AND VOU = 1 ORDER BY MTV");
+        Assert.Equal([("42121", 118m, 0m), ("1041", 0m, 118m)], written.Select(r => ((string)r["CUENTA"]!, (decimal)r["DEBE"]!, (decimal)r["HABER"]!)));
+        Assert.Equal(March15, written[0]["FECHA"]);
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            var sent = await db.IntegrationOutboxes.SingleAsync();
+            Assert.Equal((IntegrationOutboxStatus.Sent, 1), (sent.Status, sent.ExternalVou));
+            Assert.Equal(written.Select(r => (string?)r["MTV"]), JsonSerializer.Deserialize<List<IntegrationOutboxLine>>(sent.LinesJson)!.Select(l => l.Mtv));
+            Assert.Equal(BankTransactionStatus.SentToErp, (await db.BankTransactions.SingleAsync()).Status);
+        }
+    }
+
+    [Fact]
+    public async Task Sales_sheet_is_read_written_into_fenrino_and_its_template_saved()
+    {
+        var world = await FenrinoWorld.CreateAsync(server);
+        var file = Path.Combine(Path.GetTempPath(), $"ventas-{Guid.NewGuid():N}.xlsx");
+        using (var book = new XLWorkbook())
+        {
+            var sheet = book.AddWorksheet("Marzo");
+            sheet.Cell(1, 1).InsertData(new[] { new object[] { "Fecha Emisión", "Tipo Doc", "Serie", "Número", "RUC", "Razón Social", "Moneda", "IGV", "Total" } }.AsEnumerable());
+            sheet.Cell(2, 1).InsertData(new[] { new object[] { new DateTime(2026, 3, 10), "01", "F001", 25, "20100070970", "CLIENTE SA", "S", 18, 118 } }.AsEnumerable());
+            book.SaveAs(file);
+        }
+        var sales = new FenrinoSalesImportService(world.Integration);
+        var batch = new FenrinoBatchWriterService(world.Integration, world.Company);
+
+        var source = await sales.ReadSourceAsync(file);
+        var template = new SalesImportTemplate { Name = "Cliente SA", Mappings = SalesColumnAutoMapper.Suggest(source.Headers) };
+        var lookups = await sales.LoadLookupsAsync(template.Origen);
+        var converted = FenrinoSalesConverter.Convert(source, template, lookups);
+        var built = SalesVoucherBuilder.Build(converted.Sales, (await batch.DetectSalesLayoutAsync()).Layout, lookups.ExchangeRates);
+        var result = await batch.WriteAsync(new FenrinoWriteRequest { Vouchers = built.Vouchers, Parties = built.Parties, DuplicateRule = FenrinoDuplicateRule.SkipAndCount }, "tester");
+        await sales.SaveTemplateAsync(template);
+        File.Delete(file);
+
+        Assert.Equal(("Marzo", 1), (source.SheetName, source.Rows.Count));
+        Assert.True(lookups.IsConnected, lookups.ConnectionMessage);
+        Assert.Equal(1, Assert.Single(result.Written).Vou);
+        var written = await world.RowsAsync("SELECT CUENTA, DEBE, HABER, NUMERO, RUT FROM mdh_vou WHERE T = '02' AND MESV = '03' AND VOU = 1 ORDER BY MTV");
+        Assert.Equal([("12121", 118m, 0m), ("40111", 0m, 18m), ("70121", 0m, 100m)], written.Select(r => ((string)r["CUENTA"]!, (decimal)r["DEBE"]!, (decimal)r["HABER"]!)));
+        Assert.All(written, r => Assert.Equal(("F001-25", "20100070970"), ((string)r["NUMERO"]!, (string)r["RUT"]!)));
+        Assert.Equal("CLIENTE SA", (await world.RowsAsync("SELECT RS FROM mdh_pc WHERE RUT = '20100070970'"))[0]["RS"]);
+        Assert.Equal(["Cliente SA"], (await sales.ListTemplatesAsync()).Select(t => t.Name));
+    }
+
+    [Fact]
+    public async Task Dni_ruc_and_exchange_rate_are_looked_up_with_the_company_token()
+    {
+        var world = await FenrinoWorld.CreateAsync(server);
+        using var decolecta = new DecolectaStandIn("token-1",
+            new Dictionary<string, Person> { ["45678912"] = new("ANA MARIA", "QUISPE", "HUAMAN") },
+            new Dictionary<string, Taxpayer> { ["20100070970"] = new("CLIENTE SA", "ACTIVO", "HABIDO", "AV. LIMA 123", true) },
+            new Dictionary<DateOnly, Rate> { [new(2026, 3, 16)] = new(3.701m, 3.712m) });
+        var dni = new DniLookupService(world.Companies, world.Company, world.Credentials, decolecta.BaseUrl);
+        Assert.False(await dni.IsEnabledAsync());
+        await world.Integration.SaveAsync(new SaveIntegrationConfigurationRequest
+        {
+            SystemKey = IntegrationSystemKey.DniLookup, IsEnabled = true, ApiEndpoint = DniLookupService.DefaultBaseUrl, Credential = "token-1",
+        });
+
+        var person = await dni.ResolveAsync("45678912");
+        var company = await dni.LookupPartyAsync("20100070970");
+        var rate = await dni.GetSunatExchangeRateAsync(new DateTime(2026, 3, 16));
+        var unknown = await dni.ResolveRucAsync("20999999991");
+
+        Assert.Equal((true, "QUISPE HUAMAN ANA MARIA"), (person.Succeeded, person.FullName));
+        Assert.Equal(("CLIENTE SA", "ACTIVO", "HABIDO", "AV. LIMA 123", true), (company.Name, company.Estado, company.Condicion, company.Address, company.IsRetentionAgent));
+        Assert.Equal((3.701m, 3.712m), (rate.Buy, rate.Sell));
+        Assert.Equal((false, "Decolecta no encontró ese documento."), (unknown.Succeeded, unknown.ErrorMessage));
+    }
+}
