@@ -1,5 +1,4 @@
 using Solvedex.Application.Abstractions;
-using Solvedex.Application.License;
 using Solvedex.Persistence.Master;
 using Solvedex.Desktop.Networking;
 using Microsoft.Extensions.DependencyInjection;

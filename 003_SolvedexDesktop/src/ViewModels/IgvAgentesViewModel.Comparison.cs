@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Solvedex.Application.Sunat;
-using Solvedex.Desktop.Controls;
 using Microsoft.Win32;
 using System;
 using System.Text.Json.Nodes;

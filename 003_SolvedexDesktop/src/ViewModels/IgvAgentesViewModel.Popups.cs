@@ -1,5 +1,4 @@
 using Solvedex.Application.Sunat;
-using Solvedex.Desktop.Controls;
 using Microsoft.Win32;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;

@@ -2,13 +2,6 @@ using System.Windows;
 
 namespace Solvedex.Desktop.Views;
 
-public enum AppDialogKind
-{
-    Info,
-    Question,
-    Warning,
-}
-
 /// <summary>
 /// Sustituto en estilo Solvedex de <see cref="MessageBox"/>. Todos los avisos, confirmaciones
 /// y errores de la app pasan por aquí, así que ninguna ventana vuelve al cuadro de Windows
