@@ -1,8 +1,6 @@
 using System.Data.Common;
-using Solvedex.Application.Central;
 using Solvedex.Application.Integrations;
 using Solvedex.Application.Parties;
-using Solvedex.Infrastructure.Integrations.Importing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

@@ -8,16 +8,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Banking;
-using Solvedex.Application.Bitrix;
 using Solvedex.Application.Reconciliation;
 using Solvedex.Domain.Entities;
-using Solvedex.Persistence.Files;
 using ClosedXML.Excel;
 using Solvedex.Desktop.Services;
 using Solvedex.Desktop.Views;
 using Microsoft.Win32;
 using Microsoft.Extensions.DependencyInjection;
-using PaymentMethodEntity = Solvedex.Domain.Entities.PaymentMethod;
 
 namespace Solvedex.Desktop.ViewModels;
 

@@ -2,17 +2,7 @@ using System.Windows;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Solvedex.Application.BankAccounts.DTOs;
-using Solvedex.Application.BankLinking.DTOs;
-using Solvedex.Application.BankLinking.UseCases;
-using Solvedex.Application.ComparativeCashFlow.DTOs;
-using Solvedex.Application.ComparativeCashFlow.UseCases;
-using Solvedex.Application.BankReconciliations.Abstractions;
-using Solvedex.Application.Companies.Abstractions;
-using Solvedex.Application.FinancialInstitutionAccounts.Abstractions;
 using Solvedex.Domain.Entities;
-using Solvedex.Desktop.Helpers;
-using Solvedex.Desktop.Resources;
 
 namespace Solvedex.Desktop.ViewModels;
 

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Banking;
-using Solvedex.Domain.Banking;
 using SolvedexTransaction = Solvedex.Application.Banking.BankTransactionDto;
 using System.IO;
 using System.Linq;

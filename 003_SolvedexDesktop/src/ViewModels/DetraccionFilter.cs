@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using Solvedex.Application.Reports;
-using Solvedex.Application.Reports.Queries;
 using Solvedex.Application.Sunat;
 using Solvedex.Domain.Entities;
 using Microsoft.Win32;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Solvedex.Application.Sunat;
-using Solvedex.Domain;
 
 namespace Solvedex.Desktop.ViewModels;
 

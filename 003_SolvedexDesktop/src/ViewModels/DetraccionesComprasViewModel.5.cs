@@ -7,7 +7,6 @@ using Solvedex.Application.Abstractions;
 using Solvedex.Application.Sunat;
 using Solvedex.Application.Utilities.Queries;
 using Solvedex.Desktop.Windows;
-using Solvedex.Domain.SistemaContable;
 using Solvedex.Infrastructure.Security;
 using Microsoft.Extensions.DependencyInjection;
 

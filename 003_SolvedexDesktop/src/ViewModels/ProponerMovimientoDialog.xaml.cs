@@ -4,18 +4,9 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FontAwesome6;
-using Solvedex.Application.Customers;
-using Solvedex.Application.Deductions;
-using Solvedex.Application.Contracts;
-using Solvedex.Application.Recurrence;
 using Solvedex.Application.Reconciliation;
 using Microsoft.Extensions.DependencyInjection;
-using Solvedex.Desktop.Helpers;
 using Solvedex.Application.Abstractions;
-using Solvedex.Application.Documents;
-using Solvedex.Application.Journal;
-using Solvedex.Application.Payments;
-using Solvedex.Application.Sales;
 using Solvedex.Domain.Entities;
 
 namespace Solvedex.Desktop.ViewModels;

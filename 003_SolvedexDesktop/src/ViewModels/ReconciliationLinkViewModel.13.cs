@@ -4,12 +4,9 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Abstractions;
-using Solvedex.Application.Banks;
 using Solvedex.Application.Reconciliation;
 using Solvedex.Application.Sunat;
-using Solvedex.Desktop.Navigation;
 using Solvedex.Desktop.ViewModels;
-using Solvedex.Domain.Enums;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 

@@ -5,11 +5,7 @@ using Solvedex.Application.Accounting;
 using Solvedex.Application.Filtering;
 using Solvedex.Application.Reconciliation;
 using Solvedex.Desktop.Services;
-using Solvedex.Application.Reporting;
-using Solvedex.Application.Aging;
 using Solvedex.Application.Banking;
-using Solvedex.Desktop.ViewModels.Common;
-using Solvedex.Desktop.Views.Common;
 using Solvedex.Domain.Entities;
 using Microsoft.Extensions.DependencyInjection;
 

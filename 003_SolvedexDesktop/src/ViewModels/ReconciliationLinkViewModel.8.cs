@@ -5,8 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Reconciliation;
 using Solvedex.Application.Sunat;
-using Solvedex.Desktop.Infrastructure;
-using Solvedex.Desktop.Models;
 using Solvedex.Domain.Entities;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;

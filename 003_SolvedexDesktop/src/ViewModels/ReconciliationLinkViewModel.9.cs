@@ -3,8 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 using Solvedex.Application.Reconciliation;
-using Solvedex.Application.Contracts;
-using Solvedex.Desktop.Infrastructure;
 
 namespace Solvedex.Desktop.ViewModels;
 

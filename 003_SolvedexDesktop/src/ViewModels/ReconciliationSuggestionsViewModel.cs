@@ -6,17 +6,11 @@ using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FontAwesome6;
-using Solvedex.Application.Customers;
-using Solvedex.Application.Deductions;
 using Solvedex.Application.Reconciliation;
 using Microsoft.Extensions.DependencyInjection;
-using Solvedex.Desktop.Helpers;
 using Solvedex.Desktop.Views;
 using Solvedex.Application.Abstractions;
-using Solvedex.Application.Documents;
 using Serilog;
-using Document = Solvedex.Domain.Entities.Document;
-using Deduction = Solvedex.Domain.Entities.Deduction;
 using Solvedex.Domain.Entities;
 
 namespace Solvedex.Desktop.ViewModels;

@@ -11,7 +11,6 @@ using Solvedex.Desktop.Services;
 using Solvedex.Domain.Entities;
 using Solvedex.Domain.Interfaces;
 using Solvedex.Infrastructure.Security;
-using Solvedex.Persistence.Data;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
 using Microsoft.Extensions.DependencyInjection;

@@ -4,7 +4,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Abstractions;
-using Solvedex.Application.Interfaces;
 using Solvedex.Desktop.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

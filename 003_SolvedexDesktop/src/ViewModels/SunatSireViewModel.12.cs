@@ -2,14 +2,11 @@ using System;
 using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Solvedex.Application.Sales;
 using Solvedex.Application.Sunat;
 using Solvedex.Desktop.Configuration;
 using Solvedex.Desktop.Services;
 using Solvedex.Infrastructure;
 using Solvedex.Persistence;
-using Solvedex.Persistence.Banks;
-using Solvedex.Persistence.Sales;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -2,11 +2,8 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Solvedex.Application.Abstractions;
-using Solvedex.Application.Common;
-using Solvedex.Application.Documents;
 using Solvedex.Application.Parties;
 using Solvedex.Application.Sunat;
-using Solvedex.Desktop.Common;
 
 namespace Solvedex.Desktop.ViewModels;
 

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Parties;
 using Solvedex.Application.Sunat;
-using Solvedex.Desktop.Icons;
 using Solvedex.Desktop.Services;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Reconciliation;
 using Solvedex.Application.Sunat;
-using Solvedex.Desktop.Helpers;
 using Solvedex.Desktop.Services;
 using Solvedex.Domain.Entities;
 using Microsoft.Extensions.DependencyInjection;

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Reconciliation;
 using Solvedex.Application.Sunat;
-using Solvedex.Application.Sunat.Sire;
 using Solvedex.Desktop.Services;
 using Solvedex.Domain.Interfaces;
 using Solvedex.Persistence;
