@@ -39,7 +39,7 @@ public partial class AccountPayableView : System.Windows.Controls.UserControl
         _layout.ClosedChanged += (_, _) => UpdateDetailToggle();
         viewModel.MovementMatch.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(MovementMatchViewModel.IsActive))
+            if (e.PropertyName == nameof(DocumentMovementMatchViewModel.IsActive))
             {
                 UpdateDetailToggle();
             }

@@ -182,7 +182,7 @@ public sealed class FenrinoMissingWindow : Window
     }
 
     /// <summary>Carga lo que no está en FENRINO y deja elegir cuáles revertir. Sin diferencias: avisa.</summary>
-    public static async Task<bool> RunAsync(FrameworkElement from, IServiceScopeFactory scopeFactory, Guid? bankAccountId, bool quietWhenNothing = false)
+    public static async Task<bool> RunAsync(FrameworkElement from, IServiceScopeFactory scopeFactory, Guid? bankAccountId = null, bool quietWhenNothing = false)
     {
         var owner = Window.GetWindow(from);
         var busy = ProgressWindow.Open(owner, "Revisando en FENRINO lo enviado por Solvedex…");

@@ -107,6 +107,26 @@ public partial class ForgotPasswordWindow : Window
         ShowStep(StepMethod);
     }
 
+    /// <summary>
+    /// Deja elegibles solo los caminos que la cuenta tiene: el correo necesita la dirección y la
+    /// licencia de esta PC; el código, que el usuario lo haya generado. Marca el primero posible.
+    /// </summary>
+    private void PrepareMethods(PasswordRecoveryAccount account)
+    {
+        var canEmail = account.HasEmail && _license != null;
+        MethodEmail.IsEnabled = canEmail;
+        MethodEmailText.Text = account.HasEmail ? $"Enviar un código a {account.MaskedEmail}" : "Enviar un código a mi correo";
+        MethodEmailNote.Text = !account.HasEmail ? "Este usuario no tiene correo registrado."
+            : _license == null ? "No se pudo leer la licencia de esta PC, así que no se puede enviar el correo."
+            : string.Empty;
+        MethodCode.IsEnabled = account.HasRecoveryCode;
+        MethodCodeNote.Text = account.HasRecoveryCode ? string.Empty : "Este usuario no tiene código de recuperación.";
+        MethodEmail.IsChecked = canEmail;
+        MethodCode.IsChecked = !canEmail && account.HasRecoveryCode;
+        NoMethodBox.Visibility = canEmail || account.HasRecoveryCode ? Visibility.Collapsed : Visibility.Visible;
+        MethodContinueButton.IsEnabled = canEmail || account.HasRecoveryCode;
+    }
+
     private async void MethodContinue_Click(object sender, RoutedEventArgs e)
     {
         if (_account == null)

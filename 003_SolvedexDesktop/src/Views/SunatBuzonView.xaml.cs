@@ -61,25 +61,25 @@ public partial class SunatBuzonView : UserControl
     private Task<IReadOnlyDictionary<string, (int Status, string Text)>?> OpenBuzonFetchAsync(string ruc, string user, string password)
     {
         var target = new SolMenuTarget(
-            MenuLabel: "Buzón Electrónico",
-            BackroundUrl: "#aOpcionBuzon",
-            BackroundRef: null);
+            Label: "Buzón Electrónico",
+            Code: "#aOpcionBuzon",
+            MenuText: null);
         var queries = new[]
         {
             new SolFetchQuery(
                 Key: "buzon_notificaciones",
                 Description: "notificaciones del Buzón SOL",
-                LoginWith: target,
-                BackroundUrl: "/ol-ti-itvisornoti/visor/",
-                Url: BuzonRequests.ListUrl(2),
-                Data: string.Empty),
+                Target: target,
+                PagePath: "/ol-ti-itvisornoti/visor/",
+                Endpoint: BuzonRequests.ListUrl(2),
+                Body: string.Empty),
             new SolFetchQuery(
                 Key: "buzon_mensajes",
                 Description: "mensajes del Buzón SOL",
-                LoginWith: target,
-                BackroundUrl: "/ol-ti-itvisornoti/visor/",
-                Url: BuzonRequests.ListUrl(1),
-                Data: string.Empty)
+                Target: target,
+                PagePath: "/ol-ti-itvisornoti/visor/",
+                Endpoint: BuzonRequests.ListUrl(1),
+                Body: string.Empty)
         };
         var window = new SunatSolLoginWindow(ruc, user, password, queries)
         {
@@ -115,9 +115,9 @@ public partial class SunatBuzonView : UserControl
         }
 
         var window = SunatSolLoginWindow.ForBrowsing(ruc, user, password, new SolMenuTarget(
-            MenuLabel: "Buzón Electrónico",
-            BackroundUrl: "#aOpcionBuzon",
-            BackroundRef: null));
+            Label: "Buzón Electrónico",
+            Code: "#aOpcionBuzon",
+            MenuText: null));
         // The reference is cleared only if it still points to this window, so a late Closed event
         // from an older window never drops a newer one.
         window.Closed += (_, _) =>
@@ -164,9 +164,9 @@ public partial class SunatBuzonView : UserControl
         }
 
         var window = SunatSolLoginWindow.ForBrowsing(ruc, user, password, new SolMenuTarget(
-            MenuLabel: "Casilla SUNAFIL",
-            BackroundUrl: SunafilUrl,
-            BackroundRef: null));
+            Label: "Casilla SUNAFIL",
+            Code: SunafilUrl,
+            MenuText: null));
         window.Closed += (_, _) =>
         {
             if (ReferenceEquals(_sunafilWindow, window))

@@ -69,10 +69,10 @@ public partial class SunatDetraccionesView : UserControl
             "carrito.html",
             string.Empty,
             string.Empty,
-            OnSent: null,
+            NextEndpoint: null,
             Method: "POST",
-            WaitForLoad: false,
-            InjectScript: SunatDetraccionRequests.ScriptForPeriod(perTributario));
+            JsonPages: false,
+            Script: SunatDetraccionRequests.ScriptForPeriod(perTributario));
         // Only the platform menu leads to this query, so the window has to open it before it can
         // reach the page.
         var window = new SunatSolLoginWindow(ruc, user, password, [openQuery])

@@ -30,8 +30,8 @@ public partial class SunatHonorariosView : UserControl
                 PagePath: "/ol-ti-itreciboelectronico/",
                 Endpoint: "/ol-ti-itreciboelectronico/cpelec001Alias",
                 Body: body,
-                EndpointReferer: "/ol-ti-itreciboelectronico/listadobusquedarecep1.jsp",
-                TimeoutSeconds: 90);
+                NextEndpoint: "/ol-ti-itreciboelectronico/listadobusquedarecep1.jsp",
+                ScriptTimeoutSeconds: 90);
             var login = new SunatSolLoginWindow(ruc, user, password, [query]) { Owner = Window.GetWindow(this) };
             login.ShowDialog();
             // The result is null when the dialog closed without an answer for this query's key, so

@@ -59,7 +59,7 @@ public partial class SunatIgvAgentesView : UserControl
         var queries = requests.Select(r => new SolFetchQuery(
             r.Key, r.Description,
             new SolMenuTarget(r.Description, r.MenuCode, r.MenuText),
-            PagePath: r.PagePath, Endpoint: r.Endpoint, Body: r.Body, TimeoutSeconds: 90)).ToList();
+            PagePath: r.PagePath, Endpoint: r.Endpoint, Body: r.Body, ScriptTimeoutSeconds: 90)).ToList();
         var login = new SunatSolLoginWindow(ruc, user, password, queries) { Owner = Window.GetWindow(this) };
         login.ShowDialog();
         return Task.FromResult<IReadOnlyDictionary<string, (int, string)>?>(
