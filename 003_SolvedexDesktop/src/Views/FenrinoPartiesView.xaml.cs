@@ -508,7 +508,7 @@ public partial class FenrinoPartiesView : UserControl
         // Rows are counted three ways: not yet looked up, ineligible (not 8 or 11 digits), and the
         // rest, which were already looked up. For example, 10 marked with 2 ineligible and 5
         // pending give alreadyDone = 3.
-        var notYet = ViewModel.CheckedToLookUp(alreadyLookedUp: false);
+        var notYet = ViewModel.CheckedToLookUp(includeAlreadyConsulted: false);
         var ineligible = marked.Count(r => !FenrinoPartiesViewModel.IsEligible(r.Rut));
         var alreadyDone = marked.Count - ineligible - notYet.Count;
 
@@ -520,7 +520,7 @@ public partial class FenrinoPartiesView : UserControl
             if (!AppDialog.Confirm(this,
                     $"Los {alreadyDone} marcados ya se consultaron en esta sesión. ¿Consultarlos de nuevo? Gastará {alreadyDone} consulta(s) de Decolecta.",
                     "Solvedex ERP")) return;
-            toLookUp = ViewModel.CheckedToLookUp(alreadyLookedUp: true);
+            toLookUp = ViewModel.CheckedToLookUp(includeAlreadyConsulted: true);
         }
         else
         {
