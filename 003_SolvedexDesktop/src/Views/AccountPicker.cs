@@ -54,9 +54,10 @@ public class AccountPicker : UserControl
             if (_list.SelectedItem is CatalogOption option)
                 Pick(option);
         };
-        LostKeyboardFocus += (_, _) =>
+        // Leaving the picker (but not into its own list) fixes what was typed.
+        LostKeyboardFocus += (_, e) =>
         {
-            if (!IsKeyboardFocusWithin && !_list.IsKeyboardFocusWithin)
+            if (e.NewFocus is not DependencyObject next || (!IsAncestorOf(next) && !_list.IsAncestorOf(next)))
                 CommitPending();
         };
     }
