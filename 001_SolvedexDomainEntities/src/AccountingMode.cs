@@ -35,7 +35,8 @@ public enum BankAccountType
     Cts = CTS,
     CuentaCorriente = Corriente,
     Checking = Corriente,
-    Savings = Ahorros
+    Savings = Ahorros,
+    Other = Otra
 }
 
 /// <summary>Estado de procesamiento de un movimiento bancario.</summary>
@@ -93,7 +94,10 @@ public enum BankTransactionStatus
     Protected = Processed,
     ConfirmedOnly = Processed,
     ProcessedFailed = Error,
-    Anulado = Error
+    Anulado = Error,
+    Pendiente = Pending,
+    Identificado = Imported,
+    RechazadoDuplicado = Duplicado
 }
 
 /// <summary>Origen de un documento (CxC o CxP) o cuenta contable.</summary>
@@ -133,7 +137,18 @@ public enum ReconciliationTargetType
     AccountReceivable = Receivable,
     AccountPayable = Payable,
     CustomerInvoice = Receivable,
-    ReceivableDocument = Receivable
+    ReceivableDocument = Receivable,
+    ReceivableCustomer = Receivable,
+    Ingreso = Receivable,
+    IngresoCxc = Receivable,
+    PaymentInbound = Receivable,
+    PayableDocument = Payable,
+    PayableSupplier = Payable,
+    Supplier = Payable,
+    Payment = Payable,
+    PorPagar = Payable,
+    Egreso = Payable,
+    EgresoCxp = Payable
 }
 
 /// <summary>Estado del archivo de importación.</summary>
@@ -191,7 +206,14 @@ public enum IntegrationSystemKey
     Sunafil = 3,
     SunatRucValidation = 4,
     DniLookup = 5,
-    DecolectaReniec = DniLookup
+    Rh = 6,
+    Deposit = 7,
+    Ple = 8,
+    DecolectaReniec = DniLookup,
+    Sunat = SunatClaveSol,
+    SunatSol = SunatClaveSol,
+    Sire = SunatSire,
+    SisconAccounting = Fenrino
 }
 
 /// <summary>

@@ -11,11 +11,24 @@ public enum PartyAccountUsage
     IngresoVenta = 3,
     Anticipo = 4,
     Detraccion = 5,
+    Taxes = 6,
     Otra = 9,
 
     Payable = PorPagar,
     Receivable = PorCobrar,
     Expense = GastoCompra,
     Income = IngresoVenta,
-    Advance = Anticipo
+    Advance = Anticipo,
+    None = Otra,
+    AccountsPayable = PorPagar,
+    Vendor = PorPagar,
+    CompraYCuentaPorPagar = PorPagar,
+    AccountsReceivable = PorCobrar,
+    Customer = PorCobrar,
+    VentaYCuentaPorCobrar = PorCobrar,
+    Purchases = GastoCompra,
+    Compra = GastoCompra,
+    Sales = IngresoVenta,
+    Venta = IngresoVenta,
+    Revenue = IngresoVenta
 }

@@ -49,6 +49,7 @@ public static class PartyProfileTexts
         Solvedex.Domain.Entities.PartyAccountUsage.Income => "Ingreso / venta",
         Solvedex.Domain.Entities.PartyAccountUsage.Advance => "Anticipo",
         Solvedex.Domain.Entities.PartyAccountUsage.Detraccion => "Detracción",
+        Solvedex.Domain.Entities.PartyAccountUsage.Taxes => "Tributos",
         _ => "Otra"
     };
     /// <summary>

@@ -124,6 +124,10 @@ public enum DetraccionCompraEstado
     PorDepositar,
     Depositada,
     NoCorresponde,
+    // Vence hoy.
+    HoyVence,
+    // El depósito ya figura en la cuenta del Banco de la Nación.
+    EnCuentaBn,
 
     PagadaBn = Depositada,
     Pendiente = PorDepositar,

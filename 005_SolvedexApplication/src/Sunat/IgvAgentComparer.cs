@@ -23,10 +23,20 @@ public enum IgvAgentMatchStatus
     // Está en FENRINO y aún no se bajó lo de SUNAT para ese mes.
     SinDatosSunat,
 
+    // El comprobante que revierte a otro en SUNAT.
+    Reversion,
+
     Matched = Coincide,
     AmountMismatch = Diferencia,
     MissingInFenrino = SoloSunat,
-    OrphanInFenrino = SoloFenrino
+    OrphanInFenrino = SoloFenrino,
+    Ok = Coincide,
+    Mismatch = Diferencia,
+    MissingInSolvedex = SoloSunat,
+    MissingInSunat = SoloFenrino,
+    OnlyInFenrino = SoloFenrino,
+    SisconCaidoEnSunat = Revertido,
+    Reversada = Revertido
 }
 
 public sealed class IgvAgentComparisonRow

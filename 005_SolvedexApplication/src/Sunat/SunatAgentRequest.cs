@@ -11,7 +11,9 @@ public enum IgvAgentKind
     // Retenciones de IGV (3 % ó 6 %).
     Retencion,
     // Percepciones de IGV.
-    Percepcion
+    Percepcion,
+
+    RetencionIGV = Retencion
 }
 
 // Recibido: el comprobante lo emite el agente que me retuvo o percibió.
