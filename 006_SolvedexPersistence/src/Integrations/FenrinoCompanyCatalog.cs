@@ -13,6 +13,14 @@ public sealed class FenrinoCatalogCompany
 {
     public string Name { get; init; } = string.Empty;
     public FenrinoDatabaseType Engine { get; init; }
+    /// <summary>El catálogo no decía el motor y se dedujo.</summary>
+    public bool EngineIsGuess { get; init; }
+    public string EngineLabel => Engine switch
+    {
+        FenrinoDatabaseType.Access => "Access",
+        FenrinoDatabaseType.SqlServer => "SQL Server",
+        _ => "MySQL",
+    };
     /// <summary>Archivo de la empresa cuando el motor es Access.</summary>
     public string? FilePath { get; init; }
     public string? Host { get; init; }
@@ -76,10 +84,12 @@ public static class FenrinoCompanyCatalog
                     continue;
                 var file = Text(reader, "RUTA");
                 var port = int.TryParse(Text(reader, "PUERTO"), out var p) ? p : (int?)null;
+                var engine = EngineOf(Text(reader, "MOTOR"));
                 companies.Add(new FenrinoCatalogCompany
                 {
                     Name = name,
-                    Engine = EngineOf(Text(reader, "MOTOR"), file, port),
+                    Engine = engine ?? GuessEngine(file, port),
+                    EngineIsGuess = engine is null,
                     FilePath = file,
                     Host = Text(reader, "SERVIDOR"),
                     Port = port,
@@ -97,19 +107,20 @@ public static class FenrinoCompanyCatalog
         }
     }
 
-    /// <summary>
-    /// El motor que dice el catálogo; si no lo dice, se deduce: con archivo es Access, con el
-    /// puerto 1433 es SQL Server y, si no, MySQL.
-    /// </summary>
-    private static FenrinoDatabaseType EngineOf(string? engine, string? file, int? port)
+    /// <summary>El motor que dice el catálogo, o null si no lo dice.</summary>
+    private static FenrinoDatabaseType? EngineOf(string? engine)
     {
         var e = engine?.ToUpperInvariant() ?? string.Empty;
         if (e.Contains("ACCESS")) return FenrinoDatabaseType.Access;
         if (e.Contains("SQL SERVER") || e.Contains("SQLSERVER") || e.Contains("MSSQL")) return FenrinoDatabaseType.SqlServer;
         if (e.Contains("MYSQL") || e.Contains("MARIA")) return FenrinoDatabaseType.MySql;
-        if (!string.IsNullOrEmpty(file)) return FenrinoDatabaseType.Access;
-        return port == 1433 ? FenrinoDatabaseType.SqlServer : FenrinoDatabaseType.MySql;
+        return null;
     }
+
+    /// <summary>Sin motor en el catálogo: con archivo es Access, con el puerto 1433 SQL Server y, si no, MySQL.</summary>
+    private static FenrinoDatabaseType GuessEngine(string? file, int? port) =>
+        !string.IsNullOrEmpty(file) ? FenrinoDatabaseType.Access
+        : port == 1433 ? FenrinoDatabaseType.SqlServer : FenrinoDatabaseType.MySql;
 
     private static string? Text(DbDataReader reader, string column)
     {
