@@ -112,13 +112,17 @@ public partial class BankAccountsViewModel
         {
             // The read runs on a pool thread to keep the UI responsive; adding to the bound
             // collections happens after the await, back on the calling context.
-            var lines = await Task.Run(() => UseTransactionServiceAsync(s => s.GetVoucherLinesAsync(accountId)));
+            var lines = await Task.Run(async () =>
+            {
+                using var scope = _scopeFactory.CreateScope();
+                return await scope.ServiceProvider.GetRequiredService<IBankVoucherAnalysisService>().ListVoucherLinesAsync(accountId);
+            });
             foreach (var item in lines)
                 VoucherLines.Add(item);
 
             // Distinct filter options straight from the loaded data, prefixed with a "show all" (null-valued) entry.
-            VoucherMesFilterOptions = [new VoucherFilterOption("Todos", null), .. VoucherLines.Select(l => l.Mes).Distinct().OrderBy(m => m).Select(m => new VoucherFilterOption(m))];
-            VoucherOrigenFilterOptions = [new VoucherFilterOption("Todos", null), .. VoucherLines.Select(l => l.Origen).Distinct().OrderBy(o => o).Select(o => new VoucherFilterOption(o))];
+            VoucherMesFilterOptions = [new VoucherFilterOption("Todos", null), .. VoucherLines.Select(l => l.Mes).Distinct().OrderBy(m => m).Select(m => new VoucherFilterOption(m, m))];
+            VoucherOrigenFilterOptions = [new VoucherFilterOption("Todos", null), .. VoucherLines.Select(l => l.Origen).Distinct().OrderBy(o => o).Select(o => new VoucherFilterOption(o, o))];
             OnPropertyChanged(nameof(VoucherMesFilterOptions));
             OnPropertyChanged(nameof(VoucherOrigenFilterOptions));
             // Reset the selection to "show all": backing fields set directly, then notified unconditionally.

@@ -51,9 +51,9 @@ public partial class DetraccionesComprasViewModel : ObservableObject
                 {
                     var cuentas = await scope.ServiceProvider.GetRequiredService<IChartOfAccountService>().ListAsync();
                     ChartOptions = cuentas
-                        .Where(c => c.IsActive && c.AllowPosting)
+                        .Where(c => c.IsActive && c.PermiteMovimientos)
                         .OrderBy(c => c.Code, StringComparer.Ordinal)
-                        .Select(c => new CatalogOption($"{c.Code} · {c.Description}", c.Code))
+                        .Select(c => new CatalogOption($"{c.Code} · {c.Name}", c.Code))
                         .ToList();
                 }
                 catch (Exception ex)

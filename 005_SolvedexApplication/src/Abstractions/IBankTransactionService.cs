@@ -43,7 +43,7 @@ public interface IBankTransactionService
         Guid bankTransactionId,
         string flujoEfectivoCode,
         string medioPagoCode,
-        decimal? manualExchangeRate,
+        decimal? manualExchangeRate = null,
         CancellationToken cancellationToken = default);
 
     /// <summary>

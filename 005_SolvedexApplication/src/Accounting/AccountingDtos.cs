@@ -48,6 +48,9 @@ public class AccountingRuleDto
     /// </summary>
     public Guid? SharedRuleId { get; init; }
 
+    /// <summary>La regla es compartida por el grupo (copia local de una regla compartida).</summary>
+    public bool IsShared => SharedRuleId is not null;
+
     /// <summary>
     /// Código corto del banco o <c>null</c> si la regla vale en todos los bancos.
     /// </summary>
