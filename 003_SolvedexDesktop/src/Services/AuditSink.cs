@@ -1,52 +1,53 @@
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using Solvedex.Application.Auditing;
-using Solvedex.Domain.Interfaces;
-using Solvedex.Infrastructure.Security;
 
 namespace Solvedex.Desktop.Services;
 
 /// <summary>
-/// Receptor de <see cref="AuditTrail"/>: graba cada acción en la bitácora de la empresa abierta,
-/// salvo las que la empresa desactivó. Qué acciones se registran se lee una vez y se guarda
-/// hasta que <see cref="InvalidateStates"/> lo descarta.
+/// Lleva a la bitácora de la empresa abierta lo que recibe <see cref="AuditTrail"/>, salvo las
+/// acciones que se apagaron en la pantalla de Auditoría. Los estados se leen una vez y se
+/// guardan hasta que se vuelven a grabar (<see cref="InvalidateStates"/>).
 /// </summary>
 public static class AuditSink
 {
     private static IServiceScopeFactory? _scopeFactory;
+    private static Func<string>? _userName;
     private static IReadOnlyDictionary<string, bool>? _states;
 
-    /// <summary>Conecta <see cref="AuditTrail"/> con la bitácora.</summary>
-    public static void Attach(IServiceScopeFactory scopeFactory)
+    /// <summary>Conecta la bitácora al abrir una empresa.</summary>
+    public static void Attach(IServiceScopeFactory scopeFactory, Func<string> userName)
     {
         _scopeFactory = scopeFactory;
-        AuditTrail.Sink = (actionCode, detail, entityId) => _ = WriteAsync(actionCode, detail, entityId);
+        _userName = userName;
+        _states = null;
+        AuditTrail.Sink = Record;
     }
 
-    /// <summary>Olvida los estados leídos; la próxima acción los vuelve a leer.</summary>
+    /// <summary>Olvida los estados leídos, para que la próxima acción los lea de nuevo.</summary>
     public static void InvalidateStates() => _states = null;
 
-    private static async Task WriteAsync(string actionCode, string detail, string? entityId)
+    private static void Record(string actionCode, string detail, string? entityId)
     {
-        if (_scopeFactory is null)
+        var scopeFactory = _scopeFactory;
+        if (scopeFactory is null)
             return;
-        try
+        var userName = _userName?.Invoke() ?? string.Empty;
+        _ = Task.Run(async () =>
         {
-            using var scope = _scopeFactory.CreateScope();
-            var service = scope.ServiceProvider.GetRequiredService<IAuditLogService>();
-            var states = _states ??= await service.GetActionStatesAsync();
-            // An action absent from the states counts as enabled, as the service reads them.
-            if (states.TryGetValue(actionCode, out var enabled) && !enabled)
-                return;
-            var user = scope.ServiceProvider.GetRequiredService<ICompanyContext>() is SessionCompanyContext { Username: { Length: > 0 } name }
-                ? name
-                : Environment.UserName;
-            await service.RecordAsync(actionCode, detail, entityId, user);
-        }
-        catch (Exception ex)
-        {
-            // La bitácora nunca aborta el trabajo de quien la llamó.
-            Log.Warning(ex, "Auditoría: no se pudo registrar {Action}", actionCode);
-        }
+            try
+            {
+                using var scope = scopeFactory.CreateScope();
+                var service = scope.ServiceProvider.GetRequiredService<IAuditLogService>();
+                var states = _states ??= await service.GetActionStatesAsync();
+                if (states.TryGetValue(actionCode, out var enabled) && !enabled)
+                    return;
+                await service.RecordAsync(actionCode, detail, entityId, userName);
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "Auditoría: no se pudo grabar {Action}", actionCode);
+            }
+        });
     }
 }

@@ -21,7 +21,22 @@ public enum IgvAgentMatchStatus
     Revertido,
 
     // Está en FENRINO y aún no se bajó lo de SUNAT para ese mes.
-    SinDatosSunat
+    SinDatosSunat,
+
+    // El comprobante que revierte a otro en SUNAT.
+    Reversion,
+
+    Matched = Coincide,
+    AmountMismatch = Diferencia,
+    MissingInFenrino = SoloSunat,
+    OrphanInFenrino = SoloFenrino,
+    Ok = Coincide,
+    Mismatch = Diferencia,
+    MissingInSolvedex = SoloSunat,
+    MissingInSunat = SoloFenrino,
+    OnlyInFenrino = SoloFenrino,
+    SisconCaidoEnSunat = Revertido,
+    Reversada = Revertido
 }
 
 public sealed class IgvAgentComparisonRow
