@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Sunat;
 using Solvedex.Application.Utilities.Queries;
-using Solvedex.Desktop.Windows;
 using Solvedex.Infrastructure.Security;
 using Microsoft.Extensions.DependencyInjection;
 

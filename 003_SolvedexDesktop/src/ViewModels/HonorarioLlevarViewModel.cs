@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Solvedex.Desktop.Windows;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Banking;
 using Solvedex.Application.Parties;
