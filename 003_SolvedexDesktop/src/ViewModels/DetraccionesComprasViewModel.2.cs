@@ -99,8 +99,8 @@ public partial class DetraccionesComprasViewModel : ObservableObject
                 // Las rutas de los XML salen del cruce de la propuesta con FENRINO.
                 var comparison = await sire.CompareWithFenrinoAsync(SireBook.Compras, period, _compras);
                 var paths = comparison.Rows
-                    .Where(r => r.Proposal is not null)
-                    .Select(r => (Row: r.Proposal!, Path: r.XmlPath))
+                    .Where(r => r.Sunat is not null)
+                    .Select(r => (Row: r.Sunat!, Path: r.XmlPath))
                     .Where(p => !string.IsNullOrEmpty(p.Path))
                     .ToList();
 

@@ -233,7 +233,7 @@ public partial class DetraccionesComprasViewModel : ObservableObject
         if (LlevarAsientoRequested is null) return;
         if (AsientosLlevables().Count == 0)
         {
-            SetStatus(SinAsientosText, error: false);
+            SetStatus(SinAsientosText, isError: false);
             return;
         }
         await LlevarAsientoRequested();

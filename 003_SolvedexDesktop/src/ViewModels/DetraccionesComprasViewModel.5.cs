@@ -29,15 +29,15 @@ public partial class DetraccionesComprasViewModel : ObservableObject
 
         // Las que el usuario marcó en la grilla; las demás se quedan pendientes para otra pasada.
         var marcadas = _rows
-            .Where(IsChecked)
-            .Select(r => r.ToItem())
-            .Where(i => i.FechaConstancia.HasValue)
+            .Where(r => r.IsSelected)
+            .Select(r => r.Item)
+            .Where(i => i.ConstanciaPorGrabar && i.FechaConstancia.HasValue)
             .ToList();
         if (marcadas.Count == 0)
         {
             // When rows are ticked but none made it into the list, the user is told to tick again;
             // when nothing is ticked at all, the user is told to download the certificates first.
-            SetStatus(_rows.Any(IsChecked)
+            SetStatus(_rows.Any(r => r.Item.ConstanciaPorGrabar)
                 ? "No hay constancias marcadas: marca en la primera columna de la grilla las que quieres grabar en FENRINO."
                 : "No hay constancias por grabar: baja primero las constancias de SUNAT.", false);
             return;
@@ -53,9 +53,8 @@ public partial class DetraccionesComprasViewModel : ObservableObject
         var updates = marcadas
             .Where(i => i.FechaConstancia is not null)
             .Select(i => new DetraccionConstanciaUpdate(
-                i.TipoDoc ?? string.Empty, i.Serie ?? string.Empty, i.Numero ?? string.Empty,
-                i.RucProveedor ?? i.RucEmisor ?? string.Empty,
-                (DateTime)i.FechaConstancia!, i.Periodo))
+                i.FenrinoMes, i.FenrinoOrigen, i.FenrinoVoucher, i.FenrinoRut, i.FenrinoDoc, i.FenrinoNumero,
+                i.Constancia, (DateTime)i.FechaConstancia!, "C"))
             .ToList();
 
         if (updates.Count == 0)
@@ -67,7 +66,7 @@ public partial class DetraccionesComprasViewModel : ObservableObject
         // The summary shows at most 8 purchases. For example, with 12 ticked, 8 lines appear
         // followed by "…", while the count in the question still reports every update.
         var resumen = string.Join("\n", marcadas.Take(8).Select(i =>
-            $"  {i.TipoDoc} {i.Numero} → { MonedaHelper.AbbreviateAmount(i.MontoDetraido)}"));
+            $"  {i.Documento} → { MonedaHelper.AbbreviateAmount(i.Monto ?? 0m)}"));
         var pregunta =
             $"Se grabará en FENRINO la constancia de {updates.Count} compra(s) (SNUMERO y SFECHA de la línea «C» del asiento):\n\n" +
             $"{resumen}{(marcadas.Count > 8 ? "\n…" : string.Empty)}\n\n" +
@@ -161,6 +160,8 @@ public partial class DetraccionesComprasViewModel : ObservableObject
         LoteMessage = message;
         LoteMessageIsError = isError;
     }
+
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     private string CodigosPath(string period) => Path.Combine(_baseFolder, period, CodigosFile);
     private string LotesPath() => Path.Combine(_baseFolder, LotesFile);
