@@ -240,7 +240,7 @@ public partial class DetraccionesComprasViewModel : ObservableObject
     }
 
     public DetraccionLlevarViewModel CreateDetraccionLlevarViewModel() => new(
-        _scopeFactory, _companyContext, isVenta: false, PerTributario, PeriodDisplay,
+        _scopeFactory, _companyContext, ventas: false, PerTributario, PeriodDisplay,
         AsientosLlevables());
 
     public async Task AfterLlevarAsientoAsync(DetraccionLlevarViewModel llevar)

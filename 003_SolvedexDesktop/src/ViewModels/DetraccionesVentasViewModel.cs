@@ -204,7 +204,7 @@ public partial class DetraccionesVentasViewModel : ObservableObject
     }
 
     public DetraccionLlevarViewModel CreateDetraccionLlevarViewModel()
-        => new(_scopeFactory, _companyContext, isVentasLlevar: true, PerTributario, PeriodDisplay, AsientosLlevables());
+        => new(_scopeFactory, _companyContext, ventas: true, PerTributario, PeriodDisplay, AsientosLlevables());
 
     /// <summary>Al cerrar el editor: si escribió los asientos, recarga para que las filas pasen a «Ya en FENRINO».</summary>
     public async Task AfterLlevarAsientoAsync(DetraccionLlevarViewModel llevar)

@@ -117,7 +117,7 @@ public partial class JournalPreviewViewModel : ObservableObject
                 : _proposed is not null
                     ? (_partial is > 0m
                         ? await scope.ServiceProvider.GetRequiredService<IJournalPreparationService>()
-                            .PreviewWithLinksAsync(_id, _proposed, new JournalPreviewOverrides(PartialBankAmount: _partial))
+                            .PreviewWithLinksAsync(_id, _proposed, new JournalPreviewOverrides(null, null, null, PartialBankAmount: _partial))
                         : await scope.ServiceProvider.GetRequiredService<IJournalPreparationService>()
                             .PreviewWithLinksAsync(_id, _proposed))
                     : await scope.ServiceProvider.GetRequiredService<IJournalPreparationService>().PreviewAsync(_id);

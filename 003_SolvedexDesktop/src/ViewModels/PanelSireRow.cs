@@ -41,7 +41,7 @@ public sealed partial class PanelSireRow : ObservableObject
                    FechaEmision = honorario.Fecha,
                    Sunat = new SireProposalRow
                    {
-                       Total = honorario.NetoSunat,
+                       Total = honorario.NetoSunat ?? 0m,
                        Moneda = "PEN",
                        FechaEmision = honorario.Fecha,
                        NroDocIdentidad = honorario.Ruc,

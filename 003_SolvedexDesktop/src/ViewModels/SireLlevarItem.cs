@@ -124,7 +124,7 @@ public sealed partial class SireLlevarItem : ObservableObject
         PorItems = porItems;
         Dirty = true;
         OnPropertyChanged(nameof(PorItemsText));
-        _owner.Revalidate(this, forceBalance: true);
+        _owner.Revalidate(this);
     }
 
     public string PresupuestoNombre
@@ -335,7 +335,7 @@ public sealed partial class SireLlevarItem : ObservableObject
     private void Changed()
     {
         Dirty = true;
-        _owner.Revalidate(this, forceBalance: true);
+        _owner.Revalidate(this);
         if (PorItems)
         {
             OnPropertyChanged(nameof(PorItemsText));

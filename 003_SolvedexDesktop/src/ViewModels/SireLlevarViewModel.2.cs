@@ -1699,7 +1699,6 @@ public sealed partial class SireLlevarViewModel : ObservableObject
 
         var pagos = new List<FenrinoVoucherToWrite>();
         var avisos = new List<string>();
-        List<string>? buildProblems = null;
         foreach (var grupo in grupos)
         {
             var pago = grupo.First().Value.Row.PagoCaja!;
@@ -1719,12 +1718,12 @@ public sealed partial class SireLlevarViewModel : ObservableObject
                 .Where(v => v is not null)
                 .Select(v => v!)
                 .ToList();
-            // The cash-payment builder is given the vouchers just written for the group. A null
-            // result means its problems were collected through the ref list.
-            var voucher = SirePagoCajaBuilder.Build(pago, comprobantes, ref buildProblems);
-            if (voucher is null)
+            // The cash-payment builder is given the vouchers just written for the group. A payment
+            // with problems is not written; its problems go to the notices.
+            var voucher = SirePagoCajaBuilder.Build(pago, comprobantes, out var buildProblems);
+            if (buildProblems.Count > 0)
             {
-                avisos.Add("pago con caja: " + string.Join("; ", buildProblems ?? new List<string>()));
+                avisos.Add("pago con caja: " + string.Join("; ", buildProblems));
             }
             else
             {

@@ -170,7 +170,7 @@ public sealed partial class SireItemsViewModel : ObservableObject
     {
         // Only rows with some text are saved; blank rows fall back to the receipt's own account,
         // cost center and budget code.
-        Item.SetItemChoices(Choices(), repartir: true);
+        Item.SetItemChoices(Choices(), porItems: true);
         await _owner.RememberItemsAsync(Item);
         CloseRequested?.Invoke();
     }
@@ -180,7 +180,7 @@ public sealed partial class SireItemsViewModel : ObservableObject
     {
         // The choices are stored even when one line is chosen, so reopening the editor shows them;
         // nothing is remembered for later receipts on this path.
-        Item.SetItemChoices(Choices(), repartir: false);
+        Item.SetItemChoices(Choices(), porItems: false);
         CloseRequested?.Invoke();
     }
 }

@@ -875,7 +875,7 @@ public partial class SunatHonorariosViewModel : ObservableObject
     /// cuadrar.
     /// </summary>
     public static decimal TotalNetoPago(IReadOnlyList<HonorarioComparisonRow> rows) =>
-        Math.Round(rows.Sum(r => r.NetoSunat), 2);
+        Math.Round(rows.Sum(r => r.NetoSunat ?? 0m), 2);
 
     /// <summary>
     /// Aplica «Datos» a los elegidos y los guarda para que sobreviva a la

@@ -184,7 +184,7 @@ public partial class SunatPleViewModel : ObservableObject
             // and the refresh still run.
             _ruc = (await scope.ServiceProvider.GetRequiredService<ISunatSireService>()
                 .GetSolLoginPrefillAsync())
-                .ruc;
+                .Ruc;
         }
         catch (Exception ex)
         {
@@ -549,5 +549,16 @@ public partial class SunatPleViewModel : ObservableObject
         // listed.
         HasFiles = Files.Count > 0;
         FileCount = Files.Count;
+    }
+
+    /// <summary>Muestra el estado del periodo: si ya se presentó, cuándo y quién.</summary>
+    private void SetStatus(PlePeriodStatus status)
+    {
+        IsPresented = status.PresentedAt is not null;
+        PeriodStatusText = status.PresentedAt is { } presented
+            ? $"Presentado el {presented:dd/MM/yyyy HH:mm}" + (string.IsNullOrWhiteSpace(status.PresentedBy) ? string.Empty : $" por {status.PresentedBy}")
+            : status.GeneratedAt is { } generated
+                ? $"Generado el {generated:dd/MM/yyyy HH:mm}, sin presentar"
+                : "Sin generar";
     }
 }

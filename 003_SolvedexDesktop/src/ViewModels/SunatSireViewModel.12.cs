@@ -30,7 +30,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
             _monthStale = true;
             // While _loading is set, the year summary is not rebuilt, so initial setup does not
             // trigger a build of its own.
-            if (!_loading) BuildYearAsync();
+            if (!_loading) BuildYearAsync(false);
         }
         else
         {
@@ -115,7 +115,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
     partial void OnIsYearViewChanged(bool value)
     {
         // The year summary is only built when none exists yet and no other work is running.
-        if (value && !HasYearSummary && !IsBusy) BuildYearAsync();
+        if (value && !HasYearSummary && !IsBusy) BuildYearAsync(false);
         if (!value && _monthStale)
         {
             _monthStale = false;

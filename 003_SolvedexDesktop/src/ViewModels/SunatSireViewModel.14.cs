@@ -102,7 +102,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
                     && !presupuesto.Any(o => o.Code == pre))
                 {
                     SetGridMessage(
-                        $"{row.Serie}-{row.Numero}: la partida {pre} no está en el presupuesto de FENRINO. No se guardó.", error: true);
+                        $"{row.Serie}-{row.Numero}: la partida {pre} no está en el presupuesto de FENRINO. No se guardó.", isError: true);
                     // The flag is cleared in finally so a throwing setter cannot leave grid edits
                     // muted for good.
                     _fillingGridEdits = true;
@@ -127,7 +127,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
                 if (code.Length > 0 && chart is { Count: > 0 } && !chart.Any(o => o.Code == code))
                 {
                     SetGridMessage(
-                        $"{row.Serie}-{row.Numero}: la cuenta {code} no está en el Plan de Cuentas (o no es de detalle). No se guardó.", error: true);
+                        $"{row.Serie}-{row.Numero}: la cuenta {code} no está en el Plan de Cuentas (o no es de detalle). No se guardó.", isError: true);
                     // A rejected account or cost center is not rolled back in the cell; the row is
                     // only re-annotated against the party ledger.
                     AnnotatePartyLedger(new[] { row });
@@ -138,7 +138,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
                     && !centros.Any(o => o.Code == cc))
                 {
                     SetGridMessage(
-                        $"{row.Serie}-{row.Numero}: el centro de costo {cc} no está en FENRINO. No se guardó.", error: true);
+                        $"{row.Serie}-{row.Numero}: el centro de costo {cc} no está en FENRINO. No se guardó.", isError: true);
                     AnnotatePartyLedger(new[] { row });
                     return;
                 }
@@ -153,7 +153,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
         catch (Exception exception)
         {
             Log.Error(exception, "SIRE: no se pudo guardar el cambio de la grilla");
-            SetGridMessage("No se pudo guardar: " + exception.Message, error: true);
+            SetGridMessage("No se pudo guardar: " + exception.Message, isError: true);
         }
     }
 }

@@ -408,7 +408,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
         }
     }
 
-    private void SetStatus(string message, bool isError)
+    private void SetStatus(string message, bool isError = false)
     {
         StatusMessage = message.Trim();
         StatusIsError = isError;

@@ -157,7 +157,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
         finally { _fillingGridEdits = false; }
     }
 
-    private void SetGridMessage(string text, bool isError)
+    private void SetGridMessage(string text, bool isError = false)
     {
         GridEditMessage = text;
         GridEditIsError = isError;

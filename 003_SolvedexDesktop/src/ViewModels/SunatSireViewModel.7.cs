@@ -36,11 +36,8 @@ public sealed partial class SunatSireViewModel : ObservableObject
                 ? SireColumnMoves.Compose(previo, r.MovimientosElegidos, clean, IsVentas)
                 : clean);
         var entries = targets.ToDictionary(r => r.Key, r => new SireGlosaEntry(
-            Glosa: r.Glosa, GlosaOrigen: r.GlosaOrigen,
-            CuentaElegida: null, CentroCostoElegido: null, PresupuestoElegido: null,
-            NoGravadoElegido: null, ItemsElegidos: null, PercepcionImporteElegido: null,
-            PantallaCobranzaElegida: null, PartidaElegida: null, NoGravadoPedido: false, Pago: null,
-            MovimientosElegidos: perRow[r]), StringComparer.Ordinal);
+            Glosa: r.Glosa, Origen: r.GlosaOrigen,
+            Movimientos: perRow[r]), StringComparer.Ordinal);
 
         // The glosas are saved before the rows are touched, so if saving fails the grid still
         // shows what is stored.
@@ -149,12 +146,12 @@ public sealed partial class SunatSireViewModel : ObservableObject
         var entries = new Dictionary<string, SireGlosaEntry>(StringComparer.Ordinal);
         foreach (var proposal in apply)
             entries[proposal.Row.Key] = new SireGlosaEntry(proposal.Row.Glosa, proposal.Row.GlosaOrigen,
-                MovimientosElegidos: proposal.Moves);
+                Movimientos: proposal.Moves);
         // Kept rows are saved with an empty move list rather than nothing, which marks them as
         // decided so they are not proposed again.
         foreach (var proposal in keep)
             entries[proposal.Row.Key] = new SireGlosaEntry(proposal.Row.Glosa, proposal.Row.GlosaOrigen,
-                MovimientosElegidos: []);
+                Movimientos: []);
         if (entries.Count == 0)
             return string.Empty;
 

@@ -215,9 +215,8 @@ public sealed partial class SunatSireViewModel : ObservableObject
             entries[row.Key] = new SireGlosaEntry(row.Glosa, row.GlosaOrigen,
                 Cuenta: null, CentroCosto: null,
                 Presupuesto: pre is null ? null : (pre.Length > 0 ? pre : "-"),
-                NoConsumerUnits: null, ItemMarks: null,
-                TipoCambio: tc, IgvCalculado: null,
-                TipoBien: tb, UsaPresupuesto: null, PagoCaja: null, Columns: null);
+                TipoCambio: tc,
+                TipoBien: tb, PagoCaja: null);
         }
         using (var scope = _scopeFactory.CreateScope())
         {

@@ -108,7 +108,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
     /// Cost centers cached with the string that identifies what they were loaded for, so a
     /// different key forces a reload.
     /// </summary>
-    private (string, IReadOnlyList<CatalogOption>)? _costCenterCache;
+    private (string Key, IReadOnlyList<CatalogOption> Options)? _costCenterCache;
 
     /// <summary>
     /// Auto-glosa limits: local suggestions are applied 50 rows at a time, at most 2 AI requests
