@@ -264,6 +264,9 @@ public sealed class PartyBulkRequest
     public bool? RetentionAgent { get; init; }
     public bool? PerceptionAgent { get; init; }
 
+    /// <summary>Algún dato tributario se cambia (no todos en «No cambiar»).</summary>
+    public bool SetsTax => Detraccion is not null || RetentionAgent is not null || PerceptionAgent is not null;
+
     /// <summary>
     /// This defaults to true, so a request that doesn't set it replaces existing entries with the
     /// same Usage.

@@ -9,6 +9,13 @@ public sealed record DetraccionOption(string Code, string Description, decimal P
     public string Label => $"{Code} · {Description} ({Percent:0.##} %)";
 }
 
+/// <summary>Los usos de cuenta que se ofrecen al elegir, uno por valor (sin sus sinónimos).</summary>
+public static class PartyAccountUsageOptions
+{
+    public static IReadOnlyList<Solvedex.Domain.Entities.PartyAccountUsage> All { get; } =
+        Enum.GetValues<Solvedex.Domain.Entities.PartyAccountUsage>().Distinct().ToList();
+}
+
 public static class PartyProfileTexts
 {
     public const string GeneralPartyCode = "*";
