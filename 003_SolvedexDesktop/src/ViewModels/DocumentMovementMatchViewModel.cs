@@ -1318,7 +1318,7 @@ public partial class DocumentMovementMatchViewModel : ObservableObject
         if (!IsReceivable && ConfirmLink is not null)
         {
             taxWarning = await Solvedex.Desktop.Services.SunatSscoList.WarningForAsync(
-                marked.Select(d => (d.PartyCode, d.PartyName)));
+                marked.Select(d => (d.PartyCode, d.PartyName)), paying: true);
         }
 
         var prompted = false;

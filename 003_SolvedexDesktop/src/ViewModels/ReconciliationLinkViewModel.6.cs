@@ -447,7 +447,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
     public async Task<string> PanelSscoWarningAsync() =>
         IsAbono
             ? null
-            : await SunatSscoList.WarningForAsync(CheckedRows.Select(r => (r.Document.PartyCode, r.Document.PartyName)), alwaysOffer: true);
+            : await SunatSscoList.WarningForAsync(CheckedRows.Select(r => (r.Document.PartyCode, r.Document.PartyName)), paying: true);
 
     private IReadOnlyList<PanelDocumentRow> CheckedRows =>
         _panelCheckOrder.Where(_panelRows.ContainsKey).Select(id => _panelRows[id]).Where(r => r.IsChecked).ToList();
