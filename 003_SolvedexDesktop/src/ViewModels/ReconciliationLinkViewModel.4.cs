@@ -31,8 +31,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         using var scope = _scopeFactory.CreateScope();
         var outcome = await DirectFenrinoDispatch.PrepareAndSendAsync(
             scope.ServiceProvider,
-            Transaction.Id,
-            isAutomatic: true);
+            Transaction.Id);
 
         if (outcome.Sent)
         {

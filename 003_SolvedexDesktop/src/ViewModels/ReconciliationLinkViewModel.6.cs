@@ -23,6 +23,28 @@ public partial class ReconciliationLinkViewModel : ObservableObject
 {
     // ——— documentos (panel del detalle) ———
 
+    /// <summary>El panel ya tiene ajustes (líneas de desglose) agregados.</summary>
+    public bool PanelHasAdjustments => AdvancedDeductions.Count > 0;
+
+    /// <summary>El movimiento ya tiene vínculos guardados.</summary>
+    public bool PanelHasLinks => Links.Count > 0;
+
+    /// <summary>Lo que al movimiento le falta vincular, en su moneda.</summary>
+    public string PanelRemainingText => $"{BankCurrencyLabel} {BankRemainingForLink:N2} por vincular";
+
+    /// <summary>La pregunta a confirmar antes de vincular lo marcado en el panel; null si no hay nada que advertir.</summary>
+    public string? PanelOutcomeConfirmation { get; private set; }
+
+    /// <summary>Flujo de efectivo y medio de pago con que irá el asiento.</summary>
+    public string PanelEntrySummary => string.Join(" · ", new[]
+    {
+        AdvancedFlujoEfectivo is { } flujo ? "Flujo " + flujo.Label : null,
+        AdvancedMedioPago is { } medio ? "Medio de pago " + medio.Label : null,
+    }.Where(t => t is not null));
+
+    /// <summary>Hay documentos marcados para vincular directo.</summary>
+    public bool HasDirectMarks => DirectMarkedCount > 0;
+
     /// <summary>
     /// Inicialización del panel derecho en paralelo donde se puede, con el perfil medido en un
     /// DataMaster grande cuando tarda: en el reporte del 25/07 la búsqueda trajo vouchers y
@@ -271,7 +293,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         // scratch instead of keeping stale amounts.
         _panelRows.Clear();
         _panelCheckOrder.Clear();
-        await RunSearchAsync(forceRefresh: true);
+        await RunSearchAsync(keepVouEnrichment: false);
         RefreshPanelTotals();
     }
 

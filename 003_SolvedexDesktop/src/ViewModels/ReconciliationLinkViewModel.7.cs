@@ -72,7 +72,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         }
 
         PanelOutcomeConfirmation = checkedRows.Count > 0 && allocation != null
-            ? LinkOutcomeText.Confirmation(PanelDifference, BankCurrencyLabel, checkedRows[^1].Title, IsAbono, 1, exact: true)
+            ? LinkOutcomeText.Confirmation(PanelDifference, BankCurrencyLabel, checkedRows[^1].Title, IsAbono, 1)
             : null;
         var best = BestMatch;
         if (best != null)

@@ -88,6 +88,17 @@ public partial class DeductionInputRow : ObservableObject
 
     public ICollectionView FilteredAccountOptions => _filteredView;
 
+    /// <summary>La fila como la pide el servicio al vincular; la tasa de IGV va solo si el monto la incluye.</summary>
+    public Solvedex.Application.Reconciliation.DeductionRequestDto ToRequest() => new()
+    {
+        AccountCode = AccountCode.Trim(),
+        Description = string.IsNullOrWhiteSpace(Description) ? null : Description.Trim(),
+        Amount = Amount,
+        IncludesIgv = IncludesIgv,
+        IgvRate = IncludesIgv ? IgvRate : null,
+        IsCredit = IsCredit,
+    };
+
     public void UpdateAccountSearch(string text)
     {
         _searchText = text;

@@ -59,6 +59,9 @@ public class OpenDocumentSearchResultDto
     public SuggestionConfidence? Confidence { get; init; }
     public string? MatchReason { get; init; }
 
+    /// <summary>Se recomendó solo por el monto («Monto similar (±10)»), sin RUC, DNI ni nombre.</summary>
+    public bool IsSimilarAmount => MatchReason?.StartsWith("Monto similar", StringComparison.Ordinal) == true;
+
     // Comprobante Fenrino del documento, para mostrarlo en los paneles de
     // conciliación.
     public string? VouMesV { get; set; }
