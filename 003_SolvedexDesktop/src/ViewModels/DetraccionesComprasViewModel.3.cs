@@ -233,14 +233,14 @@ public partial class DetraccionesComprasViewModel : ObservableObject
         if (LlevarAsientoRequested is null) return;
         if (AsientosLlevables().Count == 0)
         {
-            SetStatus(SinAsientosText, error: false);
+            SetStatus(SinAsientosText, isError: false);
             return;
         }
         await LlevarAsientoRequested();
     }
 
     public DetraccionLlevarViewModel CreateDetraccionLlevarViewModel() => new(
-        _scopeFactory, _companyContext, isVenta: false, PerTributario, PeriodDisplay,
+        _scopeFactory, _companyContext, ventas: false, PerTributario, PeriodDisplay,
         AsientosLlevables());
 
     public async Task AfterLlevarAsientoAsync(DetraccionLlevarViewModel llevar)
