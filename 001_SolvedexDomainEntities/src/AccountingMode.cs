@@ -90,7 +90,10 @@ public enum BankTransactionStatus
     Ignored = Error,
     Duplicate = Error,
     MatchedPending = Sent,
-    MatchedLocal = Processed
+    MatchedLocal = Processed,
+    Pendiente = Pending,
+    Identificado = Imported,
+    RechazadoDuplicado = Duplicado
 }
 
 /// <summary>Origen de un documento (CxC o CxP) o cuenta contable.</summary>
@@ -131,7 +134,18 @@ public enum ReconciliationTargetType
     AccountPayable = Payable,
     CustomerInvoice = Receivable,
     AccountsReceivable = Receivable,
-    ReceivableDocument = Receivable
+    ReceivableDocument = Receivable,
+    ReceivableCustomer = Receivable,
+    Ingreso = Receivable,
+    IngresoCxc = Receivable,
+    PaymentInbound = Receivable,
+    PayableDocument = Payable,
+    PayableSupplier = Payable,
+    Supplier = Payable,
+    Payment = Payable,
+    PorPagar = Payable,
+    Egreso = Payable,
+    EgresoCxp = Payable
 }
 
 /// <summary>Estado del archivo de importación.</summary>
@@ -189,7 +203,14 @@ public enum IntegrationSystemKey
     Sunafil = 3,
     SunatRucValidation = 4,
     DniLookup = 5,
-    DecolectaReniec = DniLookup
+    Rh = 6,
+    Deposit = 7,
+    Ple = 8,
+    DecolectaReniec = DniLookup,
+    Sunat = SunatClaveSol,
+    SunatSol = SunatClaveSol,
+    Sire = SunatSire,
+    SisconAccounting = Fenrino
 }
 
 /// <summary>

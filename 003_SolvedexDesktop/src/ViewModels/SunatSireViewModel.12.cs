@@ -2,14 +2,11 @@ using System;
 using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Solvedex.Application.Sales;
 using Solvedex.Application.Sunat;
 using Solvedex.Desktop.Configuration;
 using Solvedex.Desktop.Services;
 using Solvedex.Infrastructure;
 using Solvedex.Persistence;
-using Solvedex.Persistence.Banks;
-using Solvedex.Persistence.Sales;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -30,7 +27,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
             _monthStale = true;
             // While _loading is set, the year summary is not rebuilt, so initial setup does not
             // trigger a build of its own.
-            if (!_loading) BuildYearAsync();
+            if (!_loading) BuildYearAsync(false);
         }
         else
         {
@@ -115,7 +112,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
     partial void OnIsYearViewChanged(bool value)
     {
         // The year summary is only built when none exists yet and no other work is running.
-        if (value && !HasYearSummary && !IsBusy) BuildYearAsync();
+        if (value && !HasYearSummary && !IsBusy) BuildYearAsync(false);
         if (!value && _monthStale)
         {
             _monthStale = false;

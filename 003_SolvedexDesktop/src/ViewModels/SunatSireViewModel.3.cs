@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Parties;
 using Solvedex.Application.Sunat;
-using Solvedex.Desktop.Icons;
 using Solvedex.Desktop.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -408,7 +407,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
         }
     }
 
-    private void SetStatus(string message, bool isError)
+    private void SetStatus(string message, bool isError = false)
     {
         StatusMessage = message.Trim();
         StatusIsError = isError;

@@ -7,12 +7,8 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Accounting;
-using Solvedex.Application.Clientes;
-using Solvedex.Application.CostCentersSync;
 using Solvedex.Application.Parties;
-using Solvedex.Application.Proveedores;
 using Solvedex.Application.Sunat;
-using Solvedex.Desktop.Messages;
 using Solvedex.Desktop.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -157,7 +153,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
         finally { _fillingGridEdits = false; }
     }
 
-    private void SetGridMessage(string text, bool isError)
+    private void SetGridMessage(string text, bool isError = false)
     {
         GridEditMessage = text;
         GridEditIsError = isError;

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Reconciliation;
 using Solvedex.Application.Sunat;
-using Solvedex.Application.Sunat.Sire;
 using Solvedex.Desktop.Services;
 using Solvedex.Domain.Interfaces;
 using Solvedex.Persistence;
@@ -108,7 +107,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
     /// Cost centers cached with the string that identifies what they were loaded for, so a
     /// different key forces a reload.
     /// </summary>
-    private (string, IReadOnlyList<CatalogOption>)? _costCenterCache;
+    private (string Key, IReadOnlyList<CatalogOption> Options)? _costCenterCache;
 
     /// <summary>
     /// Auto-glosa limits: local suggestions are applied 50 rows at a time, at most 2 AI requests
