@@ -14,31 +14,32 @@ namespace Solvedex.Desktop.ViewModels;
 
 public sealed partial class SunatSireViewModel : ObservableObject
 {
-    /// <summary>Escrituras del perezoso contra SQL Server (una a la vez).</summary>
-    private readonly SemaphoreSlim _saveGate = new(1, 1);
-
-    /// <summary>Propuesta y guardado de un lote, bajo sus cerrojos, en segundo plano.</summary>
-    private async ValueTask RunAutoBatchAsync((SireComparisonRow[] Batch, bool Ai) work, CancellationToken ct)
+    /// <summary>
+    /// Propuesta y guardado de un lote, en segundo plano. Los guardados pasan por
+    /// <paramref name="saveGate"/>, uno a la vez.
+    /// </summary>
+    private async Task GenerateAndSaveBatchAsync(int run, ISunatSireService sire, SireBook book, string periodo,
+        SireComparisonRow[] batch, SirePreviousGlosas previous, SemaphoreSlim saveGate, AutoGlosaStats stats, bool ai,
+        CancellationToken ct)
     {
-        var (batch, ai) = work;
         using var scope = _scopeFactory.CreateScope();
         var glosaService = scope.ServiceProvider.GetRequiredService<ISireGlosaService>();
         // AI is requested only if the batch asked for it and no earlier batch has switched it off;
         // once AiOn is false it stays off for the remaining batches.
-        var proposal = await glosaService.ProposeAutomaticAsync(_book, batch, _previous, ai && _stats.AiOn, ct);
+        var proposal = await glosaService.ProposeAutomaticAsync(book, batch, previous, ai && stats.AiOn, ct);
         if (proposal.IsError)
         {
             // El proxy no responde por este lote: se apaga la IA y se sigue solo
             // con las propuestas automáticas.
-            _stats.AiOn = false;
+            stats.AiOn = false;
             // Only the first AI failure message is kept; later batches that also fail do not
             // overwrite it.
-            Interlocked.CompareExchange(ref _stats.AiProblem, proposal.Message, null);
+            Interlocked.CompareExchange(ref stats.AiProblem, proposal.Message, null);
         }
-        Interlocked.Add(ref _stats.FromAi, proposal.FromAi.Count);
+        Interlocked.Add(ref stats.FromAi, proposal.FromAi.Count);
         // Rule-based proposals are whatever Glosas holds beyond the AI ones, so FromAi is taken to
         // be a subset of Glosas' keys.
-        Interlocked.Add(ref _stats.FromRule, proposal.Glosas.Count - proposal.FromAi.Count);
+        Interlocked.Add(ref stats.FromRule, proposal.Glosas.Count - proposal.FromAi.Count);
 
         // Ordinal keys, so row keys that differ only in case or culture stay separate entries.
         var entries = new Dictionary<string, SireGlosaEntry>(StringComparer.Ordinal);
@@ -48,27 +49,27 @@ public sealed partial class SunatSireViewModel : ObservableObject
         SireGlosaSaveResult saved;
         // Saves from concurrent batches go through the gate one at a time. Waiting and saving
         // ignore ct, so once a proposal exists it is written even if the run is cancelled.
-        await _saveGate.WaitAsync();
+        await saveGate.WaitAsync();
         try
         {
-            saved = await _sire.SaveMissingGlosasAsync(_book, _periodo, entries, CancellationToken.None);
+            saved = await sire.SaveMissingGlosasAsync(book, periodo, entries, CancellationToken.None);
         }
         finally
         {
-            _saveGate.Release();
+            saveGate.Release();
         }
-        Interlocked.Add(ref _stats.Written, saved.Written);
+        Interlocked.Add(ref stats.Written, saved.Written);
         // Filas del lote que este guardado no dejó con una glosa nueva.
         var sinDatos = batch.Where(r => !saved.Glosas.TryGetValue(r.Key, out var e)
             || (r.HasGlosa && string.Equals(e.Glosa, r.Glosa, StringComparison.Ordinal)))
-            .Select(r => AutoGlosaTriedKey(_book, _periodo, r)).ToList();
+            .Select(r => AutoGlosaTriedKey(book, periodo, r)).ToList();
 
         // Done counts every row in the batch, whether or not it got a glosa, so progress keeps
         // moving toward Total even when a proposal comes back empty or with an error.
-        var done = Interlocked.Add(ref _stats.Done, batch.Length);
+        var done = Interlocked.Add(ref stats.Done, batch.Length);
         // El resultado se aplica en la grilla desde el hilo de la UI.
         await _dispatcher.InvokeAsync(
-            () => ApplyAutoGlosas(_run, batch, saved, sinDatos, done, _stats.Total, ai && _stats.AiOn),
+            () => ApplyAutoGlosas(run, batch, saved, sinDatos, done, stats.Total, ai && stats.AiOn),
             DispatcherPriority.Background);
     }
 

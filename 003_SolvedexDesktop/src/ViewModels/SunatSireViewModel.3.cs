@@ -22,7 +22,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
     /// <summary>Una fila seleccionada en la grilla cambió.</summary>
     private void Row_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        // Edits to the accounting template fields are handled by OnGridEdited and end here, so
+        // Edits to the accounting template fields are handled by CommitGridEdit and end here, so
         // they never reach the selection logic below.
         if (sender is SireComparisonRow edited
             && e.PropertyName is nameof(SireComparisonRow.CuentaEdit)
@@ -31,7 +31,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
                 or nameof(SireComparisonRow.PresupuestoEdit))
         {
             // Un campo de la plantilla contable: aplicarlo al resto (no es un comprobante más).
-            OnGridEdited(edited, e.PropertyName);
+            CommitGridEdit(edited, e.PropertyName);
             return;
         }
 
