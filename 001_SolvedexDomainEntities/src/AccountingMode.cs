@@ -95,6 +95,10 @@ public enum BankTransactionStatus
     ConfirmedOnly = Processed,
     ProcessedFailed = Error,
     Anulado = Error,
+    Ignored = Error,
+    Duplicate = Error,
+    MatchedPending = Sent,
+    MatchedLocal = Processed,
     Pendiente = Pending,
     Identificado = Imported,
     RechazadoDuplicado = Duplicado
@@ -137,6 +141,7 @@ public enum ReconciliationTargetType
     AccountReceivable = Receivable,
     AccountPayable = Payable,
     CustomerInvoice = Receivable,
+    AccountsReceivable = Receivable,
     ReceivableDocument = Receivable,
     ReceivableCustomer = Receivable,
     Ingreso = Receivable,
