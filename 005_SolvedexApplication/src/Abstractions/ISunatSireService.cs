@@ -40,8 +40,10 @@ public interface ISunatSireService
     Task<IReadOnlyDictionary<string, FenrinoCuentaPorRut>> GetFenrinoAccountsByRutAsync(string tl, CancellationToken cancellationToken = default);
     Task<(IReadOnlyList<SireProposalRow> Rows, int ManualIncluded)> WithManualRowsAsync(SireBook book, string perTributario, IReadOnlyList<SireProposalRow> proposal, CancellationToken cancellationToken = default);
 
-    Task<SireGlosaSaveResult> SaveGlosasAsync(SireBook book, string perTributario, IReadOnlyDictionary<string, SireGlosaEntry> glosas, CancellationToken cancellationToken = default);
-    Task SaveSunatGlosasAsync(SireBook book, string perTributario, IReadOnlyDictionary<string, SireGlosaEntry> glosas, CancellationToken cancellationToken = default);
+    /// <summary>Guarda lo pedido de cada comprobante; un campo en null deja el valor guardado.</summary>
+    Task SaveGlosasAsync(SireBook book, string perTributario, IReadOnlyDictionary<string, SireGlosaEntry> glosas, CancellationToken cancellationToken = default);
+    /// <summary>Guarda solo las glosas de los comprobantes que aún no tienen una; devuelve la vigente de cada clave.</summary>
+    Task<SireGlosaSaveResult> SaveMissingGlosasAsync(SireBook book, string perTributario, IReadOnlyDictionary<string, SireGlosaEntry> glosas, CancellationToken cancellationToken = default);
     /// <summary>Glosas ya declaradas en el registro de FENRINO, como ejemplos.</summary>
     Task<SirePreviousGlosas> GetPreviousGlosasFromRegisterAsync(SireBook book, CancellationToken cancellationToken = default);
 

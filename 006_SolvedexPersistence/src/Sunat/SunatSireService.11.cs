@@ -35,7 +35,7 @@ public partial class SunatSireService : ISunatSireService
         return (combined, kept.Count);
     }
 
-    public async Task<SireGlosaSaveResult> SaveGlosasAsync(
+    public async Task<SireGlosaSaveResult> SaveMissingGlosasAsync(
         SireBook book,
         string perTributario,
         IReadOnlyDictionary<string, SireGlosaEntry> glosas,
@@ -118,7 +118,7 @@ public partial class SunatSireService : ISunatSireService
         return result;
     }
 
-    public async Task SaveSunatGlosasAsync(
+    public async Task SaveGlosasAsync(
         SireBook book,
         string perTributario,
         IReadOnlyDictionary<string, SireGlosaEntry> glosas,
@@ -201,10 +201,10 @@ public partial class SunatSireService : ISunatSireService
                     stored[key] = entry;
             }
 
-            // Atomic write, as in SaveGlosasAsync: a crash mid-write must not blank the file.
+            // Atomic write, as in SaveMissingGlosasAsync: a crash mid-write must not blank the file.
             var file = Path.Combine(periodFolder, GlosasFileName);
             var tmp = file + ".tmp";
-            // Unlike SaveGlosasAsync, this writes even when nothing changed and honours
+            // Unlike SaveMissingGlosasAsync, this writes even when nothing changed and honours
             // cancellation during the write; a cancel here can leave the .tmp file behind while
             // the real file stays intact.
             await File.WriteAllTextAsync(tmp, JsonSerializer.Serialize(stored, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8, cancellationToken);
