@@ -51,7 +51,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
     /// <summary>
     /// Codes are trimmed before lookup; an unknown code yields an empty key rather than failing.
     /// </summary>
-    private string TipoBienKey(CatalogOption o) =>
+    private string ChartTypeOf(CatalogOption o) =>
         _chartTypeByCode.TryGetValue(o.Code.Trim(), out var t) ? t : string.Empty;
 
     // Bancarización: al entrar a obligación los pagos deben ser trazables — medios de pago, no efectivo.

@@ -100,4 +100,35 @@ public sealed partial class SunatSireViewModel : ObservableObject
               + (faltantes > 0 ? $" Atención: {faltantes} sin tipo de cambio en FENRINO ni en SUNAT para su fecha (escríbelo aquí)." : string.Empty);
         return (null, estado);
     }
+
+    /// <summary>T.C. venta de SUNAT del día, leído una vez por fecha; null si SUNAT no lo tiene o no respondió.</summary>
+    private async Task<decimal?> SunatRateForDateAsync(DateTime fecha, Dictionary<DateTime, decimal?> porFecha)
+    {
+        if (porFecha.TryGetValue(fecha.Date, out var cached))
+            return cached;
+
+        decimal? rate = null;
+        try
+        {
+            using IServiceScope scope = _scopeFactory.CreateScope();
+            var sunat = await scope.ServiceProvider.GetRequiredService<IExchangeRateService>().GetSellRateAsync(fecha.Date);
+            rate = sunat.Found ? sunat.Rate : null;
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "SIRE: no se pudo leer el tipo de cambio de SUNAT del {Fecha:dd/MM/yyyy}", fecha);
+        }
+
+        porFecha[fecha.Date] = rate;
+        return rate;
+    }
+
+    /// <summary>De dónde salió el tipo de cambio, como se dice en el mensaje.</summary>
+    private static string NombreOrigenTc(string origen) => origen switch
+    {
+        "elegido" => "elegido a mano",
+        "SUNAT" => "de SUNAT",
+        "FENRINO" => "de FENRINO",
+        _ => origen,
+    };
 }

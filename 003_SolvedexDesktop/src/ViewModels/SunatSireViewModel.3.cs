@@ -518,6 +518,33 @@ public sealed partial class SunatSireViewModel : ObservableObject
         ResumeAutoGlosas();
     }
 
+    /// <summary>
+    /// Baja de SUNAT la propuesta del periodo y la cruza con FENRINO. Devuelve si se bajó; si
+    /// SUNAT no la entregó, lo dice en el estado.
+    /// </summary>
+    private async Task<bool> DownloadProposalStepAsync(IProgress<string> progress, CancellationToken token)
+    {
+        var clock = Stopwatch.StartNew();
+        var result = await RunServiceAsync(s => s.DownloadProposalAsync(Book, PerTributario, progress, token));
+        if (!result.Succeeded)
+        {
+            SetStatus(result.Message, true);
+            return false;
+        }
+
+        var tDownload = clock.ElapsedMilliseconds;
+        _proposal = result.Rows;
+        HasProposal = result.Rows.Count > 0;
+        ProposalDownloaded = true;
+        progress.Report("Comparando con FENRINO…");
+        var comparison = await RunServiceAsync(s => s.CompareWithFenrinoAsync(Book, PerTributario, _proposal, token));
+        SetRows(comparison);
+        SetStatus(result.Message + " " + comparison.Message, false);
+        LogTimings("descargar", Book, PerTributario, clock,
+            $"descargar {tDownload} ms ({_proposal.Count} filas) {result.Timings}; comparar con FENRINO: {comparison.Timings}");
+        return true;
+    }
+
     [RelayCommand]
     private void Cancel()
     {

@@ -366,4 +366,14 @@ public sealed partial class SunatSireViewModel : ObservableObject
         var prop = row.SunatOriginal ?? row.Sunat;
         return prop?.NroDocIdentidad.Trim() ?? string.Empty;
     }
+
+    /// <summary>
+    /// Lo que una fila excluida aporta a los totales de FENRINO: como en el resumen, la nota de
+    /// crédito (07) resta y lo demás suma.
+    /// </summary>
+    private static decimal ExcludedTotal(SireComparisonRow row, decimal? amount)
+    {
+        var value = Math.Abs(amount ?? 0m);
+        return SireProposalParser.NormalizeTipo(row.TipoCp) == "07" ? -value : value;
+    }
 }
