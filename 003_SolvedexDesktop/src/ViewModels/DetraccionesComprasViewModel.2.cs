@@ -374,6 +374,9 @@ public partial class DetraccionesComprasViewModel : ObservableObject
             : null;
     }
 
+    /// <summary>Clave para comparar nombres de banco o tipos de cuenta: mayúsculas, sin tildes ni separadores.</summary>
+    private static string ClaveLista(string? value) => DetraccionComparer.NormalizeName(value ?? string.Empty);
+
     public static bool IsCuentaBn(PartyBankAccountDto account)
     {
         var bank = ClaveLista(account.BankName);
