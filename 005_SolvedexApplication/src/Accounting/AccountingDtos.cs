@@ -88,7 +88,7 @@ public class AccountingRuleDto
     {
         BankAccountType.Corriente => "Corriente",
         BankAccountType.Ahorros => "Ahorros",
-        BankAccountType.Cts => "CTS",
+        BankAccountType.CTS => "CTS",
         _ => "Otra",
     };
 }
