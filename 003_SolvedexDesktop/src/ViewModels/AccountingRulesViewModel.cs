@@ -126,7 +126,7 @@ public partial class AccountingRulesViewModel : ObservableObject
         new RuleAccountTypeOption(BankAccountType.Corriente, "Corriente"),
         new RuleAccountTypeOption(BankAccountType.Ahorros, "Ahorros"),
         new RuleAccountTypeOption(BankAccountType.CTS, "CTS"),
-        new RuleAccountTypeOption(BankAccountType.Other, "Otra"),
+        new RuleAccountTypeOption(BankAccountType.Otra, "Otra"),
     };
 
     [ObservableProperty]
