@@ -93,7 +93,9 @@ public enum BankTransactionStatus
     MatchedLocal = Processed,
     Pendiente = Pending,
     Identificado = Imported,
-    RechazadoDuplicado = Duplicado
+    RechazadoDuplicado = Duplicado,
+    EnviadoAContabilidad = Processed,
+    EnviadoAnticipado = Sent
 }
 
 /// <summary>Origen de un documento (CxC o CxP) o cuenta contable.</summary>
@@ -145,7 +147,8 @@ public enum ReconciliationTargetType
     Payment = Payable,
     PorPagar = Payable,
     Egreso = Payable,
-    EgresoCxp = Payable
+    EgresoCxp = Payable,
+    Debit = Receivable
 }
 
 /// <summary>Estado del archivo de importación.</summary>
