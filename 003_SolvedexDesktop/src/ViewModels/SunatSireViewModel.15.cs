@@ -13,7 +13,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
     /// Returns a single rate only when every dollar row resolves to the same rate rounded to three
     /// decimals; otherwise null and a message asking for the rate to be typed in.
     /// </summary>
-    public async Task<(decimal? Rate, string Label)> RecoverMissingSellRatesAsync(IReadOnlyList<SireComparisonRow> rows)
+    public async Task<(decimal? Rate, string Label)> TipoCambioPorFechaAsync(IReadOnlyList<SireComparisonRow> rows)
     {
         List<SireComparisonRow> dollars = rows.Where(UsesTipoCambio).ToList();
         if (dollars.Count == 0)
