@@ -69,7 +69,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         return true;
     }
 
-    private void AddPanelPreviewLine(string account, string detail, decimal amount, bool credit)
+    private void AddPreviewLine(string account, string detail, decimal amount, bool credit)
     {
         // Zero amounts produce no row and leave both totals untouched.
         if (amount == 0m)

@@ -239,7 +239,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
             var bankService = scope.ServiceProvider.GetRequiredService<IBankTransactionService>();
             await bankService.SetFlujoEfectivoAndMedioPagoAsync(
                 Transaction.Id, AdvancedFlujoEfectivo?.Code, AdvancedMedioPago?.Code,
-                allocated.Any(a => DocumentCurrency.Differs(a.row.Document.CurrencyCode, BankCurrency)) &&
+                allocated.Any(a => DocumentCurrency.Differs(a.Row.Document.CurrencyCode, BankCurrency)) &&
                 PanelExchangeRate > 0m
                     ? PanelExchangeRate
                     : Transaction.ManualExchangeRate);

@@ -421,7 +421,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         {
             // The link is saved first; the codes and rate are written only if linking did not
             // throw, so a failed link never leaves half-updated codes.
-            await LinkOpenDocumentAsync(() => PartyCode, () => SelectedVouCandidate!.Type);
+            await UseServiceAsync(s => CreateLinkAsync(s));
 
             // Store the chosen Flujo/Medio codes and the exchange rate on the movement.
             using (var codesScope = _scopeFactory.CreateScope())

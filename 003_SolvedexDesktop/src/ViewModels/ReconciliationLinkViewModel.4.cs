@@ -580,9 +580,8 @@ public partial class ReconciliationLinkViewModel : ObservableObject
             var deductions = EditLinkDeductions.Select(row => row.ToRequest()).ToList();
             await UseServiceAsync(async s =>
             {
-                // The link amount is sent unchanged. Only the deductions and notes are edited
-                // here.
-                await s.UpdateLinkAsync(link.Id, link.Amount, deductions, EditLinkNotes);
+                // The link amount is not touched. Only the notes and deductions are edited here.
+                await s.UpdateLinkAsync(link.Id, EditLinkNotes, deductions);
                 return true;
             });
 

@@ -52,6 +52,8 @@ public partial class ReconciliationLinkViewModel : ObservableObject
     /// XML SUNAT o PDT; la cuenta del movimiento (~5 s)
     /// no hacía falta para armar documentos y se carga aparte, al pie.
     /// </summary>
+    public Task InitializePanelAsync() => InitializePanelCoreAsync();
+
     private async Task InitializePanelCoreAsync()
     {
         InitializeManualGlosa();
@@ -312,6 +314,18 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         var rank = new Dictionary<Guid, int>();
         // TryAdd keeps the first, best position when a document appears more than once.
         for (var i = 0; i < RecommendedResults.Count; i++) rank.TryAdd(RecommendedResults[i].DocumentId, i);
+        // Una fila por documento: la que ya existe se reusa (conserva su marca); al marcarla se
+        // recalcula el panel.
+        PanelDocumentRow PanelRow(OpenDocumentSearchResultDto document)
+        {
+            if (!_panelRows.TryGetValue(document.DocumentId, out var row))
+            {
+                row = new PanelDocumentRow(document, rank.TryGetValue(document.DocumentId, out var position) ? position : int.MaxValue,
+                    () => OnPanelRowChecked(document.DocumentId));
+                _panelRows[document.DocumentId] = row;
+            }
+            return row;
+        }
         // Prefers the search result object for the same document so its fields (account, currency)
         // win over the recommendation's.
         var bestById = SearchResults.GroupBy(r => r.DocumentId).ToDictionary(g => g.Key, g => g.First());

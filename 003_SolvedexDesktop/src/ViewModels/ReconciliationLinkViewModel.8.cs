@@ -193,6 +193,9 @@ public partial class ReconciliationLinkViewModel : ObservableObject
 
     public bool VouHasDeductions => VouDeductions.Count > 0;
 
+    /// <summary>Las líneas del desglose del comprobante, como las pide el servicio.</summary>
+    private List<DeductionRequestDto> VouDeductionRequests() => VouDeductions.Select(d => d.ToRequest()).ToList();
+
     /// <summary>
     /// The normal side of a line follows the selected candidate's type, or the panel's restricted
     /// type when none is selected: Haber for payables, Debe otherwise.
@@ -531,6 +534,6 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         _vouPreviewCts?.Cancel();
         var cts = new CancellationTokenSource();
         _vouPreviewCts = cts;
-        _ = RunVouPreviewAsync(cts.Token);
+        _ = DebounceVouPreviewAsync(cts.Token);
     }
 }
