@@ -13,6 +13,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
     /// created one by one, so a failure midway leaves the earlier ones saved; every catch reports
     /// how many were created and reloads so the screen shows them.
     /// </summary>
+    [RelayCommand]
     private async Task LinkSelectedAsync()
     {
         ErrorMessage = string.Empty;
@@ -291,4 +292,74 @@ public partial class ReconciliationLinkViewModel : ObservableObject
             IsBusy = false;
         }
     }
+
+    /// <summary>Pregunta antes de «Vincular marcados» cuando hay algo que advertir; sin ella se vincula sin preguntar.</summary>
+    public Func<string, bool>? ConfirmDirectMarks { get; set; }
+
+    /// <summary>Marca o desmarca un comprobante para «Vincular marcados»; el orden de marcado se conserva.</summary>
+    public void ToggleDirectMark(OpenDocumentSearchResultDto candidate, bool marked)
+    {
+        _directMarked.RemoveAll(d => d.DocumentId == candidate.DocumentId);
+        if (marked)
+            _directMarked.Add(candidate);
+        RefreshDirectMarks();
+    }
+
+    /// <summary>Lo que al comprobante le falta vincular: su saldo menos lo ya vinculado, nunca menos de cero.</summary>
+    private static decimal DirectPending(OpenDocumentSearchResultDto document) =>
+        Math.Max(0m, Math.Abs(document.Balance) - document.AlreadyLinkedAmount);
+
+    /// <summary>Recalcula lo marcado: cantidad, total pendiente, diferencia con el banco y si se puede vincular.</summary>
+    private void RefreshDirectMarks()
+    {
+        DirectMarkedIds = _directMarked.Select(d => d.DocumentId).ToList();
+        DirectMarkedCount = _directMarked.Count;
+        DirectMarkedTotal = _directMarked.Sum(DirectPending);
+        DirectBankAmount = BankRemainingForLink;
+        DirectMarkedDifference = DirectBankAmount - DirectMarkedTotal;
+        CanLinkDirectMarked = DirectMarkedCount > 0 && DirectBankAmount > 0m;
+        DirectMarkStatus = DirectMarkedCount == 0 ? string.Empty : $"{DirectMarkedCount} comprobante(s) marcado(s)";
+    }
+
+    /// <summary>
+    /// Reparte lo que le queda al movimiento entre los marcados, en el orden en que se marcaron:
+    /// cada uno toma su pendiente hasta donde alcance. Null y el motivo si no se puede.
+    /// </summary>
+    private List<(OpenDocumentSearchResultDto row, decimal applied)>? AllocateDirectMarks(out string? error)
+    {
+        error = null;
+        if (_directMarked.Count == 0)
+        {
+            error = "Marca al menos un comprobante.";
+            return null;
+        }
+
+        var left = BankRemainingForLink;
+        var allocated = new List<(OpenDocumentSearchResultDto row, decimal applied)>();
+        foreach (var document in _directMarked)
+        {
+            var pending = DirectPending(document);
+            if (pending <= 0m)
+            {
+                error = $"{document.DocumentNumber} ya no tiene saldo por vincular: desmárcalo.";
+                return null;
+            }
+            if (left <= 0m)
+            {
+                error = $"El movimiento no alcanza para {document.DocumentNumber}: desmárcalo.";
+                return null;
+            }
+
+            var applied = Math.Min(pending, left);
+            allocated.Add((document, applied));
+            left -= applied;
+        }
+
+        return allocated;
+    }
+
+    /// <summary>El aviso de la diferencia entre el banco y lo marcado (el mismo texto de las otras pantallas); null si cuadra.</summary>
+    private string? DirectMarksWarning(List<(OpenDocumentSearchResultDto row, decimal applied)> allocated) =>
+        LinkOutcomeText.Confirmation(DirectMarkedDifference, BankCurrencyLabel, allocated[^1].row.DocumentNumber, IsAbono);
 }
+
