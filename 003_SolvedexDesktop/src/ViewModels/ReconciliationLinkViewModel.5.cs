@@ -609,4 +609,119 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         // ??= starts the task only once; a faulted task is kept and reused too.
         _directExpensePrefetch ??= FetchDirectExpenseDataAsync();
     }
+
+    /// <summary>
+    /// Carga el gasto directo guardado del movimiento (cuenta, tercero, documento y líneas) o, si
+    /// no hay, la regla que lo sugiere. La lectura adelantada del panel se usa una sola vez.
+    /// </summary>
+    [RelayCommand]
+    private async Task LoadDirectExpenseAsync()
+    {
+        try
+        {
+            var fetch = _directExpensePrefetch ?? FetchDirectExpenseDataAsync();
+            _directExpensePrefetch = null;
+            var (current, suggested) = await fetch;
+
+            DirectExpenseAccountCode = current?.AccountCode ?? string.Empty;
+            DirectExpenseAccountName = current?.AccountName;
+            DirectExpensePartyCode = current?.PartyCode ?? string.Empty;
+            DirectExpensePartyName = current?.PartyName ?? string.Empty;
+            DirectExpenseDocumentTypeCode = current?.DocumentTypeCode ?? string.Empty;
+            DirectExpenseDocumentNumber = current?.DocumentNumber ?? string.Empty;
+            DirectExpenseAppliedRuleName = current?.RuleName;
+            DirectExpenseLines.Clear();
+            foreach (var line in current?.Lines ?? [])
+            {
+                AddDirectExpenseLine();
+                var row = DirectExpenseLines[^1];
+                row.AccountCode = line.AccountCode;
+                row.Description = line.Description ?? string.Empty;
+                row.Amount = line.Amount;
+            }
+
+            IsDirectExpenseSplit = DirectExpenseLines.Count > 0;
+            SuggestedRule = suggested;
+            RaiseDirectExpenseLinesTotals();
+            OnPropertyChanged(nameof(HasDirectExpense));
+            OnPropertyChanged(nameof(IsUnidentifiedDirectExpense));
+            OnPropertyChanged(nameof(ShowNoLinksMessage));
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(ex, "Error al cargar el gasto directo del movimiento {TransactionId}", Transaction.Id);
+            ErrorMessage = "No se pudo cargar el gasto directo.";
+        }
+    }
+
+    /// <summary>
+    /// Guarda el gasto directo del movimiento: una cuenta o, desglosado, sus líneas, que deben
+    /// sumar el monto del movimiento. Los errores quedan en <see cref="ErrorMessage"/>.
+    /// </summary>
+    [RelayCommand]
+    private async Task SaveDirectExpenseAsync()
+    {
+        ErrorMessage = string.Empty;
+        StatusMessage = string.Empty;
+        var lines = IsDirectExpenseSplit
+            ? DirectExpenseLines
+                .Where(l => !string.IsNullOrWhiteSpace(l.AccountCode))
+                .Select(l => new DirectExpenseLineRequestDto
+                {
+                    AccountCode = l.AccountCode.Trim(),
+                    Description = string.IsNullOrWhiteSpace(l.Description) ? null : l.Description.Trim(),
+                    Amount = l.Amount,
+                })
+                .ToList()
+            : null;
+        var account = lines is { Count: > 0 } ? lines[0].AccountCode : DirectExpenseAccountCode.Trim();
+        if (account.Length == 0)
+        {
+            ErrorMessage = "Elige la cuenta contable del gasto.";
+            return;
+        }
+        if (lines is { Count: > 0 } && !DirectExpenseLinesMatch)
+        {
+            ErrorMessage = $"Las líneas suman {DirectExpenseLinesTotal:N2} y el movimiento es {DirectExpenseTargetAmount:N2}.";
+            return;
+        }
+
+        IsBusy = true;
+        try
+        {
+            await UseReconciliationServiceAsync(async service =>
+            {
+                await service.SetDirectExpenseAsync(new SetDirectExpenseRequest
+                {
+                    BankTransactionId = Transaction.Id,
+                    AccountCode = account,
+                    PartyCode = string.IsNullOrWhiteSpace(DirectExpensePartyCode) ? null : DirectExpensePartyCode.Trim(),
+                    PartyName = string.IsNullOrWhiteSpace(DirectExpensePartyName) ? null : DirectExpensePartyName.Trim(),
+                    DocumentTypeCode = string.IsNullOrWhiteSpace(DirectExpenseDocumentTypeCode) ? null : DirectExpenseDocumentTypeCode.Trim(),
+                    DocumentNumber = string.IsNullOrWhiteSpace(DirectExpenseDocumentNumber) ? null : DirectExpenseDocumentNumber.Trim(),
+                    RuleId = _acceptedRuleId,
+                    RuleName = _acceptedRuleName,
+                    Lines = lines,
+                });
+                return true;
+            });
+            StatusMessage = "Gasto directo guardado.";
+            await LoadAsync();
+            await LoadDirectExpenseAsync();
+        }
+        catch (InvalidOperationException ex)
+        {
+            ErrorMessage = ex.Message;
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(ex, "Error al guardar el gasto directo del movimiento {TransactionId}", Transaction.Id);
+            ErrorMessage = "No se pudo guardar el gasto directo.";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
 }
+
