@@ -69,6 +69,24 @@ public class BcpExcelStatementImporter : IBankStatementImporter
         }, cancellationToken);
     }
 
+    /// <summary>
+    /// El Excel es el formato simple (sin cabecera de empresa ni número de cuenta): no trae la
+    /// tabla con cabecera y sí la del formato simple. Un archivo que no se puede leer no lo es.
+    /// </summary>
+    public static bool IsSimpleFormat(byte[] fileBytes)
+    {
+        try
+        {
+            IReadOnlyList<string[]> grid = SpreadsheetStatementSupport.ReadWorkbookGrid(fileBytes);
+            return FindBcpHeader(grid) is null && SpreadsheetStatementSupport.FindHeaderRow(grid, SimpleHeaders) is not null;
+        }
+        catch (Exception exception)
+        {
+            Log.Warning(exception, "BCP (Excel): no se pudo leer el archivo");
+            return false;
+        }
+    }
+
     /// <summary>Visible para las pruebas: procesa la hoja ya leída como tabla de celdas.</summary>
     public static BankStatementParseResult ParseGrid(
         IReadOnlyList<string[]> grid,
