@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Banking;
-using Solvedex.Application.Parsing;
 using Solvedex.Desktop.Services;
 using Solvedex.Domain.Entities;
 using System.Globalization;
