@@ -21,7 +21,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
     /// <summary>Una fila seleccionada en la grilla cambió.</summary>
     private void Row_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        // Edits to the accounting template fields are handled by OnGridEdited and end here, so
+        // Edits to the accounting template fields are handled by CommitGridEdit and end here, so
         // they never reach the selection logic below.
         if (sender is SireComparisonRow edited
             && e.PropertyName is nameof(SireComparisonRow.CuentaEdit)
@@ -30,7 +30,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
                 or nameof(SireComparisonRow.PresupuestoEdit))
         {
             // Un campo de la plantilla contable: aplicarlo al resto (no es un comprobante más).
-            OnGridEdited(edited, e.PropertyName);
+            CommitGridEdit(edited, e.PropertyName);
             return;
         }
 
@@ -515,6 +515,33 @@ public sealed partial class SunatSireViewModel : ObservableObject
         }
 
         ResumeAutoGlosas();
+    }
+
+    /// <summary>
+    /// Baja de SUNAT la propuesta del periodo y la cruza con FENRINO. Devuelve si se bajó; si
+    /// SUNAT no la entregó, lo dice en el estado.
+    /// </summary>
+    private async Task<bool> DownloadProposalStepAsync(IProgress<string> progress, CancellationToken token)
+    {
+        var clock = Stopwatch.StartNew();
+        var result = await RunServiceAsync(s => s.DownloadProposalAsync(Book, PerTributario, progress, token));
+        if (!result.Succeeded)
+        {
+            SetStatus(result.Message, true);
+            return false;
+        }
+
+        var tDownload = clock.ElapsedMilliseconds;
+        _proposal = result.Rows;
+        HasProposal = result.Rows.Count > 0;
+        ProposalDownloaded = true;
+        progress.Report("Comparando con FENRINO…");
+        var comparison = await RunServiceAsync(s => s.CompareWithFenrinoAsync(Book, PerTributario, _proposal, token));
+        SetRows(comparison);
+        SetStatus(result.Message + " " + comparison.Message, false);
+        LogTimings("descargar", Book, PerTributario, clock,
+            $"descargar {tDownload} ms ({_proposal.Count} filas) {result.Timings}; comparar con FENRINO: {comparison.Timings}");
+        return true;
     }
 
     [RelayCommand]
