@@ -33,9 +33,14 @@ public partial class BankAccountsViewModel : ObservableObject
 
     /// <summary>
     /// Analysis needs a chosen import account; the attribute above reevaluates this when
-    /// SelectedImportAccountId changes.
+    /// SelectedImportAccountId changes, and OnSelectedAccountForTransactionsChanged when the account
+    /// whose movements are analyzed changes.
     /// </summary>
-    private bool CanAnalyzeMovements() => SelectedImportAccountId != Guid.Empty;
+    private bool CanAnalyzeMovements() => SelectedAccountForTransactions is { } accountId && accountId != Guid.Empty;
+
+    // Left out of the build (see README): these six methods are written against a movement model
+    // and a voucher-type catalog that the program does not have, and nothing calls them.
+#if BANK_VOUCHER_TYPE_CATALOG
 
     private async Task CreateSubmovementsForUnidentifiedAsync(IEnumerable<Guid> movementIds)
     {
@@ -202,4 +207,5 @@ public partial class BankAccountsViewModel : ObservableObject
             ? "Ajuste de caja bancario"
             : ResolveVoucherTypeDisplayLabel(normalized);
     }
+#endif
 }
