@@ -64,6 +64,7 @@ public static class ServiceRegistration
         services.AddScoped<ICustomerService, CustomerService>();
         services.AddScoped<IDashboardService, DashboardService>();
         services.AddScoped<IDniLookupService, DniLookupService>();
+        services.AddScoped<IDocumentOverrideService, DocumentOverrideService>();
         services.AddScoped<IExchangeRateService, ExchangeRateService>();
         services.AddScoped<IFenrinoAiQueryService, FenrinoAiQueryService>();
         services.AddScoped<IFenrinoBatchWriterService, FenrinoBatchWriterService>();
@@ -77,6 +78,7 @@ public static class ServiceRegistration
         services.AddScoped<IIntegrationOutboxService, IntegrationOutboxService>();
         services.AddScoped<IJournalPreparationService, JournalPreparationService>();
         services.AddScoped<IPartyBankAccountService, PartyBankAccountService>();
+        services.AddScoped<IPartyFiscalProfileService, PartyFiscalProfileService>();
         services.AddScoped<IPartyProfileService, PartyProfileService>();
         services.AddScoped<IReconciliationService, ReconciliationService>();
         services.AddScoped<IReportService, ReportService>();

@@ -1,8 +1,8 @@
 namespace Solvedex.Application.Abstractions;
 
 /// <summary>
-/// Perfil fiscal de un proveedor o cliente por RUC (código y cuenta de detracción), compartido
-/// por las empresas; quien lo completa deja su firma en <see cref="Fuentes"/>.
+/// Perfil fiscal de un proveedor o cliente por RUC (código y cuenta de detracción), en los datos
+/// tributarios de la empresa; quien lo completa deja su firma en <see cref="Fuentes"/>.
 /// </summary>
 public sealed class PartyFiscalProfile
 {
