@@ -208,12 +208,7 @@ public enum IntegrationSystemKey
     DniLookup = 5,
     Rh = 6,
     Deposit = 7,
-    Ple = 8,
-    DecolectaReniec = DniLookup,
-    Sunat = SunatClaveSol,
-    SunatSol = SunatClaveSol,
-    Sire = SunatSire,
-    SisconAccounting = Fenrino
+    Ple = 8
 }
 
 /// <summary>

@@ -275,8 +275,8 @@ public partial class CompanySettingsViewModel : ObservableObject
 
             var integration = sp.GetRequiredService<IIntegrationConfigurationService>();
             var configurations = await integration.ListAsync();
-            var fenrino = configurations.FirstOrDefault(c => c.SystemKey == IntegrationSystemKey.SisconAccounting);
-            var sol = configurations.FirstOrDefault(c => c.SystemKey == IntegrationSystemKey.SunatSol);
+            var fenrino = configurations.FirstOrDefault(c => c.SystemKey == IntegrationSystemKey.Fenrino);
+            var sol = configurations.FirstOrDefault(c => c.SystemKey == IntegrationSystemKey.SunatClaveSol);
             AccountingSystemName = await integration.GetAccountingSystemDisplayNameAsync();
             var fenrinoFacts = await Task.Run(() => ReadFenrinoFactsAsync(_scopeFactory));
             FenrinoYears = fenrinoFacts.Years;

@@ -93,7 +93,7 @@ public partial class IntegrationSectionViewModel : ObservableObject
     public bool ShowServerFields => DatabaseType != FenrinoDatabaseType.Access;
 
     // RUC y usuario del portal: FENRINO no los necesita.
-    public bool ShowRucAndPortalFields => SystemKey is IntegrationSystemKey.Sunat or IntegrationSystemKey.Sire;
+    public bool ShowRucAndPortalFields => SystemKey is IntegrationSystemKey.SunatClaveSol or IntegrationSystemKey.SunatSire;
 
     public bool ShowApiEndpointField => SystemKey is IntegrationSystemKey.Rh or IntegrationSystemKey.Deposit;
 
@@ -102,9 +102,9 @@ public partial class IntegrationSectionViewModel : ObservableObject
     /// </summary>
     public bool ShowNoOwnFieldsNotice => false;
 
-    public bool CanTestConnection => SystemKey is IntegrationSystemKey.Fenrino or IntegrationSystemKey.Sunat;
+    public bool CanTestConnection => SystemKey is IntegrationSystemKey.Fenrino or IntegrationSystemKey.SunatClaveSol;
 
-    public bool ShowSunatApiFields => SystemKey == IntegrationSystemKey.Sunat;
+    public bool ShowSunatApiFields => SystemKey == IntegrationSystemKey.SunatClaveSol;
 
     public void LoadSolAutoLogin()
     {
@@ -192,9 +192,9 @@ public partial class IntegrationSectionViewModel : ObservableObject
         null => string.Empty
     };
 
-    public string PortalUserLabel => SystemKey == IntegrationSystemKey.Sunat ? "Usuario SOL" : "Usuario del portal";
+    public string PortalUserLabel => SystemKey == IntegrationSystemKey.SunatClaveSol ? "Usuario SOL" : "Usuario del portal";
 
-    public string CredentialLabel => SystemKey == IntegrationSystemKey.Sunat ? "Clave SOL" : "Contraseña / API key";
+    public string CredentialLabel => SystemKey == IntegrationSystemKey.SunatClaveSol ? "Clave SOL" : "Contraseña / API key";
 
     /// <summary>
     /// The field is hidden for PLE, and for FENRINO only when the engine is Access.

@@ -90,7 +90,7 @@ public partial class IntegrationsView : UserControl
         // rather than setting an empty one.
         var password = credentialBox?.Password is { Length: > 0 } ? credentialBox.Password : null;
 
-        if (section.SystemKey == IntegrationSystemKey.Sunat)
+        if (section.SystemKey == IntegrationSystemKey.SunatClaveSol)
         {
             // The SUNAT card carries a separate client secret in a box tagged "ClientSecret";
             // empty also yields null.
@@ -217,7 +217,7 @@ public partial class IntegrationsView : UserControl
         var section = ((System.Windows.FrameworkElement)sender).DataContext as IntegrationSectionViewModel;
         // A section that is not SUNAT, or a sender with no section, falls through to the FENRINO
         // test.
-        if (section is not null && section.SystemKey == IntegrationSystemKey.Sunat)
+        if (section is not null && section.SystemKey == IntegrationSystemKey.SunatClaveSol)
         {
             ViewModel.TestSunatConnectionCommand.Execute(null);
             return;

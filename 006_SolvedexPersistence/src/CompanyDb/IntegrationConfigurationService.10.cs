@@ -30,7 +30,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
                         Id = Guid.NewGuid(),
                         SystemKey = key,
                         IsEnabled = false,
-                        ApiEndpoint = key == IntegrationSystemKey.DecolectaReniec
+                        ApiEndpoint = key == IntegrationSystemKey.DniLookup
                             ? "https://api.decolecta.com" : null,
                         CredentialKey = BuildCredentialKey(key),
                         CreatedAt = DateTime.UtcNow
