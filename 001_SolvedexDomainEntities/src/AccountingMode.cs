@@ -249,15 +249,6 @@ public enum AccountTypeCode
     GastoPorFuncion = 5,    // Gastos por función (tránsito para conciliación 9→6)
     CuentaDeOrden = 6,
     SoloSaldosDeMayor = 7,
-
-    Unknown = Unspecified,
-    Asset = Activo,
-    Liability = Pasivo,
-    Revenue = Resultado,
-    ResultExpense = GastoPorNaturaleza,
-    ExpenseFunction = GastoPorFuncion,
-    Memo = CuentaDeOrden,
-    Equity = SoloSaldosDeMayor,
 }
 
 /// <summary>

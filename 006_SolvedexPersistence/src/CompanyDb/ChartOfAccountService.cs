@@ -386,14 +386,14 @@ public class ChartOfAccountService(
     private static AccountTypeCode DecodeAccountTypeCode(string? raw)
         => raw?.Trim().ToUpperInvariant() switch
         {
-            "A" => AccountTypeCode.Asset,
-            "P" => AccountTypeCode.Liability,
-            "R" => AccountTypeCode.Revenue,
-            "N" => AccountTypeCode.ResultExpense,
-            "F" => AccountTypeCode.ExpenseFunction,
-            "O" => AccountTypeCode.Equity,
-            "M" => AccountTypeCode.Memo,
-            _ => AccountTypeCode.Unknown,
+            "A" => AccountTypeCode.Activo,
+            "P" => AccountTypeCode.Pasivo,
+            "R" => AccountTypeCode.Resultado,
+            "N" => AccountTypeCode.GastoPorNaturaleza,
+            "F" => AccountTypeCode.GastoPorFuncion,
+            "O" => AccountTypeCode.SoloSaldosDeMayor,
+            "M" => AccountTypeCode.CuentaDeOrden,
+            _ => AccountTypeCode.Unspecified,
         };
 
     /// <summary>
@@ -401,8 +401,8 @@ public class ChartOfAccountService(
     /// </summary>
     private static AccountNature DecodeNature(AccountTypeCode type) => type switch
     {
-        AccountTypeCode.Asset or AccountTypeCode.ResultExpense or AccountTypeCode.ExpenseFunction => AccountNature.Debtor,
-        AccountTypeCode.Liability or AccountTypeCode.Revenue => AccountNature.Creditor,
+        AccountTypeCode.Activo or AccountTypeCode.GastoPorNaturaleza or AccountTypeCode.GastoPorFuncion => AccountNature.Debtor,
+        AccountTypeCode.Pasivo or AccountTypeCode.Resultado => AccountNature.Creditor,
         _ => AccountNature.Debtor,
     };
 
@@ -413,12 +413,12 @@ public class ChartOfAccountService(
     /// </summary>
     private static FinancialStatementPresentation DecodePresentation(AccountTypeCode type) => type switch
     {
-        AccountTypeCode.Asset or AccountTypeCode.Liability => FinancialStatementPresentation.FinancialSituation,
-        AccountTypeCode.ResultExpense => FinancialStatementPresentation.StatementOfOperations,
-        AccountTypeCode.Equity => FinancialStatementPresentation.EquityChange,
-        AccountTypeCode.Revenue => FinancialStatementPresentation.Revenue,
-        AccountTypeCode.ExpenseFunction => FinancialStatementPresentation.Expense,
-        AccountTypeCode.Memo => FinancialStatementPresentation.Memo,
+        AccountTypeCode.Activo or AccountTypeCode.Pasivo => FinancialStatementPresentation.FinancialSituation,
+        AccountTypeCode.GastoPorNaturaleza => FinancialStatementPresentation.StatementOfOperations,
+        AccountTypeCode.SoloSaldosDeMayor => FinancialStatementPresentation.EquityChange,
+        AccountTypeCode.Resultado => FinancialStatementPresentation.Revenue,
+        AccountTypeCode.GastoPorFuncion => FinancialStatementPresentation.Expense,
+        AccountTypeCode.CuentaDeOrden => FinancialStatementPresentation.Memo,
         _ => FinancialStatementPresentation.None,
     };
 
