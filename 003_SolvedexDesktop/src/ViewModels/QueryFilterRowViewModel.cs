@@ -23,7 +23,7 @@ public partial class QueryFilterRowViewModel : ObservableObject
         new(FilterOperator.NotEquals,           "es distinto de"),
         new(FilterOperator.Contains,            "contiene"),
         new(FilterOperator.NotContains,         "no contiene"),
-        new(FilterOperator.BeginsWith,          "empieza con"),
+        new(FilterOperator.StartsWith,          "empieza con"),
         new(FilterOperator.Between,             "está entre"),
         new(FilterOperator.IsEmpty,             "está vacío"),
         new(FilterOperator.IsNotEmpty,          "no está vacío"),
@@ -32,8 +32,8 @@ public partial class QueryFilterRowViewModel : ObservableObject
         new(FilterOperator.LengthEquals,        "tiene largo igual a"),
         new(FilterOperator.LengthLessThan,      "tiene largo menor que"),
         new(FilterOperator.LengthGreaterThan,   "tiene largo mayor que"),
-        new(FilterOperator.EqualsColumn,        "es igual a la columna"),
-        new(FilterOperator.NotEqualsColumn,     "es distinto de la columna"),
+        new(FilterOperator.ColumnEquals,        "es igual a la columna"),
+        new(FilterOperator.ColumnNotEquals,     "es distinto de la columna"),
     ];
 
     private static readonly QueryOperatorOption[] NumberOperators =
@@ -41,18 +41,18 @@ public partial class QueryFilterRowViewModel : ObservableObject
         new(FilterOperator.Equals,           "es igual a"),
         new(FilterOperator.NotEquals,         "es distinto de"),
         new(FilterOperator.GreaterThan,       "mayor que"),
-        new(FilterOperator.GreaterThanOrEqual,"mayor o igual a"),
+        new(FilterOperator.GreaterOrEqual,"mayor o igual a"),
         new(FilterOperator.LessThan,           "menor que"),
-        new(FilterOperator.LessThanOrEqual,    "menor o igual a"),
+        new(FilterOperator.LessOrEqual,    "menor o igual a"),
         new(FilterOperator.Between,            "está entre"),
         new(FilterOperator.IsEmpty,            "es cero o vacío"),
         new(FilterOperator.IsNotEmpty,         "no es cero"),
         new(FilterOperator.InList,             "está en la lista"),
         new(FilterOperator.NotInList,          "no está en la lista"),
-        new(FilterOperator.EqualsColumn,       "es igual a la columna"),
-        new(FilterOperator.NotEqualsColumn,    "es distinto de la columna"),
-        new(FilterOperator.GreaterThanColumn,  "es mayor que la columna"),
-        new(FilterOperator.LessThanColumn,     "es menor que la columna"),
+        new(FilterOperator.ColumnEquals,       "es igual a la columna"),
+        new(FilterOperator.ColumnNotEquals,    "es distinto de la columna"),
+        new(FilterOperator.ColumnGreaterThan,  "es mayor que la columna"),
+        new(FilterOperator.ColumnLessThan,     "es menor que la columna"),
     ];
 
     /// <summary>
@@ -63,17 +63,17 @@ public partial class QueryFilterRowViewModel : ObservableObject
     [
         new(FilterOperator.Equals,            "es el día"),
         new(FilterOperator.NotEquals,          "no es el día"),
-        new(FilterOperator.GreaterThanOrEqual, "desde"),
-        new(FilterOperator.LessThanOrEqual,    "hasta"),
+        new(FilterOperator.GreaterOrEqual, "desde"),
+        new(FilterOperator.LessOrEqual,    "hasta"),
         new(FilterOperator.GreaterThan,        "después de"),
         new(FilterOperator.LessThan,           "antes de"),
         new(FilterOperator.Between,            "entre"),
         new(FilterOperator.IsEmpty,            "está vacía"),
         new(FilterOperator.IsNotEmpty,         "no está vacía"),
-        new(FilterOperator.EqualsColumn,       "es igual a la columna"),
-        new(FilterOperator.NotEqualsColumn,    "es distinta de la columna"),
-        new(FilterOperator.GreaterThanColumn,  "es posterior a la columna"),
-        new(FilterOperator.LessThanColumn,     "es anterior a la columna"),
+        new(FilterOperator.ColumnEquals,       "es igual a la columna"),
+        new(FilterOperator.ColumnNotEquals,    "es distinta de la columna"),
+        new(FilterOperator.ColumnGreaterThan,  "es posterior a la columna"),
+        new(FilterOperator.ColumnLessThan,     "es anterior a la columna"),
     ];
 
     /// <summary>
@@ -83,8 +83,8 @@ public partial class QueryFilterRowViewModel : ObservableObject
     [
         new(FilterOperator.Equals,         "es igual a"),
         new(FilterOperator.NotEquals,      "es distinto de"),
-        new(FilterOperator.EqualsColumn,   "es igual a la columna"),
-        new(FilterOperator.NotEqualsColumn,"es distinto de la columna"),
+        new(FilterOperator.ColumnEquals,   "es igual a la columna"),
+        new(FilterOperator.ColumnNotEquals,"es distinto de la columna"),
     ];
 
     [ObservableProperty] private QueryFieldOption field = null!;
@@ -130,8 +130,8 @@ public partial class QueryFilterRowViewModel : ObservableObject
         FilterOperator.InList or FilterOperator.NotInList => "valores separados por ; (o uno por línea)",
         FilterOperator.LengthEquals or FilterOperator.LengthLessThan or FilterOperator.LengthGreaterThan =>
             "cantidad de caracteres (ej. 11)",
-        FilterOperator.EqualsColumn or FilterOperator.NotEqualsColumn or
-        FilterOperator.GreaterThanColumn or FilterOperator.LessThanColumn =>
+        FilterOperator.ColumnEquals or FilterOperator.ColumnNotEquals or
+        FilterOperator.ColumnGreaterThan or FilterOperator.ColumnLessThan =>
             "nombre de otra columna de la misma tabla (ej. FECHA)",
         _ => Field?.Kind switch
         {

@@ -24,13 +24,4 @@ public enum FilterOperator
     ColumnNotEquals,
     ColumnGreaterThan,
     ColumnLessThan,
-
-    // Nombres con que la pantalla (Desktop) llama a los mismos operadores.
-    BeginsWith = StartsWith,
-    GreaterThanOrEqual = GreaterOrEqual,
-    LessThanOrEqual = LessOrEqual,
-    EqualsColumn = ColumnEquals,
-    NotEqualsColumn = ColumnNotEquals,
-    GreaterThanColumn = ColumnGreaterThan,
-    LessThanColumn = ColumnLessThan,
 }
