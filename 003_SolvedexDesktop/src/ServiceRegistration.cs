@@ -121,6 +121,7 @@ public static class ServiceRegistration
                      typeof(PresupuestoViewModel), typeof(PresupuestoWindow),
                      typeof(QueryBuilderViewModel), typeof(QueryBuilderView),
                      typeof(VouImportViewModel), typeof(VouImportView),
+                     typeof(SalesImportViewModel), typeof(SalesImportView),
                      typeof(ReportesViewModel), typeof(ReportesView), typeof(AuditLogViewModel), typeof(AuditLogView),
                      typeof(BackupsViewModel), typeof(BackupsView),
                      typeof(CompaniesAdminViewModel), typeof(CompaniesAdminView),

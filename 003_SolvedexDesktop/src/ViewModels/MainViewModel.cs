@@ -80,7 +80,8 @@ public partial class MainViewModel : ObservableObject
             Screen<FenrinoUpdateView>("Actualización masiva", "Solid_PenToSquare"),
             Dialog<PresupuestoWindow>("Presupuesto", "Solid_Coins"),
             Screen<QueryBuilderView>("Consultas", "Solid_Table"),
-            Screen<VouImportView>("Importar VOU", "Solid_FileImport")));
+            Screen<VouImportView>("Importar VOU", "Solid_FileImport"),
+            Screen<SalesImportView>("Importar ventas", "Solid_FileExcel")));
         NavItems.Add(Group("Reportes", "Solid_ChartLine", null,
             Screen<ReportesView>("Reportes", "Solid_FileLines"),
             Screen<AuditLogView>("Auditoría", "Solid_ClipboardList")));
