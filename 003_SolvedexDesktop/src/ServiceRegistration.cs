@@ -137,6 +137,7 @@ public static class ServiceRegistration
                      typeof(DetraccionesVentasViewModel), typeof(DetraccionesVentasView),
                      typeof(SunatHonorariosViewModel), typeof(SunatHonorariosView),
                      typeof(SunatIgvAgentesViewModel), typeof(SunatIgvAgentesView),
+                     typeof(SunatSireViewModel), typeof(SunatSireView),
                  })
         {
             services.AddTransient(type);

@@ -87,6 +87,7 @@ public partial class MainViewModel : ObservableObject
             Screen<AuditLogView>("Auditoría", "Solid_ClipboardList")));
         NavItems.Add(Group("SUNAT", "Solid_Landmark", "SUNAT",
             Screen<SunatPleView>("PLE", "Solid_BookBookmark"),
+            Screen<SunatSireView>("SIRE", "Solid_FileInvoice"),
             Screen<SunatBuzonView>("Buzón", "Solid_Envelope"),
             Screen<SunatDetraccionesView>("Detracciones", "Solid_Percent"),
             Screen<DetraccionesComprasView>("Detracciones de compras", "Solid_CartShopping"),
