@@ -80,12 +80,14 @@ public partial class MainViewModel : ObservableObject
             Screen<FenrinoUpdateView>("Actualización masiva", "Solid_PenToSquare"),
             Dialog<PresupuestoWindow>("Presupuesto", "Solid_Coins"),
             Screen<QueryBuilderView>("Consultas", "Solid_Table"),
-            Screen<VouImportView>("Importar VOU", "Solid_FileImport")));
+            Screen<VouImportView>("Importar VOU", "Solid_FileImport"),
+            Screen<SalesImportView>("Importar ventas", "Solid_FileExcel")));
         NavItems.Add(Group("Reportes", "Solid_ChartLine", null,
             Screen<ReportesView>("Reportes", "Solid_FileLines"),
             Screen<AuditLogView>("Auditoría", "Solid_ClipboardList")));
         NavItems.Add(Group("SUNAT", "Solid_Landmark", "SUNAT",
             Screen<SunatPleView>("PLE", "Solid_BookBookmark"),
+            Screen<SunatSireView>("SIRE", "Solid_FileInvoice"),
             Screen<SunatBuzonView>("Buzón", "Solid_Envelope"),
             Screen<SunatDetraccionesView>("Detracciones", "Solid_Percent"),
             Screen<DetraccionesComprasView>("Detracciones de compras", "Solid_CartShopping"),
