@@ -208,12 +208,7 @@ public enum IntegrationSystemKey
     DniLookup = 5,
     Rh = 6,
     Deposit = 7,
-    Ple = 8,
-    DecolectaReniec = DniLookup,
-    Sunat = SunatClaveSol,
-    SunatSol = SunatClaveSol,
-    Sire = SunatSire,
-    SisconAccounting = Fenrino
+    Ple = 8
 }
 
 /// <summary>
@@ -254,15 +249,6 @@ public enum AccountTypeCode
     GastoPorFuncion = 5,    // Gastos por función (tránsito para conciliación 9→6)
     CuentaDeOrden = 6,
     SoloSaldosDeMayor = 7,
-
-    Unknown = Unspecified,
-    Asset = Activo,
-    Liability = Pasivo,
-    Revenue = Resultado,
-    ResultExpense = GastoPorNaturaleza,
-    ExpenseFunction = GastoPorFuncion,
-    Memo = CuentaDeOrden,
-    Equity = SoloSaldosDeMayor,
 }
 
 /// <summary>

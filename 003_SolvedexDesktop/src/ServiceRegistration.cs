@@ -123,6 +123,7 @@ public static class ServiceRegistration
                      typeof(PresupuestoViewModel), typeof(PresupuestoWindow),
                      typeof(QueryBuilderViewModel), typeof(QueryBuilderView),
                      typeof(VouImportViewModel), typeof(VouImportView),
+                     typeof(SalesImportViewModel), typeof(SalesImportView),
                      typeof(ReportesViewModel), typeof(ReportesView), typeof(AuditLogViewModel), typeof(AuditLogView),
                      typeof(BackupsViewModel), typeof(BackupsView),
                      typeof(CompaniesAdminViewModel), typeof(CompaniesAdminView),
@@ -138,6 +139,7 @@ public static class ServiceRegistration
                      typeof(DetraccionesVentasViewModel), typeof(DetraccionesVentasView),
                      typeof(SunatHonorariosViewModel), typeof(SunatHonorariosView),
                      typeof(SunatIgvAgentesViewModel), typeof(SunatIgvAgentesView),
+                     typeof(SunatSireViewModel), typeof(SunatSireView),
                  })
         {
             services.AddTransient(type);
