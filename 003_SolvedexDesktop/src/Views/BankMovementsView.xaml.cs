@@ -150,6 +150,19 @@ public partial class BankMovementsView : UserControl
             ViewModel.RequestOpenIntegrationOutbox();
     }
 
+    /// <summary>Sugerencias de conciliación de la cuenta elegida; al cerrarlas se recargan los movimientos.</summary>
+    private async void SuggestionsButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel.SelectedAccountForTransactions is not { } accountId)
+        {
+            AppDialog.Info(this, "Selecciona una cuenta bancaria primero.", "Solvedex ERP");
+            return;
+        }
+        new ReconciliationSuggestionsWindow(new ReconciliationSuggestionsViewModel(_scopeFactory, accountId), _scopeFactory)
+            { Owner = Window.GetWindow(this) }.ShowDialog();
+        await ViewModel.LoadTransactionsCommand.ExecuteAsync(null);
+    }
+
     private void DeleteAllTransactionsButton_Click(object sender, RoutedEventArgs e)
     {
         if (ViewModel.SelectedAccountForTransactions is not { } accountId)
