@@ -70,12 +70,12 @@ public class BankTransactionDto : INotifyPropertyChanged
         _ when IsUnidentified => "No identificado",
         BankTransactionStatus.Unlinked => "No vinculado",
         BankTransactionStatus.DocumentSuggested => "Pendiente",
-        BankTransactionStatus.LinkedPendingEmission => "Vinculado",
+        BankTransactionStatus.Linked => "Vinculado",
         BankTransactionStatus.LinkedPartially => "Parcial",
-        BankTransactionStatus.Linked => "Conciliado",
-        BankTransactionStatus.Processed => "En cola",
+        BankTransactionStatus.Reconciled => "Conciliado",
+        BankTransactionStatus.Sent => "En cola",
         BankTransactionStatus.Error => "Error",
-        BankTransactionStatus.Sent => "Procesado",
+        BankTransactionStatus.Processed => "Procesado",
         _ => Status.ToString(),
     };
 
