@@ -7,6 +7,7 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Abstractions;
+using Solvedex.Domain.Entities;
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
@@ -171,18 +172,19 @@ public partial class HomeDashboardViewModel : ObservableObject
     private static string FormatAmount(decimal amount) => amount.ToString("N2");
 
     /// <summary>
-    /// Unknown statuses pass through untranslated, and StatusBrush then gives them the secondary
-    /// brush.
+    /// The raw text is read back as the status (its other names included). Unknown statuses pass
+    /// through untranslated, and StatusBrush then gives them the secondary brush.
     /// </summary>
-    private static string StatusLabel(string rawStatus) => rawStatus switch
+    private static string StatusLabel(string rawStatus) => !Enum.TryParse<BankTransactionStatus>(rawStatus, out var status) ? rawStatus : status switch
     {
-        "Imported" => "No vinculado",
-        "Pending" => "Pendiente",
-        "PartiallyLinked" => "Parcial",
-        "Linked" => "Vinculado",
-        "Processed" => "En cola",
-        "Sent" => "Enviado",
-        "Error" => "Error",
+        BankTransactionStatus.Imported => "No vinculado",
+        BankTransactionStatus.Pending => "Pendiente",
+        BankTransactionStatus.PartiallyLinked => "Parcial",
+        BankTransactionStatus.Linked => "Vinculado",
+        BankTransactionStatus.Reconciled => "Conciliado",
+        BankTransactionStatus.Sent => "En cola",
+        BankTransactionStatus.Processed => "Enviado",
+        BankTransactionStatus.Error => "Error",
         _ => rawStatus
     };
 

@@ -98,7 +98,7 @@ public class DashboardService : IDashboardService
             new() { StatusLabel = "No vinculado", Count = rawStatusGroups.Where(s => s.Status == BankTransactionStatus.Pending).Sum(s => s.Count) },
             new() { StatusLabel = "Vinculado", Count = rawStatusGroups.Where(s => s.Status == BankTransactionStatus.Matched || s.Status == BankTransactionStatus.Accounted).Sum(s => s.Count) },
             new() { StatusLabel = "En cola", Count = rawStatusGroups.Where(s => s.Status == BankTransactionStatus.Queued).Sum(s => s.Count) },
-            new() { StatusLabel = "Enviado", Count = rawStatusGroups.Where(s => s.Status == BankTransactionStatus.Sent).Sum(s => s.Count) }
+            new() { StatusLabel = "Enviado", Count = rawStatusGroups.Where(s => s.Status == BankTransactionStatus.Processed).Sum(s => s.Count) }
         }.Where(x => x.Count > 0).ToList();
 
         return new DashboardSummaryDto
