@@ -114,7 +114,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
             var movements = moves
                 .Select(t => new OutboxReviewMovement(
                     t.Id, t.TransactionDate, t.Description, t.Reference ?? string.Empty, amount,
-                    t.Status.ToString(), t.Id == transaction.Id))
+                    StatusText(t.Status), t.Id == transaction.Id))
                 .OrderByDescending(m => m.IsThis)
                 .ToList();
 
