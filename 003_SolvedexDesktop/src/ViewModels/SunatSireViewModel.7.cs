@@ -168,10 +168,10 @@ public sealed partial class SunatSireViewModel : ObservableObject
         return message;
     }
 
-    /// <summary>Cuenta principal del cliente/proveedor (por cobrar en ventas, por pagar en compras).</summary>
-    public PartyAccountUsage MainUsage => IsVentas ? PartyAccountUsage.AccountsReceivable : PartyAccountUsage.AccountsPayable;
+    /// <summary>Cuenta principal del cliente/proveedor (ingreso en ventas, gasto en compras).</summary>
+    public PartyAccountUsage MainUsage => IsVentas ? PartyAccountUsage.IngresoVenta : PartyAccountUsage.GastoCompra;
 
-    public PartyAccountUsage CounterpartUsage => IsVentas ? PartyAccountUsage.Revenue : PartyAccountUsage.Expense;
+    public PartyAccountUsage CounterpartUsage => IsVentas ? PartyAccountUsage.PorCobrar : PartyAccountUsage.PorPagar;
 
     /// <summary>1.3.5: «proveedor/cliente» en singular/plural para los textos.</summary>
     public string PartyWord => IsVentas ? "cliente" : "proveedor";
@@ -294,8 +294,8 @@ public sealed partial class SunatSireViewModel : ObservableObject
             .GroupBy(RutOf, StringComparer.OrdinalIgnoreCase)
             .Select(g =>
             {
-                // Only the main account (receivable or payable) and its counterpart (revenue or
-                // expense) are listed, with the main one first.
+                // Only the main account (revenue or expense) and its counterpart (receivable or
+                // payable) are listed, with the main one first.
                 var cuentas = (_partyLedger!.TryGetValue(g.Key, out var own) ? own : []).Where(a => a.Usage == MainUsage || a.Usage == CounterpartUsage)
                     .OrderBy(a => a.Usage == MainUsage ? 0 : 1)
                     .Select(a => $"{a.UsageText} {a.AccountCode.Trim()} ({a.CurrencyText})" + (a.CostCenter?.Trim() is { Length: > 0 } c ? " CC " + c : string.Empty))

@@ -50,8 +50,8 @@ public partial class PartyBulkWindow : Window
         CurrencyCombo.ItemsSource = viewModel.LedgerCurrencyOptions;
         DetraccionCodeCombo.ItemsSource = viewModel.DetraccionOptions;
 
-        var clientes = _rows.Count(r => r.TipoCode == "1");
-        var proveedores = _rows.Count(r => r.TipoCode == "2");
+        var clientes = _rows.Count(r => r.TipoCode == "2");
+        var proveedores = _rows.Count(r => r.TipoCode == "1");
         // Ties, including all rows of other types, default to Sales; Purchases wins only when
         // suppliers outnumber clients.
         var usage = proveedores > clientes ? PartyAccountUsage.Purchases : PartyAccountUsage.Sales;
