@@ -182,7 +182,7 @@ public enum IntegrationOutboxStatus
 
     NotSynchronized = NotSynced,
     Ignored = NotSynced,
-    PendingReview = NotSynced,
+    PendingReview = Cancelled,
     Draft = Pending,
     Queued = Pending,
     PendingPayment = Pending,
