@@ -18,7 +18,7 @@ namespace Solvedex.Persistence.CompanyDb;
 ///  - Absorbed means the document's LastSyncedAt is STRICTLY newer than
 ///    the latest send of the link's transaction. With date-precision
 ///    timestamps, a same-day echo therefore still counts as in flight.
-///  - Only transactions with Status == Sent can be absorbed. A transaction
+///  - Only transactions with Status == Processed (sent to FENRINO) can be absorbed. A transaction
 ///    not sent yet has no published balance, so its links always count as
 ///    pending.
 /// </summary>
@@ -179,7 +179,7 @@ internal static class PendingLinkCoverage
                 transactions[row.Id] = new TxInfo(
                     row.Currency,
                     row.ManualExchangeRate,
-                    IsSent: row.Status == BankTransactionStatus.Sent,
+                    IsSent: row.Status == BankTransactionStatus.Processed,
                     LastChange: row.UpdatedAt ?? row.CreatedAt);
             }
         }
