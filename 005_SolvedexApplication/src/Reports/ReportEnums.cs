@@ -1,6 +1,6 @@
 namespace Solvedex.Application.Reports;
 
-/// <summary>Tipo de gráfico. Los nombres repetidos son sinónimos de uno de los seis tipos.</summary>
+/// <summary>Tipo de gráfico. Los nombres repetidos son sinónimos de uno de los cinco tipos.</summary>
 public enum ReportChartKind
 {
     /// <summary>Barras horizontales, una por categoría.</summary>
@@ -10,15 +10,18 @@ public enum ReportChartKind
     /// <summary>Columnas apiladas.</summary>
     Stacked,
     Line,
-    Area,
     Pie,
 
     Bars = Bar,
+    /// <summary>Barras horizontales apiladas (ChartCard), como el exportador dibuja Bar.</summary>
+    ColumnStacked = Bar,
     HorizontalBar = Bar,
-    ColumnGrouped = Column,
     GroupedBar = Column,
-    ColumnStacked = Stacked,
+    /// <summary>Columnas apiladas (ChartCard), como el exportador dibuja Stacked.</summary>
+    ColumnGrouped = Stacked,
     StackedBar = Stacked,
+    /// <summary>Línea con área (ChartCard), como el exportador dibuja Line.</summary>
+    Area = Line,
     Donut = Pie,
     DonutChart = Pie,
     Doughnut = Pie,
