@@ -39,6 +39,7 @@ public static class ServiceRegistration
         services.AddSingleton<IBankTransactionsChangeNotifier, BankTransactionsChangeNotifier>();
         services.AddSingleton<ILicenseValidationService, RefusingLicenseValidationService>();
         services.AddSingleton<ILicenseBackupCatalogService, RefusingLicenseBackupCatalogService>();
+        services.AddSingleton<ILicenseNotificationService, RefusingLicenseNotificationService>();
 
         // Base maestra.
         services.AddScoped<IAuthenticationService, AuthenticationService>();
