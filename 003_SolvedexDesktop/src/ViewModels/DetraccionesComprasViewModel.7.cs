@@ -161,6 +161,7 @@ public partial class DetraccionesComprasViewModel
 public partial class DetraccionesComprasViewModel
 {
     /// <summary>Cierra el flujo: valida y valoriza los depósitos, guarda el lote, genera el archivo y abre su carpeta.</summary>
+    [RelayCommand]
     private async Task GenerarLoteAsync()
     {
         LoteMessage = string.Empty;
