@@ -165,28 +165,7 @@ public partial class FenrinoUpdateService : IFenrinoUpdateService
         }
         catch (Exception) when (!committed)
         {
-            try
-            {
-                await transaction.RollbackAsync(CancellationToken.None);
-            }
-            catch (Exception exception)
-            {
-                Log.Warning(exception, "Actualizar FENRINO: no se pudo revertir la transacción");
-            }
-
-            foreach (var path in new[] { auditPath, summaryPath })
-            {
-                try
-                {
-                    if (path is not null && File.Exists(path))
-                        File.Delete(path);
-                }
-                catch (IOException)
-                {
-                    // Bitácora huérfana inocua: el rollback ya revirtió los datos.
-                }
-            }
-
+            await RollBackAndDropAuditAsync(transaction, auditPath, summaryPath);
             throw;
         }
     }

@@ -381,30 +381,7 @@ public partial class FenrinoUpdateService : IFenrinoUpdateService
         }
         catch (Exception) when (!committed)
         {
-            try
-            {
-                await transaction.RollbackAsync(CancellationToken.None);
-            }
-            catch (Exception exception)
-            {
-                Log.Warning(exception, "Actualizar FENRINO: no se pudo revertir la transacción");
-            }
-
-            foreach (var path in new[] { auditPath, summaryPath })
-            {
-                try
-                {
-                    if (path is not null && File.Exists(path))
-                    {
-                        File.Delete(path);
-                    }
-                }
-                catch (IOException)
-                {
-                    // Bitácora huérfana inocua: el rollback ya revirtió los datos.
-                }
-            }
-
+            await RollBackAndDropAuditAsync(transaction, auditPath, summaryPath);
             throw;
         }
     }
@@ -789,28 +766,7 @@ public partial class FenrinoUpdateService : IFenrinoUpdateService
         }
         catch (Exception) when (!committed)
         {
-            try
-            {
-                await transaction.RollbackAsync(CancellationToken.None);
-            }
-            catch (Exception exception)
-            {
-                Log.Warning(exception, "Actualizar FENRINO: no se pudo revertir la transacción");
-            }
-
-            foreach (var path in new[] { auditPath, summaryPath })
-            {
-                try
-                {
-                    if (path is not null && File.Exists(path))
-                        File.Delete(path);
-                }
-                catch (IOException)
-                {
-                    // Bitácora huérfana inocua: el rollback ya revirtió los datos.
-                }
-            }
-
+            await RollBackAndDropAuditAsync(transaction, auditPath, summaryPath);
             throw;
         }
     }
@@ -1012,6 +968,37 @@ public partial class FenrinoUpdateService : IFenrinoUpdateService
     /// <summary>
     /// Access va con su nivel de aislamiento predeterminado; los motores de servidor, con Serializable.
     /// </summary>
+    /// <summary>
+    /// Revierte una actualización que no llegó a confirmarse y borra su bitácora: el rollback ya
+    /// revirtió los datos, así que una bitácora que no se pueda borrar queda huérfana e inocua.
+    /// </summary>
+    private static async Task RollBackAndDropAuditAsync(DbTransaction transaction, string? auditPath, string? summaryPath)
+    {
+        try
+        {
+            await transaction.RollbackAsync(CancellationToken.None);
+        }
+        catch (Exception exception)
+        {
+            Log.Warning(exception, "Actualizar FENRINO: no se pudo revertir la transacción");
+        }
+
+        foreach (var path in new[] { auditPath, summaryPath })
+        {
+            try
+            {
+                if (path is not null && File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+            }
+            catch (IOException)
+            {
+                // Bitácora huérfana inocua: el rollback ya revirtió los datos.
+            }
+        }
+    }
+
     private static async Task<DbTransaction> BeginTransactionAsync(
         FenrinoConnection connection, CancellationToken cancellationToken)
     {
