@@ -1,19 +1,8 @@
-using Solvedex.Domain.Common;
-
 namespace Solvedex.Domain.Entities;
 
 /// <summary>
 /// Proveedor de la empresa; Code es su RUC/documento.
 /// </summary>
-public class Supplier : AuditableEntity
+public class Supplier : Party
 {
-    public Guid Id { get; set; }
-    public string Code { get; set; } = string.Empty;
-    public string Name { get; set; } = string.Empty;
-    public bool IsActive { get; set; } = true;
-    public DataSource Source { get; set; } = DataSource.External;
-    public DateTime? LastSyncedAt { get; set; }
-
-    /// <summary>El nombre lo puso el usuario: la importación ya no lo reemplaza.</summary>
-    public bool NameEditedManually { get; set; }
 }
