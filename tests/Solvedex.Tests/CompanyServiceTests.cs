@@ -16,7 +16,7 @@ namespace Solvedex.Tests;
 
 /// <summary>
 /// The company's services over its database and its FENRINO on the test MariaDB: accounting rules,
-/// party profiles, exchange rates, the outbox sent into FENRINO, the sales sheet, and the DNI/RUC
+/// party profiles, the supplier import from FENRINO, exchange rates, the outbox sent into FENRINO, the sales sheet, and the DNI/RUC
 /// lookup against the Decolecta stand-in.
 /// </summary>
 [Collection(MariaDbCollection.Name)]
@@ -39,6 +39,27 @@ public sealed class CompanyServiceTests(MariaDbServer server)
         Assert.Equal(("mantenimiento", "6391"), (group.Rule.Name, group.Rule.AccountCode));
         Assert.Equal(movement.Id, Assert.Single(group.Candidates).BankTransactionId);
         Assert.Equal("6391", (await rules.MatchRuleForTransactionAsync(movement.Id))?.AccountCode);
+    }
+
+    [Fact]
+    public async Task Supplier_import_from_fenrino_adds_new_ones_and_keeps_a_name_the_user_set()
+    {
+        var world = await FenrinoWorld.CreateAsync(server);
+        await world.RowsAsync("INSERT INTO mdh_pc (RUT, RS, TIPO) VALUES ('20100000001', 'NUEVO SAC', '1'), " +
+                              "('20100000002', 'FENRINO SAC', '1'), ('20100000003', 'FENRINO DOS SAC', '1'), ('20100000004', 'CLIENTE SAC', '2')");
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            db.Suppliers.Add(new Supplier { Id = Guid.NewGuid(), Code = "20100000002", Name = "VIEJO SAC" });
+            db.Suppliers.Add(new Supplier { Id = Guid.NewGuid(), Code = "20100000003", Name = "PUESTO A MANO", NameEditedManually = true });
+            await db.SaveChangesAsync();
+        }
+
+        var result = await new SupplierService(world.Companies, world.Company, world.Integration).ImportFromFenrinoAsync();
+
+        Assert.Equal((true, 1, 1), (result.Succeeded, result.Imported, result.Updated));
+        await using var check = await world.Companies.CreateAsync(world.Company.CompanyId);
+        var names = await check.Suppliers.OrderBy(s => s.Code).Select(s => s.Code + " " + s.Name).ToListAsync();
+        Assert.Equal(["20100000001 NUEVO SAC", "20100000002 FENRINO SAC", "20100000003 PUESTO A MANO"], names);
     }
 
     [Fact]
