@@ -145,7 +145,7 @@ public partial class App : System.Windows.Application
         var password = await new WindowsCredentialStore().GetSecretAsync(DatabaseSettingsViewModel.MasterPasswordCredentialKey) ?? string.Empty;
         var connection = DatabaseConnectionStringBuilder.Build(provider, host, port, database, username, password, useSsl);
         if (provider == DatabaseProvider.SqlServer)
-            return (provider, o => o.UseSqlServer(connection));
+            return (provider, o => o.UseSqlServer(connection, sql => sql.MigrationsAssembly("Solvedex.Persistence.Migrations.SqlServer.Master")));
 
         // Se detecta una vez, contra el servidor (la base puede no existir todavía: la crea la migración).
         var version = ServerVersion.AutoDetect(

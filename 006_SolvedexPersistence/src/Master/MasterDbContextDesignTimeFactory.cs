@@ -6,8 +6,8 @@ namespace Solvedex.Persistence.Master;
 
 /// <summary>
 /// Solo para las herramientas de EF Core al generar las migraciones de la Maestra: MySQL/MariaDB
-/// (las migraciones quedan en este ensamblado) o Access (pasando "Access" tras "--"). Las cadenas
-/// de conexión no llegan a abrir ninguna base.
+/// (las migraciones quedan en este ensamblado), SQL Server (pasando "SqlServer" tras "--") o Access
+/// (pasando "Access" tras "--"). Las cadenas de conexión no llegan a abrir ninguna base.
 /// </summary>
 public class MasterDbContextDesignTimeFactory : IDesignTimeDbContextFactory<MasterDbContext>
 {
@@ -15,7 +15,13 @@ public class MasterDbContextDesignTimeFactory : IDesignTimeDbContextFactory<Mast
     {
         var optionsBuilder = new DbContextOptionsBuilder<MasterDbContext>();
 
-        if (args.Any(a => Enum.TryParse<DatabaseProvider>(a, true, out var p) && p == DatabaseProvider.Access))
+        if (args.Any(a => Enum.TryParse<DatabaseProvider>(a, true, out var p) && p == DatabaseProvider.SqlServer))
+        {
+            optionsBuilder.UseSqlServer(
+                "Server=localhost,1433;Database=solvedex_master_migrations_only;User Id=sa;Password=;TrustServerCertificate=True;",
+                sql => sql.MigrationsAssembly("Solvedex.Persistence.Migrations.SqlServer.Master"));
+        }
+        else if (args.Any(a => Enum.TryParse<DatabaseProvider>(a, true, out var p) && p == DatabaseProvider.Access))
         {
             var tempFile = Path.Combine(Path.GetTempPath(), "solvedex_master_migrations_only.accdb");
             optionsBuilder.UseJetOleDb(
