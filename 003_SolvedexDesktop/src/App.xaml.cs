@@ -82,6 +82,11 @@ public partial class App : System.Windows.Application
             return;
         }
 
+        // Asientos con fecha de otro ejercicio que la base de FENRINO integrada: se pregunta al
+        // usuario (los servicios lo llaman también desde otros hilos).
+        Solvedex.Persistence.CompanyDb.FenrinoPeriodGuard.Ask = question => Dispatcher.Invoke(() =>
+            AppDialog.Confirm(Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? MainWindow, question, "Ejercicio de FENRINO"));
+
         await CloseLeftLicenseSessionsAsync();
 
         var updater = new AppUpdateService();

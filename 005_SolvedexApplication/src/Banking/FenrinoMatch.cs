@@ -8,9 +8,12 @@ public enum FenrinoMatchKind
     None,
     Full,
     Partial,
-    FenrinoReceipt,
-    TieradoPe,
-    TieradoCaja,
+
+    // Names FenrinoAlreadyPosted and BankFenrinoCheckService use for the matcher's two states
+    // (the check's log counts TieradoPe as conciliados and TieradoCaja as parciales).
+    FenrinoReceipt = Full,
+    TieradoPe = Full,
+    TieradoCaja = Partial,
 }
 
 /// <summary>

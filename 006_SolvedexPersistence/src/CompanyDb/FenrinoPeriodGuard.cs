@@ -32,7 +32,7 @@ public static class FenrinoPeriodGuard
     // El ejercicio de una base no cambia entre envíos: no se vuelve a consultar a cada grabado.
     private static readonly Dictionary<string, (int? Year, DateTime At)> YearCache = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Pregunta al usuario. Lo fija la aplicación; si queda a null, el guardia no pregunta y deja enviar.</summary>
+    /// <summary>Pregunta al usuario. Lo fija la aplicación; si queda a null, no hay a quién preguntar y no se graba.</summary>
     public static Func<string, bool>? Ask { get; set; }
 
     /// <summary>
@@ -97,9 +97,9 @@ public static class FenrinoPeriodGuard
                 return Declined(displayName, dbYear.Value, outside);
         }
 
-        // With no Ask set, a year mismatch lets the entries through, while an unknown year (above)
-        // still stops them.
-        if (Ask is null) return null;
+        // With no Ask set nobody can say yes, so a year mismatch stops the entries, as an unknown
+        // year (above) does; the refusal is not remembered.
+        if (Ask is null) return Declined(displayName, dbYear.Value, outside);
 
         var outsideDates = dates.Where(d => outside.Contains(d.Year)).OrderBy(d => d).ToList();
         var span = outsideDates.Count == 1

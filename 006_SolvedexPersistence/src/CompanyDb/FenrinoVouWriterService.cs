@@ -24,14 +24,17 @@ public class FenrinoVouWriterService : IFenrinoVouWriterService
     private readonly IIntegrationConfigurationService _integrationService;
     private readonly IFenrinoBatchWriterService _batchWriter;
     private readonly IBankTransactionsChangeNotifier _changeNotifier;
+    private readonly IDniLookupService? _sunatService;
 
     public FenrinoVouWriterService(
         ICompanyDbContextFactory dbFactory,
         ICompanyContext companyContext,
         IIntegrationConfigurationService integrationService,
         IFenrinoBatchWriterService batchWriter,
-        IBankTransactionsChangeNotifier changeNotifier)
+        IBankTransactionsChangeNotifier changeNotifier,
+        IDniLookupService? sunatService = null)
     {
+        _sunatService = sunatService;
         _dbFactory = dbFactory;
         _companyContext = companyContext;
         _integrationService = integrationService;
@@ -108,7 +111,16 @@ public class FenrinoVouWriterService : IFenrinoVouWriterService
                 }
             }
 
-            var lines = members.SelectMany(m => JsonSerializer.Deserialize<List<IntegrationOutboxLine>>(m.LinesJson) ?? []).ToList();
+            // Cada operación lleva el tipo de cambio que muestra su vista previa en la cola.
+            var lines = new List<IntegrationOutboxLine>();
+            foreach (var member in members)
+            {
+                var memberLines = JsonSerializer.Deserialize<List<IntegrationOutboxLine>>(member.LinesJson) ?? [];
+                if (transactions.FirstOrDefault(t => t.Id == member.BankTransactionId) is { } memberTransaction)
+                    await IntegrationOutboxService.ApplySellRateAsync(db, _integrationService, _sunatService,
+                        memberTransaction, memberLines, cancellationToken);
+                lines.AddRange(memberLines);
+            }
             var origin = IntegrationOutboxService.OriginOf(outbox);
             if (lines.Count == 0 || string.IsNullOrEmpty(origin)) return Fail("El asiento de esta operación no tiene líneas u origen de FENRINO.");
 

@@ -71,29 +71,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
                         lines, tx, fenrinoOrigen, acct?.ChartAccountCode);
                 }
 
-                // Tipo de cambio: si la transacción tiene ManualExchangeRate lo respeta;
-                // si no y todas las líneas siguen en 1, consulta el TC de venta.
-                var esUsd = string.Equals(tx.Currency, "USD", StringComparison.OrdinalIgnoreCase);
-
-                // "is not > 0" is true for a null, zero or negative manual rate, so only a
-                // positive manual rate blocks the lookup. A single line off rate 1 also keeps
-                // every line's rate.
-                if (tx.ManualExchangeRate is not > 0 && lines.All(l => l.ExchangeRate == 1m))
-                {
-                    var tc = await FenrinoExchangeRates.FindSellRateAsync(
-                        ctx, _integrationConfigurationService, _sunatService,
-                        tx.TransactionDate, cancellationToken);
-                    // When no sell rate is found for the transaction date, lines stay at 1 and the
-                    // preview still succeeds.
-                    if (tc.Found)
-                        foreach (var line in lines)
-                        {
-                            line.ExchangeRate = tc.Rate!.Value;
-                            // Only USD transactions have their lines' currency set to "D". Other
-                            // currencies keep their currency and only take the new rate.
-                            if (esUsd) line.Currency = "D";
-                        }
-                }
+                await ApplySellRateAsync(ctx, _integrationConfigurationService, _sunatService, tx, lines, cancellationToken);
             }
         }
 
@@ -117,5 +95,38 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
                 MedioPagoCode = l.MedioPagoCode
             }).ToList()
         };
+    }
+
+    /// <summary>
+    /// Tipo de cambio de las líneas de la cola: el mismo en la vista previa y en el asiento que
+    /// graba <see cref="FenrinoVouWriterService"/>.
+    /// </summary>
+    internal static async Task ApplySellRateAsync(
+        CompanyDbContext ctx, IIntegrationConfigurationService integration, IDniLookupService? sunatService,
+        BankTransaction tx, List<IntegrationOutboxLine> lines, CancellationToken cancellationToken)
+    {
+        // Tipo de cambio: si la transacción tiene ManualExchangeRate lo respeta;
+        // si no y todas las líneas siguen en 1, consulta el TC de venta.
+        var esUsd = string.Equals(tx.Currency, "USD", StringComparison.OrdinalIgnoreCase);
+
+        // "is not > 0" is true for a null, zero or negative manual rate, so only a
+        // positive manual rate blocks the lookup. A single line off rate 1 also keeps
+        // every line's rate.
+        if (tx.ManualExchangeRate is not > 0 && lines.All(l => l.ExchangeRate == 1m))
+        {
+            var tc = await FenrinoExchangeRates.FindSellRateAsync(
+                ctx, integration, sunatService,
+                tx.TransactionDate, cancellationToken);
+            // When no sell rate is found for the transaction date, lines stay at 1 and the
+            // preview still succeeds.
+            if (tc.Found)
+                foreach (var line in lines)
+                {
+                    line.ExchangeRate = tc.Rate!.Value;
+                    // Only USD transactions have their lines' currency set to "D". Other
+                    // currencies keep their currency and only take the new rate.
+                    if (esUsd) line.Currency = "D";
+                }
+        }
     }
 }
