@@ -58,6 +58,22 @@ public sealed class FenrinoWriteTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task Two_writes_in_the_same_second_both_land_with_their_own_line_keys()
+    {
+        var world = await FenrinoWorld.CreateAsync(server);
+        var writer = new FenrinoBatchWriterService(world.Integration, world.Company);
+        await writer.WriteAsync(new FenrinoWriteRequest { Vouchers = [Voucher("0", 1m, "20100000001")] }, "tester");
+
+        // Both writes start early in one second, so their keys share its stamp.
+        while (DateTime.Now.Millisecond > 100) await Task.Delay(5);
+        await writer.WriteAsync(new FenrinoWriteRequest { Vouchers = [Voucher("1", 100m, "20100000001")] }, "tester");
+        await writer.WriteAsync(new FenrinoWriteRequest { Vouchers = [Voucher("2", 200m, "20100000001")] }, "tester");
+
+        var lines = await world.RowsAsync("SELECT VOU FROM mdh_vou WHERE VOU > 11 ORDER BY MTV");
+        Assert.Equal([12, 12, 13, 13], lines.Select(l => Convert.ToInt32(l["VOU"])));
+    }
+
+    [Fact]
     public async Task Ple_journal_file_is_read_converted_and_written_into_fenrino()
     {
         var world = await FenrinoWorld.CreateAsync(server);

@@ -372,15 +372,14 @@ public class AccountingRuleService : IAccountingRuleService
     }
 
     /// <summary>
-    /// Movimientos aún sin procesar: importados o pendientes, sin gasto directo y que no son la
-    /// fila aparte del ITF (ItfAmount nulo).
+    /// Movimientos aún sin procesar: importados o pendientes y sin gasto directo. El ITF no filtra:
+    /// los lectores lo dejan vacío en las filas comunes y la fila del ITF la toman las reglas de ITF.
     /// </summary>
     private static async Task<List<BankTransaction>> PendingTransactionsAsync(CompanyDbContext db, Guid? bankAccountId, CancellationToken cancellationToken)
     {
         var query = db.BankTransactions.AsNoTracking()
             .Where(t => (t.Status == BankTransactionStatus.Imported || t.Status == BankTransactionStatus.Pending)
-                        && (t.DirectExpenseAccountCode == null || t.DirectExpenseAccountCode == "")
-                        && t.ItfAmount != null);
+                        && (t.DirectExpenseAccountCode == null || t.DirectExpenseAccountCode == ""));
         if (bankAccountId is { } accountId)
             query = query.Where(t => t.BankAccountId == accountId);
         return await query.ToListAsync(cancellationToken);

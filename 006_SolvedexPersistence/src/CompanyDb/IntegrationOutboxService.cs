@@ -90,11 +90,11 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
 		if (outbox != null) await CancelOutboxAsync(db, outbox, cancellationToken);
 	}
 
-	private async Task CancelOutboxAsync(CompanyDbContext db, IntegrationOutbox outbox, CancellationToken cancellationToken)
+	private async Task CancelOutboxAsync(CompanyDbContext db, IntegrationOutbox outbox, CancellationToken cancellationToken, bool goneFromFenrino = false)
 	{
 		// Sent and Confirmed items are already in FENRINO. Cancelling them here would leave the
-		// voucher there with no queue entry.
-		if (outbox.Status == IntegrationOutboxStatus.Sent || outbox.Status == IntegrationOutboxStatus.Confirmed)
+		// voucher there with no queue entry, unless FENRINO confirmed the voucher is gone.
+		if (!goneFromFenrino && (outbox.Status == IntegrationOutboxStatus.Sent || outbox.Status == IntegrationOutboxStatus.Confirmed))
 			throw new InvalidOperationException("No se puede cancelar una operación que ya se envió a FENRINO.");
 
 		outbox.Status = IntegrationOutboxStatus.Cancelled;
@@ -356,7 +356,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
 
 						if (apply)
 						{
-							await CancelOutboxAsync(db, o, cancellationToken);
+							await CancelOutboxAsync(db, o, cancellationToken, goneFromFenrino: exists == false);
 							Solvedex.Application.Auditing.AuditTrail.Record("Integracion.RevertirFenriNoMissing",
 								$"comprobante ya no existe en FENRINO: {vou[i].Text}", o.Id.ToString());
 							// Reverted is set only after CancelOutboxAsync returns, so an

@@ -52,12 +52,14 @@ public partial class JournalPreparationService : IJournalPreparationService
                 if (string.IsNullOrWhiteSpace(account))
                     return (false, $"El documento {number} no tiene cuenta contable: impórtalo de nuevo desde FENRINO.", []);
 
-                // The document is settled on the side opposite to the bank line.
+                // The document is settled on the side opposite to the bank line, by its coverage:
+                // the bank amount plus or minus the deductions, which balance the difference.
+                var coverage = LinkDeductionMath.DocumentCoverage(link);
                 counterLines.Add(new IntegrationOutboxLine
                 {
                     AccountCode = account.Trim(),
-                    Debit = isIngreso ? 0m : link.Amount,
-                    Credit = isIngreso ? link.Amount : 0m,
+                    Debit = isIngreso ? 0m : coverage,
+                    Credit = isIngreso ? coverage : 0m,
                     Glosa = string.IsNullOrWhiteSpace(link.Notes) ? effectiveGlosa : link.Notes!,
                     PartyCode = party,
                     DocumentNumber = number,

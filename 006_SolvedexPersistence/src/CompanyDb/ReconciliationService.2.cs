@@ -431,9 +431,9 @@ public partial class ReconciliationService : IReconciliationService
         await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
 
         var transaction = await db.BankTransactions.FindAsync(new object[] { bankTransactionId }, cancellationToken);
-        // Only InProcess movements are reverted. Processed, missing, or any other status returns
-        // silently.
-        if (transaction is null || transaction.Status != BankTransactionStatus.InProcess)
+        // Only queued (InProcess) and processed movements are reverted. A missing movement or any
+        // other status returns silently.
+        if (transaction is null || transaction.Status is not (BankTransactionStatus.InProcess or BankTransactionStatus.Processed))
             return;
 
         // Gasto Directo se guarda sin crear ningún vínculo en la tabla de vínculos — por

@@ -197,7 +197,10 @@ public class FenrinoBatchWriterService : IFenrinoBatchWriterService
                 .GroupBy(l => (FenrinoWritePlanner.NormalizeOrigin(l.T), l.Mesv))
                 .ToDictionary(g => g.Key, g => g.Max(l => l.Vou));
             var stamp = DateTime.Now;
-            var lineNumber = 0;
+            var mtvPrefix = FenrinoVoucherRawRow.SolvedexMtvPrefix + stamp.ToString("yyMMddHHmmss", CultureInfo.InvariantCulture);
+            // Line keys number on from the highest key of this second already in FENRINO (another
+            // write in the same second, here or on another PC).
+            var lineNumber = await LastLineNumberAsync(connection, transaction, mtvPrefix, cancellationToken);
             var written = new Dictionary<(string Origen, string Mes), int>();
             for (var i = 0; i < toWrite.Count; i++)
             {
@@ -209,8 +212,7 @@ public class FenrinoBatchWriterService : IFenrinoBatchWriterService
                 written[key] = vou;
                 foreach (var line in voucher.Lines)
                 {
-                    var mtv = FenrinoVoucherRawRow.SolvedexMtvPrefix + stamp.ToString("yyMMddHHmmss", CultureInfo.InvariantCulture)
-                              + (++lineNumber).ToString("0000", CultureInfo.InvariantCulture);
+                    var mtv = mtvPrefix + (++lineNumber).ToString("0000", CultureInfo.InvariantCulture);
                     await InsertAsync(connection, transaction, "mdh_vou",
                         LineValues(voucher, line, key.Item1, vou, mtv, userName, stamp), voucherColumns, cancellationToken);
                 }
@@ -294,6 +296,21 @@ public class FenrinoBatchWriterService : IFenrinoBatchWriterService
         var (write, sameLines) = FenrinoWritePlanner.SplitDuplicatesBySameLines(vouchers, counts);
         skipped.AddRange(sameLines);
         return (write, skipped);
+    }
+
+    /// <summary>El contador de la última clave MTV de mdh_vou que empieza con <paramref name="prefix"/>; 0 si no hay.</summary>
+    private static async Task<int> LastLineNumberAsync(
+        FenrinoConnection connection, DbTransaction transaction, string prefix, CancellationToken cancellationToken)
+    {
+        await using var command = connection.CreateCommand(
+            $"SELECT MAX(MTV) FROM mdh_vou WHERE MTV LIKE {connection.Param(0)}", prefix + "%");
+        command.Transaction = transaction;
+        command.CommandTimeout = CommandTimeoutSeconds;
+        var last = Text(await command.ExecuteScalarAsync(cancellationToken));
+        return last.Length > prefix.Length
+               && int.TryParse(last[prefix.Length..], NumberStyles.Integer, CultureInfo.InvariantCulture, out var number)
+            ? number
+            : 0;
     }
 
     private sealed record StoredLine(string T, string Mesv, int Vou, string Cuenta, decimal Debe, decimal Haber,
