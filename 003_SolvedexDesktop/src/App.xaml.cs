@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using Solvedex.Application.Abstractions;
+using Solvedex.Application.Licensing;
 using Solvedex.Application.Security;
 using Solvedex.Desktop.Configuration;
 using Solvedex.Desktop.Services;
@@ -34,6 +35,7 @@ public partial class App : System.Windows.Application
     private ServiceProvider? _services;
     private IServiceScope? _companyScope;
     private (string ApiUrl, int SessionId)? _licenseSession;
+    private CancellationTokenSource? _heartbeat;
     private bool _switching;
 
     protected override async void OnStartup(StartupEventArgs e)
@@ -242,18 +244,44 @@ public partial class App : System.Windows.Application
 
     /// <summary>
     /// Licencia de la empresa, su base (se crea o migra al abrirla) y la ventana principal. Si la
-    /// licencia no da acceso, la empresa no se abre.
+    /// licencia no da acceso, la empresa no se abre: se ofrece ingresar el token de la licencia y,
+    /// si se guarda, se vuelve a intentar.
     /// </summary>
     private async Task<bool> OpenCompanyAsync(Window owner, CompanySummary company)
     {
         var services = _services!;
-        var decision = await services.GetRequiredService<ILicenseValidationService>().CheckAccessAsync(company.CompanyId);
-        if (!decision.Allowed)
+        LicenseAccessDecision decision;
+        using (var licenceScope = services.CreateScope())
         {
-            Log.Warning("Licencia: sin acceso a {Company}: {Message}", company.RazonSocial, decision.Message);
-            AppDialog.Warning(owner, $"No se puede abrir {company.RazonSocial}: {decision.Message}");
-            return false;
+            var sp = licenceScope.ServiceProvider;
+            decision = await sp.GetRequiredService<ILicenseValidationService>().CheckAccessAsync(company.CompanyId);
+            if (!decision.Allowed)
+            {
+                Log.Warning("Licencia: sin acceso a {Company}: {Message}", company.RazonSocial, decision.Message);
+                var master = sp.GetRequiredService<MasterDbContext>();
+                var store = sp.GetRequiredService<ICredentialStore>();
+                // El servidor no reconoce el token: se borra de todas partes donde esté guardado.
+                if (decision.IsLicenseRejected
+                    && await LicenseReuse.FindForCompanyAsync(master, store, company.CompanyId) is { } rejected)
+                    await LicenseReuse.RemoveTokenEverywhereAsync(master, store, rejected.Token);
+
+                var entity = await master.Companies.FindAsync(company.CompanyId);
+                if (entity is null)
+                {
+                    AppDialog.Warning(owner, $"No se puede abrir {company.RazonSocial}: {decision.Message}");
+                    return false;
+                }
+
+                var credentialVm = new LicenseCredentialViewModel(
+                    sp.GetRequiredService<ICompanyAdminService>(), sp.GetRequiredService<ILicenseValidationService>(), entity)
+                {
+                    StatusMessage = decision.Message,
+                };
+                if (new LicenseCredentialWindow(credentialVm) { Owner = owner }.ShowDialog() != true) return false;
+            }
         }
+
+        if (!decision.Allowed) return await OpenCompanyAsync(owner, company);
 
         var session = services.GetRequiredService<SessionCompanyContext>();
         var previous = (session.CompanyId, session.CompanyRazonSocial, session.LicenseModulos, session.LicenseApiUrl);
@@ -275,6 +303,8 @@ public partial class App : System.Windows.Application
         {
             _licenseSession = (apiUrl, sessionId);
             PendingLicenseSession.Save(company.CompanyId, apiUrl, sessionId);
+            _heartbeat = new CancellationTokenSource();
+            _ = SendHeartbeatsAsync(apiUrl, sessionId, _heartbeat.Token);
         }
 
         _companyScope?.Dispose();
@@ -329,19 +359,53 @@ public partial class App : System.Windows.Application
         }
     }
 
+    /// <summary>
+    /// Mientras la empresa está abierta, un heartbeat cada <see cref="HeartbeatInterval"/>. Si fallan
+    /// <see cref="MaxFailedHeartbeats"/> seguidos, el servidor dejó de responder: se desvincula la sesión.
+    /// </summary>
+    private async Task SendHeartbeatsAsync(string apiUrl, int sessionId, CancellationToken cancellationToken)
+    {
+        using var scope = _services!.CreateScope();
+        var licence = scope.ServiceProvider.GetRequiredService<ILicenseValidationService>();
+        using var timer = new PeriodicTimer(HeartbeatInterval);
+        var failed = 0;
+        try
+        {
+            while (await timer.WaitForNextTickAsync(cancellationToken))
+            {
+                failed = await licence.SendHeartbeatAsync(apiUrl, sessionId, cancellationToken) ? 0 : failed + 1;
+                if (failed < MaxFailedHeartbeats) continue;
+                Log.Warning("Licencia: {Failed} heartbeats seguidos sin respuesta; se desvincula la sesión {SessionId}", failed, sessionId);
+                if (_licenseSession?.SessionId == sessionId) _licenseSession = null;
+                PendingLicenseSession.Remove(sessionId);
+                return;
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+    }
+
+    private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(20);
+    private const int MaxFailedHeartbeats = 5;
+
     /// <summary>Libera el puesto de la licencia de la empresa que se deja.</summary>
     private async Task CloseLicenseSessionAsync()
     {
+        _heartbeat?.Cancel();
+        _heartbeat = null;
         if (_licenseSession is not { } open) return;
         _licenseSession = null;
-        await _services!.GetRequiredService<ILicenseValidationService>().CloseSessionAsync(open.ApiUrl, open.SessionId);
+        using var scope = _services!.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<ILicenseValidationService>().CloseSessionAsync(open.ApiUrl, open.SessionId);
         PendingLicenseSession.Remove(open.SessionId);
     }
 
     /// <summary>Sesiones de licencia que quedaron abiertas (el programa se cerró sin avisar).</summary>
     private async Task CloseLeftLicenseSessionsAsync()
     {
-        var licence = _services!.GetRequiredService<ILicenseValidationService>();
+        using var scope = _services!.CreateScope();
+        var licence = scope.ServiceProvider.GetRequiredService<ILicenseValidationService>();
         foreach (var left in PendingLicenseSession.Load())
         {
             await licence.CloseSessionAsync(left.ApiUrl, left.SessionId);

@@ -5,13 +5,14 @@ using Solvedex.Application.Abstractions;
 using Solvedex.Application.Auditing;
 using Solvedex.Application.Banking;
 using Solvedex.Application.Reports;
+using Solvedex.Desktop.Services;
 using Solvedex.Desktop.ViewModels;
 using Solvedex.Desktop.Views;
 using Solvedex.Infrastructure;
-using Solvedex.LicenseServer.StandIn;
 using Solvedex.Persistence;
 using Solvedex.Persistence.Backups;
 using Solvedex.Persistence.Banking;
+using Solvedex.Persistence.Licensing;
 using Solvedex.Persistence.CompanyDb;
 using Solvedex.Persistence.Master;
 using Solvedex.Persistence.Reports;
@@ -24,8 +25,7 @@ namespace Solvedex.Desktop;
 
 /// <summary>
 /// El contenedor de servicios del programa: la sesión, la base maestra, los servicios de la empresa
-/// abierta (uno por scope), las pantallas y sus view models. Los hosts que no están (el servidor de
-/// licencias) van con su sustituto, que siempre rechaza.
+/// abierta (uno por scope), las pantallas y sus view models.
 /// </summary>
 public static class ServiceRegistration
 {
@@ -37,9 +37,12 @@ public static class ServiceRegistration
         services.AddDbContext<MasterDbContext>(masterOptions);
         services.AddSingleton(new HttpClient());
         services.AddSingleton<IBankTransactionsChangeNotifier, BankTransactionsChangeNotifier>();
-        services.AddSingleton<ILicenseValidationService, RefusingLicenseValidationService>();
-        services.AddSingleton<ILicenseBackupCatalogService, RefusingLicenseBackupCatalogService>();
-        services.AddSingleton<ILicenseNotificationService, RefusingLicenseNotificationService>();
+        // Licencia: la de la empresa o, si no tiene, la de esta PC (LicenseReuse).
+        services.AddScoped<ILicenseValidationService>(sp => new LicenseValidationService(
+            sp.GetRequiredService<MasterDbContext>(), sp.GetRequiredService<ICredentialStore>(),
+            ct => LicenseReuse.FindAsync(sp.GetRequiredService<MasterDbContext>(), sp.GetRequiredService<ICredentialStore>(), null, ct)));
+        services.AddSingleton<ILicenseBackupCatalogService, LicenseBackupCatalogService>();
+        services.AddSingleton<ILicenseNotificationService, LicenseNotificationService>();
 
         // Base maestra.
         services.AddScoped<IAuthenticationService, AuthenticationService>();

@@ -1,49 +1,55 @@
-// Stand-in for the licence server, an outside host that is not here. Every call answers as when no
-// licence server can be reached: validation fails, access is refused, no status is ever recorded,
-// heartbeats fail, notifications and the licence's backup databases cannot be read. No key is made and
-// nothing passes the check.
-using Solvedex.Application.Abstractions;
-using Solvedex.Application.Backups;
-using Solvedex.Application.Licensing;
+// Stand-in for the licence server, an outside host that is not here. A small HttpListener server on a
+// free port of 127.0.0.1 that answers the /api/v1/licencia/... calls of the program's licence client
+// (Solvedex.Persistence.Licensing) as a server that knows no licence: every token, session and
+// notification is refused with 401 and its message, in the client's JSON field names. No key is made
+// and nothing passes the licence check.
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
 
 namespace Solvedex.LicenseServer.StandIn;
 
-public sealed class RefusingLicenseValidationService : ILicenseValidationService
+public sealed class LicenseServerStandIn : IDisposable
 {
-    public const string Unreachable = "No se pudo contactar con el servidor de licencias: la licencia no se puede validar.";
+    /// <summary>What the server answers to every licence call.</summary>
+    public const string Refusal = "Licencia no válida: el token no corresponde a ninguna licencia registrada.";
 
-    public Task<LicenseApiResult> ValidateNowAsync(string apiUrl, string token, CancellationToken cancellationToken = default)
-        => Task.FromResult(new LicenseApiResult { Success = false, Message = Unreachable });
+    private readonly HttpListener _listener = new();
 
-    public Task<LicenseAccessDecision> CheckAccessAsync(Guid companyId, CancellationToken cancellationToken = default)
-        => Task.FromResult(new LicenseAccessDecision { Allowed = false, Message = Unreachable });
+    /// <summary>The address to give the licence client as the licence API URL.</summary>
+    public string BaseUrl { get; }
 
-    /// <summary>No check ever reached a server, so none is recorded (LastCheckAt stays null).</summary>
-    public Task<LicenseStatusDto> GetCachedStatusAsync(Guid companyId, CancellationToken cancellationToken = default)
-        => Task.FromResult(new LicenseStatusDto { IsValid = false, StatusMessage = Unreachable });
+    public LicenseServerStandIn()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        BaseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        _listener.Prefixes.Add(BaseUrl + "/");
+        _listener.Start();
+        _ = ServeAsync();
+    }
 
-    public Task<bool> SendHeartbeatAsync(string apiUrl, int sessionId, CancellationToken cancellationToken = default)
-        => Task.FromResult(false);
+    private async Task ServeAsync()
+    {
+        while (true)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
 
-    /// <summary>Best-effort like the real call: with no server there is no session to free.</summary>
-    public Task CloseSessionAsync(string apiUrl, int sessionId, CancellationToken cancellationToken = default)
-        => Task.CompletedTask;
-}
+            var response = context.Response;
+            if (context.Request.HttpMethod == "POST" && context.Request.Url!.AbsolutePath.StartsWith("/api/v1/licencia/"))
+            {
+                response.StatusCode = 401;
+                response.ContentType = "application/json";
+                await JsonSerializer.SerializeAsync(response.OutputStream, new { success = false, message = Refusal });
+            }
+            else
+                response.StatusCode = 404;
+            response.Close();
+        }
+    }
 
-public sealed class RefusingLicenseNotificationService : ILicenseNotificationService
-{
-    public Task<LicenseNotificationsResult> GetNotificationsAsync(string apiUrl, string token, CancellationToken cancellationToken = default)
-        => Task.FromResult(new LicenseNotificationsResult { Success = false, ErrorMessage = RefusingLicenseValidationService.Unreachable });
-
-    public Task MarkAsReadAsync(string apiUrl, string token, int notificationId, CancellationToken cancellationToken = default)
-        => throw new HttpRequestException(RefusingLicenseValidationService.Unreachable);
-
-    public Task MarkAllAsReadAsync(string apiUrl, string token, CancellationToken cancellationToken = default)
-        => throw new HttpRequestException(RefusingLicenseValidationService.Unreachable);
-}
-
-public sealed class RefusingLicenseBackupCatalogService : ILicenseBackupCatalogService
-{
-    public Task<LicensedDatabasesResult> GetDatabasesAsync(string apiUrl, string token, CancellationToken cancellationToken = default)
-        => Task.FromResult(new LicensedDatabasesResult { Success = false, ErrorMessage = RefusingLicenseValidationService.Unreachable });
+    public void Dispose() => _listener.Close();
 }

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Solvedex.Application.Abstractions;
 using Solvedex.Infrastructure.Security;
-using Solvedex.LicenseServer.StandIn;
 using Solvedex.Persistence.Master;
 using Xunit;
 
@@ -83,27 +82,5 @@ public sealed class MasterAccountTests(MariaDbServer server)
         var auth = new AuthenticationService(db, _hasher);
         Assert.False((await auth.AuthenticateAsync("jose", "antigua1")).Success);
         Assert.True((await auth.AuthenticateAsync("jose", "nueva123")).Success);
-    }
-
-    [Fact]
-    public async Task LicenceCheck_IsRefusedWithoutALicenceServer()
-    {
-        ILicenseValidationService licence = new RefusingLicenseValidationService();
-
-        var decision = await licence.CheckAccessAsync(Guid.NewGuid());
-
-        Assert.False(decision.Allowed);
-    }
-
-    [Fact]
-    public async Task LicenceNotifications_AreRefusedWithoutALicenceServer()
-    {
-        ILicenseNotificationService notifications = new RefusingLicenseNotificationService();
-
-        var result = await notifications.GetNotificationsAsync("https://licencias.invalid", "token");
-
-        Assert.False(result.Success);
-        Assert.Empty(result.Notificaciones);
-        await Assert.ThrowsAsync<HttpRequestException>(() => notifications.MarkAllAsReadAsync("https://licencias.invalid", "token"));
     }
 }

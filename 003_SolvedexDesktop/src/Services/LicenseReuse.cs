@@ -73,6 +73,21 @@ public static class LicenseReuse
     }
 
     /// <summary>
+    /// La licencia con la que se valida una empresa, como la busca LicenseValidationService: la suya
+    /// (su LicenseApiUrl y su token) o, si no tiene, la de esta PC (<see cref="FindAsync"/>).
+    /// </summary>
+    public static async Task<(string Url, string Token)?> FindForCompanyAsync(
+        MasterDbContext db, ICredentialStore store, Guid companyId, CancellationToken cancellationToken = default)
+    {
+        var url = await db.Companies.AsNoTracking().Where(c => c.Id == companyId)
+            .Select(c => c.LicenseApiUrl).FirstOrDefaultAsync(cancellationToken);
+        var token = await store.GetSecretAsync(CompanyAdminService.GetLicenseCredentialKey(companyId), cancellationToken);
+        return !string.IsNullOrWhiteSpace(url) && !string.IsNullOrWhiteSpace(token)
+            ? (url, token)
+            : await FindAsync(db, store, null, cancellationToken);
+    }
+
+    /// <summary>
     /// Borra el token indicado de todas las credenciales donde esté guardado: la licencia de esta PC
     /// y la de cada empresa del Master.
     /// </summary>

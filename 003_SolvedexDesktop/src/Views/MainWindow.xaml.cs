@@ -14,7 +14,14 @@ public partial class MainWindow : Window
         DataContext = _viewModel = viewModel;
     }
 
-    private async void Window_Loaded(object sender, RoutedEventArgs e) => await _viewModel.LoadAsync();
+    private async void Window_Loaded(object sender, RoutedEventArgs e)
+    {
+        await _viewModel.LoadAsync();
+        await _viewModel.LoadNotificationsAsync();
+    }
+
+    private async void MarkNotificationRead_Click(object sender, RoutedEventArgs e)
+        => await _viewModel.MarkNotificationReadCommand.ExecuteAsync((sender as FrameworkElement)?.DataContext as NotificationRow);
 
     private void Profile_Click(object sender, RoutedEventArgs e) => new ProfileWindow(_viewModel) { Owner = this }.ShowDialog();
 }
