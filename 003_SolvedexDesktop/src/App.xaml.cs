@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using Solvedex.Application.Abstractions;
+using Solvedex.Application.Auditing;
 using Solvedex.Application.Security;
 using Solvedex.Desktop.Configuration;
 using Solvedex.Desktop.Services;
@@ -280,6 +281,7 @@ public partial class App : System.Windows.Application
         _companyScope?.Dispose();
         _companyScope = scope;
         AuditSink.Attach(services.GetRequiredService<IServiceScopeFactory>(), () => session.Username ?? string.Empty);
+        AuditTrail.Record(AuditActions.SesionIngreso, company.RazonSocial, company.CompanyId.ToString());
 
         var main = new MainWindow(new MainViewModel(scope.ServiceProvider, session));
         main.Closed += async (_, _) =>

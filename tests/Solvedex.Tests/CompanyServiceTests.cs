@@ -2,6 +2,7 @@ using System.Text.Json;
 using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using Solvedex.Application.Accounting;
+using Solvedex.Application.Auditing;
 using Solvedex.Application.Integrations;
 using Solvedex.Application.Parties;
 using Solvedex.Application.Utilities.FenrinoWrite;
@@ -9,6 +10,7 @@ using Solvedex.Application.Utilities.SalesImport;
 using Solvedex.Domain.Entities;
 using Solvedex.DniLookup.StandIn;
 using Solvedex.Persistence.CompanyDb;
+using Solvedex.Persistence.Services;
 using Solvedex.Persistence.Utilities;
 using Xunit;
 
@@ -98,9 +100,27 @@ public sealed class CompanyServiceTests(MariaDbServer server)
     }
 
     [Fact]
-    public async Task Outbox_entry_is_sent_into_fenrino_and_keeps_its_voucher_and_line_numbers()
+    public async Task Saving_the_exchange_rate_setting_is_recorded_in_the_audit_log()
     {
         var world = await FenrinoWorld.CreateAsync(server);
+        var recorded = new List<(string Action, string Detail)>();
+        AuditTrail.Sink = (action, detail, _) => { lock (recorded) recorded.Add((action, detail)); };
+        try
+        {
+            await new CompanySettingsService(world.Companies, world.Company).SaveExchangeRateAsync(false);
+        }
+        finally
+        {
+            AuditTrail.Sink = null;
+        }
+
+        Assert.Contains((AuditActions.ConfigTipoCambio, "Tipo de cambio: NINGUNO"), recorded);
+    }
+
+    [Fact]
+    public async Task Outbox_entry_is_sent_into_fenrino_and_keeps_its_voucher_and_line_numbers()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
         var movement = await world.AddMovementAsync("PAGO PROVEEDOR SAC", 118m, March15);
         List<IntegrationOutboxLine> lines =
         [
@@ -139,7 +159,7 @@ public sealed class CompanyServiceTests(MariaDbServer server)
     [Fact]
     public async Task Sales_sheet_is_read_written_into_fenrino_and_its_template_saved()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var file = Path.Combine(Path.GetTempPath(), $"ventas-{Guid.NewGuid():N}.xlsx");
         using (var book = new XLWorkbook())
         {

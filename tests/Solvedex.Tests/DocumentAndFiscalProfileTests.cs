@@ -18,7 +18,7 @@ public sealed class DocumentAndFiscalProfileTests(MariaDbServer server)
     [Fact]
     public async Task Document_override_is_saved_an_empty_one_removes_it_and_cost_centers_come_from_fenrino()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         await using (var connection = new MySqlConnection(server.ConnectionString(world.FenrinoDatabase)))
         {
             await connection.OpenAsync();

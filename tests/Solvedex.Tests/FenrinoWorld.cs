@@ -13,7 +13,7 @@ namespace Solvedex.Tests;
 /// stubs/FenrinoSchema/fenrino-mariadb.sql; <see cref="Integration"/> is the program's own
 /// IntegrationConfigurationService over that company's database.
 /// </summary>
-internal sealed class FenrinoWorld
+internal sealed class FenrinoWorld : IDisposable
 {
     public required MariaDbServer Server { get; init; }
     public required string FenrinoDatabase { get; init; }
@@ -94,6 +94,37 @@ internal sealed class FenrinoWorld
         db.AddRange(bank, account, batch, movement);
         await db.SaveChangesAsync();
         return movement;
+    }
+
+    /// <summary>Removes what the company's services wrote in the machine's application-data folder.</summary>
+    public void Dispose() => RemoveAppData(Company.CompanyId, "Documentos", "auditoria", "plantillas", "SUNAT");
+
+    /// <summary>
+    /// Deletes ProgramData\Solvedex\{area}\{company} for each area, then each area folder and Solvedex
+    /// itself when nothing else is left in them.
+    /// </summary>
+    public static void RemoveAppData(Guid companyId, params string[] areas)
+    {
+        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Solvedex");
+        foreach (var area in areas)
+        {
+            var folder = Path.Combine(root, area, companyId.ToString("N"));
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            DeleteIfEmpty(Path.Combine(root, area));
+        }
+        DeleteIfEmpty(root);
+    }
+
+    private static void DeleteIfEmpty(string folder)
+    {
+        try
+        {
+            if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
+        }
+        catch (IOException)
+        {
+            // Another run wrote into it meanwhile: it stays for that run to remove.
+        }
     }
 
     /// <summary>Rows of a FENRINO table, read straight from MariaDB.</summary>

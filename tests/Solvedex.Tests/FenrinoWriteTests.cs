@@ -30,7 +30,7 @@ public sealed class FenrinoWriteTests(MariaDbServer server)
         Assert.False(refused.CanWrite);
         Assert.NotNull(refused.Problem);
 
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var writer = new FenrinoBatchWriterService(world.Integration, world.Company);
         Assert.True((await writer.PreflightAsync()).CanWrite);
         var request = new FenrinoWriteRequest
@@ -60,7 +60,7 @@ public sealed class FenrinoWriteTests(MariaDbServer server)
     [Fact]
     public async Task Ple_journal_file_is_read_converted_and_written_into_fenrino()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var file = Path.Combine(Path.GetTempPath(), $"diario-{Guid.NewGuid():N}.txt");
         await File.WriteAllLinesAsync(file,
         [

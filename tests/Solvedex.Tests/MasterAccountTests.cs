@@ -86,6 +86,21 @@ public sealed class MasterAccountTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task RecoveryCode_IsSpentOnceItResetsThePassword()
+    {
+        await using var db = await NewMasterAsync();
+        var userId = await new UserAdminService(db, _hasher).CreateUserAsync(
+            new CreateUserRequest { Username = "rosa", Password = "antigua1", RoleName = "Administrador" });
+        var recovery = new PasswordRecoveryService(db, _hasher);
+        var code = await recovery.GenerateRecoveryCodeAsync(userId);
+
+        await recovery.ResetWithRecoveryCodeAsync(userId, code, "nueva123");
+
+        Assert.False(await recovery.HasRecoveryCodeAsync(userId));
+        await Assert.ThrowsAsync<ArgumentException>(() => recovery.ResetWithRecoveryCodeAsync(userId, code, "otra1234"));
+    }
+
+    [Fact]
     public async Task LicenceCheck_IsRefusedWithoutALicenceServer()
     {
         ILicenseValidationService licence = new RefusingLicenseValidationService();

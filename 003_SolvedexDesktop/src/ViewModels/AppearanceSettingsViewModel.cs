@@ -3,6 +3,7 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Abstractions;
+using Solvedex.Application.Auditing;
 using Solvedex.Application.Banking;
 using Solvedex.Application.Parties;
 using Solvedex.Desktop.Services;
@@ -269,6 +270,7 @@ public partial class AppearanceSettingsViewModel : ObservableObject
         };
         _preferences.Save(prefs);
         _saved = prefs;
+        AuditTrail.Record(AuditActions.ConfigApariencia, $"Tema {prefs.Theme}, letra {prefs.Font}");
     }
 
     /// <summary>Guarda las preferencias de todas las secciones, salvo tema y letra, y las aplica ya.</summary>
@@ -282,6 +284,7 @@ public partial class AppearanceSettingsViewModel : ObservableObject
             _preferences.Save(prefs);
             _saved = prefs;
             Apply(prefs);
+            AuditTrail.Record(AuditActions.ConfigApariencia, "Preferencias guardadas");
             StatusMessage = "Preferencias guardadas.";
         }
         catch (Exception ex)

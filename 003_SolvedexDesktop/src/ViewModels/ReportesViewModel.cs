@@ -49,6 +49,7 @@ public partial class ReportesViewModel : ObservableObject
     public ObservableCollection<KpiCard> Kpis { get; } = new();
     public ObservableCollection<TotalItem> Totals { get; } = new();
     public ObservableCollection<string> Notes { get; } = new();
+    public ObservableCollection<ChartCard> Charts { get; } = new();
 
     public IReadOnlyList<ReportCurrencyOption> Currencies { get; } =
     [
@@ -301,6 +302,7 @@ public partial class ReportesViewModel : ObservableObject
         Kpis.Clear();
         Totals.Clear();
         Notes.Clear();
+        Charts.Clear();
         ErrorMessage = string.Empty;
     }
 
@@ -341,6 +343,11 @@ public partial class ReportesViewModel : ObservableObject
         foreach (var note in report.Notes)
         {
             Notes.Add(note);
+        }
+
+        foreach (var chart in report.Charts)
+        {
+            Charts.Add(ChartCard.From(chart));
         }
 
         // Result first: the grid reads it while generating the columns of the new view.

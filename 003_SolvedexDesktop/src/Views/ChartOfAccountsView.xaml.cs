@@ -109,9 +109,8 @@ public partial class ChartOfAccountsView : UserControl
         }
 
         AppDialog.Info(this,
-            "Plantilla guardada — 1798 cuentas reales, extraídas directo de la base de datos de FENRINO (mdh_plan). " +
-            "Columnas: CUENTA, NOMBRE, BD, RNF. Es el mismo formato que usa el import, así que la plantilla siempre pasa la " +
-            "validación — incluye Naturaleza y Tipo de cuenta real.", "Solvedex ERP");
+            "Plantilla guardada. Columnas: CUENTA, NOMBRE, BD, RNF. Es el mismo formato que usa el import, así que la " +
+            "plantilla siempre pasa la validación.", "Solvedex ERP");
     }
 
     private async void LoadFromFenrinoButton_Click(object sender, RoutedEventArgs e)

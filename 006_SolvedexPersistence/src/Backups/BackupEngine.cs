@@ -502,7 +502,7 @@ public static class BackupEngine
             try
             {
                 old.Delete();
-                deleted.Add(old.FullName);
+                deleted.Add(old.Name);
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {

@@ -61,6 +61,8 @@ public class PasswordRecoveryService : IPasswordRecoveryService
         if (user.RecoveryCodeHash is null || !_passwordHasher.Verify(typed, user.RecoveryCodeHash))
             throw new ArgumentException("El código de recuperación no es correcto.");
         SetPassword(user, newPassword);
+        // Un código sirve una sola vez: ya restableció la contraseña.
+        user.RecoveryCodeHash = null;
         await _db.SaveChangesAsync(cancellationToken);
     }
 

@@ -1,4 +1,5 @@
 using Solvedex.Application.Abstractions;
+using Solvedex.Application.Auditing;
 using Solvedex.Domain.Entities;
 using Solvedex.Domain.Interfaces;
 using Microsoft.EntityFrameworkCore;
@@ -53,6 +54,7 @@ public class CompanySettingsService : ICompanySettingsService
         // ExchangeRateSources.UsesExchangeRate.
         settings.ExchangeRateSource = useExchangeRate ? "FENRINO" : "NINGUNO";
         await db.SaveChangesAsync(cancellationToken);
+        AuditTrail.Record(AuditActions.ConfigTipoCambio, $"Tipo de cambio: {settings.ExchangeRateSource}");
     }
 
     public async Task<bool> UsesExchangeRateAsync(CancellationToken cancellationToken = default)
