@@ -68,7 +68,7 @@ public sealed class MasterAccountTests(MariaDbServer server)
     }
 
     [Fact]
-    public async Task RecoveryCode_ResetsThePassword_AndAWrongCodeIsRefused()
+    public async Task RecoveryCode_ResetsThePasswordOnce_AndAWrongCodeIsRefused()
     {
         await using var db = await NewMasterAsync();
         var userId = await new UserAdminService(db, _hasher).CreateUserAsync(
@@ -82,5 +82,9 @@ public sealed class MasterAccountTests(MariaDbServer server)
         var auth = new AuthenticationService(db, _hasher);
         Assert.False((await auth.AuthenticateAsync("jose", "antigua1")).Success);
         Assert.True((await auth.AuthenticateAsync("jose", "nueva123")).Success);
+
+        // Un código ya usado no vuelve a servir.
+        Assert.False(await recovery.HasRecoveryCodeAsync(userId));
+        await Assert.ThrowsAsync<ArgumentException>(() => recovery.ResetWithRecoveryCodeAsync(userId, code, "otra1234"));
     }
 }
