@@ -543,11 +543,14 @@ public class BankTransactionService : IBankTransactionService
 
         // Se revisa también lo que ya está en la cola de integración (no cancelado): eso no se reemplaza
         // solo porque se volvió a importar el mismo movimiento, hay que cancelarlo en Cola de Integración primero.
-        var outboxIds = (await db.IntegrationOutboxes.AsNoTracking()
-            .Where(o => transactions.Keys.Contains(o.BankTransactionId) && o.Status != IntegrationOutboxStatus.Cancelled)
-            .Select(o => o.BankTransactionId)
+        // La columna "Cola" muestra la entrada activa del movimiento, o si no la tiene la última cancelada.
+        var outboxEntries = (await db.IntegrationOutboxes.AsNoTracking()
+            .Where(o => transactions.Keys.Contains(o.BankTransactionId))
+            .Select(o => new { o.BankTransactionId, o.Status, o.ExternalVou, o.CreatedAt })
             .ToListAsync(cancellationToken))
-            .ToHashSet();
+            .GroupBy(o => o.BankTransactionId)
+            .ToDictionary(g => g.Key, g => g.OrderBy(o => o.Status == IntegrationOutboxStatus.Cancelled).ThenByDescending(o => o.CreatedAt).First());
+        var outboxIds = outboxEntries.Values.Where(o => o.Status != IntegrationOutboxStatus.Cancelled).Select(o => o.BankTransactionId).ToHashSet();
 
         var documentIds = links.Values.SelectMany(x => x).Select(x => x.DocumentId).Distinct().ToHashSet();
         var documents = new Dictionary<Guid, string>();
@@ -565,6 +568,9 @@ public class BankTransactionService : IBankTransactionService
                     .ToListAsync(cancellationToken))
                 .ToDictionary(d => d.Id, d => d.DocumentNumber);
         }
+
+        string DocumentLabel(BankReconciliationLink l) =>
+            documents.GetValueOrDefault(l.DocumentId, l.TargetType == ReconciliationTargetType.ReceivableDocument ? "CxC" : "CxP");
 
         // Etiqueta del estado actual de cada movimiento ya existente, derivada ahora en vez de copiada
         // del estado que se guardó al conciliarlo.
@@ -597,6 +603,7 @@ public class BankTransactionService : IBankTransactionService
         {
             var tx = transactions[item.Id];
             links.TryGetValue(tx.Id, out var movementLinks);
+            outboxEntries.TryGetValue(tx.Id, out var outbox);
 
             // “En cola” solo si el movimiento tiene una entrada activa en la cola y todavía no se procesó.
             var state = outboxIds.Contains(tx.Id) && tx.Status != BankTransactionStatus.Processed
@@ -627,8 +634,7 @@ public class BankTransactionService : IBankTransactionService
                 {
                     BankImportAuditState.Untouched => "Ya existía y sigue sin procesar — se verificó contra los datos del archivo.",
                     BankImportAuditState.Linked => "Ya estaba vinculado; no se cambiaron enlaces ni documentos. " +
-                        string.Join(", ", (movementLinks ?? []).Select(l =>
-                            $"{documents.GetValueOrDefault(l.DocumentId, l.TargetType == ReconciliationTargetType.ReceivableDocument ? "CxC" : "CxP")} ({Money(currency, l.Amount)})")),
+                        string.Join(", ", (movementLinks ?? []).Select(l => $"{DocumentLabel(l)} ({Money(currency, l.Amount)})")),
                     BankImportAuditState.PartiallyLinked => $"Estaba vinculado parcialmente ({Money(currency, movementLinks?.Sum(l => l.Amount) ?? 0m)}); " +
                         "no se volvió a importar como no vinculado ni cambió su monto existente.",
                     BankImportAuditState.InCola => "Ya estaba en la cola de integración — para cambiar los datos (fecha, monto, etc.) primero " +
@@ -638,6 +644,26 @@ public class BankTransactionService : IBankTransactionService
                          "la próxima vez que se suba.",
                 },
                 SolvedexStatusLabel = SolvedexStatus(tx.Status, tx.Id),
+                Amount = tx.Amount,
+                StateLabel = state switch
+                {
+                    BankImportAuditState.Untouched => "Sin procesar",
+                    BankImportAuditState.Linked => "Vinculado",
+                    BankImportAuditState.PartiallyLinked => "Parcial",
+                    BankImportAuditState.InCola => "En cola",
+                    _ => "En FENRINO",
+                },
+                LinkSummary = string.Join(", ", (movementLinks ?? []).Select(DocumentLabel).Distinct()),
+                LinkedAmount = movementLinks?.Sum(l => l.Amount) ?? 0m,
+                OutboxStatusLabel = outbox is null ? null : OutboxStatusLabels.GetValueOrDefault(outbox.Status, outbox.Status.ToString()),
+                ExternalVou = outbox?.ExternalVou,
+                // Lo mismo que revisa ReplaceExistingMovementsAsync antes de reemplazar.
+                CanReplace = IsSafeToReplace(tx, movementLinks is { Count: > 0 },
+                    !string.IsNullOrWhiteSpace(tx.DirectExpenseAccountCode) || directLineIds.Contains(tx.Id), outboxIds.Contains(tx.Id)),
+                // Los campos que el reemplazo copiaría del archivo (fecha y monto son la clave del emparejamiento).
+                FileDataDiffers = !SameText(tx.Description, item.Row.Description) || !SameText(tx.Reference, item.Row.Reference)
+                    || !SameText(tx.DocumentNumber, item.Row.DocumentNumber) || tx.ValueDate?.Date != item.Row.ValueDate?.Date
+                    || tx.Balance != item.Row.Balance || tx.ItfAmount != item.Row.ItfAmount,
             });
         }
         // The final sort adds the existing id as a tie-breaker, so two items with the same date

@@ -37,6 +37,11 @@ public class BbvaExcelStatementImporter : IBankStatementImporter
 
     private static readonly Regex DayMonthRegex = new(@"^(?<d>\d{2})-(?<m>\d{2})$", RegexOptions.Compiled);
 
+    /// <summary>Un HTML (no un PDF) con la tabla de movimientos de BBVA, como el que baja con extensión .xls.</summary>
+    public bool CanRead(byte[] fileBytes) =>
+        !IBankStatementImporter.LooksLikePdf(fileBytes)
+        && SpreadsheetStatementSupport.FindHeaderRow(SpreadsheetStatementSupport.ReadHtmlGrid(SpreadsheetStatementSupport.DecodeText(fileBytes, int.MaxValue)), Headers) is not null;
+
     /// <summary>Aunque este archivo se lee sin una librería externa, el método es async para cumplir la misma interfaz que los demás importadores.</summary>
     public Task<BankStatementParseResult> ParseAsync(
         byte[] fileBytes,

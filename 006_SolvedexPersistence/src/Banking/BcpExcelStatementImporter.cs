@@ -42,6 +42,10 @@ public class BcpExcelStatementImporter : IBankStatementImporter
         return header;
     }
 
+    /// <summary>Un libro de Excel con la tabla de movimientos de BCP (actual, histórica o del formato simple).</summary>
+    public bool CanRead(byte[] fileBytes) =>
+        SpreadsheetStatementSupport.WorkbookHasHeaders(fileBytes, Headers, HistoricHeaders, SimpleHeaders);
+
     /// <summary>Aunque el lector de Excel todavía no soporta async real, el método es async para cumplir la misma interfaz que los demás importadores.</summary>
     public Task<BankStatementParseResult> ParseAsync(
         byte[] fileBytes,

@@ -27,6 +27,9 @@ public class ScotiabankExcelStatementImporter : IBankStatementImporter
     /// </summary>
     private static readonly Regex SaldoLineRegex = new(@"Saldo\s+Contable\s*:\s*(?<moneda>S/|US\$|\$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
+    /// <summary>Un libro de Excel (.xls o .xlsx) con la tabla de movimientos de Scotiabank.</summary>
+    public bool CanRead(byte[] fileBytes) => SpreadsheetStatementSupport.WorkbookHasHeaders(fileBytes, Headers);
+
     /// <summary>Aunque el lector de Excel todavía no soporta async real, el método es async para cumplir la misma interfaz que los demás importadores.</summary>
     public Task<BankStatementParseResult> ParseAsync(
         byte[] fileBytes,
