@@ -83,8 +83,10 @@ public partial class BankAccountsViewModel : ObservableObject
     [
         "Todos",
         "No vinculado",
+        "Pendiente",
         "Parcial",
         "Vinculado",
+        "Conciliado",
         "No identificado",
         "En cola",
         "Procesado",

@@ -102,7 +102,7 @@ public partial class HomeDashboardViewModel : ObservableObject
                 // A row is shown as credit only when Credit is positive. Otherwise Debit is shown,
                 // even if it is also zero.
                 var isCredit = item.Credit > 0;
-                // StatusBrush matches on the translated Spanish labels ("Enviado", "Error", "En
+                // StatusBrush matches on the translated Spanish labels ("Procesado", "Error", "En
                 // cola"), so the raw status must be translated first. Passing the raw value would
                 // give every row the secondary brush.
                 var statusLabel = StatusLabel(item.StatusLabel);
@@ -175,18 +175,8 @@ public partial class HomeDashboardViewModel : ObservableObject
     /// The raw text is read back as the status (its other names included). Unknown statuses pass
     /// through untranslated, and StatusBrush then gives them the secondary brush.
     /// </summary>
-    private static string StatusLabel(string rawStatus) => !Enum.TryParse<BankTransactionStatus>(rawStatus, out var status) ? rawStatus : status switch
-    {
-        BankTransactionStatus.Imported => "No vinculado",
-        BankTransactionStatus.Pending => "Pendiente",
-        BankTransactionStatus.PartiallyLinked => "Parcial",
-        BankTransactionStatus.Linked => "Vinculado",
-        BankTransactionStatus.Reconciled => "Conciliado",
-        BankTransactionStatus.Sent => "En cola",
-        BankTransactionStatus.Processed => "Enviado",
-        BankTransactionStatus.Error => "Error",
-        _ => rawStatus
-    };
+    private static string StatusLabel(string rawStatus) => !Enum.TryParse<BankTransactionStatus>(rawStatus, out var status) ? rawStatus
+        : Solvedex.Application.Banking.BankTransactionDto.LabelOf(status);
 
     private static Brush ThemeBrush(string resourceKey) =>
         (Brush)WpfApp.Current.Resources[resourceKey];
@@ -294,7 +284,7 @@ public partial class HomeDashboardViewModel : ObservableObject
 
     private static Brush StatusBrush(string label) => label switch
     {
-        "Enviado" => ThemeBrush("SuccessBrush"),
+        "Procesado" => ThemeBrush("SuccessBrush"),
         "Error" => ThemeBrush("DangerBrush"),
         "En cola" => ThemeBrush("TealPrimaryBrush"),
         _ => ThemeBrush("TextSecondaryBrush")

@@ -65,9 +65,11 @@ public class BankTransactionDto : INotifyPropertyChanged
     /// row with the "No identificado" rule shows "No identificado" instead of "Vinculado" or
     /// "Conciliado".
     /// </summary>
-    public string StatusLabel => Status switch
+    public string StatusLabel => IsUnidentified ? "No identificado" : LabelOf(Status);
+
+    /// <summary>La etiqueta de cada estado, la misma en la grilla, su filtro y el tablero.</summary>
+    public static string LabelOf(BankTransactionStatus status) => status switch
     {
-        _ when IsUnidentified => "No identificado",
         BankTransactionStatus.Unlinked => "No vinculado",
         BankTransactionStatus.DocumentSuggested => "Pendiente",
         BankTransactionStatus.Linked => "Vinculado",
@@ -76,7 +78,7 @@ public class BankTransactionDto : INotifyPropertyChanged
         BankTransactionStatus.Sent => "En cola",
         BankTransactionStatus.Error => "Error",
         BankTransactionStatus.Processed => "Procesado",
-        _ => Status.ToString(),
+        _ => status.ToString(),
     };
 
     public bool ShowVincularAction => Status is BankTransactionStatus.Unlinked or BankTransactionStatus.DocumentSuggested or BankTransactionStatus.Error or BankTransactionStatus.LinkedPartially;

@@ -1,4 +1,5 @@
 using Solvedex.Application.Abstractions;
+using Solvedex.Application.Banking;
 using Solvedex.Application.Dashboard;
 using Solvedex.Domain.Entities;
 using Solvedex.Domain.Interfaces;
@@ -31,8 +32,10 @@ public class DashboardService : IDashboardService
         // midnight, not at the company's local midnight.
         var today = DateTime.UtcNow.Date;
 
-        // Estado de movimientos bancarios
-        var pendingMovementsCount = await db.BankTransactions.CountAsync(t => t.Status == BankTransactionStatus.Pending, cancellationToken);
+        // Estado de movimientos bancarios: por procesar son los que aún no tienen vínculo, los
+        // recién importados y los que volvieron a pendiente.
+        var pendingMovementsCount = await db.BankTransactions.CountAsync(
+            t => t.Status == BankTransactionStatus.Imported || t.Status == BankTransactionStatus.Pending, cancellationToken);
 
         // Movimientos recientes
         var recentMovements = await db.BankTransactions
@@ -45,7 +48,9 @@ public class DashboardService : IDashboardService
                 Debit = t.Debit,
                 Credit = t.Credit,
                 BankAccountLabel = a.Alias,
-                StatusLabel = t.Status.ToString()
+                // Como en la grilla: un vinculado con la regla «No identificado» se lee así.
+                StatusLabel = (t.Status == BankTransactionStatus.Linked || t.Status == BankTransactionStatus.Reconciled)
+                    && t.DirectExpenseRuleName == "No identificado" ? "No identificado" : t.Status.ToString()
             })
             .ToListAsync(cancellationToken);
 
@@ -91,15 +96,11 @@ public class DashboardService : IDashboardService
             .Select(g => new { Status = g.Key, Count = g.Count() })
             .ToListAsync(cancellationToken);
 
-        // Matched and Accounted are shown together under one label, and any status outside these
-        // five is left out of the breakdown entirely.
-        var movementStatusBreakdown = new List<StatusBreakdownItemDto>
-        {
-            new() { StatusLabel = "No vinculado", Count = rawStatusGroups.Where(s => s.Status == BankTransactionStatus.Pending).Sum(s => s.Count) },
-            new() { StatusLabel = "Vinculado", Count = rawStatusGroups.Where(s => s.Status == BankTransactionStatus.Matched || s.Status == BankTransactionStatus.Accounted).Sum(s => s.Count) },
-            new() { StatusLabel = "En cola", Count = rawStatusGroups.Where(s => s.Status == BankTransactionStatus.Queued).Sum(s => s.Count) },
-            new() { StatusLabel = "Enviado", Count = rawStatusGroups.Where(s => s.Status == BankTransactionStatus.Processed).Sum(s => s.Count) }
-        }.Where(x => x.Count > 0).ToList();
+        // One slice per stored state, under the label the movements grid gives it.
+        var movementStatusBreakdown = rawStatusGroups
+            .OrderBy(s => s.Status)
+            .Select(s => new StatusBreakdownItemDto { StatusLabel = BankTransactionDto.LabelOf(s.Status), Count = s.Count })
+            .ToList();
 
         return new DashboardSummaryDto
         {
