@@ -108,6 +108,23 @@ public partial class BankAccountsView : UserControl
         ViewModel.DeleteSelectedBankCommand.Execute(null);
     }
 
+    private void NewBankAccountButton_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.ClearBankAccountFormCommand.Execute(null);
+        new BankAccountDetailsWindow(ViewModel) { Owner = Window.GetWindow(this) }.ShowDialog();
+    }
+
+    private void EditBankAccountButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel.SelectedBankAccount is null)
+        {
+            AppDialog.Info(this, "Selecciona una cuenta bancaria primero.");
+            return;
+        }
+        ViewModel.EditSelectedBankAccountCommand.Execute(null);
+        new BankAccountDetailsWindow(ViewModel) { Owner = Window.GetWindow(this) }.ShowDialog();
+    }
+
     private void BankComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Combo box handlers copy the choice into the row behind that combo box; a null bank
