@@ -103,14 +103,12 @@ public static class ServiceRegistration
             services.AddScoped(typeof(IBankStatementImporter), importer);
         }
 
-        // Pantallas y view models. Las pantallas de Bancos comparten un view model por empresa
-        // abierta (el scope de la sesión).
-        services.AddScoped<BankAccountsViewModel>();
+        // Pantallas y view models; cada pantalla de Bancos tiene su propio BankAccountsViewModel.
         foreach (var type in new[]
                  {
                      typeof(LoginViewModel), typeof(LoginWindow),
                      typeof(HomeDashboardViewModel), typeof(HomeDashboardView),
-                     typeof(BankAccountsView), typeof(BankMovementsView), typeof(BankAnalysisView),
+                     typeof(BankAccountsViewModel), typeof(BankAccountsView), typeof(BankMovementsView), typeof(BankAnalysisView),
                      typeof(AccountingRulesViewModel), typeof(AccountingRulesView),
                      typeof(ChartOfAccountViewModel), typeof(ChartOfAccountsView),
                      typeof(CustomersViewModel), typeof(CustomersView), typeof(SuppliersViewModel), typeof(SuppliersView),

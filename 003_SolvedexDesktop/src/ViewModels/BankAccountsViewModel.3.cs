@@ -312,6 +312,16 @@ public partial class BankAccountsViewModel : ObservableObject
         _changeNotifier.Changed -= OnExternalChange;
     }
 
+    /// <summary>
+    /// A screen shown again after it unloaded follows changes again; a second call does not
+    /// subscribe twice.
+    /// </summary>
+    public void SubscribeToChanges()
+    {
+        _changeNotifier.Changed -= OnExternalChange;
+        _changeNotifier.Changed += OnExternalChange;
+    }
+
     public bool CanImport => _companyContext.HasPermission("Bancos.Importar");
 
     public bool CanEliminar => _companyContext.HasPermission("Bancos.Eliminar");

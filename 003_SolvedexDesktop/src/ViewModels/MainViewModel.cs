@@ -33,8 +33,6 @@ public partial class MainViewModel : ObservableObject
         _scopeFactory = services.GetRequiredService<IServiceScopeFactory>();
         Session = session;
         BuildNavigation();
-        services.GetRequiredService<BankAccountsViewModel>().OpenIntegrationOutboxRequested +=
-            () => SearchFlat("Cola de integración").FirstOrDefault()?.Item.ActivateCommand.Execute(null);
     }
 
     public SessionCompanyContext Session { get; }

@@ -66,6 +66,7 @@ public partial class BankAccountsView : UserControl
     /// </summary>
     private async void BankAccountsView_Loaded(object sender, RoutedEventArgs e)
     {
+        ViewModel.SubscribeToChanges();
         BankTabControl.SelectedIndex = ViewModel.SelectedTabIndex;
         EnsureRulesTabIfSelected();
         await ViewModel.LoadConfigScreenAsync();
@@ -73,7 +74,8 @@ public partial class BankAccountsView : UserControl
 
     private void BankAccountsView_Unloaded(object sender, RoutedEventArgs e)
     {
-        // Both screens share this view model type, and each one unsubscribes when it unloads.
+        // Each bank screen has its own view model of this type; it unsubscribes when its screen
+        // unloads and subscribes again when the screen is loaded.
         ViewModel.UnsubscribeFromChanges();
     }
 

@@ -26,6 +26,7 @@ public partial class BankAnalysisView : UserControl
     {
         // Loading runs on every Loaded event, so the data reloads each time the view is shown
         // again.
+        ViewModel.SubscribeToChanges();
         await ViewModel.LoadCommand.ExecuteAsync(null);
     }
 

@@ -37,6 +37,8 @@ public partial class BankMovementsView : UserControl
         DataContext = viewModel;
         _scopeFactory = scopeFactory;
         _serviceProvider = serviceProvider;
+        viewModel.OpenIntegrationOutboxRequested += () => (Window.GetWindow(this)?.DataContext as MainViewModel)?
+            .SearchFlat("Cola de integración").FirstOrDefault()?.Item.ActivateCommand.Execute(null);
     }
 
     private BankAccountsViewModel ViewModel => (BankAccountsViewModel)DataContext;
@@ -45,6 +47,7 @@ public partial class BankMovementsView : UserControl
     {
         // La lista de movimientos se carga primero; la verificación de operaciones enviadas corre
         // aparte, sin bloquear la carga.
+        ViewModel.SubscribeToChanges();
         await ViewModel.LoadCommand.ExecuteAsync(null);
         // The task is started without awaiting it. Its own try/catch logs any failure, so an
         // exception is not left unobserved.
