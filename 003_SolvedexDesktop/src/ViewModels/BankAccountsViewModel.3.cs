@@ -83,8 +83,10 @@ public partial class BankAccountsViewModel : ObservableObject
     [
         "Todos",
         "No vinculado",
+        "Pendiente",
         "Parcial",
         "Vinculado",
+        "Conciliado",
         "No identificado",
         "En cola",
         "Procesado",
@@ -308,6 +310,16 @@ public partial class BankAccountsViewModel : ObservableObject
     public void UnsubscribeFromChanges()
     {
         _changeNotifier.Changed -= OnExternalChange;
+    }
+
+    /// <summary>
+    /// A screen shown again after it unloaded follows changes again; a second call does not
+    /// subscribe twice.
+    /// </summary>
+    public void SubscribeToChanges()
+    {
+        _changeNotifier.Changed -= OnExternalChange;
+        _changeNotifier.Changed += OnExternalChange;
     }
 
     public bool CanImport => _companyContext.HasPermission("Bancos.Importar");

@@ -66,6 +66,7 @@ public partial class BankAccountsView : UserControl
     /// </summary>
     private async void BankAccountsView_Loaded(object sender, RoutedEventArgs e)
     {
+        ViewModel.SubscribeToChanges();
         BankTabControl.SelectedIndex = ViewModel.SelectedTabIndex;
         EnsureRulesTabIfSelected();
         await ViewModel.LoadConfigScreenAsync();
@@ -73,7 +74,8 @@ public partial class BankAccountsView : UserControl
 
     private void BankAccountsView_Unloaded(object sender, RoutedEventArgs e)
     {
-        // Both screens share this view model type, and each one unsubscribes when it unloads.
+        // Each bank screen has its own view model of this type; it unsubscribes when its screen
+        // unloads and subscribes again when the screen is loaded.
         ViewModel.UnsubscribeFromChanges();
     }
 
@@ -106,6 +108,23 @@ public partial class BankAccountsView : UserControl
             $"¿Eliminar el banco '{bank.Name}'? Si tiene cuentas bancarias asociadas, primero hay que borrarlas o cambiarlas de banco (o usa \"Desactivar\" en su lugar).")) return;
         ViewModel.SelectedBank = bank;
         ViewModel.DeleteSelectedBankCommand.Execute(null);
+    }
+
+    private void NewBankAccountButton_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.ClearBankAccountFormCommand.Execute(null);
+        new BankAccountDetailsWindow(ViewModel) { Owner = Window.GetWindow(this) }.ShowDialog();
+    }
+
+    private void EditBankAccountButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel.SelectedBankAccount is null)
+        {
+            AppDialog.Info(this, "Selecciona una cuenta bancaria primero.");
+            return;
+        }
+        ViewModel.EditSelectedBankAccountCommand.Execute(null);
+        new BankAccountDetailsWindow(ViewModel) { Owner = Window.GetWindow(this) }.ShowDialog();
     }
 
     private void BankComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
