@@ -74,7 +74,8 @@ public partial class SunatSireService : ISunatSireService
                 var docs = new List<FenrinoRegisterDoc>();
                 // A document is identified by origin, voucher, type, number and RUC. Lines of one
                 // voucher that differ in any of these become separate documents.
-                foreach (var d in lines.Where(l => l.T == tl && totalPrefixes.Contains(l.CuentaPrefix)) 
+                // The register line (TL = C or V, with a document number) carries the document.
+                foreach (var d in lines.Where(l => l.Tl == tl && l.Numero.Length > 0)
                             .GroupBy(l => (l.T, l.Vou, l.Doc, l.Numero, l.Rut)))
                 {
                     // The line with the largest absolute IGV plus net amount stands for the whole

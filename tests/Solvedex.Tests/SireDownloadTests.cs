@@ -1,0 +1,93 @@
+using Solvedex.Application.Sunat;
+using Solvedex.Application.Utilities.FenrinoWrite;
+using Solvedex.Persistence.Sunat;
+using Solvedex.Persistence.Utilities;
+using Solvedex.SunatApi.StandIn;
+using Xunit;
+
+namespace Solvedex.Tests;
+
+[Collection(MariaDbCollection.Name)]
+public sealed class SireDownloadTests(MariaDbServer server)
+{
+    private const string Proveedor = "20100070970";
+    private static readonly DateTime Emision = new(2026, 3, 5);
+
+    private static async Task<(FenrinoWorld World, SunatApiStandIn Sunat, SunatSireService Sire, string Ruc)> StartAsync(MariaDbServer server, string solPassword)
+    {
+        var ruc = "20" + Random.Shared.NextInt64(100_000_000, 999_999_999);
+        var world = await FenrinoWorld.CreateAsync(server);
+        var proposal =
+            "RUC|Razón social|Periodo|CAR SUNAT|Fecha de emisión|Tipo CP/Doc.|Serie del CDP|Nro CP o Doc. Nro Inicial (Rango)|Tipo Doc Identidad|Nro Doc Identidad|Apellidos Nombres/ Razón Social|BI Gravado DG|IGV / IPM DG|Total CP|Moneda\r\n" +
+            $"{ruc}|MI EMPRESA|202603|C1|05/03/2026|01|F001|1|6|{Proveedor}|PROVEEDOR SA|100.00|18.00|118.00|PEN\r\n" +
+            $"{ruc}|MI EMPRESA|202603|C2|05/03/2026|01|F001|2|6|{Proveedor}|PROVEEDOR SA|200.00|36.00|236.00|PEN\r\n" +
+            $"{ruc}|MI EMPRESA|202603|C3|05/03/2026|01|F001|3|6|{Proveedor}|PROVEEDOR SA|50.00|9.00|59.00|PEN\r\n";
+        var sunat = new SunatApiStandIn(new SolAccount(ruc, "USUARIO1", "clave-sol", "cliente-1", "secreto-1"),
+            new Dictionary<string, IReadOnlyList<SirePeriodo>>(), new Dictionary<(string, string), string> { [("080000", "202603")] = proposal },
+            new Dictionary<string, CpeFile>());
+        var sire = new SunatSireService(world.Companies, world.Company, world.Credentials, world.Integration, sunat.CreateHttpClient());
+        await sire.SaveCredentialsAsync(new SaveSunatCredentialsRequest
+        {
+            Ruc = ruc, SolUser = "usuario1", SolPassword = solPassword, ClientId = "cliente-1", ClientSecret = "secreto-1", ApiBaseUrl = sunat.BaseUrl,
+        });
+        return (world, sunat, sire, ruc);
+    }
+
+    /// <summary>A purchase as Solvedex's purchase builder writes it: expense, IGV line of the register (TL = C), payable.</summary>
+    private static FenrinoVoucherToWrite Compra(string numero, decimal baseGravada, decimal igv)
+    {
+        FenrinoLineToWrite Line(string cuenta, decimal debe, decimal haber) => new()
+        {
+            Cuenta = cuenta, Debe = debe, Haber = haber, Glosa = "Compra", Doc = "01", Numero = "F001-" + numero, Rut = Proveedor, FechaDoc = Emision,
+        };
+        var registro = Line("40111", igv, 0m);
+        registro.Libro = "C";
+        registro.Igv = igv;
+        registro.Netos[0] = baseGravada;
+        return new FenrinoVoucherToWrite
+        {
+            Key = numero, Origen = "05", Mes = "03", Fecha = Emision, Lines = { Line("6011", baseGravada, 0m), registro, Line("42121", 0m, baseGravada + igv) },
+        };
+    }
+
+    [Fact]
+    public async Task Proposal_downloaded_from_SUNAT_is_compared_with_FENRINO_and_a_row_carried_there_then_matches()
+    {
+        var (world, sunat, sire, ruc) = await StartAsync(server, "clave-sol");
+        using var _ = sunat;
+        var writer = new FenrinoBatchWriterService(world.Integration, world.Company);
+        await writer.WriteAsync(new FenrinoWriteRequest { Description = "compras", Vouchers = [Compra("1", 100m, 18m), Compra("2", 100m, 18m), Compra("9", 100m, 18m)] }, "tester");
+
+        var download = await sire.DownloadProposalAsync(SireBook.Compras, "202603");
+        var result = await sire.CompareWithFenrinoAsync(SireBook.Compras, "202603", download.Rows);
+
+        Assert.True(download.Succeeded, download.Message);
+        Assert.Equal(
+            new Dictionary<string, SireMatchStatus> { ["1"] = SireMatchStatus.Coincide, ["2"] = SireMatchStatus.Diferencia, ["3"] = SireMatchStatus.SoloSunat, ["9"] = SireMatchStatus.SoloFenrino },
+            result.Rows.ToDictionary(r => r.Numero, r => r.Status));
+
+        // The writer stamps its line keys (MTV) to the second; a second write in the same second would repeat them.
+        await Task.Delay(1000);
+        // «Llevar» the row only in SUNAT, as the llevar window does: the purchase builder, then the FENRINO writer.
+        var defaults = await sire.GetFenrinoDefaultsAsync(SireBook.Compras, "202603");
+        var voucher = SireCompraVoucherBuilder.Build(result.Rows.Single(r => r.Numero == "3"), new SireAsientoChoice("6011", "", "Compra"), defaults, "202603", out var problems);
+        Assert.Empty(problems);
+        Assert.Single((await writer.WriteAsync(new FenrinoWriteRequest { Description = "SIRE", Vouchers = [voucher!] }, "tester")).Written);
+
+        var again = await sire.CompareWithFenrinoAsync(SireBook.Compras, "202603", download.Rows);
+        Assert.Equal(SireMatchStatus.Coincide, again.Rows.Single(r => r.Numero == "3").Status);
+        Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Solvedex", "SUNAT", ruc), true);
+    }
+
+    [Fact]
+    public async Task A_wrong_SOL_password_is_refused()
+    {
+        var (_, sunat, sire, _) = await StartAsync(server, "otra-clave");
+        using var _ = sunat;
+
+        var result = await sire.TestConnectionAsync();
+
+        Assert.False(result.Succeeded);
+        Assert.StartsWith("SUNAT no aceptó las credenciales: usuario o clave SOL incorrectos", result.Message);
+    }
+}
