@@ -11,7 +11,7 @@ public sealed class BankScreenTests(MariaDbServer server)
     [Fact]
     public async Task Dashboard_counts_imported_movements_as_to_process_under_the_grid_labels()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var date = new DateTime(2026, 3, 15);
         var statuses = new[] { BankTransactionStatus.Imported, BankTransactionStatus.Imported, BankTransactionStatus.Sent, BankTransactionStatus.Processed };
         var ids = new List<Guid>();

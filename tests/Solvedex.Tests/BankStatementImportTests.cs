@@ -21,7 +21,7 @@ public sealed class BankStatementImportTests(MariaDbServer server)
 {
     private async Task<(FenrinoWorld World, BankTransactionService Service)> CompanyAsync()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var master = await server.NewMasterAsync();
         master.Companies.Add(new Company { Id = world.Company.CompanyId, RUC = "20999999991", RazonSocial = "EMPRESA DE PRUEBA SAC" });
         await master.SaveChangesAsync();

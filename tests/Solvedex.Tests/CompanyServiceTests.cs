@@ -29,7 +29,7 @@ public sealed class CompanyServiceTests(MariaDbServer server)
     [Fact]
     public async Task Saved_rule_matches_a_pending_bank_movement_by_its_text()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         await using var master = await server.NewMasterAsync();
         var rules = new AccountingRuleService(world.Companies, world.Company, master);
         var movement = await world.AddMovementAsync("COMISION MANTENIMIENTO CTA 0042", 25m, March15);
@@ -46,7 +46,7 @@ public sealed class CompanyServiceTests(MariaDbServer server)
     [Fact]
     public async Task Supplier_import_from_fenrino_adds_new_ones_and_keeps_a_name_the_user_set()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         await world.RowsAsync("INSERT INTO mdh_pc (RUT, RS, TIPO) VALUES ('20100000001', 'NUEVO SAC', '1'), " +
                               "('20100000002', 'FENRINO SAC', '1'), ('20100000003', 'FENRINO DOS SAC', '1'), ('20100000004', 'CLIENTE SAC', '2')");
         await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
@@ -67,7 +67,7 @@ public sealed class CompanyServiceTests(MariaDbServer server)
     [Fact]
     public async Task Party_account_and_tax_profile_are_saved_and_a_sunat_check_keeps_the_name()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
         {
             db.ChartOfAccounts.Add(new ChartOfAccount { Id = Guid.NewGuid(), Code = "42121", Name = "FACTURAS POR PAGAR" });
@@ -90,7 +90,7 @@ public sealed class CompanyServiceTests(MariaDbServer server)
     [Fact]
     public async Task Sell_rate_of_a_day_without_one_is_the_latest_earlier_rate_in_fenrino()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var rates = new ExchangeRateService(world.Companies, world.Company, world.Integration,
             new DniLookupService(world.Companies, world.Company, world.Credentials));
 
@@ -102,7 +102,7 @@ public sealed class CompanyServiceTests(MariaDbServer server)
     [Fact]
     public async Task Saving_the_exchange_rate_setting_is_recorded_in_the_audit_log()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var recorded = new List<(string Action, string Detail)>();
         AuditTrail.Sink = (action, detail, _) => { lock (recorded) recorded.Add((action, detail)); };
         try
@@ -193,7 +193,7 @@ public sealed class CompanyServiceTests(MariaDbServer server)
     [Fact]
     public async Task Dni_ruc_and_exchange_rate_are_looked_up_with_the_company_token()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         using var decolecta = new DecolectaStandIn("token-1",
             new Dictionary<string, Person> { ["45678912"] = new("ANA MARIA", "QUISPE", "HUAMAN") },
             new Dictionary<string, Taxpayer> { ["20100070970"] = new("CLIENTE SA", "ACTIVO", "HABIDO", "AV. LIMA 123", true) },

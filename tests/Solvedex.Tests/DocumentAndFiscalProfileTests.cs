@@ -41,7 +41,7 @@ public sealed class DocumentAndFiscalProfileTests(MariaDbServer server)
     [Fact]
     public async Task Fiscal_profile_fills_the_tax_profile_and_keeps_its_other_data()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var parties = new PartyProfileService(world.Companies, world.Company);
         await parties.SaveProfileAsync(new SavePartyTaxProfileRequest { PartyCode = "20100000001", PartyName = "PROVEEDOR SAC", IsRetentionAgent = true, Notes = "pago quincenal" });
         var fiscal = new PartyFiscalProfileService(world.Companies, world.Company);

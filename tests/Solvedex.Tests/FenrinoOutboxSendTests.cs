@@ -45,7 +45,7 @@ public sealed class FenrinoOutboxSendTests(MariaDbServer server)
     [Fact]
     public async Task Entry_typed_into_fenrino_by_hand_is_not_sent_again()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var movement = await world.AddMovementAsync("PAGO PROVEEDOR SAC", 118m, March15);
         await world.RowsAsync("INSERT INTO mdh_vou (MTV, MESV, T, VOU, FECHA, CUENTA, DEBE, HABER) VALUES " +
                               "('M0000001', '03', '21', 50, '2026-03-15', '42121', 118, 0), ('M0000002', '03', '21', 50, '2026-03-15', '1041', 0, 118)");
@@ -64,7 +64,7 @@ public sealed class FenrinoOutboxSendTests(MariaDbServer server)
     [Fact]
     public async Task Dollar_entry_is_written_at_the_sell_rate_the_queue_preview_shows()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var movement = await world.AddMovementAsync("PAGO PROVEEDOR USD", 100m, March15);
         var outboxId = await QueueAsync(world, movement, "USD");
         var notifier = new BankTransactionsChangeNotifier();
@@ -83,7 +83,7 @@ public sealed class FenrinoOutboxSendTests(MariaDbServer server)
     [Fact]
     public async Task Movement_of_2025_is_not_written_into_the_2026_fenrino_database_without_a_yes()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var movement = await world.AddMovementAsync("PAGO PROVEEDOR SAC", 118m, new DateTime(2025, 12, 30));
         var outboxId = await QueueAsync(world, movement);
 

@@ -25,7 +25,7 @@ public sealed class FenrinoWriteTests(MariaDbServer server)
     [Fact]
     public async Task Batch_of_vouchers_is_refused_while_the_integration_is_off_then_written_numbered_and_not_repeated()
     {
-        var off = await FenrinoWorld.CreateAsync(server, enabled: false);
+        using var off = await FenrinoWorld.CreateAsync(server, enabled: false);
         var refused = await new FenrinoBatchWriterService(off.Integration, off.Company).PreflightAsync();
         Assert.False(refused.CanWrite);
         Assert.NotNull(refused.Problem);
@@ -60,7 +60,7 @@ public sealed class FenrinoWriteTests(MariaDbServer server)
     [Fact]
     public async Task Two_writes_in_the_same_second_both_land_with_their_own_line_keys()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var writer = new FenrinoBatchWriterService(world.Integration, world.Company);
         await writer.WriteAsync(new FenrinoWriteRequest { Vouchers = [Voucher("0", 1m, "20100000001")] }, "tester");
 
@@ -113,7 +113,7 @@ public sealed class FenrinoWriteTests(MariaDbServer server)
     [Fact]
     public async Task Saved_query_is_stored_in_fenrino_and_runs_against_its_schema()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         var queries = new FenrinoQueryService(world.Integration, world.Company);
         await queries.SaveAsync(new QueryDefinition
         {

@@ -48,7 +48,7 @@ public sealed class ReconciliationOutboxTests(MariaDbServer server)
     [Fact]
     public async Task Payment_with_a_retention_becomes_a_balanced_entry_that_settles_the_whole_invoice()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         await using var master = await server.NewMasterAsync();
         var services = Wire(world, master);
         var movement = await MovementAsync(world, "PAGO PROVEEDOR SAC", 572.30m);
@@ -79,7 +79,7 @@ public sealed class ReconciliationOutboxTests(MariaDbServer server)
     [Fact]
     public async Task Entry_whose_voucher_is_gone_from_fenrino_is_reverted_and_can_be_prepared_again()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         await using var master = await server.NewMasterAsync();
         var services = Wire(world, master);
         var movement = await MovementAsync(world, "COMISION MANTENIMIENTO", 25m);
@@ -107,7 +107,7 @@ public sealed class ReconciliationOutboxTests(MariaDbServer server)
     [Fact]
     public async Task Rules_panel_lists_imported_movements_and_suggests_a_rule_for_repeated_ones()
     {
-        var world = await FenrinoWorld.CreateAsync(server);
+        using var world = await FenrinoWorld.CreateAsync(server);
         await using var master = await server.NewMasterAsync();
         var rules = new AccountingRuleService(world.Companies, world.Company, master);
         var commission = await world.AddMovementAsync("COMISION MANTENIMIENTO CTA", 25m, March15);

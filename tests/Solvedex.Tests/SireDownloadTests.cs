@@ -55,6 +55,7 @@ public sealed class SireDownloadTests(MariaDbServer server)
     {
         var (world, sunat, sire, ruc) = await StartAsync(server, "clave-sol");
         using var _ = sunat;
+        using var __ = world;
         var writer = new FenrinoBatchWriterService(world.Integration, world.Company);
         await writer.WriteAsync(new FenrinoWriteRequest { Description = "compras", Vouchers = [Compra("1", 100m, 18m), Compra("2", 100m, 18m), Compra("9", 100m, 18m)] }, "tester");
 
@@ -66,8 +67,6 @@ public sealed class SireDownloadTests(MariaDbServer server)
             new Dictionary<string, SireMatchStatus> { ["1"] = SireMatchStatus.Coincide, ["2"] = SireMatchStatus.Diferencia, ["3"] = SireMatchStatus.SoloSunat, ["9"] = SireMatchStatus.SoloFenrino },
             result.Rows.ToDictionary(r => r.Numero, r => r.Status));
 
-        // The writer stamps its line keys (MTV) to the second; a second write in the same second would repeat them.
-        await Task.Delay(1000);
         // «Llevar» the row only in SUNAT, as the llevar window does: the purchase builder, then the FENRINO writer.
         var defaults = await sire.GetFenrinoDefaultsAsync(SireBook.Compras, "202603");
         var voucher = SireCompraVoucherBuilder.Build(result.Rows.Single(r => r.Numero == "3"), new SireAsientoChoice("6011", "", "Compra"), defaults, "202603", out var problems);
@@ -82,8 +81,9 @@ public sealed class SireDownloadTests(MariaDbServer server)
     [Fact]
     public async Task A_wrong_SOL_password_is_refused()
     {
-        var (_, sunat, sire, _) = await StartAsync(server, "otra-clave");
+        var (world, sunat, sire, _) = await StartAsync(server, "otra-clave");
         using var _ = sunat;
+        using var __ = world;
 
         var result = await sire.TestConnectionAsync();
 
