@@ -1,5 +1,10 @@
+using Microsoft.EntityFrameworkCore;
+using Solvedex.Application.Reconciliation;
 using Solvedex.Domain.Entities;
+using Solvedex.Persistence;
+using Solvedex.Persistence.Banking;
 using Solvedex.Persistence.CompanyDb;
+using Solvedex.Persistence.Master;
 using Xunit;
 
 namespace Solvedex.Tests;
@@ -29,5 +34,44 @@ public sealed class BankScreenTests(MariaDbServer server)
         Assert.Equal(2, summary.PendingMovementsCount);
         Assert.Equal([("No vinculado", 2), ("Procesado", 1), ("En cola", 1)],
             summary.MovementStatusBreakdown.Select(b => (b.StatusLabel, b.Count)));
+    }
+    [Fact]
+    public async Task Accepted_link_reads_Vinculado_in_the_grid_and_queued_reads_En_cola_in_the_queue_review()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await using var master = await server.NewMasterAsync();
+        var date = new DateTime(2026, 3, 15);
+        var movement = await world.AddMovementAsync("PAGO PROVEEDOR SAC", 590m, date);
+        var invoice = new AccountPayable
+        {
+            Id = Guid.NewGuid(), SupplierCode = "20100000001", SupplierName = "PROVEEDOR SAC", DocumentTypeCode = "01",
+            DocumentNumber = "F001-7", IssueDate = date, Amount = 590m, Balance = 590m, ChartAccountCode = "42121",
+        };
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            db.AccountsPayable.Add(invoice);
+            (await db.BankAccounts.SingleAsync()).FenrinoOrigenCode = "21";
+            await db.SaveChangesAsync();
+        }
+        var notifier = new BankTransactionsChangeNotifier();
+        var dni = new DniLookupService(world.Companies, world.Company, world.Credentials);
+        var reconciliation = new ReconciliationService(world.Companies, world.Company, notifier, world.Integration);
+        var transactions = new BankTransactionService(world.Companies, world.Company, new CompanyAdminService(master, world.Credentials, DatabaseProvider.MariaDb), []);
+
+        // As Movimientos accepts a safe suggestion: the link, then the movement's catalogs.
+        await reconciliation.CreateLinkAsync(new CreateReconciliationLinkRequest
+        {
+            BankTransactionId = movement.Id, TargetType = ReconciliationTargetType.AccountPayable, DocumentId = invoice.Id, Amount = 590m,
+        });
+        await transactions.SetFlujoEfectivoAndMedioPagoAsync(movement.Id, "1", "003", null);
+        Assert.Equal("Vinculado", Assert.Single(await transactions.ListTransactionsAsync(movement.BankAccountId)).StatusLabel);
+
+        var prepared = await new JournalPreparationService(world.Companies, world.Company,
+            new AccountingRuleService(world.Companies, world.Company, master), notifier, world.Integration, dni).PrepareAsync(movement.Id);
+        var review = await new IntegrationOutboxService(world.Companies, world.Company, reconciliation, world.Integration, notifier, dni)
+            .GetReviewAsync(prepared.OutboxId!.Value);
+
+        Assert.Equal("En cola", Assert.Single(await transactions.ListTransactionsAsync(movement.BankAccountId)).StatusLabel);
+        Assert.Equal("En cola", Assert.Single(review.SameMovements).Status);
     }
 }

@@ -255,19 +255,8 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
         [IntegrationOutboxStatus.Cancelled] = "Cancelado"
     };
 
-    /// <summary>
-    /// Any status not listed here falls back to "Pendiente".
-    /// </summary>
-    private static string StatusText(BankTransactionStatus status) => status switch
-    {
-        BankTransactionStatus.ProcesadoFenrino => "Procesado (en FENRINO)",
-        BankTransactionStatus.EnCola => "En la Cola",
-        BankTransactionStatus.Vinculado => "Vinculado",
-        BankTransactionStatus.VinculadoParcial => "Vinculado parcial",
-        BankTransactionStatus.Conciliado => "Conciliado",
-        BankTransactionStatus.Error => "Error",
-        _ => "Pendiente"
-    };
+    /// <summary>Cada estado con la etiqueta que le dan la grilla de Movimientos y el tablero.</summary>
+    private static string StatusText(BankTransactionStatus status) => BankTransactionDto.LabelOf(status);
 
     /// <summary>¿Lo escribió este sistema en FENRINO? Fuera los que solo se marcaron porque ya
     /// estaban allí.</summary>

@@ -32,7 +32,7 @@ public partial class ReconciliationService : IReconciliationService
         // for this movement.
         var amount = Math.Abs(transaction.Debit != 0 ? transaction.Debit : transaction.Credit);
         // A reconciled sum of zero or less returns to Ingresado; reaching or exceeding the amount
-        // counts as fully reconciled, so an over-link still reads as Conciliado.
+        // counts as fully linked, so an over-link still reads as Vinculado.
         var status = reconciled <= 0 ? BankTransactionStatus.Ingresado :
                      reconciled >= amount ? BankTransactionStatus.Conciliado :
                      BankTransactionStatus.Parcial;
