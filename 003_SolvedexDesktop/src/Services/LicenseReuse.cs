@@ -1,5 +1,6 @@
 using Solvedex.Application.Abstractions;
 using Solvedex.Domain.Entities;
+using Solvedex.Persistence.Licensing;
 using Solvedex.Persistence.Master;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
@@ -73,7 +74,7 @@ public static class LicenseReuse
     }
 
     /// <summary>
-    /// La licencia con la que se valida una empresa, como la busca LicenseValidationService: la suya
+    /// La licencia con la que se valida una empresa, por la regla de LicenseValidationService: la suya
     /// (su LicenseApiUrl y su token) o, si no tiene, la de esta PC (<see cref="FindAsync"/>).
     /// </summary>
     public static async Task<(string Url, string Token)?> FindForCompanyAsync(
@@ -81,10 +82,8 @@ public static class LicenseReuse
     {
         var url = await db.Companies.AsNoTracking().Where(c => c.Id == companyId)
             .Select(c => c.LicenseApiUrl).FirstOrDefaultAsync(cancellationToken);
-        var token = await store.GetSecretAsync(CompanyAdminService.GetLicenseCredentialKey(companyId), cancellationToken);
-        return !string.IsNullOrWhiteSpace(url) && !string.IsNullOrWhiteSpace(token)
-            ? (url, token)
-            : await FindAsync(db, store, null, cancellationToken);
+        return await LicenseValidationService.FindLicenceAsync(store, companyId, url,
+            ct => FindAsync(db, store, null, ct), cancellationToken);
     }
 
     /// <summary>

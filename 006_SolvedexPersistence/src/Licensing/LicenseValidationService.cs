@@ -53,11 +53,7 @@ public class LicenseValidationService : ILicenseValidationService
         if (company is null)
             return new LicenseAccessDecision { Allowed = false, Message = "La empresa no existe." };
 
-        var token = await _credentialStore.GetSecretAsync(CompanyAdminService.GetLicenseCredentialKey(companyId), cancellationToken);
-        var licence = !string.IsNullOrWhiteSpace(token) && !string.IsNullOrWhiteSpace(company.LicenseApiUrl)
-            ? (company.LicenseApiUrl, token)
-            : _findPcLicence is null ? null : await _findPcLicence(cancellationToken);
-        if (licence is not { } found)
+        if (await FindLicenceAsync(_credentialStore, companyId, company.LicenseApiUrl, _findPcLicence, cancellationToken) is not { } found)
             return new LicenseAccessDecision { Allowed = false, Message = "La empresa no tiene licencia: registra el token de la licencia." };
 
         var apiUrl = found.Url.Trim().TrimEnd('/');
@@ -116,6 +112,19 @@ public class LicenseValidationService : ILicenseValidationService
                 IsLicenseRejected = response.StatusCode == HttpStatusCode.Unauthorized,
             };
         }
+    }
+
+    /// <summary>
+    /// La licencia con la que se valida una empresa: la suya (su LicenseApiUrl y el token del baúl) o,
+    /// si no tiene, la de esta PC que da <paramref name="findPcLicence"/>.
+    /// </summary>
+    public static async Task<(string Url, string Token)?> FindLicenceAsync(ICredentialStore credentialStore, Guid companyId,
+        string? licenseApiUrl, Func<CancellationToken, Task<(string Url, string Token)?>>? findPcLicence, CancellationToken cancellationToken)
+    {
+        var token = await credentialStore.GetSecretAsync(CompanyAdminService.GetLicenseCredentialKey(companyId), cancellationToken);
+        return !string.IsNullOrWhiteSpace(token) && !string.IsNullOrWhiteSpace(licenseApiUrl)
+            ? (licenseApiUrl, token)
+            : findPcLicence is null ? null : await findPcLicence(cancellationToken);
     }
 
     public Task<LicenseStatusDto> GetCachedStatusAsync(Guid companyId, CancellationToken cancellationToken = default)
