@@ -50,7 +50,7 @@ public class DashboardService : IDashboardService
                 BankAccountLabel = a.Alias,
                 // Como en la grilla: un vinculado con la regla «No identificado» se lee así.
                 StatusLabel = (t.Status == BankTransactionStatus.Linked || t.Status == BankTransactionStatus.Reconciled)
-                    && t.DirectExpenseRuleName == "No identificado" ? "No identificado" : t.Status.ToString()
+                    && t.DirectExpenseRuleName == UnidentifiedMovementDefaults.RuleName ? UnidentifiedMovementDefaults.RuleName : t.Status.ToString()
             })
             .ToListAsync(cancellationToken);
 

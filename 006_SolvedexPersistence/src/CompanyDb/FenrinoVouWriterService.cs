@@ -34,12 +34,12 @@ public class FenrinoVouWriterService : IFenrinoVouWriterService
         IBankTransactionsChangeNotifier changeNotifier,
         IDniLookupService? sunatService = null)
     {
-        _sunatService = sunatService;
         _dbFactory = dbFactory;
         _companyContext = companyContext;
         _integrationService = integrationService;
         _batchWriter = batchWriter;
         _changeNotifier = changeNotifier;
+        _sunatService = sunatService;
     }
 
     public Task<SendToFenrinoResult> SendConfirmedAsync(Guid outboxId, CancellationToken cancellationToken = default)
