@@ -67,7 +67,7 @@ public partial class App : System.Windows.Application
         {
             ApplyPreferences(new UiPreferencesService().Load());
             var (provider, masterOptions) = await MasterOptionsAsync();
-            _services = new ServiceCollection().AddSolvedex(provider, masterOptions).BuildServiceProvider();
+            _services = new ServiceCollection().AddSolvedex(provider, masterOptions).AddSolvedexViews().BuildServiceProvider();
             using (var scope = _services.CreateScope())
             {
                 var master = scope.ServiceProvider.GetRequiredService<MasterDbContext>();

@@ -25,7 +25,7 @@ namespace Solvedex.Desktop;
 
 /// <summary>
 /// El contenedor de servicios del programa: la sesión, la base maestra, los servicios de la empresa
-/// abierta (uno por scope), las pantallas y sus view models.
+/// abierta (uno por scope) y los view models; las pantallas, en <see cref="AddSolvedexViews"/>.
 /// </summary>
 public static class ServiceRegistration
 {
@@ -106,42 +106,53 @@ public static class ServiceRegistration
             services.AddScoped(typeof(IBankStatementImporter), importer);
         }
 
-        // Pantallas y view models; cada pantalla de Bancos tiene su propio BankAccountsViewModel.
+        // View models; cada pantalla de Bancos tiene su propio BankAccountsViewModel.
         foreach (var type in new[]
                  {
-                     typeof(LoginViewModel), typeof(LoginWindow),
-                     typeof(HomeDashboardViewModel), typeof(HomeDashboardView),
-                     typeof(BankAccountsViewModel), typeof(BankAccountsView), typeof(BankMovementsView), typeof(BankAnalysisView),
-                     typeof(AccountingRulesViewModel), typeof(AccountingRulesView),
-                     typeof(ChartOfAccountViewModel), typeof(ChartOfAccountsView),
-                     typeof(CustomersViewModel), typeof(CustomersView), typeof(SuppliersViewModel), typeof(SuppliersView),
-                     typeof(AccountReceivableViewModel), typeof(AccountReceivableView),
-                     typeof(AccountPayableViewModel), typeof(AccountPayableView),
-                     typeof(IntegrationOutboxViewModel), typeof(IntegrationOutboxView),
-                     typeof(IntegrationsViewModel), typeof(IntegrationsView),
-                     typeof(FenrinoOrigenesViewModel), typeof(FenrinoOrigenesView),
-                     typeof(FenrinoPartiesViewModel), typeof(FenrinoPartiesView),
-                     typeof(FenrinoUpdateViewModel), typeof(FenrinoUpdateView),
-                     typeof(PresupuestoViewModel), typeof(PresupuestoWindow),
-                     typeof(QueryBuilderViewModel), typeof(QueryBuilderView),
-                     typeof(VouImportViewModel), typeof(VouImportView),
-                     typeof(SalesImportViewModel), typeof(SalesImportView),
-                     typeof(ReportesViewModel), typeof(ReportesView), typeof(AuditLogViewModel), typeof(AuditLogView),
-                     typeof(BackupsViewModel), typeof(BackupsView),
-                     typeof(CompaniesAdminViewModel), typeof(CompaniesAdminView),
-                     typeof(UsersAdminViewModel), typeof(UsersAdminView), typeof(RolesAdminViewModel), typeof(RolesAdminView),
-                     typeof(CompanySettingsViewModel), typeof(CompanySettingsView),
-                     typeof(AppearanceSettingsViewModel), typeof(AppearanceSettingsView),
-                     typeof(DatabaseSettingsViewModel), typeof(DatabaseSettingsView),
-                     typeof(LogViewerViewModel), typeof(LogViewerView),
-                     typeof(SunatPleViewModel), typeof(SunatPleView),
-                     typeof(SunatBuzonViewModel), typeof(SunatBuzonView),
-                     typeof(SunatDetraccionesViewModel), typeof(SunatDetraccionesView),
-                     typeof(DetraccionesComprasViewModel), typeof(DetraccionesComprasView),
-                     typeof(DetraccionesVentasViewModel), typeof(DetraccionesVentasView),
-                     typeof(SunatHonorariosViewModel), typeof(SunatHonorariosView),
-                     typeof(SunatIgvAgentesViewModel), typeof(SunatIgvAgentesView),
-                     typeof(SunatSireViewModel), typeof(SunatSireView),
+                     typeof(LoginViewModel), typeof(HomeDashboardViewModel), typeof(BankAccountsViewModel),
+                     typeof(AccountingRulesViewModel), typeof(ChartOfAccountViewModel),
+                     typeof(CustomersViewModel), typeof(SuppliersViewModel),
+                     typeof(AccountReceivableViewModel), typeof(AccountPayableViewModel),
+                     typeof(IntegrationOutboxViewModel), typeof(IntegrationsViewModel),
+                     typeof(FenrinoOrigenesViewModel), typeof(FenrinoPartiesViewModel), typeof(FenrinoUpdateViewModel),
+                     typeof(PresupuestoViewModel), typeof(QueryBuilderViewModel),
+                     typeof(VouImportViewModel), typeof(SalesImportViewModel),
+                     typeof(ReportesViewModel), typeof(AuditLogViewModel), typeof(BackupsViewModel),
+                     typeof(CompaniesAdminViewModel), typeof(UsersAdminViewModel), typeof(RolesAdminViewModel),
+                     typeof(CompanySettingsViewModel), typeof(AppearanceSettingsViewModel),
+                     typeof(DatabaseSettingsViewModel), typeof(LogViewerViewModel),
+                     typeof(SunatPleViewModel), typeof(SunatBuzonViewModel), typeof(SunatDetraccionesViewModel),
+                     typeof(DetraccionesComprasViewModel), typeof(DetraccionesVentasViewModel),
+                     typeof(SunatHonorariosViewModel), typeof(SunatIgvAgentesViewModel), typeof(SunatSireViewModel),
+                 })
+        {
+            services.AddTransient(type);
+        }
+
+        return services;
+    }
+
+    /// <summary>
+    /// Las pantallas y ventanas (WPF), aparte de <see cref="AddSolvedex"/>, que no nombra ningún tipo
+    /// de WPF y así también se arma donde WPF no corre (las pruebas de los view models).
+    /// </summary>
+    public static IServiceCollection AddSolvedexViews(this IServiceCollection services)
+    {
+        foreach (var type in new[]
+                 {
+                     typeof(LoginWindow), typeof(HomeDashboardView),
+                     typeof(BankAccountsView), typeof(BankMovementsView), typeof(BankAnalysisView),
+                     typeof(AccountingRulesView), typeof(ChartOfAccountsView), typeof(CustomersView), typeof(SuppliersView),
+                     typeof(AccountReceivableView), typeof(AccountPayableView),
+                     typeof(IntegrationOutboxView), typeof(IntegrationsView),
+                     typeof(FenrinoOrigenesView), typeof(FenrinoPartiesView), typeof(FenrinoUpdateView),
+                     typeof(PresupuestoWindow), typeof(QueryBuilderView), typeof(VouImportView), typeof(SalesImportView),
+                     typeof(ReportesView), typeof(AuditLogView), typeof(BackupsView),
+                     typeof(CompaniesAdminView), typeof(UsersAdminView), typeof(RolesAdminView),
+                     typeof(CompanySettingsView), typeof(AppearanceSettingsView), typeof(DatabaseSettingsView),
+                     typeof(LogViewerView), typeof(SunatPleView), typeof(SunatBuzonView), typeof(SunatDetraccionesView),
+                     typeof(DetraccionesComprasView), typeof(DetraccionesVentasView),
+                     typeof(SunatHonorariosView), typeof(SunatIgvAgentesView), typeof(SunatSireView),
                  })
         {
             services.AddTransient(type);
