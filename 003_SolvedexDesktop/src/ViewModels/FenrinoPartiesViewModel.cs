@@ -39,6 +39,11 @@ public partial class FenrinoPartiesViewModel : ObservableObject
     /// <summary>Para poder parar a mitad de la consulta: cada consulta es una llamada a una API paga.</summary>
     private CancellationTokenSource? _lookupCancellation;
 
+    public FenrinoPartiesViewModel(IServiceScopeFactory scopeFactory)
+    {
+        _scopeFactory = scopeFactory;
+    }
+
     [ObservableProperty] private bool isBusy;
     [ObservableProperty] private string searchText = string.Empty;
     [ObservableProperty] private string selectedTypeFilter = FilterAll;
