@@ -80,6 +80,19 @@ public sealed class BankScreenTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task Bancos_Origenes_imports_the_origins_of_mdh_to_not_the_accounts_tagged_in_mdh_plan()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await world.RowsAsync("UPDATE mdh_plan SET ORIGEN = '21' WHERE CUENTA = '1041'");
+        var banking = new BankingService(world.Companies, world.Company, world.Integration);
+
+        await banking.ImportFenrinoOrigenesAsync();
+
+        Assert.Equal([("02", "VENTAS"), ("05", "COMPRAS"), ("21", "BANCOS")],
+            (await banking.ListFenrinoOrigenesAsync()).Select(o => (o.Code, o.Description)));
+    }
+
+    [Fact]
     public async Task Analysis_screen_loads_the_fenrino_lines_after_the_movements_screen_was_built()
     {
         using var world = await FenrinoWorld.CreateAsync(server);

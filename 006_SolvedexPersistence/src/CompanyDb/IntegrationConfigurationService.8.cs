@@ -110,10 +110,10 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
                 : Array.Empty<(string, string)>(),
 
             FenrinoDatabaseType.SqlServer =>
-                await FetchOrigenesRowsSqlServerAsync(cfg, cancellationToken),
+                await GetSqlServerDefinicionesAsync(cfg, cancellationToken),
 
             _ =>
-                await FetchOrigenesRowsMySqlAsync(cfg, cancellationToken)
+                await GetMdhToDefinicionesAsync(cfg, cancellationToken)
         };
     }
 

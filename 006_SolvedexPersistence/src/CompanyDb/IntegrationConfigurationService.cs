@@ -601,8 +601,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     }
 
     /// <summary>
-    /// Returns every (CUENTA, ORIGEN) pair from FENRINO's MDH_PLAN where ORIGEN isn't empty —
-    /// the accounts the user explicitly tagged "Aplicar Origen" in FENRINO.
+    /// Returns every origin of FENRINO's mdh_to: TOV as the code, ORIGEN as the description.
     /// </summary>
     public async Task<IReadOnlyList<(string Codigo, string Descripcion)>> FetchFenrinoOrigenesRowsAsync(CancellationToken cancellationToken = default)
     {
@@ -616,8 +615,8 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
 
         return config.DatabaseType switch
         {
-            FenrinoDatabaseType.SqlServer => await FetchOrigenesRowsSqlServerAsync(config, cancellationToken),
-            FenrinoDatabaseType.MySql => await FetchOrigenesRowsMySqlAsync(config, cancellationToken),
+            FenrinoDatabaseType.SqlServer => await GetSqlServerDefinicionesAsync(config, cancellationToken),
+            FenrinoDatabaseType.MySql => await GetMdhToDefinicionesAsync(config, cancellationToken),
             _ => Array.Empty<(string, string)>()
         };
     }
