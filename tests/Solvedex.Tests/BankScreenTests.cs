@@ -1,10 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Solvedex.Application.Reconciliation;
-using Solvedex.Desktop;
 using Solvedex.Desktop.ViewModels;
 using Solvedex.Domain.Entities;
-using Solvedex.Infrastructure.Security;
 using Solvedex.Persistence;
 using Solvedex.Persistence.Banking;
 using Solvedex.Persistence.CompanyDb;
@@ -99,12 +97,7 @@ public sealed class BankScreenTests(MariaDbServer server)
         var movement = await world.AddMovementAsync("PAGO PROVEEDOR SAC", 118m, new DateTime(2026, 3, 15));
         await world.RowsAsync("INSERT INTO mdh_vou (MTV, MESV, T, VOU, FECHA, CUENTA, DEBE, HABER) VALUES ('M0000001', '03', '21', 50, '2026-03-15', '1041', 0, 118), " +
                               "('M0000002', '03', '21', 51, '2026-03-16', '1041', 0, 20), ('M0000003', '03', '21', 52, '2026-03-17', '1041', 50, 0)");
-        // The program's container, with this machine's credential store and the world's company database.
-        await using var services = new ServiceCollection()
-            .AddSolvedex(DatabaseProvider.MariaDb, o => o.UseMySql(server.ConnectionString("master"), ServerVersion.Parse("10.11-mariadb")))
-            .AddSingleton(world.Credentials).AddScoped(_ => world.Companies)
-            .BuildServiceProvider();
-        services.GetRequiredService<SessionCompanyContext>().CompanyId = world.Company.CompanyId;
+        await using var services = world.ProgramServices();
         using var company = services.CreateScope();
 
         // As the main window builds Movimientos bancarios (its view turns the analysis off) and then Análisis bancario.

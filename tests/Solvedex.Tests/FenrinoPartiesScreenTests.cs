@@ -1,12 +1,8 @@
 using System.Reflection;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Solvedex.Application.Parties;
-using Solvedex.Desktop;
 using Solvedex.Desktop.ViewModels;
 using Solvedex.Domain.Entities;
-using Solvedex.Infrastructure.Security;
-using Solvedex.Persistence;
 using Xunit;
 
 namespace Solvedex.Tests;
@@ -19,11 +15,7 @@ public sealed class FenrinoPartiesScreenTests(MariaDbServer server)
     public async Task Bulk_edit_saves_the_account_and_tax_data_of_the_checked_parties_and_reports_the_one_without_RUC()
     {
         using var world = await FenrinoWorld.CreateAsync(server);
-        await using var services = new ServiceCollection()
-            .AddSolvedex(DatabaseProvider.MariaDb, o => o.UseMySql(server.ConnectionString("master"), ServerVersion.Parse("10.11-mariadb")))
-            .AddSingleton(world.Credentials).AddScoped(_ => world.Companies)
-            .BuildServiceProvider();
-        services.GetRequiredService<SessionCompanyContext>().CompanyId = world.Company.CompanyId;
+        await using var services = world.ProgramServices();
         using var company = services.CreateScope();
         var parties = company.ServiceProvider.GetRequiredService<FenrinoPartiesViewModel>();
 

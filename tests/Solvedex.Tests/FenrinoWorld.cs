@@ -1,8 +1,12 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 using Solvedex.Application.Abstractions;
 using Solvedex.Domain.Entities;
+using Solvedex.Desktop;
 using Solvedex.Domain.Interfaces;
+using Solvedex.Infrastructure.Security;
+using Solvedex.Persistence;
 using Solvedex.Persistence.CompanyDb;
 using Solvedex.Persistence.Routing;
 
@@ -21,6 +25,17 @@ internal sealed class FenrinoWorld : IDisposable
     public required IIntegrationConfigurationService Integration { get; init; }
     public required ICompanyDbContextFactory Companies { get; init; }
     public required ICredentialStore Credentials { get; init; }
+
+    /// <summary>The program's container (ServiceRegistration.AddSolvedex) with this machine's credential store and this world's company database, its session on this company.</summary>
+    public ServiceProvider ProgramServices()
+    {
+        var services = new ServiceCollection()
+            .AddSolvedex(DatabaseProvider.MariaDb, o => o.UseMySql(Server.ConnectionString("master"), ServerVersion.Parse("10.11-mariadb")))
+            .AddSingleton(Credentials).AddScoped(_ => Companies)
+            .BuildServiceProvider();
+        services.GetRequiredService<SessionCompanyContext>().CompanyId = Company.CompanyId;
+        return services;
+    }
 
     public static async Task<FenrinoWorld> CreateAsync(MariaDbServer server, bool enabled = true)
     {
