@@ -37,9 +37,9 @@ public static class EnterCommitsBinding
         }
 
         var expression = textBox.GetBindingExpression(TextBox.TextProperty);
-        // Only LostFocus bindings are pushed; PropertyChanged bindings are already up to date, and
-        // Explicit bindings are left to their own code.
-        if (expression?.ParentBinding?.UpdateSourceTrigger == UpdateSourceTrigger.LostFocus)
+        // Only LostFocus bindings (including Default, which is LostFocus for Text) are pushed;
+        // PropertyChanged bindings are already up to date, and Explicit bindings are left to their own code.
+        if (expression?.ParentBinding?.UpdateSourceTrigger is UpdateSourceTrigger.LostFocus or UpdateSourceTrigger.Default)
         {
             expression.UpdateSource();
         }
