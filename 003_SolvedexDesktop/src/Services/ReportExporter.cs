@@ -40,7 +40,11 @@ public static class ReportExporter
         foreach (var row in rows)
         {
             sb.AppendLine(string.Join(sep,
-                report.Columns.Select((c, i) => Quote(CsvValue(c.Kind, Cell(row, i), culture), sep))));
+                report.Columns.Select((c, i) =>
+                {
+                    var v = CsvValue(c.Kind, Cell(row, i), culture);
+                    return Quote(i == 0 && v.StartsWith("= ", StringComparison.Ordinal) ? v[2..] : v, sep);
+                })));
         }
 
         // The totals row is written after the detail rows with the same column formatting.
