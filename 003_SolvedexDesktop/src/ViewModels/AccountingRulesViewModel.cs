@@ -988,13 +988,16 @@ public partial class AccountingRulesViewModel : ObservableObject
                 BankAccountTypeFilter = rule.BankAccountTypeFilter,
                 GroupIntoSingleEntry = rule.GroupIntoSingleEntry
             }));
+            string? toggleError = null;
             if (!saveResult.Succeeded)
-                ErrorMessage = saveResult.ErrorMessage ?? "No se pudo cambiar el estado de la regla.";
+                toggleError = saveResult.ErrorMessage ?? "No se pudo cambiar el estado de la regla.";
             else if (saveResult.Shared is { } shared)
                 StatusMessage = (shared.Notice != null ? string.Empty : "Compartida: ") + shared.Summary;
             // The list is reloaded even after a failed save, so the row shows the state that was
             // actually stored.
             await LoadAsync();
+            if (toggleError != null)
+                ErrorMessage = toggleError;
         }
         catch (Exception ex)
         {
@@ -1110,6 +1113,7 @@ public partial class AccountingRulesViewModel : ObservableObject
                 await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
 
                 var directLinkApplied = false;
+                var entryPrepared = false;
                 try
                 {
                     IReadOnlyList<DirectExpenseLineRequestDto>? splitLines = null;
@@ -1145,8 +1149,8 @@ public partial class AccountingRulesViewModel : ObservableObject
                         RuleName = candidate.IsSplit ? null : group.Rule.Name,
                         Lines = splitLines
                     });
-                    // From this point on, an exception must undo the direct-expense link, so the
-                    // movement does not stay linked without a prepared entry.
+                    // From this point until the entry is prepared, an exception must undo the
+                    // direct-expense link, so the movement does not stay linked without a prepared entry.
                     directLinkApplied = true;
 
                     // Cash-flow and payment-method codes are only written when the candidate has
@@ -1167,6 +1171,7 @@ public partial class AccountingRulesViewModel : ObservableObject
                         await TryUnlinkAsync(reconciliation, candidate);
                         continue;
                     }
+                    entryPrepared = true;
 
                     // Se guarda el id de la operación en cola; el asiento agrupado se arma al terminar.
                     if (nowGrouping && result.OutboxId is { } newJournalOutboxId)
@@ -1217,9 +1222,18 @@ public partial class AccountingRulesViewModel : ObservableObject
                     Log.Error(ex, "Error al procesar por regla el movimiento {TransactionId}", candidate.BankTransactionId);
                     candidate.ResultIsError = true;
                     candidate.ResultMessage = ex.Message;
-                    // The link is only undone when SetDirectExpenseAsync succeeded. Failures that
-                    // happen earlier have nothing to unlink.
-                    if (directLinkApplied)
+                    // Once the entry is prepared it stays queued, so the link is kept and the row
+                    // counts as a failed send.
+                    if (entryPrepared)
+                    {
+                        candidate.IsProcessed = true;
+                        candidate.IsSelected = false;
+                        candidate.ResultMessage = $"Preparado, pero no se pudo enviar a FENRINO: {ex.Message} Quedó en la Cola de Integración.";
+                        failedToSendCount++;
+                    }
+                    // Otherwise the link is only undone when SetDirectExpenseAsync succeeded.
+                    // Failures that happen earlier have nothing to unlink.
+                    else if (directLinkApplied)
                         await TryUnlinkAsync(reconciliation, candidate);
                 }
             }
