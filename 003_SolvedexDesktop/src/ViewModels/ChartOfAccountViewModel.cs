@@ -308,10 +308,11 @@ public partial class ChartOfAccountViewModel : ObservableObject
             // CSV importer.
             var isExcel = file.fileName.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase);
             var result = await UseServiceAsync(s => isExcel ? s.ImportFromExcelAsync(file.stream) : s.ImportFromCsvAsync(file.stream));
-            ErrorMessage = $"Importadas: {result.Imported}. Actualizadas: {result.Updated}.";
             // This reload sets IsBusy back to false in its own finally, before the outer finally
             // runs.
             await LoadAsync();
+            if (string.IsNullOrEmpty(ErrorMessage))
+                ErrorMessage = $"Importadas: {result.Imported}. Actualizadas: {result.Updated}.";
         }
         catch (ArgumentException ex)
         {
@@ -336,8 +337,9 @@ public partial class ChartOfAccountViewModel : ObservableObject
         try
         {
             var deleted = await UseServiceAsync(s => s.DeleteAllAsync());
-            ErrorMessage = $"Se eliminaron {deleted} cuentas.";
             await LoadAsync();
+            if (string.IsNullOrEmpty(ErrorMessage))
+                ErrorMessage = $"Se eliminaron {deleted} cuentas.";
         }
         catch (Exception ex)
         {
@@ -405,8 +407,9 @@ public partial class ChartOfAccountViewModel : ObservableObject
         try
         {
             var result = await UseServiceAsync(s => s.ImportFromFenrinoAsync());
-            ErrorMessage = $"Importadas desde FENRINO: {result.Imported}. Actualizadas: {result.Updated}.";
             await LoadAsync();
+            if (string.IsNullOrEmpty(ErrorMessage))
+                ErrorMessage = $"Importadas desde FENRINO: {result.Imported}. Actualizadas: {result.Updated}.";
         }
         catch (ArgumentException ex)
         {
