@@ -110,10 +110,9 @@ public partial class DetraccionesComprasViewModel : ObservableObject
             NextStepActionText = $"Depositar las {utiles.Count}";
             _nextStepAction = async () =>
             {
-                // The selection uses every row that can be deposited, not only the ones in utiles,
-                // so rows already in a batch can also be selected here if PuedeDepositar holds for
-                // them.
-                foreach (var r in _rows.Where(r => r.PuedeDepositar)) r.IsSelected = true;
+                // The selection matches utiles: rows that can be deposited are selected only when
+                // they are not already in a generated batch, and batch rows are left unselected.
+                foreach (var r in _rows.Where(r => r.PuedeDepositar)) r.IsSelected = r.EnLote.Length == 0;
                 await OpenLoteAsync();
             };
         }
