@@ -236,6 +236,14 @@ public partial class DocumentMovementMatchViewModel : ObservableObject
     {
         if (_accountsLoaded)
         {
+            if (_preselectAccountId is { } pre)
+            {
+                _suppressReload = true;
+                SelectedBankAccount = BankAccounts.FirstOrDefault(o => o.Id == pre) ?? BankAccounts[0];
+                _suppressReload = false;
+                _preselectAccountId = null;
+            }
+
             return;
         }
 
@@ -274,6 +282,7 @@ public partial class DocumentMovementMatchViewModel : ObservableObject
                 : BankAccounts[0];
             // Set only on success. After an exception the next activation tries again.
             _accountsLoaded = true;
+            _preselectAccountId = null;
         }
         catch (Exception ex)
         {
@@ -790,6 +799,18 @@ public partial class DocumentMovementMatchViewModel : ObservableObject
         else
         {
             CheckedMovements.Remove(movement);
+
+            // Si se quitó el movimiento abierto, pasa el foco al primero de los que siguen marcados.
+            if (SelectedMovement?.TransactionId == movement.TransactionId && CheckedMovements.Count > 0)
+            {
+                var next = CheckedMovements[0];
+                _keepMarks = true;
+                SelectedMovement = next;
+                _keepMarks = false;
+                _refreshingList = true;
+                ListSelection = Movements.FirstOrDefault(m => m.TransactionId == next.TransactionId);
+                _refreshingList = false;
+            }
         }
 
         _scores = null;
