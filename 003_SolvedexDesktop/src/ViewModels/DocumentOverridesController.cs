@@ -86,7 +86,14 @@ public sealed partial class DocumentOverridesController : ObservableObject
                 StringComparer.Ordinal);
             // If this throws, _fenrino keeps its previous contents, which start as an empty
             // dictionary.
-            _fenrino = await service.LoadFenrinoAsync();
+            try
+            {
+                _fenrino = await service.LoadFenrinoAsync();
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Warning(ex, "TC/CC de documentos: no se pudieron leer de FENRINO");
+            }
         }
         catch (Exception ex)
         {
