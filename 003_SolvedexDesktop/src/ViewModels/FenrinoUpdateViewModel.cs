@@ -536,6 +536,7 @@ public partial class FenrinoUpdateViewModel : ObservableObject
             // to below. This also resets the acknowledgements and the typed count, so a previous
             // confirmation cannot carry over to the new preview.
             ClearPreview();
+            SqlPreview = FenrinoUpdateBuilder.Build(definition, _schema).DisplaySql;
 
             // This is the exact object that was sent to PreviewAsync. ExecuteUpdateAsync runs this
             // object, not a rebuilt one.
