@@ -76,7 +76,17 @@ public static class HonorarioDatosStore
         await Gate.WaitAsync();
         try
         {
-            var all = await LoadAsync(scopeFactory);
+            var source = await PathAsync(scopeFactory);
+            var all = new Dictionary<string, HonorarioDatos>(StringComparer.OrdinalIgnoreCase);
+            if (File.Exists(source))
+            {
+                var existing = JsonSerializer.Deserialize<Dictionary<string, HonorarioDatos>>(
+                    await File.ReadAllTextAsync(source));
+                if (existing is not null)
+                {
+                    all = new Dictionary<string, HonorarioDatos>(existing, StringComparer.OrdinalIgnoreCase);
+                }
+            }
             foreach (var (ruc, incoming) in changes)
             {
                 all.TryGetValue(ruc, out var current);
