@@ -337,7 +337,9 @@ public partial class HonorarioLlevarViewModel : ObservableObject
     /// la base dólares lo omite y queda pendiente en el voucher, en vez de inventarlo.
     /// </summary>
     private decimal? SellRate(DateTime date)
-        => _defaults.SellRate(date) ?? (_sunatRates.TryGetValue(date.Date, out var sunat) ? sunat : (decimal?)null);
+        => _defaults.SellRate(date) is { } fenrino && fenrino > 0
+            ? fenrino
+            : (_sunatRates.TryGetValue(date.Date, out var sunat) ? sunat : (decimal?)null);
     // T.C. de SUNAT de los días que FENRINO no tiene.
     private readonly Dictionary<DateTime, decimal> _sunatRates = new();
 
