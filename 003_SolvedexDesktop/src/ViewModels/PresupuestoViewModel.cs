@@ -19,6 +19,7 @@ public sealed partial class PresupuestoViewModel : ObservableObject
     /// </summary>
     private readonly IServiceScopeFactory _scopeFactory;
     private List<PresupuestoPartidaRow> _all = new();
+    private int _loadVersion;
 
     public PresupuestoViewModel(IServiceScopeFactory scopeFactory)
     {
@@ -52,12 +53,14 @@ public sealed partial class PresupuestoViewModel : ObservableObject
     [RelayCommand]
     private async System.Threading.Tasks.Task LoadAsync()
     {
+        var version = ++_loadVersion;
         IsBusy = true;
         try
         {
             using var scope = _scopeFactory.CreateScope();
             var reader = scope.ServiceProvider.GetRequiredService<IFenrinoPresupuestoService>();
             var result = await reader.LoadAsync(SelectedMonth.Mesv);
+            if (version != _loadVersion) return;
             // The full unfiltered set is kept so changing the search text refilters without
             // reloading.
             _all = result.Rows.ToList();
@@ -70,10 +73,11 @@ public sealed partial class PresupuestoViewModel : ObservableObject
         catch (Exception ex)
         {
             Log.Error(ex, "Presupuesto: error al cargar");
+            if (version != _loadVersion) return;
             StatusMessage = "No se pudo cargar el presupuesto: " + ex.Message;
             StatusIsError = true;
         }
-        finally { IsBusy = false; }
+        finally { if (version == _loadVersion) IsBusy = false; }
     }
 
     private void ApplyFilter()
