@@ -283,6 +283,7 @@ public partial class QueryBuilderViewModel : ObservableObject
             // pointing at the new file, since both happen before any await returns to the UI.
             AttachedFile = await reader.ReadAsync(filePath);
             ActiveComparison = null;
+            if (_comparisonTable is not null) ClearResult(); // el cruce ya no corresponde al archivo nuevo
             StatusMessage = $"Archivo adjunto: {AttachedFile.FileName} ({AttachedFile.Rows.Count:N0} filas). Pide a la IA qué hacer con él, ej. «trae de FENRINO solo estos RUC» o «cruza este archivo con las ventas de marzo».";
         }
         catch (InvalidOperationException ex)
