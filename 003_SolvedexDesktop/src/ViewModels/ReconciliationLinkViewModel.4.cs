@@ -423,6 +423,8 @@ public partial class ReconciliationLinkViewModel : ObservableObject
                 await scope.ServiceProvider.GetRequiredService<IBankTransactionService>().SetFlujoEfectivoAndMedioPagoAsync(
                     Transaction.Id, AdvancedFlujoEfectivo?.Code, AdvancedMedioPago?.Code,
                     Transaction.ManualExchangeRate);
+                Transaction.FlujoEfectivoCode = AdvancedFlujoEfectivo?.Code;
+                Transaction.MedioPagoCode = AdvancedMedioPago?.Code;
             }
 
             StatusMessage = "Vínculo creado.";
@@ -593,8 +595,9 @@ public partial class ReconciliationLinkViewModel : ObservableObject
                     Transaction.Id, EditLinkFlujoEfectivo?.Code, EditLinkMedioPago?.Code, EditLinkExchangeRate);
             }
             // The local Transaction is updated to match what was saved, so a later StartEditLink
-            // reads the new codes. ManualExchangeRate is not updated locally.
+            // reads the new codes and exchange rate.
             Transaction.FlujoEfectivoCode = EditLinkFlujoEfectivo?.Code;
+            Transaction.ManualExchangeRate = EditLinkExchangeRate;
             Transaction.MedioPagoCode = EditLinkMedioPago?.Code;
 
             StatusMessage = "Vínculo actualizado.";

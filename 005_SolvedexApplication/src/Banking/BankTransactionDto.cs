@@ -42,7 +42,7 @@ public class BankTransactionDto : INotifyPropertyChanged
     public string? MedioPagoCode { get; set; }
 
     /// <summary>Tipo de cambio capturado por el usuario al enviar a Fenrino; prevalece sobre TC SUNAT → TC Fenrino.</summary>
-    public decimal? ManualExchangeRate { get; init; }
+    public decimal? ManualExchangeRate { get; set; }
 
     /// <summary>Glosa automática según la regla default de <see cref="GlosaTemplates"/>; nunca se persiste.</summary>
     public string DefaultGlosa =>
