@@ -84,7 +84,7 @@ public partial class RolesAdminViewModel : ObservableObject
         }
 
         // Fire-and-forget; LoadPermissionsAsync catches its own errors, so nothing escapes here. A
-        // fast reselect can start two loads that both fill the list.
+        // fast reselect can start two loads, but only the one for the current selection fills the list.
         _ = LoadPermissionsAsync(value.Id);
     }
 
@@ -214,6 +214,11 @@ public partial class RolesAdminViewModel : ObservableObject
         try
         {
             var dtos = await UseServiceAsync(s => s.GetPermissionsForRoleAsync(roleId));
+
+            if (SelectedRole?.Id != roleId)
+            {
+                return;
+            }
 
             // Cleared again because the role-change handler clears before the load but rows may
             // have been added since.
