@@ -473,13 +473,17 @@ public sealed partial class SireCierreViewModel : ObservableObject
         // Only suppliers with data that is both stored and recent are counted here, so a stale
         // entry counts as pending instead.
         int guardados = Proveedores.Count(p => p.HasStoredData && !p.NeedsLookup);
+        // Suppliers whose lookup failed and that have no stored data have an unknown state.
+        int sinConsultar = Proveedores.Count(p => !p.HasStoredData && !p.NeedsLookup);
         ProveedoresSummary = Proveedores.Count == 0
             ? "No hay proveedores con RUC en las compras del mes."
             : riesgo > 0
                 ? $"{riesgo} proveedores no están ACTIVOS o HABIDOS: sus comprobantes pueden no dar crédito fiscal. Revisa antes de declarar."
                 : pendientes > 0
                     ? $"{Proveedores.Count} proveedores en el mes; {guardados} con estado guardado en Clientes y Proveedores y {pendientes} sin dato reciente (más de {StoredDataMaxDays} días o sin consultar). La consulta usa el servicio RUC de Integraciones (consume consultas de tu plan) y guarda lo que trae."
-                    : $"Los {Proveedores.Count} proveedores consultados están ACTIVOS y HABIDOS.";
+                    : sinConsultar > 0
+                        ? $"{sinConsultar} proveedores no se pudieron consultar en SUNAT: su estado es desconocido. Revisa antes de declarar."
+                        : $"Los {Proveedores.Count} proveedores consultados están ACTIVOS y HABIDOS.";
 
         // ProveedoresPendientes and ConsultarText are computed properties, so change notification
         // has to be raised by hand after the collection changes.
