@@ -282,7 +282,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
     /// o por nombre del banco — igual que el aviso de la ficha de Clientes y Proveedores.</summary>
     private static bool IsDetractionAccount(PartyBankAccountDto a)
         => (a.AccountType ?? string.Empty).Contains("detrac", StringComparison.OrdinalIgnoreCase)
-            || a.BankName.Contains("Naci", StringComparison.OrdinalIgnoreCase);
+            || System.Text.RegularExpressions.Regex.IsMatch(a.BankName, @"\bNaci", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Agrega una observación a las compras SUJETAS A DETRACCIÓN cuyo proveedor no tiene
