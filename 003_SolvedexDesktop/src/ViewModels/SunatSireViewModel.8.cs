@@ -139,7 +139,8 @@ public sealed partial class SunatSireViewModel : ObservableObject
     {
         string code = accountCode.Trim();
         string cur = (currency ?? string.Empty).Trim().ToUpperInvariant();
-        var current = existing.FirstOrDefault(e => e.Usage == usage && string.Equals(e.AccountCode, code, StringComparison.OrdinalIgnoreCase));
+        var current = existing.FirstOrDefault(e => e.Usage == usage && string.Equals(e.AccountCode, code, StringComparison.OrdinalIgnoreCase)
+            && (cur.Length == 0 || string.Equals((e.Currency ?? string.Empty).Trim(), cur, StringComparison.OrdinalIgnoreCase)));
         var shadows = replace && cur.Length == 0
             ? existing.Where(e => e.Usage == usage && !string.Equals(e.AccountCode, code, StringComparison.OrdinalIgnoreCase)).ToList()
             : [];
@@ -157,8 +158,10 @@ public sealed partial class SunatSireViewModel : ObservableObject
         }
 
         // Prefer updating the matching record; with replace, reuse the first record of this usage
-        // so its Id and notes are kept; otherwise Guid.Empty asks for a new record.
-        var target = current ?? (replace ? existing.FirstOrDefault(e => e.Usage == usage) : null);
+        // (in that currency, when one is given) so its Id and notes are kept; otherwise Guid.Empty
+        // asks for a new record.
+        var target = current ?? (replace ? existing.FirstOrDefault(e => e.Usage == usage
+            && (cur.Length == 0 || string.Equals((e.Currency ?? string.Empty).Trim(), cur, StringComparison.OrdinalIgnoreCase))) : null);
         await service.SaveAccountAsync(new SavePartyAccountingAccountRequest
         {
             Id = target?.Id ?? Guid.Empty,
