@@ -131,8 +131,9 @@ public partial class DeductionInputRow : ObservableObject
     {
         // Queued at Background priority so the view refreshes after the binding that set the code
         // has finished; with no running Application nothing refreshes.
+        OnPropertyChanged(nameof(SelectedAccountLabel));
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(
             System.Windows.Threading.DispatcherPriority.Background,
-            () => _filteredView.Refresh());
+            () => { _matchCount = 0; _filteredView.Refresh(); });
     }
 }
