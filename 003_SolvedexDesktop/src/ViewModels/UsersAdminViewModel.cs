@@ -160,6 +160,8 @@ public partial class UsersAdminViewModel : ObservableObject
             // having access only when its CompanyId is in this set. Companies not in the set start
             // unchecked.
             var accessible = await companyService.GetAccessibleCompanyIdsAsync(userId);
+            // A newer selection owns the rows, so a load for a user no longer selected is dropped.
+            if (SelectedUser?.Id != userId) return;
 
             CompanyAccess.Clear();
             foreach (var company in allCompanies)
