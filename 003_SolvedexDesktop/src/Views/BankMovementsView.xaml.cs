@@ -427,7 +427,9 @@ public partial class BankMovementsView : UserControl
         // The search goes forward from the row after the current one, then wraps to the rows
         // before it. The current movement is always skipped, so the panel never reopens on the
         // same row.
-        var start = Math.Max(0, currentIndex + 1);
+        // If the current row left the list on reload, the row that followed it now sits at its old index.
+        var reloadedIndex = list.FindIndex(t => currentId.HasValue && t.Id == currentId.Value);
+        var start = reloadedIndex >= 0 ? reloadedIndex + 1 : Math.Max(0, currentIndex);
         var next = list.Skip(start).FirstOrDefault(t => t.ShowVincularAction && (!currentId.HasValue || t.Id != currentId.Value))
                    ?? list.Take(start).FirstOrDefault(t => t.ShowVincularAction && (!currentId.HasValue || t.Id != currentId.Value));
         if (next is null)
