@@ -272,6 +272,8 @@ public partial class CpeViewerWindow : Window
         // A missing or deleted file leaves the previous PDF on screen rather than clearing it.
         if(string.IsNullOrEmpty(path) || !File.Exists(path)) { return; }
         if(!await EnsureBrowserAsync()) { return; }
+        path = ViewModel.PdfPath;
+        if(string.IsNullOrEmpty(path) || !File.Exists(path)) { return; }
 
         // Navigation is skipped when the same file is already shown; the comparison ignores case,
         // as Windows paths do.
