@@ -115,9 +115,37 @@ public static class GridFilter
 
         // The view model re-assigns ItemsSource on every setting/row change, which
         // drops our view filter; re-attach whenever the collection is replaced.
+        var descriptor = DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(DataGrid));
+        descriptor.RemoveValueChanged(grid, OnItemsSourceChanged);
+        descriptor.AddValueChanged(grid, OnItemsSourceChanged);
+        grid.Loaded -= OnGridAttached;
+        grid.Loaded += OnGridAttached;
+        grid.Unloaded -= OnGridDetached;
+        grid.Unloaded += OnGridDetached;
+    }
+
+    private static void OnItemsSourceChanged(object? sender, EventArgs e)
+    {
+        if (sender is DataGrid grid)
+        {
+            Apply(grid);
+        }
+    }
+
+    private static void OnGridAttached(object sender, RoutedEventArgs e)
+    {
+        var grid = (DataGrid)sender;
+        var descriptor = DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(DataGrid));
+        descriptor.RemoveValueChanged(grid, OnItemsSourceChanged);
+        descriptor.AddValueChanged(grid, OnItemsSourceChanged);
+        Apply(grid);
+    }
+
+    private static void OnGridDetached(object sender, RoutedEventArgs e)
+    {
         DependencyPropertyDescriptor
             .FromProperty(ItemsControl.ItemsSourceProperty, typeof(DataGrid))
-            .AddValueChanged(grid, (_, _) => Apply(grid));
+            .RemoveValueChanged((DataGrid)sender, OnItemsSourceChanged);
     }
 
     private static void OnGridLoaded(object sender, RoutedEventArgs e)
