@@ -36,10 +36,10 @@ public partial class HonorarioDatosWindow : Window
         _viewModel = viewModel;
         _rows = rows;
         _totalNeto = SunatHonorariosViewModel.TotalNetoPago(rows);
-        // Enter closes the window without applying, except while a save is running.
+        // Escape closes the window without applying, except while a save is running.
         PreviewKeyDown += (_, e) =>
         {
-            if (e.Key == Key.Enter && !_busy)
+            if (e.Key == Key.Escape && !_busy)
             {
                 e.Handled = true;
                 Close();
@@ -298,7 +298,7 @@ public partial class HonorarioDatosWindow : Window
             return;
         }
 
-        // While _busy is set, Enter, the close button and a second Apply click are all ignored
+        // While _busy is set, Escape, the close button and a second Apply click are all ignored
         // until the save finishes.
         _busy = true;
         ApplyButton.IsEnabled = false;
