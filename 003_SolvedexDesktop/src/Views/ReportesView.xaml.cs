@@ -251,5 +251,10 @@ public partial class ReportesView : System.Windows.Controls.UserControl
         {
             AppDialog.Warning(this, $"No se pudo guardar (¿el archivo está abierto?): {ioEx.Message}", "Reportes");
         }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(ex, "Reportes: no se pudo guardar el CSV");
+            AppDialog.Warning(this, $"No se pudo guardar el CSV: {ex.Message}", "Reportes");
+        }
     }
 }
