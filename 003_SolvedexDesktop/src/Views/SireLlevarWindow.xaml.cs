@@ -89,10 +89,18 @@ public partial class SireLlevarWindow : Window
         if (ViewModel.Items.Any(i => i.Dirty))
         {
             e.Cancel = true;
-            // A failed save is only logged; the window still closes, so the choices from this
-            // session can be lost.
+            // A failed save is logged and shown; the window only closes if the user accepts
+            // losing the choices from this session.
             try { await ViewModel.SaveChoicesAsync(); }
-            catch (Exception ex) { Log.Warning(ex, "SIRE: no se pudo guardar lo elegido en «Llevar a FENRINO»"); }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "SIRE: no se pudo guardar lo elegido en «Llevar a FENRINO»");
+                if (!AppDialog.Confirm(this,
+                    "No se pudo guardar lo elegido: " + ex.Message + Environment.NewLine + Environment.NewLine +
+                    "Si cierras ahora, se perderá la selección. ¿Cerrar de todos modos?",
+                    "Llevar a FENRINO"))
+                    return;
+            }
             // Must be set before closing again, otherwise the second Closing would see Dirty rows
             // and loop.
             _closeConfirmed = true;
