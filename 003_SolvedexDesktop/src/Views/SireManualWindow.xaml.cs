@@ -22,8 +22,8 @@ public partial class SireManualWindow : Window
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // Closing with Enter leaves DialogResult unset, so the caller's ShowDialog returns false.
-        if (e.Key != Key.Enter)
+        // Closing with Escape leaves DialogResult unset, so the caller's ShowDialog returns false.
+        if (e.Key != Key.Escape)
             return;
         Close();
         e.Handled = true;
