@@ -286,7 +286,7 @@ public static class DateFilter
             // "12/03" (sin año) = ese 12 de marzo del año en curso, como en Excel;
             // una fecha completa se compara tal cual.
             var hasSlash = text.Count(c => c == '/') >= 1;
-            if (hasSlash && text.Length >= 4)
+            if (hasSlash)
             {
                 return date == exact;
             }
