@@ -40,7 +40,7 @@ public static class PartyFichaBuilder
 
     /// <summary>Base del comprobante; si no viene, total menos IGV.</summary>
     public static decimal BaseDe(FenrinoRegisterDoc d) =>
-        d.BaseGravada ?? (Math.Abs(d.Total) - Math.Abs(d.Igv));
+        d.BaseGravada is { } b ? Math.Abs(b) : (Math.Abs(d.Total) - Math.Abs(d.Igv));
 
     /// <summary>Resumen vertical por mes y moneda, con las notas de crédito netas.</summary>
     public static IReadOnlyList<PartyFichaMonth> Resumen(IEnumerable<FenrinoRegisterDoc> docs) =>
