@@ -79,12 +79,12 @@ public static class BuzonParser
             {
                 messages.Add(new BuzonMessage
                 {
-                    CodMensaje = row.TryGetProperty("codMensaje", out var c) && c.TryGetInt64(out var codMensaje) ? codMensaje : 0L,
+                    CodMensaje = long.TryParse(Str(row, "codMensaje"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var codMensaje) ? codMensaje : 0L,
                     Tipo = tipo,
                     Asunto = Str(row, "desAsunto").Replace("ASUNTO:", string.Empty, StringComparison.OrdinalIgnoreCase).Trim(),
                     FechaPublicacion = ParseFecha(Str(row, "fecPublica")),
                     CodEtiqueta = Str(row, "codEtiqueta"),
-                    Adjuntos = row.TryGetProperty("cantidadArchAdj", out var a) && a.TryGetInt32(out var adjuntos) ? adjuntos : 0,
+                    Adjuntos = int.TryParse(Str(row, "cantidadArchAdj"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var adjuntos) ? adjuntos : 0,
                 });
             }
         }
