@@ -107,7 +107,7 @@ public static class IgvAgentVoucherBuilder
         if (string.IsNullOrWhiteSpace(cuentaIgv)) return (null, "No se encontró la cuenta " + kind.FenrinoAccountPrefix() + " en el plan de FENRINO");
         // The invoice's own account takes precedence over the counterpart passed in; both empty
         // leaves no HABER account.
-        var cuentaContra = (doc.ChartAccountCode ?? cuentaContraparte ?? string.Empty).Trim();
+        var cuentaContra = (string.IsNullOrWhiteSpace(doc.ChartAccountCode) ? cuentaContraparte ?? string.Empty : doc.ChartAccountCode).Trim();
         if (cuentaContra.Length == 0) return (null, "Falta la cuenta por cobrar o por pagar de la factura");
         // El HABER va contra la factura: una NC (07) no, y una retención que exceda el saldo de la factura no se
         // puede liquidar.
