@@ -136,7 +136,10 @@ public static class SireColumnMoves
         || s.BaseDgng != 0m || s.IgvDgng != 0m
         || s.BaseDng != 0m || s.IgvDng != 0m;
 
-    public static decimal Get(SireProposalRow s, string code, bool ventas)
+    public static decimal Get(SireProposalRow s, string code, bool ventas) =>
+        Get(s, code, ventas, HasDestinos(s));
+
+    private static decimal Get(SireProposalRow s, string code, bool ventas, bool destinos)
     {
         if (ventas)
         {
@@ -154,9 +157,8 @@ public static class SireColumnMoves
         }
 
         // Once any destination column is non-zero, the gravado codes read the DG columns instead
-        // of BaseImponible and Igv. This check runs again on every call, so a move that clears the
-        // last destination column makes later reads fall back to BaseImponible.
-        var destinos = HasDestinos(s);
+        // of BaseImponible and Igv. Apply decides this once on the row before its moves, so a move
+        // that fills or clears a destination column does not change which columns later moves read.
 
         return code switch
         {
@@ -172,7 +174,7 @@ public static class SireColumnMoves
         };
     }
 
-    private static void Add(SireProposalRow s, string code, bool ventas, decimal delta)
+    private static void Add(SireProposalRow s, string code, bool ventas, decimal delta, bool destinos)
     {
         if (ventas)
         {
@@ -190,9 +192,7 @@ public static class SireColumnMoves
             return;
         }
 
-        // This is the same check as in Get, made before the delta lands. If a move empties the DG
-        // columns, the next Add no longer writes to them.
-        var destinos = HasDestinos(s);
+        // This is the same choice that Get was given, made once on the row before any move.
 
         switch (code)
         {
@@ -226,6 +226,7 @@ public static class SireColumnMoves
     {
         // The moves are applied to a copy, so the row passed in stays as SUNAT reported it.
         var applied = original.Clone();
+        var destinos = !ventas && HasDestinos(applied);
 
         // Apply cleans the moves itself, so uncleaned input gives the same result as cleaned
         // input.
@@ -233,14 +234,14 @@ public static class SireColumnMoves
         {
             // The amount is read from the row as it stands after the earlier moves. For example,
             // with BG 100 and NG 20, the moves BG→NG then NG→INA send 120 to INA.
-            var amount = Get(applied, move.From, ventas);
+            var amount = Get(applied, move.From, ventas, destinos);
 
             // A column that is already empty makes no change. Skipping it also avoids adding a
             // zero delta to the target.
             if (amount == 0) continue;
 
-            Add(applied, move.From, ventas, -amount);
-            Add(applied, move.To, ventas, amount);
+            Add(applied, move.From, ventas, -amount, destinos);
+            Add(applied, move.To, ventas, amount, destinos);
         }
 
         return applied;
