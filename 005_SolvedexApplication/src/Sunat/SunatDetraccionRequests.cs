@@ -35,7 +35,7 @@ public static class SunatDetraccionRequests
             "var chain = Promise.resolve();\n" +
             "cuentas.forEach(function (c) {\n" +
             "  chain = chain.then(function () {\n" +
-            "    return Promise.resolve(svc.consultar('', '', c, 'pagosIndividuales', " + periodJson + "))\n" +
+            "    return Promise.resolve().then(function () { return svc.consultar('', '', c, 'pagosIndividuales', " + periodJson + "); })\n" +
             "      .then(function (r) { out.push({ tipoCuenta: c, ok: true, status: 200, data: r }); },\n" +
             // rechazo del service: se guarda con su status para que el parser lo inspeccione
             "            function (e) {\n" +
