@@ -90,7 +90,7 @@ public static class FenrinoWritePlanner
             // character of their decomposed form; Ñ and ñ are kept as they are.
             var character = raw == 'Ñ' || raw == 'ñ'
                 ? raw
-                : raw > 127
+                : raw > 127 && !char.IsSurrogate(raw)
                     ? raw.ToString().Normalize(NormalizationForm.FormD) is [var normalized, ..]
                         ? normalized
                         : raw
