@@ -107,12 +107,18 @@ public static class SalesValueParser
 
         // Keep only digits, the thousands/decimal separators and the sign.
         System.Text.StringBuilder builder = new(text.Length);
+        char previous = ' ';
+        bool seenDigit = false;
         foreach (char character in text)
         {
-            if (char.IsDigit(character) || character is ',' or '.' or '-')
+            if (char.IsDigit(character) || character == '-'
+                || (character is ',' or '.' && (seenDigit || previous == '-' || char.IsWhiteSpace(previous))))
             {
                 builder.Append(character);
             }
+
+            seenDigit |= char.IsDigit(character);
+            previous = character;
         }
 
         string numeric = builder.ToString();
