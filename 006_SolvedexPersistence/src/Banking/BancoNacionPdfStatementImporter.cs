@@ -359,8 +359,8 @@ public class BancoNacionPdfStatementImporter : IBankStatementImporter
                             if (saldo is not null)
                             {
                                 // If several SALDO ANTERIOR lines appear, for example one per
-                                // page, the last one read is used.
-                                saldoAnterior = ParseAmount(saldo);
+                                // page, the first one read is used.
+                                saldoAnterior ??= ParseAmount(saldo);
                             }
                             continue;
                         }
