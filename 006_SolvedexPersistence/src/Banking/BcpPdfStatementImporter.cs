@@ -210,10 +210,10 @@ public class BcpPdfStatementImporter : IBankStatementImporter
                     return ParseSavings(document);
                 }
 
-                // The year comes from the first "DD/MM/AAAA" date on page 1. Every "DD-MM" row
-                // uses that same year, so a period that crosses the end of the year puts January
-                // rows into the previous year.
+                // The year comes from the first "DD/MM/AAAA" date on page 1. A "DD-MM" date whose
+                // month is before the month of that first date belongs to the following year.
                 var statementYear = ExtractStatementYear(document);
+                var startMonth = ExtractStatementStartMonth(document) ?? 1;
                 if (statementYear is null)
                 {
                     return new BankStatementParseResult
@@ -241,14 +241,16 @@ public class BcpPdfStatementImporter : IBankStatementImporter
 
                         // A day or month that is out of range, such as "31-02", makes ParseDdMm
                         // return null, and the row is dropped without an error.
-                        var date = ParseDdMm(match.Groups["fecha1"].Value, statementYear.Value);
+                        var date = ParseDdMm(match.Groups["fecha1"].Value,
+                            YearForDdMm(match.Groups["fecha1"].Value, statementYear.Value, startMonth));
                         if (date is null)
                         {
                             continue;
                         }
 
                         var valueDate = match.Groups["fecha2"].Success
-                            ? ParseDdMm(match.Groups["fecha2"].Value, statementYear.Value)
+                            ? ParseDdMm(match.Groups["fecha2"].Value,
+                                YearForDdMm(match.Groups["fecha2"].Value, statementYear.Value, startMonth))
                             : null;
 
                         var middle = match.Groups["middle"].Value.Trim();
@@ -664,6 +666,25 @@ public class BcpPdfStatementImporter : IBankStatementImporter
         var firstPageText = document.GetPage(1).Text;
         var match = AnyDateRegex.Match(firstPageText);
         return match.Success ? int.Parse(match.Groups[1].Value) : null;
+    }
+
+    private static int? ExtractStatementStartMonth(PdfDocument document)
+    {
+        if (document.NumberOfPages == 0)
+        {
+            return null;
+        }
+
+        var match = AnyDateRegex.Match(document.GetPage(1).Text);
+        return match.Success ? int.Parse(match.Value.Substring(3, 2)) : null;
+    }
+
+    private static int YearForDdMm(string ddMm, int year, int startMonth)
+    {
+        var parts = ddMm.Split('-');
+        return parts.Length == 2 && int.TryParse(parts[1], out var month) && month < startMonth
+            ? year + 1
+            : year;
     }
 
     private static DateTime? ParseDdMm(string ddMm, int year)
