@@ -35,13 +35,30 @@ public class CajaIcaPdfStatementImporter : IBankStatementImporter
                 ? PdfDocument.Open(fileBytes)
                 : PdfDocument.Open(fileBytes, new ParsingOptions { Password = password });
         }
-        catch (Exception)
+        catch (Exception exception) when (
+            exception is UglyToad.PdfPig.Exceptions.PdfDocumentEncryptedException ||
+            (password is not null && exception is UglyToad.PdfPig.Core.PdfDocumentFormatException))
         {
+            Serilog.Log.Warning(exception, "{Bank}: PdfPig no pudo abrir el PDF (password {HasPassword}).", BankName, password is null ? "null" : "provista");
+            var decryptedBytes = password is null ? null : QpdfDecryptor.TryDecrypt(fileBytes, password);
+            if (decryptedBytes is not null)
+            {
+                return Parse(decryptedBytes, null, expectedCompanyNames, expectedAccountNumber);
+            }
             return new BankStatementParseResult
             {
                 Succeeded = false,
                 RequiresPassword = true,
                 ErrorMessage = "El archivo está protegido con contraseña."
+            };
+        }
+        catch (Exception exception)
+        {
+            Serilog.Log.Warning(exception, "{Bank}: PdfPig no pudo abrir el PDF.", BankName);
+            return new BankStatementParseResult
+            {
+                Succeeded = false,
+                ErrorMessage = "No se pudo leer el archivo PDF."
             };
         }
 
