@@ -89,10 +89,10 @@ public class ScotiabankPdfStatementImporter : IBankStatementImporter
                 if (accountMismatch is not null)
                     return new BankStatementParseResult { Succeeded = false, ValidationWarning = accountMismatch };
 
-                // The year of the "Desde" date on page 1 is applied to every row. A statement
-                // running from December into January will therefore date its January rows in the
-                // starting year.
+                // The year of the "Desde" date on page 1 is applied to every row, except that a row
+                // whose month is earlier than the "Desde" month is dated in the following year.
                 var year = ExtractStatementYear(doc);
+                var startMonth = ExtractStatementStartMonth(doc);
                 if (year is null)
                     return new BankStatementParseResult { Succeeded = false, ErrorMessage = "No se pudo determinar el año del estado de cuenta (encabezado 'Desde DD-MES- AAAA' no encontrado)." };
 
@@ -124,13 +124,13 @@ public class ScotiabankPdfStatementImporter : IBankStatementImporter
                         var rowMatch = RowRegex.Match(lineText.Trim());
                         if (!rowMatch.Success) continue;
 
-                        var fechaOper = ParseDdMm(rowMatch.Groups["fecha1"].Value, year.Value);
+                        var fechaOper = ParseDdMm(rowMatch.Groups["fecha1"].Value, RowYear(rowMatch.Groups["fecha1"].Value, year.Value, startMonth));
                         // Rows whose operation date is not a valid DD/MM for that year are
                         // skipped. The settlement date below may end up null without dropping the
                         // row.
                         if (fechaOper is null) continue;
 
-                        var fechaLiq = ParseDdMm(rowMatch.Groups["fecha2"].Value, year.Value);
+                        var fechaLiq = ParseDdMm(rowMatch.Groups["fecha2"].Value, RowYear(rowMatch.Groups["fecha2"].Value, year.Value, startMonth));
                         var descripcion = rowMatch.Groups["middle"].Value.Trim();
                         var referencia = rowMatch.Groups["referencia"].Value;
                         var monto = ParseAmount(rowMatch.Groups["monto"].Value);
@@ -199,7 +199,7 @@ public class ScotiabankPdfStatementImporter : IBankStatementImporter
     /// <summary>Compacta un texto a solo letras/números, sin distinguir mayúsculas.</summary>
     private static string Normalize(string text) => NonAlphanumericRegex.Replace(text.ToUpperInvariant(), "");
 
-    /// <summary>El estado de Scotiabank declara 'Desde DD-MES- AAAA'; ese año se usa para las transacciones.</summary>
+    /// <summary>El estado de Scotiabank declara 'Desde DD-MES- AAAA'; ese año es la base de las fechas de las transacciones.</summary>
     private static int? ExtractStatementYear(PdfDocument document)
     {
         if (document.NumberOfPages == 0) return null;
@@ -248,6 +248,26 @@ public class ScotiabankPdfStatementImporter : IBankStatementImporter
         try { return new DateTime(year, month, day); } catch (ArgumentOutOfRangeException) { return null; }
     }
 
+    /// <summary>Mes (1-12) de la fecha 'Desde' de la primera página, o null si no se reconoce.</summary>
+    private static int? ExtractStatementStartMonth(PdfDocument document)
+    {
+        if (document.NumberOfPages == 0) return null;
+
+        var match = YearRegex.Match(document.GetPage(1).Text);
+        if (!match.Success) return null;
+        var index = Array.IndexOf(SpanishMonthAbbreviations, match.Groups["mes"].Value.ToUpperInvariant());
+        return index >= 0 ? index + 1 : null;
+    }
+
+    /// <summary>Año de una fecha DD/MM: el siguiente si su mes es anterior al mes de inicio del estado.</summary>
+    private static int RowYear(string ddMm, int year, int? startMonth)
+    {
+        var parts = ddMm.Split('/');
+        return startMonth is not null && parts.Length == 2 && int.TryParse(parts[1], out var month) && month < startMonth ? year + 1 : year;
+    }
+
+    private static readonly string[] SpanishMonthAbbreviations = { "ENE", "FEB", "MAR", "ABR", "MAY", "JUN", "JUL", "AGO", "SEP", "OCT", "NOV", "DIC" };
+
     /// <summary>
     /// Thousands commas are stripped before parsing. For example, "1,234.50" becomes 1234.50, and
     /// ".75", which RowRegex allows, becomes 0.75.
@@ -282,8 +302,8 @@ public class ScotiabankPdfStatementImporter : IBankStatementImporter
         }
     }
 
-    // Fecha de un estado de Scotiabank: "... Desde DD-MES- AAAA Hasta DD-MES- AAAA". Solo interesa el año de la fecha de inicio.
-    private static readonly Regex YearRegex = new(@"Desde\s*\d{2}\s*-\s*[A-Za-zÑñ]{3}\s*-\s*(\d{4})", RegexOptions.Compiled);
+    // Fecha de un estado de Scotiabank: "... Desde DD-MES- AAAA Hasta DD-MES- AAAA". Solo interesan el mes y el año de la fecha de inicio.
+    private static readonly Regex YearRegex = new(@"Desde\s*\d{2}\s*-\s*(?<mes>[A-Za-zÑñ]{3})\s*-\s*(\d{4})", RegexOptions.Compiled);
 
     // Una fila del estado de Scotiabank:
     // DD/MM  DD/MM  DESCRIPCION  REFERENCIA(1+ dígitos)  MONTO(N.NN)  SALDO(N.NN)
