@@ -164,9 +164,9 @@ public class AccountPayableService(
     private async Task<ImportAccountsResult> ImportRowsAsync(List<NormalizedPartyDocumentRow> rows, List<string> warnings, bool validateAgainstMaster, bool forceImport, CancellationToken cancellationToken, bool closeMissing = false)
     {
         await using var db = await dbFactory.CreateAsync(companyContext.CompanyId, cancellationToken);
-        // Suppliers are keyed by exact Code, while the match check below compares codes ignoring
-        // case.
-        var suppliersByCode = await db.Suppliers.ToDictionaryAsync(s => s.Code, cancellationToken);
+        // Suppliers are keyed by Code ignoring case, the same way the match check below compares
+        // codes.
+        var suppliersByCode = await db.Suppliers.ToDictionaryAsync(s => s.Code, StringComparer.OrdinalIgnoreCase, cancellationToken);
 
         // The master check runs only for uploaded files and can be bypassed with forceImport after
         // the user confirms.
@@ -207,7 +207,7 @@ public class AccountPayableService(
         // All existing documents are loaded and tracked, so updates need only property changes
         // before SaveChangesAsync.
         var existingByKey = await db.AccountsPayable.ToDictionaryAsync(
-            a => (a.SupplierCode, a.ChartAccountCode, a.DocumentNumber),
+            a => (SupplierCode: a.SupplierCode.ToUpperInvariant(), a.ChartAccountCode, a.DocumentNumber),
             cancellationToken);
 
         var imported = 0;
@@ -242,7 +242,7 @@ public class AccountPayableService(
             // the incoming row is used.
             var displayName = supplier.NameEditedManually ? supplier.Name : r.PartyName;
 
-            var key = (r.PartyCode, r.ChartAccountCode, r.DocumentNumber);
+            var key = (r.PartyCode.ToUpperInvariant(), r.ChartAccountCode, r.DocumentNumber);
             if (existingByKey.TryGetValue(key, out var existing))
             {
                 existing.SupplierName = displayName;
@@ -304,7 +304,7 @@ public class AccountPayableService(
         var closed = 0;
         if (closeMissing)
         {
-            var seen = rows.Select(r => (r.PartyCode, r.ChartAccountCode, r.DocumentNumber)).ToHashSet();
+            var seen = rows.Select(r => (r.PartyCode.ToUpperInvariant(), r.ChartAccountCode, r.DocumentNumber)).ToHashSet();
             // The link ids are read without tracking because they are only used for the membership
             // test.
             var openWithHistory = (await db.BankReconciliationLinks
