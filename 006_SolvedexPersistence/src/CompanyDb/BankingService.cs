@@ -551,9 +551,11 @@ public class BankingService : Solvedex.Application.Abstractions.IBankingService
         }
 
         // The row is identified by its chart account code. If several bank accounts share it,
-        // FirstOrDefault edits an arbitrary one, not necessarily the newest shown by the listing.
-        var bankAccount = await db.BankAccounts.FirstOrDefaultAsync(
-            a => a.ChartAccountCode == request.ChartAccountCode, cancellationToken);
+        // the newest one is edited, the same one shown by the listing.
+        var bankAccount = await db.BankAccounts
+            .Where(a => a.ChartAccountCode == request.ChartAccountCode)
+            .OrderByDescending(a => a.CreatedAt)
+            .FirstOrDefaultAsync(cancellationToken);
 
         var accountNumber = request.AccountNumber?.Trim();
         // CCI: se guarda sin espacios y con 20 caracteres como máximo.
