@@ -142,6 +142,11 @@ public class ChartOfAccountService(
             // code is excluded so that it can be saved unchanged.
             var codeTaken = await db.ChartOfAccounts.AnyAsync(a => a.Code == request.Code && a.Id != existingId, cancellationToken);
             if (codeTaken) throw new ArgumentException($"Ya existe otra cuenta con el código '{request.Code}'.");
+            if (account.Code != request.Code)
+            {
+                var children = await db.ChartOfAccounts.Where(a => a.ParentCode == account.Code).ToListAsync(cancellationToken);
+                foreach (var child in children) child.ParentCode = request.Code;
+            }
             account.Code = request.Code;
             account.ParentCode = request.ParentCode;
             account.Name = request.Name;
