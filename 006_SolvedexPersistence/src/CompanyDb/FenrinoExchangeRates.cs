@@ -225,12 +225,12 @@ public static class FenrinoExchangeRates
                 return (null, null, "la integración no está habilitada");
             }
 
-            // Both bounds are inclusive and the upper one is midnight of the day, so a FECHA
-            // stored with a time on the asked day falls outside the range; the window spans eleven
+            // The lower bound is inclusive and the upper one is midnight of the next day, exclusive, so a FECHA
+            // stored with a time on the asked day falls inside the range; the window spans eleven
             // calendar days, e.g. for 15/03 it reads 05/03 to 15/03.
             var sql =
-                $"SELECT FECHA, TV FROM mdh_tc WHERE FECHA >= {connection.Param(0)} AND FECHA <= {connection.Param(1)}";
-            await using var command = connection.CreateCommand(sql, day.AddDays(-MaxDaysBack), day);
+                $"SELECT FECHA, TV FROM mdh_tc WHERE FECHA >= {connection.Param(0)} AND FECHA < {connection.Param(1)}";
+            await using var command = connection.CreateCommand(sql, day.AddDays(-MaxDaysBack), day.AddDays(1));
             await using var reader = await command.ExecuteReaderAsync(cancellationToken);
 
             DateTime? best = null;
