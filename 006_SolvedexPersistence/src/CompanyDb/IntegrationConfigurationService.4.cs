@@ -90,7 +90,15 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
       string password = await this._credentialStore.GetSecretAsync(config.CredentialKey, cancellationToken) ?? string.Empty;
       // The port falls back to 3306 when none is configured, and a missing secret becomes an empty
       // password.
-      string connectionString = $"Server={DatabaseHostHelper.NormalizeHost(config.Host)};Port={config.Port ?? 3306};Database={config.DatabaseName};" + $"Uid={config.DatabaseUsername};Pwd={password};" + "AllowPublicKeyRetrieval=True;";
+      string connectionString = new MySqlConnectionStringBuilder
+      {
+        Server = DatabaseHostHelper.NormalizeHost(config.Host),
+        Port = (uint) (config.Port ?? 3306),
+        Database = config.DatabaseName,
+        UserID = config.DatabaseUsername,
+        Password = password,
+        AllowPublicKeyRetrieval = true
+      }.ConnectionString;
       await using (MySqlConnection connection = new MySqlConnection(connectionString))
       {
         await connection.OpenAsync(cancellationToken);
