@@ -282,6 +282,7 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
                         var candidates = bankLines
                             .Where(r => !claimedKeys.Contains(IIntegrationConfigurationService.VoucherKey(r.T, r.Mesv, r.Vou)))
                             .GroupBy(r => IIntegrationConfigurationService.VoucherKey(r.T, r.Mesv, r.Vou))
+                            .Where(g => !g.Any(r => r.IsFromSolvedex && claimedMtvs.Contains(r.Mtv.Trim())))
                             .Where(g => AmountsMatch(g.ToList(), it.Debit, it.Credit))
                             .ToList();
                         // Several unclaimed vouchers with equal amounts are narrowed by the
