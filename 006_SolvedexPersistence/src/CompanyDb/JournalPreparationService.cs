@@ -285,7 +285,9 @@ public partial class JournalPreparationService : IJournalPreparationService
             if (transaction.Credit > 0m) transaction.Credit = partial;
             else transaction.Debit = partial;
         }
-        else if (overrides is not null)
+        // A partial amount given alone keeps the movement's own codes and manual rate.
+        if (overrides is not null && (overrides.PartialBankAmount is not > 0m
+            || overrides is not { FlujoEfectivoCode: null, MedioPagoCode: null, ManualExchangeRate: null }))
         {
             // Blank override codes become null, so the effective-code rules treat them as empty
             // and fall back to the defaults. "-" is kept as written and still means "no value".
