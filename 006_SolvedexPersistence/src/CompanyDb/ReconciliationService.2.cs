@@ -438,7 +438,8 @@ public partial class ReconciliationService : IReconciliationService
 
         // Gasto Directo se guarda sin crear ningún vínculo en la tabla de vínculos — por
         // eso esta rama es distinta de la de abajo, que cuenta vínculos de DB.
-        if (!string.IsNullOrWhiteSpace(transaction.DirectExpenseAccountCode))
+        if (!string.IsNullOrWhiteSpace(transaction.DirectExpenseAccountCode)
+            || await db.BankTransactionDirectExpenseLines.AnyAsync(l => l.BankTransactionId == bankTransactionId, cancellationToken))
         {
             transaction.Status = BankTransactionStatus.DirectAllocation;
             transaction.UpdatedAt = DateTime.UtcNow;
