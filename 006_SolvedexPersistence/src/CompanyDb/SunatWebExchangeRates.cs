@@ -69,8 +69,8 @@ public static class SunatWebExchangeRates
                 // looks at February.
                 var month = new DateTime(day.Year, day.Month, 1).AddMonths(-monthOffset);
                 var averages = await MonthAsync(month, cancellationToken);
-                // A failed or empty month ends the search; the older month is not tried.
-                if (averages is null) break;
+                // A failed or empty month is skipped; the older month is still tried.
+                if (averages is null) continue;
 
                 // Takes the newest published day on or before the requested one; with no match the
                 // default pair has Value 0 and is rejected below.
