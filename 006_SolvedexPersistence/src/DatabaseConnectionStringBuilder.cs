@@ -33,6 +33,9 @@ public static class DatabaseConnectionStringBuilder
     public static string BuildAccess(string filePath) =>
         $"Provider=Microsoft.ACE.OLEDB.12.0;Data Source={filePath};";
 
+    private static string QuoteValue(string value) =>
+        $"\"{value?.Replace("\"", "\"\"")}\"";
+
     public static string Build(DatabaseProvider provider, string host, int port, string database,
         string username, string password, bool useSsl)
     {
@@ -41,11 +44,11 @@ public static class DatabaseConnectionStringBuilder
         return provider switch
         {
             DatabaseProvider.MySql =>
-                $"Server={normalizedHost};Port={port};Database={database};Uid={username};Pwd={password};" +
+                $"Server={normalizedHost};Port={port};Database={QuoteValue(database)};Uid={QuoteValue(username)};Pwd={QuoteValue(password)};" +
                 $"SslMode={(useSsl ? "Required" : "None")};AllowPublicKeyRetrieval=True;",
 
             DatabaseProvider.SqlServer =>
-                $"Server={normalizedHost},{port};Database={database};User Id={username};Password={password};" +
+                $"Server={normalizedHost},{port};Database={QuoteValue(database)};User Id={QuoteValue(username)};Password={QuoteValue(password)};" +
                 $"Encrypt=True;TrustServerCertificate=True;",
 
             DatabaseProvider.Access =>
