@@ -69,7 +69,7 @@ public sealed partial class ReportService : IReportService
         // appears in no monthly series.
         var series = statusLabels
             .Select((name, si) => new ReportSeries(name, months
-                .Select(m => (double)items.Count(o => o.CreatedAt.Year == m.Year && o.CreatedAt.Month == m.Month && (int)o.Status == si))
+                .Select(m => (double)items.Count(o => ToLocal(o.CreatedAt).Year == m.Year && ToLocal(o.CreatedAt).Month == m.Month && (int)o.Status == si))
                 .ToArray(), colors[si]))
             .ToList();
 
