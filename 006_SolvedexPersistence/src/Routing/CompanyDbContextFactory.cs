@@ -33,6 +33,11 @@ public class CompanyDbContextFactory : ICompanyDbContextFactory
     /// </summary>
     private static readonly ConcurrentDictionary<Guid, bool> _migratedCompanies = new();
 
+    /// <summary>
+    /// One lock per company, so callers wait for an in-progress migration to finish.
+    /// </summary>
+    private static readonly ConcurrentDictionary<Guid, SemaphoreSlim> _migrationLocks = new();
+
     public CompanyDbContextFactory(
         MasterDbContext masterDbContext,
         ICredentialStore credentialStore,
@@ -98,30 +103,39 @@ public class CompanyDbContextFactory : ICompanyDbContextFactory
         // Decisión Codex (fase 0B.5): ensure/bootstrap - aplicar la última
         // migración la primera vez que se abre la BD de negocio de un
         // ejercicio (sin CLI aparte para entregar ni instalar).
-        if (_migratedCompanies.TryAdd(companyId, true))
+        var migrationLock = _migrationLocks.GetOrAdd(companyId, _ => new SemaphoreSlim(1, 1));
+        await migrationLock.WaitAsync(cancellationToken);
+        try
         {
-            try
+            if (_migratedCompanies.TryAdd(companyId, true))
             {
                 try
                 {
-                    await context.Database.MigrateAsync(cancellationToken);
+                    try
+                    {
+                        await context.Database.MigrateAsync(cancellationToken);
+                    }
+                    catch (Exception ex) when (IsStaleMigrationLock(ex))
+                    {
+                        // The lock row survives a crashed migration and makes the next attempt fail
+                        // with a duplicate-index error. It is cleared once, then migration is retried
+                        // a single time.
+                        await ReleaseStaleMigrationLockAsync(context, cancellationToken);
+                        await context.Database.MigrateAsync(cancellationToken);
+                    }
                 }
-                catch (Exception ex) when (IsStaleMigrationLock(ex))
+                catch
                 {
-                    // The lock row survives a crashed migration and makes the next attempt fail
-                    // with a duplicate-index error. It is cleared once, then migration is retried
-                    // a single time.
-                    await ReleaseStaleMigrationLockAsync(context, cancellationToken);
-                    await context.Database.MigrateAsync(cancellationToken);
+                    // Removing the claim lets the next CreateAsync try again. The context is not
+                    // disposed on this path.
+                    _migratedCompanies.TryRemove(companyId, out _);
+                    throw;
                 }
             }
-            catch
-            {
-                // Removing the claim lets the next CreateAsync try again. The context is not
-                // disposed on this path.
-                _migratedCompanies.TryRemove(companyId, out _);
-                throw;
-            }
+        }
+        finally
+        {
+            migrationLock.Release();
         }
 
         return context;
