@@ -495,8 +495,8 @@ public class SunatPleService : ISunatPleService
             await using var reader = await command.ExecuteReaderAsync(cancellationToken);
             while (await reader.ReadAsync(cancellationToken))
             {
-                var mesv = Str(reader, 0);
-                result[mesv] = Convert.ToInt32(reader.GetValue(1), CultureInfo.InvariantCulture);
+                var mesv = reader.IsDBNull(0) ? string.Empty : Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture) ?? string.Empty;
+                result[mesv] = result.GetValueOrDefault(mesv) + Convert.ToInt32(reader.GetValue(1), CultureInfo.InvariantCulture);
             }
         }
         catch (Exception ex)
