@@ -104,7 +104,7 @@ public partial class SunatSireService : ISunatSireService
         {
             // Lado de la cuenta principal: el opuesto al de la cuenta por cobrar o por
             // pagar; si esa no se movió, según el libro.
-            var counterDebit = pool.Where(l => counter.Contains(l.Cuenta[..2])).Sum(l => l.Haber - l.Debe);
+            var counterDebit = pool.Where(l => l.Cuenta.Length >= 2 && counter.Contains(l.Cuenta[..2])).Sum(l => l.Haber - l.Debe);
             // A positive Haber minus Debe on the 12/13 (or 42/43/46) accounts puts the main
             // account on the debit side. When those accounts net to zero, purchases default to
             // debit and sales to credit.
@@ -115,7 +115,7 @@ public partial class SunatSireService : ISunatSireService
             // largest movement breaks ties.
             var cands = pool.Where(
                     l => l.Cuenta.Length >= preferred.Length
-                         && !counter.Contains(l.Cuenta[..2])
+                         && !(l.Cuenta.Length >= 2 && counter.Contains(l.Cuenta[..2]))
                          && (lado ? l.Debe - l.Haber > 0 : l.Haber - l.Debe > 0))
                 .OrderBy(l => MainPrecedence(l.Cuenta)).ThenByDescending(l => Math.Abs(l.Debe - l.Haber))
                 .ToList();
