@@ -131,17 +131,20 @@ public class AttachmentReader : IAttachmentReader
 
         // Blank lines are dropped before the header and row count, so they never become empty
         // rows.
-        var lines = content.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')
-            .Where(l => l.Trim().Length > 0)
-            .ToList();
-        if (lines.Count == 0)
-            throw new InvalidOperationException("El archivo está vacío.");
+        var normalized = content.Replace("\r\n", "\n").Replace('\r', '\n');
+        var firstLine = normalized.Split('\n').FirstOrDefault(l => l.Trim().Length > 0) ?? string.Empty;
 
         // The delimiter is whichever of the four appears most often in the first line. On a tie
         // the earlier one in the list wins, so a line with none falls back to ';'.
         var delimiter = new[] { ';', ',', '\t', '|' }
-            .OrderByDescending(d => lines[0].Count(c => c == d))
+            .OrderByDescending(d => firstLine.Count(c => c == d))
             .First();
+
+        var lines = SplitCsvRecords(normalized, delimiter)
+            .Where(l => l.Trim().Length > 0)
+            .ToList();
+        if (lines.Count == 0)
+            throw new InvalidOperationException("El archivo está vacío.");
 
         var headers = SplitCsvLine(lines[0], delimiter).Select((h, i) => h.Length == 0 ? $"Columna {i + 1}" : h).ToList();
         var rows = lines.Skip(1).Take(MaxReadRows).Select(l => SplitCsvLine(l, delimiter)).ToList<IReadOnlyList<string>>();
@@ -149,6 +152,33 @@ public class AttachmentReader : IAttachmentReader
             ? new List<string>()
             : new List<string> { $"Solo se leyeron las primeras {MaxReadRows:N0} filas." };
         return Build(filePath, "CSV", headers, rows, notes);
+    }
+
+    private static List<string> SplitCsvRecords(string content, char delimiter)
+    {
+        var records = new List<string>();
+        var current = new System.Text.StringBuilder();
+        var inQuotes = false;
+        var fieldStart = true;
+        for (var i = 0; i < content.Length; i++)
+        {
+            var c = content[i];
+            if (inQuotes)
+            {
+                if (c == '"' && i + 1 < content.Length && content[i + 1] == '"') { current.Append(c).Append(c); i++; continue; }
+                if (c == '"') inQuotes = false;
+                current.Append(c);
+            }
+            else if (c == '\n') { records.Add(current.ToString()); current.Clear(); fieldStart = true; }
+            else
+            {
+                if (c == '"' && fieldStart) inQuotes = true;
+                fieldStart = c == delimiter;
+                current.Append(c);
+            }
+        }
+        records.Add(current.ToString());
+        return records;
     }
 
     public static List<string> SplitCsvLine(string line, char delimiter)
