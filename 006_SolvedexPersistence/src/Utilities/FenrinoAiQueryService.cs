@@ -438,7 +438,7 @@ public class FenrinoAiQueryService : IFenrinoAiQueryService
         return input;
     }
 
-    /// <summary>Manda el pedido y entrega la respuesta ya parseada. Un 404 se informa como
+    /// <summary>Manda el pedido y entrega la respuesta ya parseada. Un 404 de Anthropic se informa como
     /// <see cref="ModelNotFoundException"/> para que la conversación pueda probar un modelo de
     /// respaldo.</summary>
     private async Task<JsonDocument> PostJsonAsync(AiQuerySettings settings, string key, string path,
@@ -455,9 +455,9 @@ public class FenrinoAiQueryService : IFenrinoAiQueryService
         if (!response.IsSuccessStatusCode)
         {
             var error = await DescribeErrorAsync(response, settings, cancellationToken);
-            // A 404 on a POST is taken to mean an unknown model, so AnthropicConversation can try
-            // a fallback. The message is still the translated one.
-            if (response.StatusCode == HttpStatusCode.NotFound)
+            // A 404 on an Anthropic POST is taken to mean an unknown model, so AnthropicConversation
+            // can try a fallback. The message is still the translated one.
+            if (response.StatusCode == HttpStatusCode.NotFound && settings.Provider == AiProvider.Anthropic)
                 throw new ModelNotFoundException(error.Message);
             throw error;
         }
