@@ -1,8 +1,10 @@
+using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Parties;
 using Solvedex.Application.Reconciliation;
 using Solvedex.Domain.Entities;
+using Solvedex.Desktop.ViewModels;
 using Solvedex.Persistence.CompanyDb;
 using Xunit;
 
@@ -57,5 +59,22 @@ public sealed class DocumentAndFiscalProfileTests(MariaDbServer server)
         var tax = await parties.GetProfileAsync("20100000001");
         Assert.Equal((true, "037", true, "pago quincenal"), (tax.IsDetraccionSubject, tax.DetraccionCode, tax.IsRetentionAgent, tax.Notes));
         Assert.Null(await fiscal.FindAsync("20100000002"));
+    }
+
+    [Fact]
+    public async Task Receipt_data_saved_while_another_user_has_the_shared_file_open_keeps_what_was_stored()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await using var services = world.ProgramServices();
+        var scopes = services.GetRequiredService<IServiceScopeFactory>();
+        string path;
+        using (var scope = scopes.CreateScope())
+            path = Path.Combine(await scope.ServiceProvider.GetRequiredService<ISunatHonorariosService>().GetAreaFolderAsync("honorarios"), "datos.json");
+        await HonorarioDatosStore.SaveAsync(scopes, new Dictionary<string, HonorarioDatos> { ["10400000001"] = new("63211") });
+
+        using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            await Assert.ThrowsAnyAsync<IOException>(() => HonorarioDatosStore.SaveAsync(scopes, new Dictionary<string, HonorarioDatos> { ["10400000002"] = new("63212") }));
+
+        Assert.Equal("63211", Assert.Single(await HonorarioDatosStore.LoadAsync(scopes)).Value.Cuenta);
     }
 }
