@@ -381,9 +381,9 @@ public partial class DetraccionesComprasViewModel : ObservableObject
     {
         var bank = ClaveLista(account.BankName);
         // The bank match is made on the normalized key from ClaveLista. Either a bank name
-        // containing NACION or exactly BN, or an account type containing DETRAC, counts as a
-        // detracción account.
-        return bank.Contains("NACION", StringComparison.Ordinal)
+        // containing NACION (not as part of INTERNACIONAL) or exactly BN, or an account type
+        // containing DETRAC, counts as a detracción account.
+        return (bank.Contains("NACION", StringComparison.Ordinal) && !bank.Contains("INTERNACIONAL", StringComparison.Ordinal))
             || bank == "BN"
             || ClaveLista(account.AccountType).Contains("DETRAC", StringComparison.Ordinal);
     }
