@@ -91,6 +91,6 @@ public partial class DirectExpenseLineInputRow : ObservableObject
         // the code completes.
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(
             System.Windows.Threading.DispatcherPriority.Background,
-            () => _filteredView.Refresh());
+            () => { _matchCount = 0; _filteredView.Refresh(); });
     }
 }
