@@ -100,6 +100,8 @@ public partial class ReconciliationLinkViewModel : ObservableObject
             await bankService.SetFlujoEfectivoAndMedioPagoAsync(
                 Transaction.Id, SelectedFlujoEfectivo?.Code, SelectedMedioPago?.Code,
                 Transaction.ManualExchangeRate);
+            Transaction.FlujoEfectivoCode = SelectedFlujoEfectivo?.Code;
+            Transaction.MedioPagoCode = SelectedMedioPago?.Code;
 
             StatusMessage = (linkedCount == 1 ? "Vínculo creado." : $"Se crearon {linkedCount} vínculos.") +
                             (deductions.Count > 0 ? $" Con {deductions.Count} ajuste(s)." : string.Empty);
@@ -238,12 +240,15 @@ public partial class ReconciliationLinkViewModel : ObservableObject
 
             using var scope = _scopeFactory.CreateScope();
             var bankService = scope.ServiceProvider.GetRequiredService<IBankTransactionService>();
-            await bankService.SetFlujoEfectivoAndMedioPagoAsync(
-                Transaction.Id, AdvancedFlujoEfectivo?.Code, AdvancedMedioPago?.Code,
-                allocated.Any(a => DocumentCurrency.Differs(a.Row.Document.CurrencyCode, BankCurrency)) &&
+            var exchangeRate = allocated.Any(a => DocumentCurrency.Differs(a.Row.Document.CurrencyCode, BankCurrency)) &&
                 PanelExchangeRate > 0m
                     ? PanelExchangeRate
-                    : Transaction.ManualExchangeRate);
+                    : Transaction.ManualExchangeRate;
+            await bankService.SetFlujoEfectivoAndMedioPagoAsync(
+                Transaction.Id, AdvancedFlujoEfectivo?.Code, AdvancedMedioPago?.Code, exchangeRate);
+            Transaction.FlujoEfectivoCode = AdvancedFlujoEfectivo?.Code;
+            Transaction.MedioPagoCode = AdvancedMedioPago?.Code;
+            Transaction.ManualExchangeRate = exchangeRate;
 
             StatusMessage = linkedCount == 1
                 ? "Vínculo creado."

@@ -429,6 +429,9 @@ public partial class ReconciliationLinkViewModel : ObservableObject
                 await codesScope.ServiceProvider.GetRequiredService<IBankTransactionService>()
                     .SetFlujoEfectivoAndMedioPagoAsync(Transaction.Id, SelectedFlujoEfectivo?.Code, SelectedMedioPago?.Code, VouManualExchangeRateToSave);
             }
+            Transaction.FlujoEfectivoCode = SelectedFlujoEfectivo?.Code;
+            Transaction.MedioPagoCode = SelectedMedioPago?.Code;
+            Transaction.ManualExchangeRate = VouManualExchangeRateToSave;
 
             StatusMessage = "Comprobante vinculado.";
             SelectedVouCandidate = null;

@@ -306,6 +306,8 @@ public partial class ReconciliationLinkViewModel : ObservableObject
                     AdvancedMedioPago?.Code,
                     Transaction.ManualExchangeRate,
                     default);
+                Transaction.FlujoEfectivoCode = AdvancedFlujoEfectivo?.Code;
+                Transaction.MedioPagoCode = AdvancedMedioPago?.Code;
             }
             catch (Exception ex)
             {
