@@ -1,5 +1,11 @@
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+using Solvedex.Application.Abstractions;
+using Solvedex.Application.Parties;
 using Solvedex.Application.Sunat;
 using Solvedex.Application.Utilities.FenrinoWrite;
+using Solvedex.Desktop.ViewModels;
+using Solvedex.Domain.Entities;
 using Solvedex.Persistence.Sunat;
 using Solvedex.Persistence.Utilities;
 using Solvedex.SunatApi.StandIn;
@@ -76,6 +82,28 @@ public sealed class SireDownloadTests(MariaDbServer server)
         var again = await sire.CompareWithFenrinoAsync(SireBook.Compras, "202603", download.Rows);
         Assert.Equal(SireMatchStatus.Coincide, again.Rows.Single(r => r.Numero == "3").Status);
         Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Solvedex", "SUNAT", ruc), true);
+    }
+
+    [Fact]
+    public async Task A_party_account_set_in_dollars_keeps_the_one_in_soles_and_a_new_one_in_soles_replaces_it()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await using var services = world.ProgramServices();
+        using var company = services.CreateScope();
+        var parties = company.ServiceProvider.GetRequiredService<IPartyProfileService>();
+        await parties.SaveAccountAsync(new SavePartyAccountingAccountRequest { PartyCode = Proveedor, AccountCode = "42121", Usage = PartyAccountUsage.PorPagar, Currency = "PEN" });
+
+        // The save behind «Cuentas contables» of the SIRE screen, as SirePartyAccountsWindow asks it (always with replace),
+        // over the party's accounts as read again after each save; the view model itself needs WPF, which does not load here.
+        var saveOne = typeof(SunatSireViewModel).GetMethod("SaveOneAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
+        async Task SaveAsync(string code, string currency) => await (Task<bool>)saveOne.Invoke(null,
+            [parties, new SirePartyTarget { Rut = Proveedor, Name = "PROVEEDOR SA" }, (await parties.ListAccountsByPartyAsync(Proveedor)).ToList(),
+                PartyAccountUsage.PorPagar, code, currency, null, true])!;
+        await SaveAsync("42122", "USD");
+        await SaveAsync("42123", "PEN");
+
+        Assert.Equal([("42123", "PEN"), ("42122", "USD")],
+            (await parties.ListAccountsByPartyAsync(Proveedor)).Select(a => (a.AccountCode, a.Currency)));
     }
 
     [Fact]
