@@ -1,7 +1,10 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Solvedex.Application.Abstractions;
 using Solvedex.Application.Accounting;
 using Solvedex.Application.Reconciliation;
+using Solvedex.Desktop.ViewModels;
 using Solvedex.Domain.Entities;
 using Solvedex.Persistence.CompanyDb;
 using Solvedex.Persistence.Master;
@@ -74,6 +77,47 @@ public sealed class ReconciliationOutboxTests(MariaDbServer server)
         await using var check = await world.Companies.CreateAsync(world.Company.CompanyId);
         var lines = JsonSerializer.Deserialize<List<IntegrationOutboxLine>>((await check.IntegrationOutboxes.SingleAsync()).LinesJson)!;
         Assert.Equal([("1041", 0m, 572.30m), ("42121", 590m, 0m), ("40114", 0m, 17.70m)], lines.Select(l => (l.AccountCode, l.Debit, l.Credit)));
+    }
+
+    [Fact]
+    public async Task Editing_a_link_keeps_the_cash_flow_code_chosen_when_the_link_was_created()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await using var services = world.ProgramServices();
+        var movement = await MovementAsync(world, "PAGO PROVEEDOR SAC", 590m);
+        var invoice = new AccountPayable
+        {
+            Id = Guid.NewGuid(), SupplierCode = "20100000001", SupplierName = "PROVEEDOR SAC", DocumentTypeCode = "01",
+            DocumentNumber = "F001-8", IssueDate = March15, Amount = 590m, Balance = 590m, ChartAccountCode = "42121",
+        };
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            db.AccountsPayable.Add(invoice);
+            await db.SaveChangesAsync();
+        }
+        using var company = services.CreateScope();
+        var transaction = await company.ServiceProvider.GetRequiredService<IBankTransactionService>().GetByIdAsync(movement.Id);
+        var window = new ReconciliationLinkViewModel(company.ServiceProvider.GetRequiredService<IServiceScopeFactory>(), transaction);
+        // As the window does on close: the change handler names WPF's Application, which does not load here.
+        window.UnsubscribeFromChanges();
+        // The FENRINO catalogue row as LoadCatalogsAsync lists it.
+        var flujo = new CatalogOption("011", "PAGO A PROVEEDORES");
+        window.FlujoEfectivoOptions.Add(flujo);
+
+        // Part of the invoice linked with its cash-flow code, then the link opened for editing and saved as it is.
+        window.SelectedSearchResult = new OpenDocumentSearchResultDto
+        {
+            TargetType = ReconciliationTargetType.AccountPayable, DocumentId = invoice.Id, DocumentNumber = "F001-8", Balance = 590m,
+        };
+        window.LinkAmount = 300m;
+        window.AdvancedFlujoEfectivo = flujo;
+        await window.CreateLinkCommand.ExecuteAsync(null);
+        window.StartEditLinkCommand.Execute(Assert.Single(window.Links));
+        await window.SaveEditLinkCommand.ExecuteAsync(null);
+
+        Assert.Equal("Vínculo actualizado.", window.StatusMessage);
+        await using var check = await world.Companies.CreateAsync(world.Company.CompanyId);
+        Assert.Equal("011", (await check.BankTransactions.SingleAsync(t => t.Id == movement.Id)).FlujoEfectivoCode);
     }
 
     [Fact]
