@@ -84,11 +84,11 @@ public partial class SirePartyAccountsWindow : Window
         // Caps the height so the resize grip cannot grow the window past the work area.
         MaxHeight = work.Height;
 
-        // Enter closes the dialog without applying anything. It is ignored while a save is
+        // Escape closes the dialog without applying anything. It is ignored while a save is
         // running, so the window cannot close mid-save.
         PreviewKeyDown += (_, e) =>
         {
-            if (e.Key == Key.Enter && !_busy)
+            if (e.Key == Key.Escape && !_busy)
             {
                 e.Handled = true;
                 Close();
