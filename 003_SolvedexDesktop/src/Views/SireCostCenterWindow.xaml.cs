@@ -27,11 +27,11 @@ public partial class SireCostCenterWindow : Window
         Height = Math.Min(Height, Math.Max(MinHeight, workArea.Height - 40));
         Width = Math.Min(Width, Math.Max(MinWidth, workArea.Width - 40));
 
-        // Enter closes the window instead of pressing a button, but not while saving; otherwise
+        // Escape closes the window without applying, but not while saving; otherwise
         // the window would close in the middle of ApplyAsync.
         PreviewKeyDown += (_, e) =>
         {
-            if (e.Key == Key.Enter && !_busy) { e.Handled = true; Close(); }
+            if (e.Key == Key.Escape && !_busy) { e.Handled = true; Close(); }
         };
 
         // El centro de costo cuelga de la CUENTA: sin cuenta la fila no se puede
