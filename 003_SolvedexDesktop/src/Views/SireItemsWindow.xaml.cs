@@ -19,8 +19,8 @@ public partial class SireItemsWindow : Window
 
     private void Window_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        // Any other key passes through to the controls; Enter always closes.
-        if (e.Key != System.Windows.Input.Key.Enter)
+        // Any other key passes through to the controls; Escape always closes.
+        if (e.Key != System.Windows.Input.Key.Escape)
             return;
         Close();
         e.Handled = true;
