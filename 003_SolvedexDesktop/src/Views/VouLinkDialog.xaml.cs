@@ -30,13 +30,13 @@ public partial class VouLinkDialog
         Width = Math.Min(Width, Math.Max(MinWidth, workArea.Width - 40));
         MaxHeight = workArea.Height;
         _viewModel.PropertyChanged += ViewModel_PropertyChanged;
-        // Enter cierra la caja.
+        // Esc cierra la caja.
         PreviewKeyDown += (_, e) =>
         {
-            // Handled in the preview phase, so Enter closes the dialog before a TextBox or
+            // Handled in the preview phase, so Escape closes the dialog before a TextBox or
             // ComboBox sees the key. This only closes and does not confirm; Dialog_Closed then
             // clears the selection.
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Escape)
             {
                 e.Handled = true;
                 Close();
