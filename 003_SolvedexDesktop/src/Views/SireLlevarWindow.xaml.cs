@@ -238,9 +238,9 @@ public partial class SireLlevarWindow : Window
 
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // Enter closes the whole window, even with unsaved choices; Window_Closing saves them
+        // Escape closes the whole window, even with unsaved choices; Window_Closing saves them
         // first.
-        if (e.Key != Key.Enter)
+        if (e.Key != Key.Escape)
             return;
         Close();
         e.Handled = true;
