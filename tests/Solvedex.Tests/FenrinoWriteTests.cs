@@ -74,6 +74,19 @@ public sealed class FenrinoWriteTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task Voucher_whose_glosa_has_an_emoji_is_written_once()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        var writer = new FenrinoBatchWriterService(world.Integration, world.Company);
+        var voucher = Voucher("1", 100m, "20100000001");
+        foreach (var line in voucher.Lines) line.Glosa = "Almuerzo 🍕 equipo";
+        var request = new FenrinoWriteRequest { Vouchers = [voucher] };
+
+        Assert.Single((await writer.WriteAsync(request, "tester")).Written);
+        Assert.Equal(["1"], (await writer.WriteAsync(request, "tester")).SkippedDuplicates);
+    }
+
+    [Fact]
     public async Task Ple_journal_file_is_read_converted_and_written_into_fenrino()
     {
         using var world = await FenrinoWorld.CreateAsync(server);
