@@ -100,6 +100,17 @@ public class SalesImportTests
     }
 
     [Fact]
+    public void Amounts_written_with_the_old_soles_prefix_are_read_whole()
+    {
+        var row = Sale("10/03/2026", "01", "10", 0, 0);
+        (row[8], row[9]) = ("S/. 180.00", "S/. 1,180.00");
+
+        var sale = Assert.Single(FenrinoSalesConverter.Convert(Table(row), Template(), Lookups()).Sales);
+
+        Assert.Equal((SaleRowStatus.Ok, 180m, 1180m), (sale.Status, sale.Igv, sale.Total));
+    }
+
+    [Fact]
     public void A_credit_note_is_written_with_its_sides_swapped()
     {
         var lookups = Lookups();
