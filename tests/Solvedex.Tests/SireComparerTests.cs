@@ -170,6 +170,17 @@ public class SireComparerTests
         Assert.Equal((1, 0), (rechecked.Summary.Coinciden, rechecked.Summary.ConDiferencia));
     }
 
+    [Fact]
+    public void Moving_base_and_tax_to_the_dgng_columns_moves_both()
+    {
+        var docs = new[] { Doc("01", "F001", "9", "20100070970", 118, 18) };
+        var row = Assert.Single(SireComparer.Compare(SireBook.Compras, OwnRuc, [Row("01", "F001", "9", "20100070970", 118, 18)], docs).Rows);
+
+        row.SetMovimientos([new(SireColumnMoves.BaseGravada, SireColumnMoves.BaseDgng), new(SireColumnMoves.Igv, SireColumnMoves.IgvDgng)], false);
+
+        Assert.Equal((0m, 0m, 100m, 18m), (row.Sunat!.BaseImponible, row.Sunat.Igv, row.Sunat.BaseDgng, row.Sunat.IgvDgng));
+    }
+
     [Theory]
     [InlineData(18, new double[] { 100 }, 100.0)]
     [InlineData(18, new double[] { 60, 40 }, 100.0)]
