@@ -55,13 +55,29 @@ public class CajaArequipaPdfStatementImporter : IBankStatementImporter
             var options = password is not null ? new ParsingOptions { Password = password } : null;
             document = PdfDocument.Open(fileBytes, options);
         }
-        catch (Exception)
+        catch (Exception ex) when (ex is PdfDocumentEncryptedException || (password is not null && ex is PdfDocumentFormatException))
         {
+            Log.Warning(ex, "{Bank}: PdfPig no pudo abrir el PDF (password {HasPassword}).", BankName, password is null ? "null" : "provista");
+            var decrypted = password is null ? null : QpdfDecryptor.TryDecrypt(fileBytes, password);
+            if (decrypted is not null)
+            {
+                return Parse(decrypted, null, expectedAccountNumber);
+            }
+
             return new BankStatementParseResult
             {
                 Succeeded = false,
                 RequiresPassword = true,
                 ErrorMessage = "El archivo está protegido con contraseña."
+            };
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "{Bank}: PdfPig no pudo abrir el PDF.", BankName);
+            return new BankStatementParseResult
+            {
+                Succeeded = false,
+                ErrorMessage = "No se pudo leer el archivo PDF."
             };
         }
 
