@@ -262,9 +262,9 @@ public class AccountReceivableService(
     {
         await using var db = await dbFactory.CreateAsync(companyContext.CompanyId, cancellationToken);
 
-        // ToDictionaryAsync throws if two customers share a Code. Lookups below use exact,
-        // case-sensitive codes, unlike the case-insensitive match check.
-        var customersByCode = await db.Customers.ToDictionaryAsync(c => c.Code, cancellationToken);
+        // ToDictionaryAsync throws if two customers share a Code. Lookups below ignore case, the
+        // same way the match check does.
+        var customersByCode = await db.Customers.ToDictionaryAsync(c => c.Code, StringComparer.OrdinalIgnoreCase, cancellationToken);
         if (validateAgainstMaster && !forceImport)
         {
             var sysName = await integrationService.GetAccountingSystemDisplayNameAsync(cancellationToken);
@@ -307,7 +307,7 @@ public class AccountReceivableService(
         // Documents are keyed by customer code, account and number. Stored duplicates of that key
         // make this throw.
         var existingByKey = await db.AccountsReceivable
-            .ToDictionaryAsync(a => (a.CustomerCode, a.ChartAccountCode, a.DocumentNumber), cancellationToken);
+            .ToDictionaryAsync(a => (CustomerCode: a.CustomerCode.ToUpperInvariant(), a.ChartAccountCode, a.DocumentNumber), cancellationToken);
 
         int imported = 0, updated = 0;
         foreach (var row in rows)
@@ -339,7 +339,7 @@ public class AccountReceivableService(
             // A name the user fixed by hand wins over the file's name on every document.
             var customerName = customer.NameEditedManually ? customer.Name : row.PartyName;
 
-            var key = (row.PartyCode, row.ChartAccountCode, row.DocumentNumber);
+            var key = (row.PartyCode.ToUpperInvariant(), row.ChartAccountCode, row.DocumentNumber);
             if (existingByKey.TryGetValue(key, out var existing))
             {
                 existing.CustomerName = customerName;
@@ -397,7 +397,7 @@ public class AccountReceivableService(
         if (closeMissing)
         {
             // Every document touched in this run is in seen, so none of them is closed.
-            var seen = rows.Select(r => (r.PartyCode, r.ChartAccountCode, r.DocumentNumber)).ToHashSet();
+            var seen = rows.Select(r => (r.PartyCode.ToUpperInvariant(), r.ChartAccountCode, r.DocumentNumber)).ToHashSet();
             var reconciled = (await db.BankReconciliationLinks.AsNoTracking()
                 .Where(l => l.TargetType == ReconciliationTargetType.Receivable)
                 .Select(l => l.DocumentId)
