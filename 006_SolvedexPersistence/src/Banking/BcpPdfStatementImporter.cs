@@ -512,7 +512,7 @@ public class BcpPdfStatementImporter : IBankStatementImporter
                 if (tokens.Count == 3 && tokens[0].Text == "SALDO" && tokens[1].Text == "ANTERIOR" &&
                     AmountTokenRegex.IsMatch(tokens[2].Text))
                 {
-                    openingBalance = ParseAmount(tokens[2].Text);
+                    openingBalance ??= ParseAmount(tokens[2].Text);
                     continue;
                 }
 
