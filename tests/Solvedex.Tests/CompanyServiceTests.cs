@@ -65,6 +65,29 @@ public sealed class CompanyServiceTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task Payables_file_with_a_known_supplier_code_in_other_case_updates_its_document()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            var supplier = new Supplier { Id = Guid.NewGuid(), Code = "prov01", Name = "PROVEEDOR SAC" };
+            db.Suppliers.Add(supplier);
+            db.AccountsPayable.Add(new AccountPayable { Id = Guid.NewGuid(), SupplierId = supplier.Id, SupplierCode = "prov01", SupplierName = "PROVEEDOR SAC", ChartAccountCode = "42121", DocumentTypeCode = "01", DocumentNumber = "F001-25", Balance = 118m });
+            await db.SaveChangesAsync();
+        }
+        const string csv = ";Cuenta;Código;Razón Social;Doc;Número;F.Venc.;Saldo;Glosa;T;Vou.;F.Vou.;F.Doc.;Vend.Cob.;Zona;Mes\n" +
+                           ";42121;PROV01;PROVEEDOR SAC;01;F001-25;15/04/2026;80.00;COMPRA;;0001;15/03/2026;15/03/2026;;;03\n";
+
+        var result = await new AccountPayableService(world.Companies, world.Company, world.Integration)
+            .ImportFromFileAsync(System.Text.Encoding.Latin1.GetBytes(csv), "cxp.csv");
+
+        Assert.Equal((true, 0, 1), (result.Succeeded, result.Imported, result.Updated));
+        await using var check = await world.Companies.CreateAsync(world.Company.CompanyId);
+        Assert.Equal(1, await check.Suppliers.CountAsync());
+        Assert.Equal(80m, Assert.Single(await check.AccountsPayable.ToListAsync()).Balance);
+    }
+
+    [Fact]
     public async Task Party_account_and_tax_profile_are_saved_and_a_sunat_check_keeps_the_name()
     {
         using var world = await FenrinoWorld.CreateAsync(server);
