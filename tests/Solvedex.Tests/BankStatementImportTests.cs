@@ -8,6 +8,10 @@ using Solvedex.Domain.Entities;
 using Solvedex.Persistence;
 using Solvedex.Persistence.Banking;
 using Solvedex.Persistence.Master;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Writer;
 using Xunit;
 
 namespace Solvedex.Tests;
@@ -67,6 +71,15 @@ public sealed class BankStatementImportTests(MariaDbServer server)
         ["17/03/2026", "17/03/2026", "PAGO FACTURA", "-300.00", "549.75", "12346"],
         ["18/03/2026", "18/03/2026", "COMISION", "-7.50", "542.25", "12347"]);
 
+    private static byte[] Pdf(params string[] lines)
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var page = builder.AddPage(PageSize.A4);
+        for (var i = 0; i < lines.Length; i++) page.AddText(lines[i], 10, new PdfPoint(40, 800 - 20 * i), font);
+        return builder.Build();
+    }
+
     [Fact]
     public async Task Excel_statement_of_each_bank_is_read_by_its_own_reader_and_stored()
     {
@@ -97,6 +110,21 @@ public sealed class BankStatementImportTests(MariaDbServer server)
             var stored = await service.ListTransactionsAsync(accountId);
             Assert.Equal(c.Expected, stored.OrderBy(t => t.TransactionDate).Select(t => (t.TransactionDate, t.Credit - t.Debit, t.Reference, t.Description)));
         }
+    }
+
+    [Fact]
+    public async Task Bcp_pdf_statement_from_december_into_january_dates_the_january_rows_in_the_new_year()
+    {
+        var (world, service) = await CompanyAsync();
+        var accountId = await AccountAsync(world, "BCP", "191-1234567-0-11");
+        var pdf = Pdf("BANCO DE CREDITO DEL PERU", "ESTADO DE CUENTA CORRIENTE", "EMPRESA DE PRUEBA SAC", "CUENTA 191-1234567-0-11",
+            "DEL 15/12/2025 AL 14/01/2026", "20-12 20-12 PAGO PROVEEDOR 150.25- 849.75", "05-01 05-01 COMISION 7.50- 842.25");
+
+        var result = await service.ImportStatementAsync(accountId, pdf, "bcp-diciembre-enero.pdf");
+
+        Assert.True(result.Succeeded, result.Message);
+        Assert.Equal([new DateTime(2025, 12, 20), new DateTime(2026, 1, 5)],
+            (await service.ListTransactionsAsync(accountId)).Select(t => t.TransactionDate).Order());
     }
 
     [Fact]
