@@ -123,6 +123,20 @@ public sealed class CompanyServiceTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task Sell_rate_of_a_day_whose_fenrino_row_carries_a_time_is_that_days_rate()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await world.RowsAsync("ALTER TABLE mdh_tc MODIFY FECHA DATETIME NOT NULL; " +
+                              "INSERT INTO mdh_tc (FECHA, TC, TV) VALUES ('2026-03-16 08:00:00', 3.74, 3.76)");
+        var rates = new ExchangeRateService(world.Companies, world.Company, world.Integration,
+            new DniLookupService(world.Companies, world.Company, world.Credentials));
+
+        var rate = await rates.GetSellRateAsync(new DateTime(2026, 3, 16));
+
+        Assert.Equal((3.76m, new DateTime(2026, 3, 16), FenrinoExchangeRates.SourceFenrino), (rate.Rate, rate.RateDate, rate.Source));
+    }
+
+    [Fact]
     public async Task Saving_the_exchange_rate_setting_is_recorded_in_the_audit_log()
     {
         using var world = await FenrinoWorld.CreateAsync(server);
