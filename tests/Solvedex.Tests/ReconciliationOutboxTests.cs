@@ -149,6 +149,33 @@ public sealed class ReconciliationOutboxTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task Cancelled_entry_of_a_direct_expense_split_over_accounts_goes_back_to_direct_allocation()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await using var master = await server.NewMasterAsync();
+        var services = Wire(world, master);
+        var movement = await MovementAsync(world, "COMISIONES VARIAS", 40m);
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            db.ChartOfAccounts.Add(new ChartOfAccount { Id = Guid.NewGuid(), Code = "6011", Name = "MERCADERIAS" });
+            db.ChartOfAccounts.Add(new ChartOfAccount { Id = Guid.NewGuid(), Code = "40111", Name = "IGV" });
+            await db.SaveChangesAsync();
+        }
+        await services.Reconciliation.SetDirectExpenseAsync(new SetDirectExpenseRequest
+        {
+            BankTransactionId = movement.Id,
+            Lines = [new DirectExpenseLineRequestDto { AccountCode = "6011", Amount = 30m }, new DirectExpenseLineRequestDto { AccountCode = "40111", Amount = 10m }],
+        });
+        var prepared = await services.Journal.PrepareAsync(movement.Id);
+        Assert.True(prepared.Succeeded, prepared.ErrorMessage);
+
+        await services.Outbox.CancelAsync(prepared.OutboxId!.Value);
+
+        await using var check = await world.Companies.CreateAsync(world.Company.CompanyId);
+        Assert.Equal(BankTransactionStatus.DirectAllocation, (await check.BankTransactions.SingleAsync()).Status);
+    }
+
+    [Fact]
     public async Task Rules_panel_lists_imported_movements_and_suggests_a_rule_for_repeated_ones()
     {
         using var world = await FenrinoWorld.CreateAsync(server);
