@@ -75,11 +75,11 @@ public static class DatabaseConnectionStringBuilder
         return provider switch
         {
             DatabaseProvider.MySql =>
-                $"Server={normalizedHost};Port={port};Uid={username};Pwd={password};" +
+                $"Server={normalizedHost};Port={port};Uid={QuoteValue(username)};Pwd={QuoteValue(password)};" +
                 $"SslMode={(useSsl ? "Required" : "None")};AllowPublicKeyRetrieval=True;",
 
             DatabaseProvider.SqlServer =>
-                $"Server={normalizedHost},{port};User Id={username};Password={password};" +
+                $"Server={normalizedHost},{port};User Id={QuoteValue(username)};Password={QuoteValue(password)};" +
                 $"Encrypt=True;TrustServerCertificate=True;",
 
             // Access no tiene "servidor sin base" — es un archivo.
