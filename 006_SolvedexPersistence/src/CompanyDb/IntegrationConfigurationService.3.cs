@@ -245,8 +245,15 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         IntegrationConfiguration config, string accountCodePrefix, bool withTcCc, CancellationToken cancellationToken)
     {
         var password = await _credentialStore.GetSecretAsync(config.CredentialKey, cancellationToken) ?? "";
-        var connStr = $"Server={DatabaseHostHelper.NormalizeHost(config.Host)};Port={config.Port ?? 3306};Database={config.DatabaseName};" +
-                       $"Uid={config.DatabaseUsername};Pwd={password};AllowPublicKeyRetrieval=True;";
+        var connStr = new MySqlConnectionStringBuilder
+        {
+            Server = DatabaseHostHelper.NormalizeHost(config.Host),
+            Port = (uint)(config.Port ?? 3306),
+            Database = config.DatabaseName,
+            UserID = config.DatabaseUsername,
+            Password = password,
+            AllowPublicKeyRetrieval = true
+        }.ConnectionString;
 
         await using var connection = new MySqlConnection(connStr);
         await connection.OpenAsync(cancellationToken);
@@ -384,8 +391,15 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         IntegrationConfiguration config, int tipo, CancellationToken cancellationToken)
     {
         var password = await _credentialStore.GetSecretAsync(config.CredentialKey, cancellationToken) ?? "";
-        var connStr  = $"Server={DatabaseHostHelper.NormalizeHost(config.Host)};Port={config.Port ?? 3306};Database={config.DatabaseName};" +
-                       $"Uid={config.DatabaseUsername};Pwd={password};AllowPublicKeyRetrieval=True;";
+        var connStr  = new MySqlConnectionStringBuilder
+        {
+            Server = DatabaseHostHelper.NormalizeHost(config.Host),
+            Port = (uint)(config.Port ?? 3306),
+            Database = config.DatabaseName,
+            UserID = config.DatabaseUsername,
+            Password = password,
+            AllowPublicKeyRetrieval = true
+        }.ConnectionString;
 
         await using var connection = new MySqlConnection(connStr);
         await connection.OpenAsync(cancellationToken);

@@ -21,8 +21,15 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
             .ConfigureAwait(false) ?? string.Empty;
 
         // With no port configured, 3306 is used.
-        var connectionString = $"Server={DatabaseHostHelper.NormalizeHost(config.Host)};Port={config.Port ?? 3306};Database={config.DatabaseName};" +
-                               $"Uid={config.DatabaseUsername};Pwd={password};AllowPublicKeyRetrieval=True;";
+        var connectionString = new MySqlConnectionStringBuilder
+        {
+            Server = DatabaseHostHelper.NormalizeHost(config.Host),
+            Port = (uint)(config.Port ?? 3306),
+            Database = config.DatabaseName,
+            UserID = config.DatabaseUsername,
+            Password = password,
+            AllowPublicKeyRetrieval = true
+        }.ConnectionString;
 
         await using var connection = new MySqlConnection(connectionString);
         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);

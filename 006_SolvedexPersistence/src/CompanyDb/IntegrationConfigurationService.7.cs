@@ -22,9 +22,15 @@ public partial class IntegrationConfigurationService: IIntegrationConfigurationS
         // A missing secret becomes an empty password, and the connection is still attempted.
         var password = await _credentialStore.GetSecretAsync(config.CredentialKey, cancellationToken) ?? string.Empty;
         // The port falls back to the MySQL default of 3306 when none is configured.
-        var connectionString =
-            $"Server={DatabaseHostHelper.NormalizeHost(config.Host)};Port={config.Port ?? 3306};Database={config.DatabaseName};"
-            + $"Uid={config.DatabaseUsername};Pwd={password};AllowPublicKeyRetrieval=True;";
+        var connectionString = new MySqlConnectionStringBuilder
+        {
+            Server = DatabaseHostHelper.NormalizeHost(config.Host),
+            Port = (uint)(config.Port ?? 3306),
+            Database = config.DatabaseName,
+            UserID = config.DatabaseUsername,
+            Password = password,
+            AllowPublicKeyRetrieval = true
+        }.ConnectionString;
 
         await using var connection = new MySqlConnection(connectionString);
         await connection.OpenAsync(cancellationToken);
