@@ -154,7 +154,7 @@ public class AttachmentReader : IAttachmentReader
         return Build(filePath, "CSV", headers, rows, notes);
     }
 
-    private static List<string> SplitCsvRecords(string content, char delimiter)
+    internal static List<string> SplitCsvRecords(string content, char delimiter)
     {
         var records = new List<string>();
         var current = new System.Text.StringBuilder();

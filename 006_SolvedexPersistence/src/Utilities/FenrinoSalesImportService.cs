@@ -52,7 +52,7 @@ public class FenrinoSalesImportService : IFenrinoSalesImportService
         {
             var bytes = await File.ReadAllBytesAsync(filePath, cancellationToken);
             grid = extension is ".csv" or ".txt"
-                ? SpreadsheetStatementSupport.DecodeText(bytes, int.MaxValue).Split('\n')
+                ? CsvRecords(SpreadsheetStatementSupport.DecodeText(bytes, int.MaxValue))
                     .Select(l => l.TrimEnd('\r'))
                     .Select(l => l.Split(l.Count(c => c == ';') > l.Count(c => c == ',') ? ';' : ',').Select(v => (object?)v.Trim().Trim('"')).ToArray())
                     .ToList()
@@ -60,6 +60,9 @@ public class FenrinoSalesImportService : IFenrinoSalesImportService
         }
 
         static bool Filled(object? value) => value is not null && !(value is string s && s.Length == 0);
+
+        // A quoted cell may hold a line break, so records are split outside quotes only.
+        static List<string> CsvRecords(string text) => AttachmentReader.SplitCsvRecords(text, text.Count(c => c == ';') > text.Count(c => c == ',') ? ';' : ',');
 
         // The header is the first row with at least three cells filled in.
         var headerRow = grid.FindIndex(r => r.Count(Filled) >= 3);
