@@ -2,6 +2,7 @@ using System.Globalization;
 using MySqlConnector;
 using Solvedex.Application.Integrations;
 using Solvedex.Application.Utilities.Queries;
+using Solvedex.Persistence.Utilities;
 using Xunit;
 
 namespace Solvedex.Tests;
@@ -139,6 +140,18 @@ public class QueryBuilderTests(MariaDbServer server)
 
         Assert.Equal(where, sql);
         Assert.Equal(parameters, string.Join("|", values.Select(Text)));
+    }
+
+    [Fact]
+    public async Task A_CSV_attachment_keeps_a_quoted_multi_line_cell_in_its_row()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"adjunto-{Guid.NewGuid():N}.csv");
+        await File.WriteAllTextAsync(file, "RUC;Dirección;Total\r\n20100070970;\"AV. LIMA 123\r\nLIMA\";118\r\n20100000002;JR. PUNO 4;59\r\n");
+
+        var table = await new AttachmentReader().ReadAsync(file);
+        File.Delete(file);
+
+        Assert.Equal(["20100070970|AV. LIMA 123\nLIMA|118", "20100000002|JR. PUNO 4|59"], table.Rows.Select(r => string.Join("|", r)));
     }
 
     [Theory]
