@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
+using MySqlConnector;
 using Solvedex.Application.Abstractions;
 using Solvedex.CredentialStore.File;
 using Solvedex.Persistence;
@@ -45,6 +46,29 @@ public sealed class CompanyDatabaseTests(MariaDbServer server) : IDisposable
 
         var settings = await company.Settings.SingleAsync();
         Assert.Equal((1, "PEN"), (settings.Id, settings.BaseCurrency));
+    }
+
+    [Fact]
+    public async Task TwoFirstOpensAtOnce_BothWaitForTheMigration()
+    {
+        await using var master = await server.NewMasterAsync();
+        var request = Request("20100000004");
+        var companyId = await new CompanyAdminService(master, Store, DatabaseProvider.MariaDb).CreateCompanyAsync(request);
+        await using (var root = new MySqlConnection(server.ConnectionString("mysql")))
+        {
+            await root.OpenAsync();
+            await new MySqlCommand($"DROP DATABASE {request.DatabaseName}", root).ExecuteNonQueryAsync();
+        }
+        await using var otherMaster = new MasterDbContext(new DbContextOptionsBuilder<MasterDbContext>()
+            .UseMySql(master.Database.GetConnectionString(), ServerVersion.Parse("10.11-mariadb")).Options);
+
+        async Task<string> OpenAndReadAsync(MasterDbContext db)
+        {
+            await using var company = await new CompanyDbContextFactory(db, Store, DatabaseProvider.MariaDb).CreateAsync(companyId);
+            return (await company.Settings.SingleAsync()).BaseCurrency;
+        }
+
+        Assert.Equal(["PEN", "PEN"], await Task.WhenAll(OpenAndReadAsync(master), OpenAndReadAsync(otherMaster)));
     }
 
     [Fact]
