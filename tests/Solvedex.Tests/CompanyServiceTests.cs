@@ -65,6 +65,29 @@ public sealed class CompanyServiceTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task Payables_file_with_a_known_supplier_code_in_other_case_updates_its_document()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            var supplier = new Supplier { Id = Guid.NewGuid(), Code = "prov01", Name = "PROVEEDOR SAC" };
+            db.Suppliers.Add(supplier);
+            db.AccountsPayable.Add(new AccountPayable { Id = Guid.NewGuid(), SupplierId = supplier.Id, SupplierCode = "prov01", SupplierName = "PROVEEDOR SAC", ChartAccountCode = "42121", DocumentTypeCode = "01", DocumentNumber = "F001-25", Balance = 118m });
+            await db.SaveChangesAsync();
+        }
+        const string csv = ";Cuenta;Código;Razón Social;Doc;Número;F.Venc.;Saldo;Glosa;T;Vou.;F.Vou.;F.Doc.;Vend.Cob.;Zona;Mes\n" +
+                           ";42121;PROV01;PROVEEDOR SAC;01;F001-25;15/04/2026;80.00;COMPRA;;0001;15/03/2026;15/03/2026;;;03\n";
+
+        var result = await new AccountPayableService(world.Companies, world.Company, world.Integration)
+            .ImportFromFileAsync(System.Text.Encoding.Latin1.GetBytes(csv), "cxp.csv");
+
+        Assert.Equal((true, 0, 1), (result.Succeeded, result.Imported, result.Updated));
+        await using var check = await world.Companies.CreateAsync(world.Company.CompanyId);
+        Assert.Equal(1, await check.Suppliers.CountAsync());
+        Assert.Equal(80m, Assert.Single(await check.AccountsPayable.ToListAsync()).Balance);
+    }
+
+    [Fact]
     public async Task Party_account_and_tax_profile_are_saved_and_a_sunat_check_keeps_the_name()
     {
         using var world = await FenrinoWorld.CreateAsync(server);
@@ -97,6 +120,20 @@ public sealed class CompanyServiceTests(MariaDbServer server)
         var rate = await rates.GetSellRateAsync(new DateTime(2026, 3, 17, 9, 30, 0));
 
         Assert.Equal((3.72m, March15, FenrinoExchangeRates.SourceFenrino), (rate.Rate, rate.RateDate, rate.Source));
+    }
+
+    [Fact]
+    public async Task Sell_rate_of_a_day_whose_fenrino_row_carries_a_time_is_that_days_rate()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await world.RowsAsync("ALTER TABLE mdh_tc MODIFY FECHA DATETIME NOT NULL; " +
+                              "INSERT INTO mdh_tc (FECHA, TC, TV) VALUES ('2026-03-16 08:00:00', 3.74, 3.76)");
+        var rates = new ExchangeRateService(world.Companies, world.Company, world.Integration,
+            new DniLookupService(world.Companies, world.Company, world.Credentials));
+
+        var rate = await rates.GetSellRateAsync(new DateTime(2026, 3, 16));
+
+        Assert.Equal((3.76m, new DateTime(2026, 3, 16), FenrinoExchangeRates.SourceFenrino), (rate.Rate, rate.RateDate, rate.Source));
     }
 
     [Fact]

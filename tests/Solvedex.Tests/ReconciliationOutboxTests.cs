@@ -1,7 +1,10 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Solvedex.Application.Abstractions;
 using Solvedex.Application.Accounting;
 using Solvedex.Application.Reconciliation;
+using Solvedex.Desktop.ViewModels;
 using Solvedex.Domain.Entities;
 using Solvedex.Persistence.CompanyDb;
 using Solvedex.Persistence.Master;
@@ -77,6 +80,47 @@ public sealed class ReconciliationOutboxTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task Editing_a_link_keeps_the_cash_flow_code_chosen_when_the_link_was_created()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await using var services = world.ProgramServices();
+        var movement = await MovementAsync(world, "PAGO PROVEEDOR SAC", 590m);
+        var invoice = new AccountPayable
+        {
+            Id = Guid.NewGuid(), SupplierCode = "20100000001", SupplierName = "PROVEEDOR SAC", DocumentTypeCode = "01",
+            DocumentNumber = "F001-8", IssueDate = March15, Amount = 590m, Balance = 590m, ChartAccountCode = "42121",
+        };
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            db.AccountsPayable.Add(invoice);
+            await db.SaveChangesAsync();
+        }
+        using var company = services.CreateScope();
+        var transaction = await company.ServiceProvider.GetRequiredService<IBankTransactionService>().GetByIdAsync(movement.Id);
+        var window = new ReconciliationLinkViewModel(company.ServiceProvider.GetRequiredService<IServiceScopeFactory>(), transaction);
+        // As the window does on close: the change handler names WPF's Application, which does not load here.
+        window.UnsubscribeFromChanges();
+        // The FENRINO catalogue row as LoadCatalogsAsync lists it.
+        var flujo = new CatalogOption("011", "PAGO A PROVEEDORES");
+        window.FlujoEfectivoOptions.Add(flujo);
+
+        // Part of the invoice linked with its cash-flow code, then the link opened for editing and saved as it is.
+        window.SelectedSearchResult = new OpenDocumentSearchResultDto
+        {
+            TargetType = ReconciliationTargetType.AccountPayable, DocumentId = invoice.Id, DocumentNumber = "F001-8", Balance = 590m,
+        };
+        window.LinkAmount = 300m;
+        window.AdvancedFlujoEfectivo = flujo;
+        await window.CreateLinkCommand.ExecuteAsync(null);
+        window.StartEditLinkCommand.Execute(Assert.Single(window.Links));
+        await window.SaveEditLinkCommand.ExecuteAsync(null);
+
+        Assert.Equal("Vínculo actualizado.", window.StatusMessage);
+        await using var check = await world.Companies.CreateAsync(world.Company.CompanyId);
+        Assert.Equal("011", (await check.BankTransactions.SingleAsync(t => t.Id == movement.Id)).FlujoEfectivoCode);
+    }
+
+    [Fact]
     public async Task Entry_whose_voucher_is_gone_from_fenrino_is_reverted_and_can_be_prepared_again()
     {
         using var world = await FenrinoWorld.CreateAsync(server);
@@ -102,6 +146,33 @@ public sealed class ReconciliationOutboxTests(MariaDbServer server)
             Assert.Equal(BankTransactionStatus.DirectAllocation, (await db.BankTransactions.SingleAsync()).Status);
         var again = await services.Journal.PrepareAsync(movement.Id);
         Assert.True(again.Succeeded, again.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task Cancelled_entry_of_a_direct_expense_split_over_accounts_goes_back_to_direct_allocation()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await using var master = await server.NewMasterAsync();
+        var services = Wire(world, master);
+        var movement = await MovementAsync(world, "COMISIONES VARIAS", 40m);
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            db.ChartOfAccounts.Add(new ChartOfAccount { Id = Guid.NewGuid(), Code = "6011", Name = "MERCADERIAS" });
+            db.ChartOfAccounts.Add(new ChartOfAccount { Id = Guid.NewGuid(), Code = "40111", Name = "IGV" });
+            await db.SaveChangesAsync();
+        }
+        await services.Reconciliation.SetDirectExpenseAsync(new SetDirectExpenseRequest
+        {
+            BankTransactionId = movement.Id,
+            Lines = [new DirectExpenseLineRequestDto { AccountCode = "6011", Amount = 30m }, new DirectExpenseLineRequestDto { AccountCode = "40111", Amount = 10m }],
+        });
+        var prepared = await services.Journal.PrepareAsync(movement.Id);
+        Assert.True(prepared.Succeeded, prepared.ErrorMessage);
+
+        await services.Outbox.CancelAsync(prepared.OutboxId!.Value);
+
+        await using var check = await world.Companies.CreateAsync(world.Company.CompanyId);
+        Assert.Equal(BankTransactionStatus.DirectAllocation, (await check.BankTransactions.SingleAsync()).Status);
     }
 
     [Fact]
