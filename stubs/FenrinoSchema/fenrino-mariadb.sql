@@ -1,7 +1,7 @@
 -- Stand-in for the database of FENRINO, the accounting system that Solvedex reads and writes
 -- (on a customer's machine it is an Access file, a SQL Server or a MySQL/MariaDB database of that
 -- program, which cannot be had here). Only the tables and columns that Solvedex's FENRINO readers
--- and writers name (SQL in 006_SolvedexPersistence and 003_SolvedexDesktop) are declared. Solvedex's
+-- and writers name (SQL in Solvedex.Persistence and Solvedex.Desktop) are declared. Solvedex's
 -- own tables SIS_MAPEO and SIS_CONSULTA are not here: the program creates them on first save.
 -- Load into an empty MariaDB database: mariadb <db> < fenrino-mariadb.sql
 
