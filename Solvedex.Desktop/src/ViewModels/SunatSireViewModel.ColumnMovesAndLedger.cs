@@ -173,7 +173,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
 
     public PartyAccountUsage CounterpartUsage => IsVentas ? PartyAccountUsage.PorCobrar : PartyAccountUsage.PorPagar;
 
-    /// <summary>1.3.5: «proveedor/cliente» en singular/plural para los textos.</summary>
+    /// <summary>«proveedor/cliente» en singular/plural para los textos.</summary>
     public string PartyWord => IsVentas ? "cliente" : "proveedor";
 
     public string PartyWordPlural => IsVentas ? "clientes" : "proveedores";
@@ -191,7 +191,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
     private static bool HasRut(string rut) => rut.Length > 0 && rut != "-";
 
     /// <summary>
-    /// 1.3.4: carga de una vez las cuentas contables de clientes/proveedores, anota en cada
+    /// Carga de una vez las cuentas contables de clientes/proveedores, anota en cada
     /// fila la cuenta que se propone y refresca las cuentas del comprobante seleccionado.
     /// </summary>
     public async Task LoadPartyLedgerAsync()
@@ -283,7 +283,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
             : "Sin cuenta propia ni general: falta la cuenta";
     }
 
-    /// <summary>Clientes/proveedores de las filas elegidas, con sus RUC y cuentas (1.2.6).</summary>
+    /// <summary>Clientes/proveedores de las filas elegidas, con sus RUC y cuentas.</summary>
     public IReadOnlyList<SirePartyTarget> CheckedParties() => PartiesOf(SelectedMissing());
 
     /// <summary>Clientes/proveedores de esas filas, con sus RUC y las cuentas que ya tienen.</summary>
@@ -313,6 +313,6 @@ public sealed partial class SunatSireViewModel : ObservableObject
             .ToList();
     }
 
-    /// <summary>Filas elegidas sin RUC (1.2.6).</summary>
+    /// <summary>Filas elegidas sin RUC.</summary>
     public int CheckedWithoutRut() => SelectedMissing().Count(r => !HasRut(RutOf(r)));
 }
