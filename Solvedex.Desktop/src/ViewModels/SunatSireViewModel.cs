@@ -289,7 +289,7 @@ public sealed partial class SunatSireViewModel : ObservableObject
         // The threshold is inclusive and the currency decides it: USD 500 or PEN 2000, with any
         // other normalized currency treated as soles. For example, a US$ 499.99 invoice gets no
         // alert while S/ 2,000.00 does.
-        var threshold = isUsd ? 500m : 2000m;
+        var threshold = isUsd ? BancarizacionDolares : BancarizacionSoles;
         if (total < threshold)
             return;
 
