@@ -218,13 +218,13 @@ public sealed partial class SunatSireViewModel : ObservableObject
             // With AI on, the first AutoGlosaMaxAiRows targets go in batches of 25 and the rest in
             // AutoGlosaLocalBatch batches. Example: 120 targets with a limit of 50 give two AI
             // batches of 25 and the remaining 70 go to local batches.
-            var tasks = targets.Take(XML1Turn).Chunk(25).Select(b => (Batch: b, ConIa: true))
+            var tasks = targets.Take(XML1Turn).Chunk(SireGlosaPrompt.BatchSize).Select(b => (Batch: b, ConIa: true))
                 .Concat(targets.Skip(XML1Turn).Chunk(AutoGlosaLocalBatch).Select(b => (Batch: b, ConIa: false)))
                 .ToList();
             stats.Batches = tasks.Count;
 
             // Sólo se paraleliza con IA; lo local va uno a uno.
-            var parallel = new ParallelOptions { MaxDegreeOfParallelism = stats.UsedAi ? 2 : 1, CancellationToken = token };
+            var parallel = new ParallelOptions { MaxDegreeOfParallelism = stats.UsedAi ? AutoGlosaAiConcurrency : 1, CancellationToken = token };
             await Parallel.ForEachAsync(tasks, parallel, async (info, ct) =>
                 await GenerateAndSaveBatchAsync(run, sire, book, periodo, info.Batch, previous, saveGate, stats, info.ConIa, ct));
         }
