@@ -214,12 +214,12 @@ public sealed partial class SunatSireViewModel : ObservableObject
             stats.AiOn = stats.UsedAi;
 
             // Con la IA, las primeras AutoGlosaMaxAiRows filas van en lotes de 25; el resto, en lotes locales.
-            var XML1Turn = stats.UsedAi ? Math.Min(targets.Count, AutoGlosaMaxAiRows) : 0;
+            var aiTargetCount = stats.UsedAi ? Math.Min(targets.Count, AutoGlosaMaxAiRows) : 0;
             // With AI on, the first AutoGlosaMaxAiRows targets go in batches of 25 and the rest in
             // AutoGlosaLocalBatch batches. Example: 120 targets with a limit of 50 give two AI
             // batches of 25 and the remaining 70 go to local batches.
-            var tasks = targets.Take(XML1Turn).Chunk(SireGlosaPrompt.BatchSize).Select(b => (Batch: b, ConIa: true))
-                .Concat(targets.Skip(XML1Turn).Chunk(AutoGlosaLocalBatch).Select(b => (Batch: b, ConIa: false)))
+            var tasks = targets.Take(aiTargetCount).Chunk(SireGlosaPrompt.BatchSize).Select(b => (Batch: b, ConIa: true))
+                .Concat(targets.Skip(aiTargetCount).Chunk(AutoGlosaLocalBatch).Select(b => (Batch: b, ConIa: false)))
                 .ToList();
             stats.Batches = tasks.Count;
 
