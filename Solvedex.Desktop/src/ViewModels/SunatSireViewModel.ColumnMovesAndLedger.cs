@@ -248,9 +248,9 @@ public sealed partial class SunatSireViewModel : ObservableObject
             var rut = RutOf(row);
             // The party's own account is looked up first; the general "*" account is only tried
             // when no own account matched for this usage and currency.
-            var rucArray = HasRut(rut) && _partyLedger.TryGetValue(rut, out var own)
+            var ownAccount = HasRut(rut) && _partyLedger.TryGetValue(rut, out var own)
                 ? PartyProfileTexts.Pick(own, MainUsage, CurrencyOf(row)) : null;
-            var general = rucArray is null && _partyLedger.TryGetValue("*", out var generales)
+            var general = ownAccount is null && _partyLedger.TryGetValue("*", out var generales)
                 ? PartyProfileTexts.Pick(generales, MainUsage, CurrencyOf(row)) : null;
             if (general is not null)
             {
@@ -261,10 +261,10 @@ public sealed partial class SunatSireViewModel : ObservableObject
 
             // With neither own nor general account the proposal is blank and the grid edit is
             // cleared, but the chosen budget is kept.
-            row.CuentaParte = rucArray is null ? string.Empty
-                : rucArray.AccountCode.Trim() + (rucArray.CostCenter?.Trim() is { Length: > 0 } c ? " · CC " + c : string.Empty);
-            FillGridEdit(row, rucArray?.AccountCode.Trim() ?? string.Empty,
-                rucArray?.CostCenter?.Trim() ?? string.Empty,
+            row.CuentaParte = ownAccount is null ? string.Empty
+                : ownAccount.AccountCode.Trim() + (ownAccount.CostCenter?.Trim() is { Length: > 0 } c ? " · CC " + c : string.Empty);
+            FillGridEdit(row, ownAccount?.AccountCode.Trim() ?? string.Empty,
+                ownAccount?.CostCenter?.Trim() ?? string.Empty,
                 row.PresupuestoElegido?.Trim() ?? string.Empty);
         }
     }
