@@ -309,14 +309,14 @@ public sealed partial class SunatSireViewModel : ObservableObject
 
             // The party codes are trimmed and compared ordinally, matching the trimmed
             // counterparty document below. For example, "20123456789 " matches "20123456789".
-            var ruc = accounts.Where(IsDetractionAccount).Select(a => a.PartyCode.Trim()).ToHashSet(StringComparer.Ordinal);
+            var rucsWithDetractionAccount = accounts.Where(IsDetractionAccount).Select(a => a.PartyCode.Trim()).ToHashSet(StringComparer.Ordinal);
             var changed = false;
             foreach (var row in rows.Where(r => r.SujetaDetraccion))
             {
                 var docContraparte = row.DocumentoContraparte.Trim();
                 // The note is added only once per row, so running the check again does not
                 // duplicate it.
-                if (!ruc.Contains(docContraparte) && !row.Observaciones.Contains(MissingDetractionAccountNote))
+                if (!rucsWithDetractionAccount.Contains(docContraparte) && !row.Observaciones.Contains(MissingDetractionAccountNote))
                 {
                     row.Observaciones.Add(MissingDetractionAccountNote);
                     changed = true;
