@@ -184,9 +184,9 @@ public sealed partial class SunatSireViewModel : ObservableObject
 
             // Only the exclusion flag is set in the entry; the glosa and its origin are carried
             // over unchanged.
-            var from = targets.ToDictionary(r => r.Key, r => new SireGlosaEntry(r.Glosa, r.GlosaOrigen, Excluido: excluded),
+            var entries = targets.ToDictionary(r => r.Key, r => new SireGlosaEntry(r.Glosa, r.GlosaOrigen, Excluido: excluded),
                 StringComparer.Ordinal);
-            await sire.SaveGlosasAsync(Book, PerTributario, from);
+            await sire.SaveGlosasAsync(Book, PerTributario, entries);
 
             // Rows change in memory only after the save succeeds. On failure, the grid still
             // matches what is stored.
@@ -285,13 +285,13 @@ public sealed partial class SunatSireViewModel : ObservableObject
                 : "Ninguno tiene cuenta contable: primero asígnales la cuenta (columna Cuenta o botón Cuentas).";
         }
 
-        var from = withAccount.ToDictionary(
+        var entries = withAccount.ToDictionary(
             r => r.Key,
             r => new SireGlosaEntry(r.Glosa, r.GlosaOrigen, r.CuentaEdit.Trim(), cc.Length == 0 ? "-" : cc),
             StringComparer.Ordinal);
         using (var scope = _scopeFactory.CreateScope())
         {
-            await scope.ServiceProvider.GetRequiredService<ISunatSireService>().SaveGlosasAsync(Book, PerTributario, from);
+            await scope.ServiceProvider.GetRequiredService<ISunatSireService>().SaveGlosasAsync(Book, PerTributario, entries);
         }
 
         // The chosen values are set from the trimmed text after saving, so the in-memory state
@@ -332,13 +332,13 @@ public sealed partial class SunatSireViewModel : ObservableObject
                 : "Ninguno de los elegidos estaba como no gravado.";
         }
 
-        var from = targets.ToDictionary(
+        var entries = targets.ToDictionary(
             r => r.Key,
             r => new SireGlosaEntry(r.Glosa, r.GlosaOrigen, NoGravado: noGravado),
             StringComparer.Ordinal);
         using (var scope = _scopeFactory.CreateScope())
         {
-            await scope.ServiceProvider.GetRequiredService<ISunatSireService>().SaveGlosasAsync(Book, PerTributario, from);
+            await scope.ServiceProvider.GetRequiredService<ISunatSireService>().SaveGlosasAsync(Book, PerTributario, entries);
         }
 
         var c = IsVentas ? "venta(s)" : "compra(s)";
