@@ -181,13 +181,13 @@ public partial class DetraccionesComprasViewModel : ObservableObject
         _companyContext = companyContext;
         // The default period is the previous month; in January this yields December of the prior
         // year.
-        var now = DateTime.Today.AddMonths(-1);
+        var previousMonth = DateTime.Today.AddMonths(-1);
         // The year list holds the current year and the four before it, while the default year can
         // be last year in January, which is still in range.
         Years = Enumerable.Range(0, 5).Select(i => DateTime.Today.Year - i).ToList();
-        selectedYear = now.Year;
+        selectedYear = previousMonth.Year;
         // Months is indexed from zero, so month 1 maps to index 0.
-        selectedMonth = Months[now.Month - 1];
+        selectedMonth = Months[previousMonth.Month - 1];
         Chips = new List<DetraccionChip>
         {
             new("Todas", _ => true, "info"),
