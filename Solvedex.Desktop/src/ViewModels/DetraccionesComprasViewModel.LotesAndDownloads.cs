@@ -213,7 +213,7 @@ namespace Solvedex.Desktop.ViewModels
                 List<(DetraccionLoteItem, decimal)> reparto = DetraccionCargoMatcher.Distribute(
                     _loteActual.Items.Where(docs.ContainsKey),
                     cargo.Movement.Remaining,
-                    i => (decimal?)DocumentCurrency.ToBank(
+                    i => DocumentCurrency.ToBank(
                         Math.Max(0m, Math.Abs(docs[i].Balance) - docs[i].AlreadyLinkedAmount),
                         docs[i].CurrencyCode,
                         bankCurrency,
