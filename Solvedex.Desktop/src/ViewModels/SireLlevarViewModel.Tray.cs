@@ -698,8 +698,7 @@ public sealed partial class SireLlevarViewModel : ObservableObject
 
     private SireAsientoChoice Choice(SireLlevarItem item)
     {
-        var presupuesto = item.Presupuesto;
-        return new SireAsientoChoice(item.Cuenta, item.CentroCosto, item.Glosa, presupuesto,
+        return new SireAsientoChoice(item.Cuenta, item.CentroCosto, item.Glosa, item.Presupuesto,
             item.PorItems ? PartesDe(item) : null, ContraparteDe(item), item.Row.TipoCambioElegido ?? TcSunatSiFalta(item.Row),
             item.Row.TipoBienElegido ?? string.Empty,
             item.Row.NoGravadoElegido);
