@@ -863,9 +863,9 @@ public sealed partial class SireLlevarViewModel : ObservableObject
             if (BulkGlosa.Trim().Length > 0) item.Glosa = BulkGlosa.Trim();
         }
 
-        var cambi = new[] { BulkCuenta.Trim().Length > 0 ? "cuenta " + BulkCuenta.Trim() : null, BulkCentroCosto.Trim().Length > 0 ? "C. costo " + BulkCentroCosto.Trim() : null, BulkPresupuesto.Trim().Length > 0 ? "PRE " + BulkPresupuesto.Trim() : null, BulkGlosa.Trim().Length > 0 ? "glosa" : null }
+        var cambios = new[] { BulkCuenta.Trim().Length > 0 ? "cuenta " + BulkCuenta.Trim() : null, BulkCentroCosto.Trim().Length > 0 ? "C. costo " + BulkCentroCosto.Trim() : null, BulkPresupuesto.Trim().Length > 0 ? "PRE " + BulkPresupuesto.Trim() : null, BulkGlosa.Trim().Length > 0 ? "glosa" : null }
             .Where(c => c is not null);
-        SetStatus($"Se puso {string.Join(", ", cambi)} a {marcados.Count} comprobante(s). En los que van por ítems, solo cambian los ítems sin cuenta propia.", isError: false);
+        SetStatus($"Se puso {string.Join(", ", cambios)} a {marcados.Count} comprobante(s). En los que van por ítems, solo cambian los ítems sin cuenta propia.", isError: false);
 
         BulkCuenta = BulkCentroCosto = BulkPresupuesto = BulkGlosa = string.Empty;
         RefreshCounts();
