@@ -1136,9 +1136,9 @@ public sealed partial class SireLlevarViewModel : ObservableObject
         {
             var lines = string.Join(Environment.NewLine, Items.Select(item =>
             {
-                var algo = item.PorItems ? "por ítems" : (item.Cuenta.Trim() + " " + item.CuentaNombre).Trim();
+                var cuentaTexto = item.PorItems ? "por ítems" : (item.Cuenta.Trim() + " " + item.CuentaNombre).Trim();
                 var centro = item.CentroCosto.Trim().Length > 0 ? " · C. costo " + item.CentroCosto.Trim() : string.Empty;
-                return $"•  {item.Documento} · {item.Row.RazonSocial.Trim()} · {item.TotalText}{Environment.NewLine}     Cuenta {algo}{centro} ({item.CuentaMotivo})";
+                return $"•  {item.Documento} · {item.Row.RazonSocial.Trim()} · {item.TotalText}{Environment.NewLine}     Cuenta {cuentaTexto}{centro} ({item.CuentaMotivo})";
             }));
             var aviso = SscoWarning;
             return lines + (aviso is { Length: > 0 } ? Environment.NewLine + Environment.NewLine + aviso : string.Empty);
