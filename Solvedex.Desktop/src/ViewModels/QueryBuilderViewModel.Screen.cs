@@ -470,8 +470,7 @@ public partial class QueryBuilderViewModel : ObservableObject
         {
             using var scope = CreateScope();
             var service = scope.ServiceProvider.GetRequiredService<IFenrinoQueryService>();
-            var schema = await service.LoadSchemaAsync();
-            _schema = schema;
+            _schema = await service.LoadSchemaAsync();
 
             // Remembers the base table by name, because TableOptions is rebuilt with new option
             // objects and the old selection would no longer match.
