@@ -395,8 +395,8 @@ public partial class QueryBuilderViewModel : ObservableObject
                 .ToList();
             // Above 1000 distinct values no filter is added and the definition keeps whatever
             // filter the AI produced; the note suggests a comparison instead.
-            if (values.Count > 1000)
-                return $"El archivo tiene {values.Count:N0} valores distintos en «{use.FileColumn}» y el filtro admite {1000:N0}: pide mejor un cruce.";
+            if (values.Count > QueryFilter.MaxListValues)
+                return $"El archivo tiene {values.Count:N0} valores distintos en «{use.FileColumn}» y el filtro admite {QueryFilter.MaxListValues:N0}: pide mejor un cruce.";
 
             // Replaces any existing "in list" filter on the same alias and column, so the file's
             // values are not combined with an older list.
