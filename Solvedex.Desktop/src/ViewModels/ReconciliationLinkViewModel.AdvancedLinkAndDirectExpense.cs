@@ -430,11 +430,11 @@ public partial class ReconciliationLinkViewModel : ObservableObject
             filtered = filtered.Where(r => dateOf(r) is { } d && d.Month == month);
         }
 
-        if (ParseRecommendationNumber(RecommendationYearFilterText) is { } year2)
+        if (ParseRecommendationNumber(RecommendationYearFilterText) is { } rawYear)
         {
             // Two-digit years are read as 2000 plus the value; 100 and above are taken as a full
             // year.
-            var year = year2 < 100 ? 2000 + year2 : year2; // accepts both "26" and "2026"
+            var year = rawYear < 100 ? 2000 + rawYear : rawYear; // accepts both "26" and "2026"
             filtered = filtered.Where(r => dateOf(r) is { } d && d.Year == year);
         }
 
