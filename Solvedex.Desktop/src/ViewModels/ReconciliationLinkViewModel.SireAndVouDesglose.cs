@@ -94,11 +94,11 @@ public partial class ReconciliationLinkViewModel : ObservableObject
 
         // The reload loses the marks: re-mark the documents that were checked before.
         await RefreshAfterExternalEditAsync();
-        foreach (var guid in keep)
+        foreach (var documentId in keep)
         {
             // Only documents that still have a balance above half a cent are re-marked, so a
             // document the reload shows as settled stays unchecked.
-            if (_panelRows.TryGetValue(guid, out var stillThere) && stillThere.Remaining > 0.004m)
+            if (_panelRows.TryGetValue(documentId, out var stillThere) && stillThere.Remaining > 0.004m)
             {
                 stillThere.IsChecked = true;
             }
