@@ -440,13 +440,13 @@ public partial class BankAccountsViewModel : ObservableObject
 
             // Time taken before the lists are built; subtracting it at the end gives the time
             // spent filling the UI collections alone.
-            var clock2 = clock.ElapsedMilliseconds;
+            var readMs = clock.ElapsedMilliseconds;
             // Result is read only after WhenAll has finished without error; if either query fails,
             // WhenAll throws into the catch and the old rows stay in place.
             ApplyConfigRows(origenesTask.Result, rowsTask.Result);
             Log.Information(
                 "Configuración de Cuentas (Actualizar): {Rows} filas en {Ms} ms (en paralelo: orígenes {Origenes} ms, cuentas del plan {Filas} ms; armar la lista {Ui} ms)",
-                ConfigRows.Count, clock.ElapsedMilliseconds, tOrigenes, tFilas, clock.ElapsedMilliseconds - clock2);
+                ConfigRows.Count, clock.ElapsedMilliseconds, tOrigenes, tFilas, clock.ElapsedMilliseconds - readMs);
         }
         catch (Exception ex)
         {
