@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solvedex.Application.Banking;
-using SolvedexTransaction = Solvedex.Application.Banking.BankTransactionDto;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -48,7 +47,7 @@ public partial class BankAccountsViewModel : ObservableObject
             OnPropertyChanged(nameof(VoucherLinesEmptyMessage));
         }
 
-        partial void OnSelectedTransactionChanged(SolvedexTransaction? value)
+        partial void OnSelectedTransactionChanged(BankTransactionDto? value)
         {
             // Whether linking is possible depends on the selected movement.
             OnPropertyChanged(nameof(CanVincularSelected));
