@@ -61,10 +61,9 @@ public partial class BankAccountsViewModel : ObservableObject
             // Bancos y cuentas se aplican apenas terminan, sin esperar a los orígenes ni a las filas de configuración.
             try
             {
-                Task[] accountDataTasks = [banksTask, accountsTask];
                 // If either task fails, WhenAll throws and neither banks nor accounts are applied.
                 // The origins block below still runs.
-                await Task.WhenAll(accountDataTasks);
+                await Task.WhenAll(banksTask, accountsTask);
                 var tJuntas = clock.ElapsedMilliseconds;
                 // Reading Result is safe here because both tasks have already completed.
                 Banks.Clear(); foreach (var b in banksTask.Result) Banks.Add(b);
@@ -83,9 +82,8 @@ public partial class BankAccountsViewModel : ObservableObject
 
             try
             {
-                Task[] originsDataTasks = [origenesTask, accountRowsTask];
                 // If both blocks fail, this message replaces the bank/account message.
-                await Task.WhenAll(originsDataTasks);
+                await Task.WhenAll(origenesTask, accountRowsTask);
                 var tJuntas = clock.ElapsedMilliseconds;
                 ApplyConfigRows(origenesTask.Result, accountRowsTask.Result);
                 tAplicar += clock.ElapsedMilliseconds - tJuntas;
@@ -186,8 +184,7 @@ public partial class BankAccountsViewModel : ObservableObject
         // may be saved without one.
         if (row.BankAccountId == null && row.BankId == null)
         {
-            var msg = $"Selecciona un banco para la cuenta {row.ChartAccountCode} antes de guardar.";
-            ErrorMessage = msg;
+            ErrorMessage = $"Selecciona un banco para la cuenta {row.ChartAccountCode} antes de guardar.";
             row.RowErrorMessage = $"Falta elegir un banco. [fila real: {row.ChartAccountCode} | SelectedBank: {(row.SelectedBank?.Name ?? "null")}]";
             return;
         }
