@@ -214,8 +214,8 @@ public partial class ReconciliationLinkViewModel : ObservableObject
             // con la misma cuenta y flujo de efectivo.
             for (var i = 0; i < allocated.Count; i++)
             {
-                // docRemaining is not used here; only the applied amount goes into the request.
-                var (row, applied, docRemaining) = allocated[i];
+                // accountingAllocated is not used here; only the applied amount goes into the request.
+                var (row, applied, accountingAllocated) = allocated[i];
                 var isLast = i == allocated.Count - 1;
                 var request = new CreateReconciliationLinkRequest
                 {

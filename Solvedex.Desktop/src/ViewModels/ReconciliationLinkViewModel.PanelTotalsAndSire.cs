@@ -96,7 +96,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
     }
 
     // Los asientos del panel, tal como quedarían al guardar.
-    private void BuildPanelPreview(List<(PanelDocumentRow Row, decimal Alloc, decimal Coll)>? allocation)
+    private void BuildPanelPreview(List<(PanelDocumentRow Row, decimal BankAllocated, decimal AccountingAllocated)>? allocation)
     {
         PanelPreviewLines.Clear();
         PanelPreviewDebe = 0m;
@@ -110,7 +110,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
             + (string.IsNullOrWhiteSpace(Transaction.Reference) ? string.Empty : " · Op. " + Transaction.Reference);
         // The bank line carries the sum of the allocated amounts, not the full movement, so any
         // unlinked remainder is left out of the preview.
-        AddPreviewLine(bankAccount, bankLabel, allocation.Sum(a => a.Alloc), bankIsCredit);
+        AddPreviewLine(bankAccount, bankLabel, allocation.Sum(a => a.BankAllocated), bankIsCredit);
         foreach (var adjustment in AdvancedDeductions)
         {
             AddPreviewLine(
@@ -120,10 +120,10 @@ public partial class ReconciliationLinkViewModel : ObservableObject
         }
         foreach (var entry in allocation)
         {
-            // Document lines use the Coll amount, which can differ from Alloc; adjustment lines
-            // cover that gap.
+            // Document lines use the AccountingAllocated amount, which can differ from BankAllocated;
+            // adjustment lines cover that gap.
             AddPreviewLine(DocumentAccountFor(entry.Row.Document), entry.Row.Title + " · " + TextEncodingRepair.Repair(entry.Row.Document.PartyName),
-                entry.Coll, !bankIsCredit);
+                entry.AccountingAllocated, !bankIsCredit);
         }
     }
 
