@@ -236,7 +236,6 @@ public partial class ReconciliationLinkViewModel : ObservableObject
 
             var docIsDollar = Solvedex.Application.Reconciliation.DocumentCurrency.IsDollar(candidate.CurrencyCode);
             var balance = Math.Max(0m, Math.Abs(candidate.Balance) - candidate.AlreadyLinkedAmount);
-            const string S = "S/";
             var soles = docIsDollar ? VouLinkAmountSoles : VouDocumentAmount;
             var dollars = docIsDollar ? VouDocumentAmount : VouLinkAmountSoles;
             var docSym = Solvedex.Application.Reconciliation.DocumentCurrency.Symbol(docIsDollar);
@@ -246,7 +245,7 @@ public partial class ReconciliationLinkViewModel : ObservableObject
             var outcome = diffDoc == 0 ? "cancela el documento"
                 : diffDoc < 0 ? $"queda {docSym} {-diffDoc:N2} pendiente"
                 : $"pasa el saldo en {docSym} {diffDoc:N2}";
-            var text = $"{S} {soles:N2} ÷ US$ {dollars:N2} = T.C. {VouExchangeRate:0.000####} · saldo del documento {docSym} {balance:N2} · {outcome}";
+            var text = $"S/ {soles:N2} ÷ US$ {dollars:N2} = T.C. {VouExchangeRate:0.000####} · saldo del documento {docSym} {balance:N2} · {outcome}";
             if (OfficialExchangeRate is { } official && official > 0)
             {
                 // Warn when the entered rate differs a lot from the day's official one:
