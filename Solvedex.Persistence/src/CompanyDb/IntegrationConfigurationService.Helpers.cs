@@ -43,7 +43,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
     private static string? ReadText(int i, IDataRecord reader)
     {
       // Surrounding whitespace is trimmed, but an all-blank value stays an empty string, not null.
-      return !reader.IsDBNull(i) ? reader.GetValue(i).ToString()?.Trim() : (string?) null;
+      return !reader.IsDBNull(i) ? reader.GetValue(i).ToString()?.Trim() : null;
     }
 
     private static decimal? ReadExchangeRate(int i, IDataRecord reader, bool hasTcCc)
@@ -107,7 +107,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
           // Column names are read first so the columns are checked before any table or column name
           // is put into SQL text; the lookup is limited to the current database.
           command.CommandText = "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @t;";
-          command.Parameters.AddWithValue("@t", (object) tableName);
+          command.Parameters.AddWithValue("@t", tableName);
           await using (MySqlDataReader reader = await command.ExecuteReaderAsync(cancellationToken))
           {
             HashSet<string> columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
