@@ -55,8 +55,8 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
       {
         // Rates keep six decimals, and zero or negative results count as absent; 0.0000004 rounds
         // to 0 and is therefore dropped.
-        decimal num = Math.Round(Convert.ToDecimal(reader.GetValue(i)), 6);
-        return num <= 0M ? new decimal?() : new decimal?(num);
+        decimal rate = Math.Round(Convert.ToDecimal(reader.GetValue(i)), 6);
+        return rate <= 0M ? new decimal?() : new decimal?(rate);
       }
       catch (Exception)
       {
@@ -136,19 +136,18 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
         using (OleDbCommand oleDbCommand = conn.CreateCommand())
         {
           oleDbCommand.CommandText = "SELECT VAR30, VAR33, VAR5 FROM mdh_var;";
-          using (OleDbDataReader db = oleDbCommand.ExecuteReader())
+          using (OleDbDataReader reader = oleDbCommand.ExecuteReader())
           {
             // Only the first row of mdh_var is read; an empty table still counts as a successful
             // connection, with a note saying so.
-            if (db.Read())
+            if (reader.Read())
             {
               // Null name or tax ID are replaced with placeholder text so the message is always
               // complete.
-              string str1 = db.IsDBNull(0) ? "(sin nombre)" : db.GetString(0);
-              string str2 = db.IsDBNull(1) ? "(sin RUC)" : db.GetString(1);
-              string str3 = $"Conectado. Empresa en FENRINO: {str1.Trim()} (RUC {str2.Trim()}).{EjercicioText(db.IsDBNull(2) ? null : db.GetValue(2))}";
-              string str4 = FenrinoAccessFile.CloudWarning(config.FilePath);
-              return new TestConnectionResult() { Succeeded = true, Message = str3 + str4 };
+              string name = reader.IsDBNull(0) ? "(sin nombre)" : reader.GetString(0);
+              string ruc = reader.IsDBNull(1) ? "(sin RUC)" : reader.GetString(1);
+              string message = $"Conectado. Empresa en FENRINO: {name.Trim()} (RUC {ruc.Trim()}).{EjercicioText(reader.IsDBNull(2) ? null : reader.GetValue(2))}";
+              return new TestConnectionResult() { Succeeded = true, Message = message + FenrinoAccessFile.CloudWarning(config.FilePath) };
             }
             return new TestConnectionResult() { Succeeded = true, Message = ("Conectado, pero mdh_var está vacía." + FenrinoAccessFile.CloudWarning(config.FilePath)) };
           }
