@@ -59,9 +59,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
 			$"SELECT [{codeColumn.Replace("]", "]]")}], [{descColumn.Replace("]", "]]")}] FROM [{tableName.Replace("]", "]]")}];";
 
 		await using SqlDataReader dataReader = await dataCommand.ExecuteReaderAsync(cancellationToken);
-		IReadOnlyList<(string Code, string Description)> results = ReadCodeDescriptionRows(dataReader);
-
-		return results;
+		return ReadCodeDescriptionRows(dataReader);
 	}
 
 	public async Task<IReadOnlyList<(string Code, string Description)>> GetCodeDescriptionListAsync(
