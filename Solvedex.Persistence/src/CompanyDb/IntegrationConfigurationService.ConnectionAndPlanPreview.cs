@@ -42,8 +42,8 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
 
             case FenrinoDatabaseType.SqlServer:
             {
-                var sqlConn = await BuildSqlServerConnectionStringAsync(config, cancellationToken);
-                var sqlConnection = new SqlConnection(sqlConn);
+                var connectionString = await BuildSqlServerConnectionStringAsync(config, cancellationToken);
+                var sqlConnection = new SqlConnection(connectionString);
                 try
                 {
                     await sqlConnection.OpenAsync(cancellationToken);
