@@ -497,7 +497,7 @@ public partial class IntegrationConfigurationService : IIntegrationConfiguration
 
     /// <summary>
     /// Traduce una consulta a SQL Server con comparación numérica de T, MESV y VOU. FENRINO guarda VOU
-    /// como texto, pero a veces llega como FLOAT en notación científica (SIS-081): la forma canónica
+    /// como texto, pero a veces llega como FLOAT en notación científica: la forma canónica
     /// (texto recortado, o entero si resulta numérico) atraviesa texto, mezcla texto/entero y FLOAT.
     /// Los parámetros de clave se normalizan igual con <see cref="NumericKey"/>.
     /// </summary>
