@@ -20,21 +20,21 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
         var allIds = outboxIds.Distinct().ToList();
 
         // Traemos en lotes para no saturar la consulta
-        var allMovements = new List<IntegrationOutbox>();
+        var allOutboxes = new List<IntegrationOutbox>();
         // Ids are sent in batches of 100 so the Contains list turned into SQL stays bounded;
         // duplicates were already removed.
         foreach (var chunkIds in allIds.Chunk(100))
         {
             var chunkIdsList = chunkIds.ToList();
-            var chunkMovements = await db.IntegrationOutboxes
+            var chunkOutboxes = await db.IntegrationOutboxes
                 .Where(o => chunkIdsList.Contains(o.Id))
                 .ToListAsync(cancellationToken);
-            allMovements.AddRange(chunkMovements);
+            allOutboxes.AddRange(chunkOutboxes);
         }
 
         // === PASO 2: pedir fechas de BankTransaction en lotes ===
         var movements = new Dictionary<Guid, (Guid BankAccountId, DateTime TransactionDate)>();
-        var btIds = allMovements.Select(o => o.BankTransactionId).Distinct();
+        var btIds = allOutboxes.Select(o => o.BankTransactionId).Distinct();
         foreach (var chunk in btIds.Chunk(100))
         {
             var chunkIds = chunk.ToList();
@@ -52,36 +52,36 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
 
         // Movements whose bank transaction was not found are dropped here, so they get no group
         // and their GroupKey is left unchanged.
-        foreach (var group in allMovements
+        foreach (var group in allOutboxes
                      .Where(o => movements.ContainsKey(o.BankTransactionId))
                      .GroupBy(o => (
                          BankAccountId: movements[o.BankTransactionId].BankAccountId,
                          year: movements[o.BankTransactionId].TransactionDate.Year,
                          month: movements[o.BankTransactionId].TransactionDate.Month)))
         {
-            var col = group.ToList();
+            var groupOutboxes = group.ToList();
             // Last calendar day of the group's month, e.g. year 2024, month 2 gives day 29.
             var monthEnd = new DateTime(group.Key.year, group.Key.month,
                 DateTime.DaysInMonth(group.Key.year, group.Key.month));
 
             // A month with a single movement is still returned, but with a null key and its
             // GroupKey cleared, so it is never left tied to an earlier group.
-            if (col.Count < 2)
+            if (groupOutboxes.Count < 2)
             {
                 // Solo 1: se queda huérfano (GroupKey = null)
-                foreach (var m in col) m.GroupKey = null;
-                results.Add(new OutboxGroup(null, col.Select(m => m.Id).ToList(), monthEnd));
+                foreach (var m in groupOutboxes) m.GroupKey = null;
+                results.Add(new OutboxGroup(null, groupOutboxes.Select(m => m.Id).ToList(), monthEnd));
             }
             else
             {
                 // 2+ del mismo grupo: comparte nuevo GroupKey
                 var newKey = Guid.NewGuid();
-                foreach (var m in col)
+                foreach (var m in groupOutboxes)
                 {
                     m.GroupKey = newKey;
                     m.UpdatedAt = DateTime.UtcNow;
                 }
-                results.Add(new OutboxGroup(newKey, col.Select(m => m.Id).ToList(), monthEnd));
+                results.Add(new OutboxGroup(newKey, groupOutboxes.Select(m => m.Id).ToList(), monthEnd));
             }
         }
 
