@@ -56,7 +56,7 @@ public partial class ReconciliationService : IReconciliationService
             var nameMatch = overlap >= 2;
             // Within 10 units of the remaining amount in either direction. The exact check at
             // 0.005 is a subset of this, so an exact amount is always also close.
-            var amountClose = Math.Abs(candidate.Balance - remainingAmount) <= 10m;
+            var amountClose = Math.Abs(candidate.Balance - remainingAmount) <= SuggestionAmountTolerance;
             var amountExact = Math.Abs(candidate.Balance - remainingAmount) < 0.005m;
 
             SuggestionConfidence confidence;
@@ -100,7 +100,7 @@ public partial class ReconciliationService : IReconciliationService
                 continue;
             }
 
-            var dateMatch = SuggestionDateMatch.Evaluate(transactionDate, candidate.IssueDate, candidate.DueDate, 7);
+            var dateMatch = SuggestionDateMatch.Evaluate(transactionDate, candidate.IssueDate, candidate.DueDate, SuggestionNearDays);
             if (dateMatch.IsNear)
             {
                 // A near date upgrades a personal ID or name match with a close amount from Medium
