@@ -15,14 +15,13 @@ public partial class ReconciliationService : IReconciliationService
             _companyContext.CompanyId, cancellationToken);
 
         // Datos del documento que se quiere cobrar/pagar.
-        ReconciliationTargetType tt = targetType;
         string documentNumber;
         string partyName;
         string partyCode;
         string currency;
         decimal balance;
 
-        if (tt == ReconciliationTargetType.AccountReceivable)
+        if (targetType == ReconciliationTargetType.AccountReceivable)
         {
             var doc = await db.AccountsReceivable.AsNoTracking()
                 .FirstOrDefaultAsync(a => a.Id == documentId, cancellationToken);
@@ -47,7 +46,7 @@ public partial class ReconciliationService : IReconciliationService
 
         var targetMagnitude = Math.Abs(balance);
         var pendingLinked = await PendingLinkCoverage.ForDocumentAsync(
-            db, tt, documentId, null, cancellationToken);
+            db, targetType, documentId, null, cancellationToken);
         // Pending links already made to this document are taken off its balance. Once less than
         // half a cent is left there is nothing to settle, and no suggestions are returned.
         var targetRemaining = targetMagnitude - pendingLinked;
@@ -55,7 +54,7 @@ public partial class ReconciliationService : IReconciliationService
 
         // Movimientos disponibles: cobro -> créditos; pago -> débitos.
         var movementsQuery = db.BankTransactions.AsNoTracking();
-        movementsQuery = tt == ReconciliationTargetType.AccountReceivable
+        movementsQuery = targetType == ReconciliationTargetType.AccountReceivable
             ? movementsQuery.Where(t => t.Credit > 0)
             : movementsQuery.Where(t => t.Debit > 0);
 
@@ -64,12 +63,11 @@ public partial class ReconciliationService : IReconciliationService
 
         // Los movimientos ya imputados a una cuenta de gasto directo no se sugieren,
         // salvo los de la regla "No identificado".
-        var unidentifiedRule = "No identificado";
         movementsQuery = movementsQuery.Where(t =>
             t.Status != BankTransactionStatus.Ignored &&
             t.Status != BankTransactionStatus.Duplicate &&
             (t.DirectExpenseAccountCode == null || t.DirectExpenseAccountCode == ""
-             || t.DirectExpenseRuleName == unidentifiedRule));
+             || t.DirectExpenseRuleName == UnidentifiedRuleName));
 
         var movements = await movementsQuery
             .Select(t => new
@@ -122,7 +120,7 @@ public partial class ReconciliationService : IReconciliationService
 
         foreach (var t in movements)
         {
-            var movementAmount = tt == ReconciliationTargetType.AccountReceivable ? t.Credit : t.Debit;
+            var movementAmount = targetType == ReconciliationTargetType.AccountReceivable ? t.Credit : t.Debit;
             var remaining = movementAmount -
                             (linkedByMovement.TryGetValue(t.Id, out var taken) ? taken : 0m);
             // Movements that are already fully linked are skipped, within the same half-cent

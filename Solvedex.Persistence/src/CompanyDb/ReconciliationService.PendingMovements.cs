@@ -29,13 +29,12 @@ public partial class ReconciliationService : IReconciliationService
 
         // Exclude mirror movements (other statuses) and also movements classified as gastos directos (manual/rule).
         // These will be reconciled by accounts (gastos directos) instead of CxC/CxP.
-        var unidentifiedRule = "No identificado";
         // Movements with a direct-expense account code stay candidates only when their rule is the
         // "No identificado" placeholder.
         q = q.Where(t => t.Status != BankTransactionStatus.MatchedPending
                       && t.Status != BankTransactionStatus.MatchedLocal
                       && (t.DirectExpenseAccountCode == null || t.DirectExpenseAccountCode == ""
-                          || t.DirectExpenseRuleName == unidentifiedRule));
+                          || t.DirectExpenseRuleName == UnidentifiedRuleName));
 
         // We compute remaining per tx after loading the allocation totals for these tx ids.
         var txs = await q
