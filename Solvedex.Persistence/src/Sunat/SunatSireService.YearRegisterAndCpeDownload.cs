@@ -435,7 +435,7 @@ public partial class SunatSireService : ISunatSireService
         Task SendAsync(HttpRequestMessage request) => SendApiCpeAsync(request, Guid.Empty, cancellationToken);
         // At most three workers run, and never more than there are documents. With one candidate,
         // only one worker starts.
-        var workers = Math.Max(1, Math.Min(3, candidates.Count));
+        var workers = Math.Max(1, Math.Min(CpeMaxParallel, candidates.Count));
         await Task.WhenAll(Enumerable.Range(0, workers).Select(_ => DownloadWorkerAsync()));
         if (Volatile.Read(ref _cpeThrottled) != 0)
             Log.Information("SIRE: api-cpe frenó o cortó la conexión durante la descarga; se siguió de a un comprobante");
