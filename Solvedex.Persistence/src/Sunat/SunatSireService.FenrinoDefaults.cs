@@ -44,7 +44,7 @@ public partial class SunatSireService : ISunatSireService
             // Only a book value of 140000 takes the "V" branch (sede). That flag picks TL, the
             // ORIGEN and VAR keys, the excluded account prefixes and which side gets fixed
             // defaults.
-            bool sede = (int)book == 140000;
+            bool sede = book == SireBook.Ventas;
             string tl = sede ? "V" : "C";
 
             Dictionary<string, string> varTable = new(StringComparer.OrdinalIgnoreCase);
@@ -179,7 +179,7 @@ public partial class SunatSireService : ISunatSireService
                 // line with Tl == tl.
                 var chosen = voucher.First(l => l.Tl == tl);
                 string sRut = chosen.Rut;
-                string[] excluded = sede ? (string[])["40", "12", "13", "10"] : (string[])["40", "42", "43", "46", "10"];
+                string[] excluded = sede ? ["40", "12", "13", "10"] : ["40", "42", "43", "46", "10"];
                 // Control accounts (taxes, receivables or payables, cash) are skipped. The line
                 // with the largest |Debe| + |Haber| wins, so a 100/0 line beats a 0/50 line.
                 var line = voucher

@@ -100,7 +100,7 @@ public partial class SunatSireService : ISunatSireService
         // The document's own lines are tried first, and the whole voucher only when they give no
         // candidate, so another document in the same voucher cannot supply the account when this
         // one has its own.
-        foreach (var pool in new[] { fromDocFirst, (IReadOnlyList<VouLine>)voucherLines })
+        foreach (var pool in new[] { fromDocFirst, voucherLines })
         {
             // Lado de la cuenta principal: el opuesto al de la cuenta por cobrar o por
             // pagar; si esa no se movió, según el libro.
