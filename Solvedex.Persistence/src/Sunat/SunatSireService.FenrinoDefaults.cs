@@ -41,11 +41,11 @@ public partial class SunatSireService : ISunatSireService
                 return new FenrinoAppDefaults();
             }
 
-            // Only a book value of 140000 takes the "V" branch (sede). That flag picks TL, the
+            // Only a book value of 140000 takes the "V" branch (esVentas). That flag picks TL, the
             // ORIGEN and VAR keys, the excluded account prefixes and which side gets fixed
             // defaults.
-            bool sede = book == SireBook.Ventas;
-            string tl = sede ? "V" : "C";
+            bool esVentas = book == SireBook.Ventas;
+            string tl = esVentas ? "V" : "C";
 
             Dictionary<string, string> varTable = new(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, string> varRaw = new(StringComparer.OrdinalIgnoreCase);
@@ -106,13 +106,13 @@ public partial class SunatSireService : ISunatSireService
                     map.TryAdd(table.GetName(i), i);
                 }
 
-                int iMes = Idx("MESV"), iT = Idx("T"), iVou = Idx("VOU"), iCta = Idx("CUENTA"), iRut = Idx("RUT"), iRs = Idx("TL"), iCc = Idx("CC"), iGlosa = Idx("GLOSA"), iFecha = Idx("FECHA"), iDebe = Idx("DEBE"), iHaber = Idx("HABER"), iMoneda = Idx("MONEDA"), iPre = Idx("PRE");
+                int iMes = Idx("MESV"), iT = Idx("T"), iVou = Idx("VOU"), iCta = Idx("CUENTA"), iRut = Idx("RUT"), iTl = Idx("TL"), iCc = Idx("CC"), iGlosa = Idx("GLOSA"), iFecha = Idx("FECHA"), iDebe = Idx("DEBE"), iHaber = Idx("HABER"), iMoneda = Idx("MONEDA"), iPre = Idx("PRE");
                 while (await table.ReadAsync(cancellationToken))
                 {
                     // VOU is parsed as an invariant decimal and then truncated, so "15.0" gives
                     // 15. Text that cannot be parsed gives voucher 0.
                     int voucher = decimal.TryParse(Str(table, iVou), NumberStyles.Number, CultureInfo.InvariantCulture, out var number) ? (int)number : 0;
-                    rows.Add((Str(table, iMes), Str(table, iT), voucher, Str(table, iCta), Str(table, iRut), Str(table, iRs).ToUpperInvariant(), Str(table, iCc), Str(table, iGlosa), Date(table, iFecha), Dec(table, iDebe), Dec(table, iHaber), Str(table, iMoneda).ToUpperInvariant(), Str(table, iPre)));
+                    rows.Add((Str(table, iMes), Str(table, iT), voucher, Str(table, iCta), Str(table, iRut), Str(table, iTl).ToUpperInvariant(), Str(table, iCc), Str(table, iGlosa), Date(table, iFecha), Dec(table, iDebe), Dec(table, iHaber), Str(table, iMoneda).ToUpperInvariant(), Str(table, iPre)));
                 }
 
                 int Idx(string name)
@@ -129,7 +129,7 @@ public partial class SunatSireService : ISunatSireService
             var list = rows.Where(l => l.Tl == tl).ToList();
 
             // ORIGEN del libro: mdh_var (ORIGEN2 en ventas, ORIGEN1 en compras) o, si no, el de sus vouchers.
-            string origen = Clean(VarAny(sede ? "ORIGEN2" : "ORIGEN1"));
+            string origen = Clean(VarAny(esVentas ? "ORIGEN2" : "ORIGEN1"));
             // Origin order: the mdh_var key, then the most common T among this book's lines, then
             // a fixed code.
             if (origen.Length == 0)
@@ -138,13 +138,13 @@ public partial class SunatSireService : ISunatSireService
             }
             if (origen.Length == 0)
             {
-                origen = sede ? "02" : "01";
+                origen = esVentas ? "02" : "01";
             }
             // A one-digit origin is padded, so "2" becomes "02". This also applies to the value
             // taken from the vouchers.
             origen = origen.PadLeft(2, '0');
 
-            string cuentaIgv = Clean(VarAny(sede ? "VAR22" : "VAR21"));
+            string cuentaIgv = Clean(VarAny(esVentas ? "VAR22" : "VAR21"));
             // IGV account order: VAR22 or VAR21, then the most common account among this book's
             // lines, then 40111.
             if (cuentaIgv.Length == 0)
@@ -179,7 +179,7 @@ public partial class SunatSireService : ISunatSireService
                 // line with Tl == tl.
                 var chosen = voucher.First(l => l.Tl == tl);
                 string sRut = chosen.Rut;
-                string[] excluded = sede ? ["40", "12", "13", "10"] : ["40", "42", "43", "46", "10"];
+                string[] excluded = esVentas ? ["40", "12", "13", "10"] : ["40", "42", "43", "46", "10"];
                 // Control accounts (taxes, receivables or payables, cash) are skipped. The line
                 // with the largest |Debe| + |Haber| wins, so a 100/0 line beats a 0/50 line.
                 var line = voucher
@@ -195,7 +195,7 @@ public partial class SunatSireService : ISunatSireService
                 }
 
                 // Sólo compras: cuentas 4018*/4019* del voucher y cuentas 42* separadas por moneda.
-                if (!sede)
+                if (!esVentas)
                 {
                     purchaseDetractionAccounts.AddRange(voucher.Where(l => l.Cuenta.StartsWith("4018", StringComparison.Ordinal) || l.Cuenta.StartsWith("4019", StringComparison.Ordinal)).Select(l => l.Cuenta));
                     foreach (var item in voucher.Where(l => l.Cuenta.StartsWith("42", StringComparison.Ordinal)))
@@ -393,12 +393,12 @@ public partial class SunatSireService : ISunatSireService
             Dictionary<string, string> presupuestos = await GetNamesAsync("SELECT CODIGO, NOMBRE FROM mdh_pre", "mdh_pre");
 
             // Cuentas desde mdh_var.
-            string cuentaOtrosTributos = NormalizeCuenta(VarPart("VAR26", sede ? 20 : 0));
-            if (cuentaOtrosTributos.Length == 0 && !sede)
+            string cuentaOtrosTributos = NormalizeCuenta(VarPart("VAR26", esVentas ? 20 : 0));
+            if (cuentaOtrosTributos.Length == 0 && !esVentas)
             {
                 cuentaOtrosTributos = MostCommon(purchaseDetractionAccounts);
             }
-            string cuentaIcbper = NormalizeCuenta(VarPart("VAR50", sede ? 30 : 0));
+            string cuentaIcbper = NormalizeCuenta(VarPart("VAR50", esVentas ? 30 : 0));
 
             // Valores de mdh_var: el texto de la columna (vacío si no está).
             string VarAny(string key) => varTable.TryGetValue(key, out var value) ? value : string.Empty;
@@ -438,10 +438,10 @@ public partial class SunatSireService : ISunatSireService
             return new FenrinoAppDefaults
             {
                 FromFenrino = true,
-                OrigenCompras = sede ? "01" : origen,
-                OrigenVentas = sede ? origen : "02",
-                CuentaIgvCompras = sede ? "40111" : cuentaIgv,
-                CuentaIgvVentas = sede ? cuentaIgv : "40111",
+                OrigenCompras = esVentas ? "01" : origen,
+                OrigenVentas = esVentas ? origen : "02",
+                CuentaIgvCompras = esVentas ? "40111" : cuentaIgv,
+                CuentaIgvVentas = esVentas ? cuentaIgv : "40111",
                 CuentaPorPagarSoles = FirstAccountOrDefault(VarAny("CTA11"), purchaseServiceCodesAccrual, "42121"),
                 CuentaPorPagarDolares = FirstAccountOrDefault(VarAny("CTA12"), purchaseServiceCodesCash, "42122"),
                 CuentaPorCobrarSoles = Clean(VarAny("CTA13")) is { Length: > 0 } cpcS ? cpcS : "12121",
