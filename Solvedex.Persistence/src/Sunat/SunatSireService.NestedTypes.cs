@@ -40,10 +40,6 @@ public partial class SunatSireService : ISunatSireService
 
         /// <summary>Los dos primeros dígitos de la cuenta (12, 42, …).</summary>
         public string CuentaPrefix => Cuenta.Length >= 2 ? Cuenta[..2] : Cuenta;
-
-        // Tipo y número del documento de la línea: las líneas de un mismo documento los comparten.
-        public string Docc => Doc;
-        public string Mergef => Numero;
     }
 
     /// <summary>Columnas de mdh_vou resueltas una sola vez (ordinal por nombre de columna y posiciones de las columnas NETO).</summary>

@@ -95,7 +95,7 @@ public partial class SunatSireService : ISunatSireService
 
         // Primero las líneas del propio documento; si no hay candidatas, todo el voucher.
         var fromDocFirst = voucherLines
-            .Where(l => l.Mergef == main.Mergef && l.Docc == main.Docc).ToList();
+            .Where(l => l.Numero == main.Numero && l.Doc == main.Doc).ToList();
 
         // The document's own lines are tried first, and the whole voucher only when they give no
         // candidate, so another document in the same voucher cannot supply the account when this
