@@ -220,7 +220,7 @@ public partial class SunatSireService : ISunatSireService
                 Serilog.Log.Warning(ex, "FENRINO: no se pudo leer mdh_pc (nombres)");
             }
 
-            List<(string MesV, string Tit, string PerM, string Seq, FenrinoVouLinea Linea)> lineas = new List<(string MesV, string Tit, string PerM, string Seq, FenrinoVouLinea Linea)>();
+            List<(string MesV, string Origen, string Vou, string Seq, FenrinoVouLinea Linea)> lineas = new List<(string MesV, string Origen, string Vou, string Seq, FenrinoVouLinea Linea)>();
             try
             {
                 await using DbCommand cmdVou = conn.CreateCommand("SELECT * FROM mdh_vou");
@@ -236,15 +236,15 @@ public partial class SunatSireService : ISunatSireService
                 int Columna(string nombre) => map.TryGetValue(nombre, out int indice) ? indice : -1;
 
                 int iMesV = Columna("MESV");
-                int iTit = Columna("T");
-                int iPerM = Columna("VOU");
+                int iOrigen = Columna("T");
+                int iVou = Columna("VOU");
                 int iSq = Columna("MTV");
                 int iCta = Columna("CUENTA");
                 int iRuc = Columna("RUT");
                 int iTl = Columna("TL");
                 int iCc = Columna("CC");
                 // VOU, CUENTA y TL son obligatorias; sin MTV las líneas se numeran en orden de lectura.
-                if (iCta < 0 || iPerM < 0 || iTl < 0)
+                if (iCta < 0 || iVou < 0 || iTl < 0)
                 {
                     return porRuc;
                 }
@@ -253,20 +253,20 @@ public partial class SunatSireService : ISunatSireService
                 while (await readerVou.ReadAsync(cancellationToken))
                 {
                     string mesV = ((iMesV >= 0) ? Str(readerVou, iMesV) : string.Empty);
-                    string tit = ((iTit >= 0) ? Str(readerVou, iTit) : string.Empty);
-                    string perM = Str(readerVou, iPerM);
+                    string origen = ((iOrigen >= 0) ? Str(readerVou, iOrigen) : string.Empty);
+                    string vou = Str(readerVou, iVou);
                     // Without MTV the read order becomes the sequence. It is zero-padded to nine
                     // digits so the ordinal sort below matches numeric order ("000000002" before
                     // "000000010").
                     string seq = ((iSq >= 0) ? Str(readerVou, iSq) : seqSintetico++.ToString("D9", CultureInfo.InvariantCulture));
-                    string subClave = $"{mesV}|{tit}|{perM}";
-                    lineas.Add((mesV, tit, perM, seq, new FenrinoVouLinea(subClave, Str(readerVou, iCta), (iRuc >= 0) ? Str(readerVou, iRuc) : string.Empty, Str(readerVou, iTl), (iCc >= 0) ? Str(readerVou, iCc) : string.Empty)));
+                    string subClave = $"{mesV}|{origen}|{vou}";
+                    lineas.Add((mesV, origen, vou, seq, new FenrinoVouLinea(subClave, Str(readerVou, iCta), (iRuc >= 0) ? Str(readerVou, iRuc) : string.Empty, Str(readerVou, iTl), (iCc >= 0) ? Str(readerVou, iCc) : string.Empty)));
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 // Any read failure on mdh_vou discards all lines collected so far.
-                Serilog.Log.Warning(ex2, "FENRINO: no se pudo leer mdh_vou para las cuentas por RUC");
+                Serilog.Log.Warning(ex, "FENRINO: no se pudo leer mdh_vou para las cuentas por RUC");
                 return porRuc;
             }
 
@@ -274,8 +274,8 @@ public partial class SunatSireService : ISunatSireService
             // them in that order rather than in reader order.
             Dictionary<string, FenrinoCuentaPorRut> dictionary = FenrinoCuentasPorRutBuilder.Calcular(
                 lineas.OrderBy(l => l.MesV, StringComparer.Ordinal)
-                    .ThenBy(l => l.Tit, StringComparer.Ordinal)
-                    .ThenBy(l => decimal.TryParse(l.PerM, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal numero) ? numero : 0m)
+                    .ThenBy(l => l.Origen, StringComparer.Ordinal)
+                    .ThenBy(l => decimal.TryParse(l.Vou, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal numero) ? numero : 0m)
                     .ThenBy(l => l.Seq, StringComparer.Ordinal)
                     .Select(l => l.Linea),
                 tl,
