@@ -82,9 +82,7 @@ public partial class SunatSireService : ISunatSireService
                     // document. Every header field and the fallback total are read from it.
                     var main = d.OrderByDescending(l => Math.Abs(l.Igv) + Math.Abs(l.NetoSum)).First();
 
-                    var split = SplitNumero(main);
-                    string serie = split.Item1;
-                    string numero = split.Item2;
+                    var (serie, numero) = SplitNumero(main);
                     // Total = importe del documento, tomado de sus líneas de cuenta dentro del voucher.
                     decimal total = 0m;
                     string totalNota = string.Empty;
