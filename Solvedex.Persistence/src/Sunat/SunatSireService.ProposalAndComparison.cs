@@ -316,8 +316,8 @@ public partial class SunatSireService : ISunatSireService
                 // registros, se da por perdido.
                 if (resumed && ticketRecord is null && polls >= 3 &&
                     DateTime.UtcNow - started > TimeSpan.FromSeconds(15) &&
-                    status.RootElement.TryGetProperty("registros", out var vacioChk) && vacioChk.ValueKind == JsonValueKind.Array
-                    && vacioChk.GetArrayLength() > 0)
+                    status.RootElement.TryGetProperty("registros", out var registros) && registros.ValueKind == JsonValueKind.Array
+                    && registros.GetArrayLength() > 0)
                 {
                     throw new TicketNotFoundException();
                 }
