@@ -17,14 +17,14 @@ public sealed partial class ReportService : IReportService
         var year  = f.To.Year;
         var month = f.To.Month;
         // Two-digit month, as in "03", used for reading the registers and in the labels.
-        var mmm   = month.ToString("00");
+        var mesv  = month.ToString("00");
 
         List<VouRow> register;
         List<IgvLine> igvLines;
 
         await using (var con = await OpenFenrinoAsync(ct))
         {
-            (register, igvLines) = await ReadIgvDataAsync(con, mmm, ct);
+            (register, igvLines) = await ReadIgvDataAsync(con, mesv, ct);
         }
 
         var sales     = IgvDocuments(register, igvLines, "V");
@@ -94,8 +94,8 @@ public sealed partial class ReportService : IReportService
         result.AddColumn("Importe", ReportColumnKind.Money);
         result.AddColumn("De dónde sale", ReportColumnKind.Text);
 
-        result.Rows.Add(new object[] { "Ventas del mes: débito fiscal (IGV de ventas)", monthSales.Sum(x => x.Neto), igvSales, $"Registro de ventas de FENRINO, mes {mmm}: {monthSales.Count:N0} comprobantes (las notas de crédito restan)" });
-        result.Rows.Add(new object[] { "Compras del mes: crédito fiscal (IGV de compras)", monthPurchases.Sum(x => x.Neto), -igvPurchases, $"Registro de compras de FENRINO, mes {mmm}: {monthPurchases.Count:N0} comprobantes" });
+        result.Rows.Add(new object[] { "Ventas del mes: débito fiscal (IGV de ventas)", monthSales.Sum(x => x.Neto), igvSales, $"Registro de ventas de FENRINO, mes {mesv}: {monthSales.Count:N0} comprobantes (las notas de crédito restan)" });
+        result.Rows.Add(new object[] { "Compras del mes: crédito fiscal (IGV de compras)", monthPurchases.Sum(x => x.Neto), -igvPurchases, $"Registro de compras de FENRINO, mes {mesv}: {monthPurchases.Count:N0} comprobantes" });
         result.Rows.Add(new object[] { "IGV resultante del mes", null, igvResult, igvResult >= 0 ? "Débito − crédito" : "Más crédito que débito: saldo a favor" });
         result.Rows.Add(new object[] { "Saldo a favor de meses anteriores", null, -previousCredit, month == 1 ? "Apertura de la cuenta 40111" : $"Apertura de la 40111 y meses 01 a {month - 1:00}, arrastrado mes a mes" });
         result.Rows.Add(new object[] { "Percepciones por aplicar", null, -percFavor, "Cuenta 40113: saldo de meses anteriores + las del mes" });
