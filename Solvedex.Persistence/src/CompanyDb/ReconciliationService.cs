@@ -175,7 +175,7 @@ public partial class ReconciliationService : IReconciliationService
             // Terceros nombrados en la descripción a través de los beneficiarios de sus cuentas bancarias.
             string description = bankDescription ?? string.Empty;
             string normalizedDescription = NormalizeForMatching(description);
-            IReadOnlyList<(string PartyKind, string Names)> beneficiaryRows =
+            IReadOnlyList<(string Digits, string PartyCode)> beneficiaryRows =
                 string.IsNullOrWhiteSpace(description) ? [] : await PartyBankAccountMatcher.LoadAsync(db, cancellationToken);
             HashSet<string> accountParties = string.IsNullOrWhiteSpace(description)
                 ? new HashSet<string>() : PartyBankAccountMatcher.PartiesInDescription(description, beneficiaryRows);
