@@ -71,31 +71,31 @@ public sealed partial class ReportService : IReportService
                 m.DiferenciaIgv, situation, m.Mensaje
             });
         }
-        // Despite its name, this list holds every month in range, including those without a
+        // This list holds every month in range, including those without a
         // proposal; they add to the totals with whatever values they carry.
-        var conPropuesta = months.Select(x => x.M).ToList();
-        var every = conPropuesta.Sum(x => x.Comprobantes);
-        var revisar = conPropuesta.Sum(x => x.Pendientes);
-        var sunat = conPropuesta.Sum(x => x.TotalSunat);
-        var fenrino = conPropuesta.Sum(x => x.TotalFenrino);
-        var igvSunat = conPropuesta.Sum(x => x.IgvSunat);
-        var igvFenrino = conPropuesta.Sum(x => x.IgvFenrino);
+        var summaries = months.Select(x => x.M).ToList();
+        var every = summaries.Sum(x => x.Comprobantes);
+        var revisar = summaries.Sum(x => x.Pendientes);
+        var sunat = summaries.Sum(x => x.TotalSunat);
+        var fenrino = summaries.Sum(x => x.TotalFenrino);
+        var igvSunat = summaries.Sum(x => x.IgvSunat);
+        var igvFenrino = summaries.Sum(x => x.IgvFenrino);
         // A month counts as having a proposal here only if it has at least one voucher, so a saved
         // proposal with zero vouchers is reported as "sin propuesta" in the KPI.
-        var conDatos = conPropuesta.Count(x => x.Comprobantes > 0);
-        var cuadrados = conPropuesta.Count(x => x.Cuadrado);
+        var conDatos = summaries.Count(x => x.Comprobantes > 0);
+        var cuadrados = summaries.Count(x => x.Cuadrado);
         // The totals row must keep the same 17 positions as the columns; Propuesta, Situación and
         // Mensaje have no total.
         r.Totals =
         [
-            "Total", null, every, conPropuesta.Sum(x => x.Coinciden), conPropuesta.Sum(x => x.ConDiferencia),
-            conPropuesta.Sum(x => x.SoloSunat), conPropuesta.Sum(x => x.OtroMes),
-            conPropuesta.Sum(x => x.SoloFenrino), conPropuesta.Sum(x => x.ConObservaciones),
+            "Total", null, every, summaries.Sum(x => x.Coinciden), summaries.Sum(x => x.ConDiferencia),
+            summaries.Sum(x => x.SoloSunat), summaries.Sum(x => x.OtroMes),
+            summaries.Sum(x => x.SoloFenrino), summaries.Sum(x => x.ConObservaciones),
             sunat, fenrino, sunat - fenrino, igvSunat, igvFenrino, igvSunat - igvFenrino, null, null
         ];
-        r.Kpis.Add(new ReportKpi("Meses cuadrados", $"{cuadrados} de {conPropuesta.Count}",
+        r.Kpis.Add(new ReportKpi("Meses cuadrados", $"{cuadrados} de {summaries.Count}",
             conDatos < months.Count ? $"{months.Count - conDatos} sin propuesta guardada" : "todos con propuesta",
-            cuadrados == conPropuesta.Count && conPropuesta.Count > 0 ? ReportTone.Good : ReportTone.Warning));
+            cuadrados == summaries.Count && summaries.Count > 0 ? ReportTone.Good : ReportTone.Warning));
         r.Kpis.Add(new ReportKpi("Comprobantes", every.ToString("N0", Es),
             revisar > 0 ? $"{revisar:N0} por revisar" : "nada pendiente",
             revisar > 0 ? ReportTone.Warning : ReportTone.Good));
@@ -133,7 +133,7 @@ public sealed partial class ReportService : IReportService
             ]
         });
         r.Notes.Add($"Propuesta de {kind} guardada en esta PC, comparada con FENRINO. Este reporte no llama a SUNAT.");
-        if (conDatos < conPropuesta.Count)
+        if (conDatos < summaries.Count)
         {
             r.Notes.Add("Los meses «Sin propuesta» se bajan en SUNAT → SIRE: el mes con «Descargar de SUNAT», o todos los que faltan con ⚙ → «Bajar de SUNAT los meses que faltan del año».");
         }
