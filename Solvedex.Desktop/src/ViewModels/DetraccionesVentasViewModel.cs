@@ -650,14 +650,14 @@ public partial class DetraccionesVentasViewModel : ObservableObject
         HasRows = _rows.Count > 0;
         foreach (var chip in Chips)
             chip.Count = _rows.Count(chip.Matches);
-        var items2 = _rows.Select(r => r.Item).ToList();
-        DepositadoText = Soles(items2.Where(i => i.Estado == DetraccionVentaEstado.Depositada).Sum(i => i.MontoDepositado ?? i.Monto ?? 0M));
-        PorCobrarText = Soles(items2
+        var rowItems = _rows.Select(r => r.Item).ToList();
+        DepositadoText = Soles(rowItems.Where(i => i.Estado == DetraccionVentaEstado.Depositada).Sum(i => i.MontoDepositado ?? i.Monto ?? 0M));
+        PorCobrarText = Soles(rowItems
             .Where(i => i.Estado is DetraccionVentaEstado.Pendiente or DetraccionVentaEstado.SinDeposito)
             .Sum(i => i.Monto ?? 0M));
-        SinDepositoCount = items2.Count(i => i.Estado == DetraccionVentaEstado.SinDeposito);
-        SinDepositoText = Soles(items2.Where(i => i.Estado == DetraccionVentaEstado.SinDeposito).Sum(i => i.Monto ?? 0M));
-        ConstanciasPorGrabar = items2.Count(i => i.ConstanciaPorGrabar);
+        SinDepositoCount = rowItems.Count(i => i.Estado == DetraccionVentaEstado.SinDeposito);
+        SinDepositoText = Soles(rowItems.Where(i => i.Estado == DetraccionVentaEstado.SinDeposito).Sum(i => i.Monto ?? 0M));
+        ConstanciasPorGrabar = rowItems.Count(i => i.ConstanciaPorGrabar);
         UpdateSelection();
         ApplyFilter();
     }
@@ -1045,8 +1045,8 @@ public partial class DetraccionesVentasViewModel : ObservableObject
                     // Balance is taken as an absolute value minus what is already linked, with a
                     // floor of zero. For example, a balance of -1180 with 1000 linked leaves 180,
                     // and the link is the smaller of that and what remains of the credit.
-                    var pending2 = Math.Max(0M, Math.Abs(doc.Balance) - doc.AlreadyLinkedAmount);
-                    var amount = Math.Min(abono.Movement.Remaining, pending2);
+                    var docPending = Math.Max(0M, Math.Abs(doc.Balance) - doc.AlreadyLinkedAmount);
+                    var amount = Math.Min(abono.Movement.Remaining, docPending);
                     if (amount <= 0M)
                     {
                         problems.Add(row.Documento + ": ya no tiene saldo por vincular");
