@@ -650,7 +650,7 @@ public partial class FenrinoPartiesViewModel : ObservableObject
     private static FenrinoPartyRow ToRow(DataRow row)
     {
         var tipo = Get(row, "TIPO");
-        var row2 = new FenrinoPartyRow
+        return new FenrinoPartyRow
         {
             TipoCode = tipo,
             TipoText = tipo switch { "1" => "Proveedor", "2" => "Cliente", "" => "—", _ => $"Otro ({tipo})" },
@@ -663,7 +663,6 @@ public partial class FenrinoPartiesViewModel : ObservableObject
             Code = Get(row, "CODIGO"),
             Source = row,
         };
-        return row2;
     }
 
     private static string JoinName(DataRow row)
