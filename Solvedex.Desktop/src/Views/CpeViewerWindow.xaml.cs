@@ -248,7 +248,7 @@ public partial class CpeViewerWindow : Window
     {
         // Only reloads while the PDF tab (index 1) is selected; otherwise the tab's own selection
         // handler loads it when opened.
-        if(e.PropertyName == nameof(CpeViewerViewModel.Row) && ViewModel.SelectedTab == 1)
+        if(e.PropertyName == nameof(CpeViewerViewModel.Row) && ViewModel.SelectedTab == CpeViewerViewModel.TabPdf)
         {
             await ShowPdfAsync();
         }
@@ -260,7 +260,7 @@ public partial class CpeViewerWindow : Window
         // a PDF reload.
         if(e.OriginalSource != Tabs) { return; } // ignora el SelectionChanged que sube de los controles hijos
 
-        if(Tabs.SelectedIndex == 1)
+        if(Tabs.SelectedIndex == CpeViewerViewModel.TabPdf)
         {
             await ShowPdfAsync();
         }
