@@ -244,7 +244,7 @@ public partial class HonorarioLlevarViewModel : ObservableObject
                 // "Honorarios" plus the name.
                 var glosa = item.Source.Concepto.Trim();
                 item.Glosa = glosa.Length > 0
-                    ? glosa.Length > 60 ? glosa[..60].TrimEnd() : glosa
+                    ? glosa.Length > HonorarioLlevarItem.GlosaMax ? glosa[..HonorarioLlevarItem.GlosaMax].TrimEnd() : glosa
                     : _defaults.GlosaByRut.TryGetValue(ruc, out var la) && la.Length > 0
                         ? la
                         : $"Honorarios {item.Prestador}".Trim();
