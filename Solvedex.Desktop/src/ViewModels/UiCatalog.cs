@@ -4,11 +4,11 @@ using System.ComponentModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 
-// Fase 4 conciliación SUNAT: ayudantes del flujo «Vincular con comprobante» del detalle de transacción
-// de Tesorería. Se reconstruyen pieza por pieza (pasos 4-9 del plan de causación SUNAT) sobre lo que ya
+// Ayudantes del flujo «Vincular con comprobante» del detalle de transacción
+// de Tesorería. Se reconstruyen pieza por pieza sobre lo que ya
 // se cableó inline (búsqueda con debounce + detracción + destino de compra condominial); quedan el
 // desglose ReconciliationLink (1+ partidas con glosa y monto), la sugerencia por correspondencia exacta,
-// el preview del asiento y (paso 9) el combo de destino («Descripción parada», estrategia base V1.5).
+// el preview del asiento y el combo de destino («Descripción parada»).
 // Extraídos del antiguo TreasuryDesktopViewModel; el resto es el flujo inline
 // (OpenLinkDocument/OpenDirectExpense/confirmar vínculo, en TreasuryDesktopViewModel.cs).
 
