@@ -25,7 +25,7 @@ public partial class BankMovementsView : UserControl
     private ReconciliationPanel? _panel;
     private Guid? _panelTransactionId;
     private bool _openingPanel;
-    private double _panelWidth = 470;
+    private double _panelWidth = DefaultPanelWidth;
     private const double DefaultPanelWidth = 470;
 
     public BankMovementsView(BankAccountsViewModel viewModel, IServiceScopeFactory scopeFactory, IServiceProvider serviceProvider)
