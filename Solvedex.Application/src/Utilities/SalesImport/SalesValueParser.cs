@@ -23,10 +23,10 @@ public static class SalesValueParser
         {
             null => string.Empty,
             string stringValue => stringValue.Trim(),
-            double double2 => double2 == Math.Floor(double2) && Math.Abs(double2) < 1e15
-                ? double2.ToString("0", CultureInfo.InvariantCulture)
-                : double2.ToString(CultureInfo.InvariantCulture),
-            decimal decimal2 => decimal2.ToString(CultureInfo.InvariantCulture),
+            double doubleValue => doubleValue == Math.Floor(doubleValue) && Math.Abs(doubleValue) < 1e15
+                ? doubleValue.ToString("0", CultureInfo.InvariantCulture)
+                : doubleValue.ToString(CultureInfo.InvariantCulture),
+            decimal decimalValue => decimalValue.ToString(CultureInfo.InvariantCulture),
             DateTime date => date.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
             _ => Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim() ?? string.Empty
         };
@@ -86,14 +86,14 @@ public static class SalesValueParser
 
         switch (value)
         {
-            case double double2:
+            case double doubleValue:
                 // This cast throws OverflowException for NaN, infinity or values beyond decimal's
                 // range.
-                return (decimal)double2;
-            case decimal decimal2:
-                return decimal2;
-            case int int2:
-                return int2;
+                return (decimal)doubleValue;
+            case decimal decimalValue:
+                return decimalValue;
+            case int intValue:
+                return intValue;
             case bool:
                 return null;
         }
