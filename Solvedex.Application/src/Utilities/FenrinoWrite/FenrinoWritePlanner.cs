@@ -339,7 +339,7 @@ public static class FenrinoWritePlanner
         int gravadaColumn)
     {
         if (zeroIgvSamples is null || zeroIgvSamples.Count == 0 || columnLabels is null || columnLabels.Count == 0)
-            return (-1, -1, string.Empty);
+            return (SalesNetoLayout.Unknown, SalesNetoLayout.Unknown, string.Empty);
 
         // Counts, per column, the sales without IGV where that column is the only non-zero one; a
         // sale with zero or several non-zero columns says nothing about which is exempt or
@@ -364,7 +364,7 @@ public static class FenrinoWritePlanner
                     return column;
             }
 
-            return -1;
+            return SalesNetoLayout.Unknown;
         }
 
         // Total number of single-column sales, reported in the message; it includes columns that
@@ -374,7 +374,7 @@ public static class FenrinoWritePlanner
         var inafecta = Find("INAF");
         // Both words can match the same label-bearing column; then it is kept only as exonerada.
         if (inafecta == exonerada)
-            inafecta = -1;
+            inafecta = SalesNetoLayout.Unknown;
 
         var found = new List<string>();
         if (exonerada >= 0)
