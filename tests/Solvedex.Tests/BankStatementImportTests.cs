@@ -150,7 +150,7 @@ public sealed class BankStatementImportTests(MariaDbServer server)
         Assert.Equal((0, 3), (result.Imported, result.Duplicates));
         Assert.Equal(
             [
-                (-150.25m, "Sin procesar", "", (string?)null, (int?)null, true, true),
+                (-150.25m, "Sin procesar", "", null, null, true, true),
                 (-300m, "Vinculado", "F001-25", null, null, false, false),
                 (-7.5m, "En FENRINO", "", "Enviado", 15, false, false),
             ],

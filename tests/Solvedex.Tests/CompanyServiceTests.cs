@@ -103,7 +103,7 @@ public sealed class CompanyServiceTests(MariaDbServer server)
         await parties.UpdateFromSunatAsync("20100000001", "OTRO NOMBRE", "ACTIVO", "HABIDO", true, null);
 
         var account = Assert.Single(await parties.ListAccountsByPartyAsync("20100000001"));
-        Assert.Equal(("42121", "FACTURAS POR PAGAR", (string?)null), (account.AccountCode, account.AccountName, account.Currency));
+        Assert.Equal(("42121", "FACTURAS POR PAGAR", null), (account.AccountCode, account.AccountName, account.Currency));
         var profile = await parties.GetProfileAsync("20100000001");
         Assert.Equal(("PROVEEDOR SAC", "037", 12m, "ACTIVO", "HABIDO", true, false),
             (profile.PartyName, profile.DetraccionCode, profile.DetraccionPercent, profile.SunatState, profile.SunatCondition, profile.IsRetentionAgent, profile.IsPerceptionAgent));

@@ -104,7 +104,7 @@ public class UpdateBuilderTests(MariaDbServer server)
         Assert.Equal(0, plan.AmbiguousRows);
         foreach (var statement in plan.Statements)
         {
-            Assert.Equal((long)statement.ExpectedRows, Convert.ToInt64(Command(connection, statement.CountSql, statement.CountParameters).ExecuteScalar()));
+            Assert.Equal(statement.ExpectedRows, Convert.ToInt64(Command(connection, statement.CountSql, statement.CountParameters).ExecuteScalar()));
             Assert.Equal(statement.ExpectedRows, Command(connection, statement.UpdateSql, statement.UpdateParameters).ExecuteNonQuery());
         }
 
