@@ -23,8 +23,7 @@ public class ChartOfAccountService(
 
     public async Task<IReadOnlyList<ChartOfAccountDto>> ListAsync(CancellationToken cancellationToken = default)
     {
-        var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        await using var _dbDispose = db;
+        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
         var all = await db.ChartOfAccounts.OrderBy(a => a.Code).ToListAsync(cancellationToken);
         // ToDictionary throws if two accounts share a code, so listing depends on codes being
         // unique.
@@ -63,8 +62,7 @@ public class ChartOfAccountService(
         }
 
         var watch = Stopwatch.StartNew();
-        var db = await _dbFactory.CreateAsync(companyId, cancellationToken);
-        await using var _dbDispose = db;
+        await using var db = await _dbFactory.CreateAsync(companyId, cancellationToken);
 
         // The synchronous query runs on the thread pool. The token only stops the task if it has
         // not started yet, and it does not cancel a query that is already running.
@@ -114,8 +112,7 @@ public class ChartOfAccountService(
             throw new ArgumentException("El nombre de la cuenta es obligatorio.");
         }
 
-        var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        await using var _dbDispose = db;
+        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
 
         if (!string.IsNullOrEmpty(request.ParentCode))
         {
@@ -193,8 +190,7 @@ public class ChartOfAccountService(
     /// </summary>
     public async Task DeactivateAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        await using var _dbDispose = db;
+        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
         var account = await db.ChartOfAccounts.FindAsync([id], cancellationToken) ?? throw new InvalidOperationException("La cuenta no existe.");
         account.IsActive = false;
         account.UpdatedAt = DateTime.UtcNow;
@@ -204,8 +200,7 @@ public class ChartOfAccountService(
 
     public async Task ActivateAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        await using var _dbDispose = db;
+        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
         var account = await db.ChartOfAccounts.FindAsync([id], cancellationToken) ?? throw new InvalidOperationException("La cuenta no existe.");
         account.IsActive = true;
         account.UpdatedAt = DateTime.UtcNow;
@@ -215,8 +210,7 @@ public class ChartOfAccountService(
 
     public async Task SetPermiteMovimientosAsync(Guid id, bool permiteMovimientos, CancellationToken cancellationToken = default)
     {
-        var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        await using var _dbDispose = db;
+        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
         var account = await db.ChartOfAccounts.FindAsync([id], cancellationToken) ?? throw new InvalidOperationException("La cuenta no existe.");
         account.PermiteMovimientos = permiteMovimientos;
         account.UpdatedAt = DateTime.UtcNow;
@@ -230,8 +224,7 @@ public class ChartOfAccountService(
     /// </summary>
     public async Task DeleteAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        await using var _dbDispose = db;
+        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
         var account = await db.ChartOfAccounts.FindAsync([id], cancellationToken) ?? throw new InvalidOperationException("La cuenta no existe.");
         // Children are found by code, not by id, because the hierarchy is stored as ParentCode
         // strings.
@@ -248,8 +241,7 @@ public class ChartOfAccountService(
 
     public async Task<int> DeleteAllAsync(CancellationToken cancellationToken = default)
     {
-        var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        await using var _dbDispose = db;
+        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
         // This is a single bulk DELETE that does not load entities into the context. No subaccount
         // check applies, and the returned count comes from the database.
         var deleted = await db.ChartOfAccounts.ExecuteDeleteAsync(cancellationToken);
@@ -287,8 +279,7 @@ public class ChartOfAccountService(
     /// </summary>
     private async Task<ImportChartOfAccountsResult> ImportRowsAsync(List<AccountRow> rows, CancellationToken cancellationToken)
     {
-        var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
-        await using var _dbDispose = db;
+        await using var db = await _dbFactory.CreateAsync(_companyContext.CompanyId, cancellationToken);
 
         // The whole chart is loaded and keyed by code. Two stored accounts with the same code
         // would make this throw before any row is processed.
