@@ -213,13 +213,13 @@ public class SunatHonorariosService : ISunatHonorariosService
     /// <summary>Carpeta de ejecución SOL compartida por un registro: archivos y capturas de la misma corrida.</summary>
     public async Task<string> CreateCaptureFolderAsync(string area, CancellationToken cancellationToken = default)
     {
-        var area_ = Path.Combine(await GetAreaFolderAsync(area, cancellationToken), "registro");
+        var registroFolder = Path.Combine(await GetAreaFolderAsync(area, cancellationToken), "registro");
         // Second-resolution local timestamps. Two captures in the same second for one area share
         // the folder.
-        var folder = Path.Combine(area_, DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture));
+        var folder = Path.Combine(registroFolder, DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture));
         Directory.CreateDirectory(folder);
         // Pruning runs after the new folder exists, inside the parent "registro" folder.
-        SolCaptureCleanup.Prune(area_);
+        SolCaptureCleanup.Prune(registroFolder);
         return folder;
     }
 
