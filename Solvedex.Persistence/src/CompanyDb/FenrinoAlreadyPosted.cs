@@ -91,8 +91,8 @@ internal static class FenrinoAlreadyPosted
             // The window reaches 10 days before the earliest movement and up to 11 days after the
             // latest, with an exclusive upper bound. For movements from 3 Mar to 5 Mar it is 21
             // Feb up to but not including 16 Mar, so it covers through 15 Mar.
-            var from = byAccount.Min(t => t.TransactionDate).Date.AddDays(-10);
-            var to = byAccount.Max(t => t.TransactionDate).Date.AddDays(11);
+            var from = byAccount.Min(t => t.TransactionDate).Date.AddDays(-DateWindowDays);
+            var to = byAccount.Max(t => t.TransactionDate).Date.AddDays(DateWindowDays + 1);
             var all = await BankLinesAsync(integration, byAccount.Key, code, cancellationToken);
             // Lines without a date are always kept, because there is no date to rule them out.
             var around = all.Where(r => r.Fecha is null
@@ -349,8 +349,8 @@ internal static class FenrinoAlreadyPosted
             .ToList();
         if (movements.Count == 0) return [];
 
-        var from = movements.Min(m => m.TransactionDate).Date.AddDays(-10);
-        var to = movements.Max(m => m.TransactionDate).Date.AddDays(11);
+        var from = movements.Min(m => m.TransactionDate).Date.AddDays(-DateWindowDays);
+        var to = movements.Max(m => m.TransactionDate).Date.AddDays(DateWindowDays + 1);
         // A null code asks for lines of every account in the window, so each account can be scored
         // on its own.
         var raws = await integration.FetchFenrinoBankLinesAsync(null, from, to, cancellationToken);
