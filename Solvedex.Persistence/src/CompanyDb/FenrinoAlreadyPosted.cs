@@ -110,18 +110,18 @@ internal static class FenrinoAlreadyPosted
             var bankMovements = await withinRange
                 .Select(t => new { t.Id, t.TransactionDate, t.Credit, t.Debit, t.Reference, t.Status })
                 .ToListAsync(cancellationToken);
-            var around2 = bankMovements
+            var movementsInWindow = bankMovements
                 .Select(t => new Mov(t.Id, t.TransactionDate, t.Credit, t.Debit, t.Reference, t.Status))
                 .ToList();
             // A candidate the database query did not return, for example one not yet saved, is
             // still added so it takes part in matching.
-            foreach (var extra in byAccount.Where(c => around2.All(a => a.Id != c.Id)))
-                around2.Add(new Mov(extra.Id, extra.TransactionDate, extra.Credit, extra.Debit,
+            foreach (var extra in byAccount.Where(c => movementsInWindow.All(a => a.Id != c.Id)))
+                movementsInWindow.Add(new Mov(extra.Id, extra.TransactionDate, extra.Credit, extra.Debit,
                     extra.Reference, extra.Status));
 
             // Los movimientos ya enviados a la cola llevan su Mtv; las líneas del programa en
             // FENRINO con ese Mtv son el enlace exacto.
-            var recorded = await RecordedMtvsAsync(db, around2.Select(a => a.Id), cancellationToken);
+            var recorded = await RecordedMtvsAsync(db, movementsInWindow.Select(a => a.Id), cancellationToken);
             var byMtv = around.Where(r => r.IsFromSolvedex)
                 .GroupBy(r => r.Mtv.Trim(), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
@@ -130,7 +130,7 @@ internal static class FenrinoAlreadyPosted
             // lines count as two and consuming one leaves the other free for another movement.
             var consumed = new HashSet<FenrinoVoucherRawRow>(ReferenceEqualityComparer.Instance);
             var exactIds = new HashSet<Guid>();
-            foreach (var t in around2)
+            foreach (var t in movementsInWindow)
             {
                 if (!recorded.TryGetValue(t.Id, out var mtvs)) continue;
 
@@ -159,9 +159,9 @@ internal static class FenrinoAlreadyPosted
 
             // El resto se casa con las líneas sin enlazar; sólo es seguro si casó por número de
             // operación.
-            var exactMovs = around2.Where(t => t.Status == BankTransactionStatus.Credited
+            var exactMovs = movementsInWindow.Where(t => t.Status == BankTransactionStatus.Credited
                                                && !exactIds.Contains(t.Id)).ToList();
-            var pool = around2.Where(t => t.Status != BankTransactionStatus.Credited
+            var pool = movementsInWindow.Where(t => t.Status != BankTransactionStatus.Credited
                                           && !exactIds.Contains(t.Id)).ToList();
             var matches = BankFenrinoMatcher.Match(
                 exactMovs.Concat(pool).Select(Dto).ToList(), unlinked);
