@@ -341,16 +341,16 @@ public class SunatIgvAgentesService : ISunatIgvAgentesService
 
         // For example, "202405" is shown as "05/2024". Any other length is shown unchanged.
         var periodo = perTributario.Length == 6 ? perTributario.Substring(4) + "/" + perTributario.Substring(0, 4) : perTributario;
-        var message2 = parts.Count == 0
+        var summary = parts.Count == 0
             ? "No se bajó nada de SUNAT."
             : found == 0 && counted == parts.Count
                 ? "Listo: SUNAT no tiene comprobantes de retención ni de percepción para " + periodo + " (recibidos ni emitidos)."
                 : "Bajado de SUNAT (" + periodo + "): " + string.Join("; ", parts) + ".";
-        if (errors.Count > 0) message2 += " Revisar: " + string.Join("; ", errors) + ".";
+        if (errors.Count > 0) summary += " Revisar: " + string.Join("; ", errors) + ".";
 
         // The operation counts as successful when at least one response was saved, even if others
         // are listed as errors.
-        return parts.Count > 0 ? SunatOperationResult.Ok(message2) : SunatOperationResult.Fail(message2);
+        return parts.Count > 0 ? SunatOperationResult.Ok(summary) : SunatOperationResult.Fail(summary);
     }
 
     // ----- Comparación -----
@@ -388,7 +388,7 @@ public class SunatIgvAgentesService : ISunatIgvAgentesService
             }
         }
 
-        var rows2 = IgvAgentComparer.Compare(sunat, fenrino.Rows, names);
+        var comparedRows = IgvAgentComparer.Compare(sunat, fenrino.Rows, names);
         var label = kind.DisplayName().ToLowerInvariant();
         string message;
         if (sunat is null)
@@ -397,10 +397,10 @@ public class SunatIgvAgentesService : ISunatIgvAgentesService
         }
         else
         {
-            var matched = rows2.Count(r => r.Status == IgvAgentMatchStatus.Matched);
-            var missing = rows2.Count(r => r.Status == IgvAgentMatchStatus.MissingInFenrino);
-            var orphan = rows2.Count(r => r.Status == IgvAgentMatchStatus.OrphanInFenrino);
-            var conflict = rows2.Count(r => r.Status == IgvAgentMatchStatus.AmountMismatch);
+            var matched = comparedRows.Count(r => r.Status == IgvAgentMatchStatus.Matched);
+            var missing = comparedRows.Count(r => r.Status == IgvAgentMatchStatus.MissingInFenrino);
+            var orphan = comparedRows.Count(r => r.Status == IgvAgentMatchStatus.OrphanInFenrino);
+            var conflict = comparedRows.Count(r => r.Status == IgvAgentMatchStatus.AmountMismatch);
             message = $"SUNAT: {sunat.Count} comprobantes de {label} (bajados el {downloadedAt:dd/MM/yyyy HH:mm}). " +
                       $"Coinciden {matched}, con diferencia {conflict}, faltan en FENRINO {missing}, no están en SUNAT {orphan}." +
                       (fenrino.Succeeded ? string.Empty : " " + fenrino.Message);
@@ -412,7 +412,7 @@ public class SunatIgvAgentesService : ISunatIgvAgentesService
             Message = message,
             HasSunat = sunat is not null,
             SunatDownloadedAt = downloadedAt,
-            Rows = rows2,
+            Rows = comparedRows,
         };
     }
 
