@@ -28,7 +28,7 @@ public partial class FenrinoUpdateService : IFenrinoUpdateService
                 throw new QueryValidationException($"La tabla MDH_VOU no tiene la columna {name}.");
         }
 
-        if (updates.Count == 0 || updates.Count > 5000)
+        if (updates.Count == 0 || updates.Count > IFenrinoUpdateService.MaxRowsPerUpdate)
             throw new QueryValidationException("Elige entre 1 y 5,000 constancias para grabar.");
 
         var accessPath = await _integrationService.GetFenrinoAccessFilePathAsync(cancellationToken);

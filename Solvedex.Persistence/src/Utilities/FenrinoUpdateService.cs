@@ -106,12 +106,12 @@ public partial class FenrinoUpdateService : IFenrinoUpdateService
                 $"Los filtros abarcan TODA la tabla ({total:N0} filas). Por seguridad no se permite: afina los filtros.");
         }
 
-        // 5000 must stay equal to the limit in ExecuteAsync and RepairSolvedexDocumentDatesAsync,
+        // MaxRowsPerUpdate is also the limit in ExecuteAsync and RepairSolvedexDocumentDatesAsync,
         // or a preview could approve a count that execution rejects.
-        if (affected > 5000)
+        if (affected > IFenrinoUpdateService.MaxRowsPerUpdate)
         {
             blockers.Add(
-                $"Son {affected:N0} filas; el máximo por actualización es {5000:N0}. " +
+                $"Son {affected:N0} filas; el máximo por actualización es {IFenrinoUpdateService.MaxRowsPerUpdate:N0}. " +
                 "Divide el cambio con filtros más precisos (por ejemplo, por mes).");
         }
 
@@ -246,9 +246,9 @@ public partial class FenrinoUpdateService : IFenrinoUpdateService
         EnsurePermission();
         var built = FenrinoUpdateBuilder.Build(request.Definition, schema);
 
-        // 5000 is the same per-run maximum that the preview applies. A request outside 1..5000 can
-        // only come from a stale or bypassed preview.
-        if (request.ExpectedRows <= 0 || request.ExpectedRows > 5000)
+        // MaxRowsPerUpdate is the same per-run maximum that the preview applies. A request outside
+        // 1..MaxRowsPerUpdate can only come from a stale or bypassed preview.
+        if (request.ExpectedRows <= 0 || request.ExpectedRows > IFenrinoUpdateService.MaxRowsPerUpdate)
         {
             throw new QueryValidationException("Vuelve a previsualizar: la cantidad de filas no es válida.");
         }
@@ -606,9 +606,9 @@ public partial class FenrinoUpdateService : IFenrinoUpdateService
             blockers.Add("Todos los asientos de Solvedex ya tienen la fecha del documento y el vencimiento iguales a FENRINO. No hay nada que corregir.");
         }
 
-        if (fixes.Count > 5000)
+        if (fixes.Count > IFenrinoUpdateService.MaxRowsPerUpdate)
         {
-            blockers.Add($"Son {fixes.Count:N0} filas: el máximo por vez es {5000:N0}.");
+            blockers.Add($"Son {fixes.Count:N0} filas: el máximo por vez es {IFenrinoUpdateService.MaxRowsPerUpdate:N0}.");
         }
 
         return new UpdatePreview
@@ -639,7 +639,7 @@ public partial class FenrinoUpdateService : IFenrinoUpdateService
         EnsurePermission();
         var table = VoucherSchema(schema);
 
-        if (expectedRows <= 0 || expectedRows > 5000)
+        if (expectedRows <= 0 || expectedRows > IFenrinoUpdateService.MaxRowsPerUpdate)
         {
             throw new QueryValidationException("Vuelve a previsualizar: la cantidad de filas no es válida.");
         }
