@@ -465,18 +465,18 @@ public partial class FenrinoUpdateService : IFenrinoUpdateService
             await using var update = connection.CreateCommand(sql, parameters.ToArray());
             update.Transaction = transaction;
             update.CommandTimeout = CommandTimeoutSeconds;
-            var rows2 = await update.ExecuteNonQueryAsync(cancellationToken);
+            var updatedRows = await update.ExecuteNonQueryAsync(cancellationToken);
             // Each group's statement must touch exactly as many rows as the snapshot holds for
             // that key. Otherwise rows outside the snapshot, or rows already changed by an earlier
             // group, were hit, and the whole transaction is rolled back.
-            if (rows2 != rows.Count)
+            if (updatedRows != rows.Count)
             {
                 throw new QueryValidationException(
-                    $"Un grupo de la corrección esperaba {rows.Count:N0} filas y el motor informó {rows2:N0}. " +
+                    $"Un grupo de la corrección esperaba {rows.Count:N0} filas y el motor informó {updatedRows:N0}. " +
                     "Se revirtió todo; no se modificó nada.");
             }
 
-            changed += rows2;
+            changed += updatedRows;
         }
 
         // This sum check also catches rows missing from every group, even though every group
@@ -861,11 +861,11 @@ public partial class FenrinoUpdateService : IFenrinoUpdateService
             }
 
             if (!original.Found) continue;
-            var doc2 = DateOf(row[index["FECHAD"]]);
+            var docDate = DateOf(row[index["FECHAD"]]);
             var due = DateOf(row[index["FECHAV"]]);
             // Dates are compared without their time part, and null equals null, so a line is
             // listed only when a date actually differs.
-            if (doc2 == original.Doc && due == original.Due) continue;
+            if (docDate == original.Doc && due == original.Due) continue;
 
             fixes.Add(new DateFix(row, original.Doc, original.Due));
         }
