@@ -303,9 +303,9 @@ public class AttachmentReader : IAttachmentReader
         // line that repeats is never kept as data.
         var repeated = lines.GroupBy(Key).Where(g => g.Count() > 1).Select(g => g.Key).ToHashSet();
 
-        var rows2 = new List<IReadOnlyList<string>>();
+        var dataRows = new List<IReadOnlyList<string>>();
         var skipped = 0;
-        for (var i = start; i < lines.Count && rows2.Count < MaxReadRows; i++)
+        for (var i = start; i < lines.Count && dataRows.Count < MaxReadRows; i++)
         {
             var line = lines[i];
             // A non-core line still counts as data when it spans from the first to the last
@@ -329,12 +329,12 @@ public class AttachmentReader : IAttachmentReader
             }
             // Columns that no cell reached stay null in the array and become empty strings here.
             for (var i2 = 0; i2 < cells.Length; i2++) cells[i2] ??= string.Empty;
-            rows2.Add(cells);
+            dataRows.Add(cells);
         }
 
         var notes = new List<string> { "PDF leído por posición de columnas: revisa la muestra antes de usarlo." };
         if (skipped > 0) notes.Add($"Se omitieron {skipped:N0} líneas que no son de la tabla (títulos, totales, encabezados de página).");
-        return Build(filePath, "PDF", headers, rows2, notes);
+        return Build(filePath, "PDF", headers, dataRows, notes);
     }
 
     /// <summary>
