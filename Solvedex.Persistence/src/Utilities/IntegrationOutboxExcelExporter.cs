@@ -74,7 +74,7 @@ public static class IntegrationOutboxExcelExporter
             detail.Cell(1, h + 1).Value = detailHeaders[h];
         }
 
-        var row2 = 2;
+        var detailRow = 2;
         for (var i = 0; i < entries.Count; i++)
         {
             var (item, lines, _) = entries[i];
@@ -84,29 +84,29 @@ public static class IntegrationOutboxExcelExporter
                 lineNo++;
                 // The movement number repeats the "N.º" shown on the first sheet, so detail rows
                 // can be matched to their movement.
-                detail.Cell(row2, 1).Value = i + 1;
-                detail.Cell(row2, 2).Value = item.Description;
-                detail.Cell(row2, 3).Value = item.Status;
-                detail.Cell(row2, 4).Value = lineNo;
-                detail.Cell(row2, 5).Value = line.Origen;
-                detail.Cell(row2, 6).Value = line.AccountCode;
-                detail.Cell(row2, 7).Value = line.Debit;
-                detail.Cell(row2, 8).Value = line.Credit;
-                detail.Cell(row2, 9).Value = line.Glosa;
-                detail.Cell(row2, 10).Value = line.PartyCode ?? string.Empty;
-                detail.Cell(row2, 11).Value = line.DocumentTypeCode ?? string.Empty;
-                detail.Cell(row2, 12).Value = line.DocumentNumber ?? string.Empty;
-                detail.Cell(row2, 13).Value = line.Currency;
-                detail.Cell(row2, 14).Value = line.ExchangeRate;
-                detail.Cell(row2, 15).Value = line.FlujoEfectivoCode ?? string.Empty;
-                detail.Cell(row2, 16).Value = line.MedioPagoCode ?? string.Empty;
-                row2++;
+                detail.Cell(detailRow, 1).Value = i + 1;
+                detail.Cell(detailRow, 2).Value = item.Description;
+                detail.Cell(detailRow, 3).Value = item.Status;
+                detail.Cell(detailRow, 4).Value = lineNo;
+                detail.Cell(detailRow, 5).Value = line.Origen;
+                detail.Cell(detailRow, 6).Value = line.AccountCode;
+                detail.Cell(detailRow, 7).Value = line.Debit;
+                detail.Cell(detailRow, 8).Value = line.Credit;
+                detail.Cell(detailRow, 9).Value = line.Glosa;
+                detail.Cell(detailRow, 10).Value = line.PartyCode ?? string.Empty;
+                detail.Cell(detailRow, 11).Value = line.DocumentTypeCode ?? string.Empty;
+                detail.Cell(detailRow, 12).Value = line.DocumentNumber ?? string.Empty;
+                detail.Cell(detailRow, 13).Value = line.Currency;
+                detail.Cell(detailRow, 14).Value = line.ExchangeRate;
+                detail.Cell(detailRow, 15).Value = line.FlujoEfectivoCode ?? string.Empty;
+                detail.Cell(detailRow, 16).Value = line.MedioPagoCode ?? string.Empty;
+                detailRow++;
             }
         }
 
         // Clamping to 1 keeps the header row styled and filtered when no entry has lines. For
-        // example, no lines leaves row2 at 2, so detailLast becomes 1.
-        var detailLast = Math.Max(row2 - 1, 1);
+        // example, no lines leaves detailRow at 2, so detailLast becomes 1.
+        var detailLast = Math.Max(detailRow - 1, 1);
         Style(detail, detailHeaders.Length, detailLast);
         // The number and text formats are applied only when the sheet has data rows. With none,
         // the range would run from row 2 back up to row 1.
