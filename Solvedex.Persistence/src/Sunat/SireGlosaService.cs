@@ -41,7 +41,7 @@ public sealed class SireGlosaService : ISireGlosaService
         {
             var system = SireGlosaPrompt.SystemText(ventas, previous.Ejemplos);
             // At most 25 comprobantes go in one call: 60 rows make three calls of 25, 25 and 10.
-            var batches = contexts.Chunk(25).ToList();
+            var batches = contexts.Chunk(SireGlosaPrompt.BatchSize).ToList();
             for (var n = 0; n < batches.Count; n++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -126,7 +126,7 @@ public sealed class SireGlosaService : ISireGlosaService
         if (useAi)
         {
             var system = SireGlosaPrompt.SystemText(ventas, previous.Ejemplos);
-            foreach (var batch in contexts.Chunk(25))
+            foreach (var batch in contexts.Chunk(SireGlosaPrompt.BatchSize))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 try
