@@ -9,8 +9,8 @@ namespace Solvedex.Persistence.Utilities;
 
 public class AttachmentReader : IAttachmentReader
 {
-    private const long MaxAttachmentBytes = 25L * 1024 * 1024;
-    private const int MaxReadRows = 50_000;
+    private const long MaxAttachmentBytes = IAttachmentReader.MaxBytes;
+    private const int MaxReadRows = IAttachmentReader.MaxRows;
 
     public Task<AttachedTable> ReadAsync(string filePath, CancellationToken cancellationToken = default)
     {
