@@ -21,7 +21,7 @@ public class SunatDetraccionesService : ISunatDetraccionesService
     /// Review only flags documents with no constancy, in soles, and a total strictly above this
     /// amount. A total of exactly 700 is not flagged.
     /// </summary>
-    private const decimal ReviewThreshold = 700m;
+    private const decimal ReviewThreshold = DetraccionCompraBuilder.MontoMinimo;
 
     private readonly IIntegrationConfigurationService _integrationService;
     private readonly ISunatSireService _sireService;
