@@ -798,19 +798,9 @@ public partial class DocumentMovementMatchViewModel : ObservableObject
         }
         else
         {
-            CheckedMovements.Remove(movement);
-
-            // Si se quitó el movimiento abierto, pasa el foco al primero de los que siguen marcados.
-            if (SelectedMovement?.TransactionId == movement.TransactionId && CheckedMovements.Count > 0)
-            {
-                var next = CheckedMovements[0];
-                _keepMarks = true;
-                SelectedMovement = next;
-                _keepMarks = false;
-                _refreshingList = true;
-                ListSelection = Movements.FirstOrDefault(m => m.TransactionId == next.TransactionId);
-                _refreshingList = false;
-            }
+            // Quitar el tilde desde su casilla es lo mismo que quitarlo desde la lista de marcados.
+            UncheckMovement(movement);
+            return;
         }
 
         _scores = null;
