@@ -63,6 +63,11 @@ public partial class App : System.Windows.Application
             return;
         }
 
+        // Manejadores de clase para todo el programa (grids, cajas de texto, scroll del touchpad).
+        DataGridHorizontalWheel.Register();
+        EnterCommitsBinding.Register();
+        WheelScrollFix.Register();
+
         try
         {
             ApplyPreferences(new UiPreferencesService().Load());
