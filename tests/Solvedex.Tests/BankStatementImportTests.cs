@@ -128,6 +128,31 @@ public sealed class BankStatementImportTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task Pdf_statement_within_one_year_keeps_a_row_dated_before_its_start_in_that_year()
+    {
+        var (world, service) = await CompanyAsync();
+        var cases = new (string Bank, string Account, byte[] Pdf, DateTime Date, DateTime ValueDate)[]
+        {
+            ("BCP", "191-1234567-0-11", Pdf("BANCO DE CREDITO DEL PERU", "ESTADO DE CUENTA CORRIENTE", "EMPRESA DE PRUEBA SAC", "CUENTA 191-1234567-0-11",
+                "DEL 01/03/2026 AL 31/03/2026", "02-03 27-02 PAGO PROVEEDOR 25.00 125.00"), new(2026, 3, 2), new(2026, 2, 27)),
+            ("Scotiabank", "970-0123456", Pdf("SCOTIABANK PERU", "EMPRESA DE PRUEBA SAC", "CUENTA CORRIENTE 970-0123456", "Desde 01-MAR-2026 Hasta 31-MAR-2026",
+                "FECHA CARGO ABONO", "27/02 02/03 COMPRA TARJETA FEBRERO 779101 60.00 3,540.00"), new(2026, 2, 27), new(2026, 3, 2)),
+        };
+
+        foreach (var c in cases)
+        {
+            var accountId = await AccountAsync(world, c.Bank, c.Account);
+
+            var result = await service.ImportStatementAsync(accountId, c.Pdf, "marzo.pdf");
+
+            Assert.True(result.Succeeded, $"{c.Bank}: {result.Message}");
+            await using var db = await world.Companies.CreateAsync(world.Company.CompanyId);
+            var stored = await db.BankTransactions.SingleAsync(t => t.BankAccountId == accountId);
+            Assert.Equal((c.Date, c.ValueDate), (stored.TransactionDate, stored.ValueDate));
+        }
+    }
+
+    [Fact]
     public async Task Reimport_audit_shows_amount_state_links_outbox_and_what_can_be_replaced()
     {
         var (world, service) = await CompanyAsync();

@@ -210,8 +210,9 @@ public class BcpPdfStatementImporter : IBankStatementImporter
                     return ParseSavings(document);
                 }
 
-                // The year comes from the first "DD/MM/AAAA" date on page 1. A "DD-MM" date whose
-                // month is before the month of that first date belongs to the following year.
+                // The year comes from the first "DD/MM/AAAA" date on page 1. Only when the next one
+                // (the "AL" date) is in a later year does a "DD-MM" date whose month is before the
+                // month of that first date belong to the following year.
                 var statementYear = ExtractStatementYear(document);
                 var startMonth = ExtractStatementStartMonth(document) ?? 1;
                 if (statementYear is null)
@@ -676,7 +677,10 @@ public class BcpPdfStatementImporter : IBankStatementImporter
         }
 
         var match = AnyDateRegex.Match(document.GetPage(1).Text);
-        return match.Success ? int.Parse(match.Value.Substring(3, 2)) : null;
+        var end = match.NextMatch();
+        return end.Success && int.Parse(end.Groups[1].Value) > int.Parse(match.Groups[1].Value)
+            ? int.Parse(match.Value.Substring(3, 2))
+            : null;
     }
 
     private static int YearForDdMm(string ddMm, int year, int startMonth)

@@ -89,8 +89,9 @@ public class ScotiabankPdfStatementImporter : IBankStatementImporter
                 if (accountMismatch is not null)
                     return new BankStatementParseResult { Succeeded = false, ValidationWarning = accountMismatch };
 
-                // The year of the "Desde" date on page 1 is applied to every row, except that a row
-                // whose month is earlier than the "Desde" month is dated in the following year.
+                // The year of the "Desde" date on page 1 is applied to every row, except that, when the
+                // "Hasta" date is in a later year, a row whose month is earlier than the "Desde" month
+                // is dated in the following year.
                 var year = ExtractStatementYear(doc);
                 var startMonth = ExtractStatementStartMonth(doc);
                 if (year is null)
@@ -248,13 +249,13 @@ public class ScotiabankPdfStatementImporter : IBankStatementImporter
         try { return new DateTime(year, month, day); } catch (ArgumentOutOfRangeException) { return null; }
     }
 
-    /// <summary>Mes (1-12) de la fecha 'Desde' de la primera página, o null si no se reconoce.</summary>
+    /// <summary>Mes (1-12) de la fecha 'Desde' de la primera página si la fecha 'Hasta' cae en un año posterior; si no, o si no se reconoce, null.</summary>
     private static int? ExtractStatementStartMonth(PdfDocument document)
     {
         if (document.NumberOfPages == 0) return null;
 
         var match = YearRegex.Match(document.GetPage(1).Text);
-        if (!match.Success) return null;
+        if (!match.Success || !int.TryParse(match.Groups["fin"].Value, out var endYear) || endYear <= int.Parse(match.Groups[1].Value)) return null;
         var index = Array.IndexOf(SpanishMonthAbbreviations, match.Groups["mes"].Value.ToUpperInvariant());
         return index >= 0 ? index + 1 : null;
     }
@@ -302,8 +303,8 @@ public class ScotiabankPdfStatementImporter : IBankStatementImporter
         }
     }
 
-    // Fecha de un estado de Scotiabank: "... Desde DD-MES- AAAA Hasta DD-MES- AAAA". Solo interesan el mes y el año de la fecha de inicio.
-    private static readonly Regex YearRegex = new(@"Desde\s*\d{2}\s*-\s*(?<mes>[A-Za-zÑñ]{3})\s*-\s*(\d{4})", RegexOptions.Compiled);
+    // Fecha de un estado de Scotiabank: "... Desde DD-MES- AAAA Hasta DD-MES- AAAA". Interesan el mes y el año de la fecha de inicio y el año de la de fin.
+    private static readonly Regex YearRegex = new(@"Desde\s*\d{2}\s*-\s*(?<mes>[A-Za-zÑñ]{3})\s*-\s*(\d{4})(?:\s*Hasta\s*\d{2}\s*-\s*[A-Za-zÑñ]{3}\s*-\s*(?<fin>\d{4}))?", RegexOptions.Compiled);
 
     // Una fila del estado de Scotiabank:
     // DD/MM  DD/MM  DESCRIPCION  REFERENCIA(1+ dígitos)  MONTO(N.NN)  SALDO(N.NN)
