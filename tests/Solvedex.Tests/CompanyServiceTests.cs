@@ -1,6 +1,8 @@
 using System.Text.Json;
 using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Solvedex.Application.Abstractions;
 using Solvedex.Application.Accounting;
 using Solvedex.Application.Auditing;
 using Solvedex.Application.Integrations;
@@ -85,6 +87,39 @@ public sealed class CompanyServiceTests(MariaDbServer server)
         await using var check = await world.Companies.CreateAsync(world.Company.CompanyId);
         Assert.Equal(1, await check.Suppliers.CountAsync());
         Assert.Equal(80m, Assert.Single(await check.AccountsPayable.ToListAsync()).Balance);
+    }
+
+    [Fact]
+    public async Task Receivables_and_payables_files_import_over_stored_parties_and_documents_differing_only_in_case()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            // Each code twice, in both cases, with its own copy of the document, as the import stored them before the mend.
+            foreach (var code in new[] { "EXT-D01", "ext-d01" })
+            {
+                var customer = new Customer { Id = Guid.NewGuid(), Code = code, Name = "CLIENTE SAC" };
+                db.Customers.Add(customer);
+                db.AccountsReceivable.Add(new AccountReceivable { Id = Guid.NewGuid(), CustomerId = customer.Id, CustomerCode = code, CustomerName = "CLIENTE SAC", ChartAccountCode = "12121", DocumentTypeCode = "01", DocumentNumber = "F001-25", Balance = 118m });
+            }
+            foreach (var code in new[] { "EXT-Q01", "ext-q01" })
+            {
+                var supplier = new Supplier { Id = Guid.NewGuid(), Code = code, Name = "PROVEEDOR SAC" };
+                db.Suppliers.Add(supplier);
+                db.AccountsPayable.Add(new AccountPayable { Id = Guid.NewGuid(), SupplierId = supplier.Id, SupplierCode = code, SupplierName = "PROVEEDOR SAC", ChartAccountCode = "42121", DocumentTypeCode = "01", DocumentNumber = "F001-25", Balance = 118m });
+            }
+            await db.SaveChangesAsync();
+        }
+        static byte[] File(string account, string code) => System.Text.Encoding.Latin1.GetBytes(
+            ";Cuenta;Código;Razón Social;Doc;Número;F.Venc.;Saldo;Glosa;T;Vou.;F.Vou.;F.Doc.;Vend.Cob.;Zona;Mes\n" +
+            $";{account};{code};EMPRESA SAC;01;F001-25;15/04/2026;80.00;DOCUMENTO;;0001;15/03/2026;15/03/2026;;;03\n");
+        await using var services = world.ProgramServices();
+        using var company = services.CreateScope();
+
+        var cxc = await company.ServiceProvider.GetRequiredService<IAccountReceivableService>().ImportFromFileAsync(File("12121", "ext-d01"), "cxc.csv");
+        var cxp = await company.ServiceProvider.GetRequiredService<IAccountPayableService>().ImportFromFileAsync(File("42121", "EXT-Q01"), "cxp.csv");
+
+        Assert.Equal(((true, 0, 1), (true, 0, 1)), ((cxc.Succeeded, cxc.Imported, cxc.Updated), (cxp.Succeeded, cxp.Imported, cxp.Updated)));
     }
 
     [Fact]

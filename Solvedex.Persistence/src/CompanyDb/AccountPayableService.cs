@@ -165,8 +165,10 @@ public class AccountPayableService(
     {
         await using var db = await dbFactory.CreateAsync(companyContext.CompanyId, cancellationToken);
         // Suppliers are keyed by Code ignoring case, the same way the match check below compares
-        // codes.
-        var suppliersByCode = await db.Suppliers.ToDictionaryAsync(s => s.Code, StringComparer.OrdinalIgnoreCase, cancellationToken);
+        // codes. Of two stored suppliers whose codes differ only in case, the first is used.
+        var suppliersByCode = (await db.Suppliers.ToListAsync(cancellationToken))
+            .GroupBy(s => s.Code, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         // The master check runs only for uploaded files and can be bypassed with forceImport after
         // the user confirms.
@@ -205,10 +207,10 @@ public class AccountPayableService(
         }
 
         // All existing documents are loaded and tracked, so updates need only property changes
-        // before SaveChangesAsync.
-        var existingByKey = await db.AccountsPayable.ToDictionaryAsync(
-            a => (SupplierCode: a.SupplierCode.ToUpperInvariant(), a.ChartAccountCode, a.DocumentNumber),
-            cancellationToken);
+        // before SaveChangesAsync. Of stored duplicates of a key, the first is used.
+        var existingByKey = (await db.AccountsPayable.ToListAsync(cancellationToken))
+            .GroupBy(a => (SupplierCode: a.SupplierCode.ToUpperInvariant(), a.ChartAccountCode, a.DocumentNumber))
+            .ToDictionary(g => g.Key, g => g.First());
 
         var imported = 0;
         var updated = 0;

@@ -262,9 +262,11 @@ public class AccountReceivableService(
     {
         await using var db = await dbFactory.CreateAsync(companyContext.CompanyId, cancellationToken);
 
-        // ToDictionaryAsync throws if two customers share a Code. Lookups below ignore case, the
-        // same way the match check does.
-        var customersByCode = await db.Customers.ToDictionaryAsync(c => c.Code, StringComparer.OrdinalIgnoreCase, cancellationToken);
+        // Lookups below ignore case, the same way the match check does. Of two stored customers
+        // whose codes differ only in case, the first is used.
+        var customersByCode = (await db.Customers.ToListAsync(cancellationToken))
+            .GroupBy(c => c.Code, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         if (validateAgainstMaster && !forceImport)
         {
             var sysName = await integrationService.GetAccountingSystemDisplayNameAsync(cancellationToken);
@@ -304,10 +306,11 @@ public class AccountReceivableService(
             }
         }
 
-        // Documents are keyed by customer code, account and number. Stored duplicates of that key
-        // make this throw.
-        var existingByKey = await db.AccountsReceivable
-            .ToDictionaryAsync(a => (CustomerCode: a.CustomerCode.ToUpperInvariant(), a.ChartAccountCode, a.DocumentNumber), cancellationToken);
+        // Documents are keyed by customer code, account and number. Of stored duplicates of that
+        // key, the first is used.
+        var existingByKey = (await db.AccountsReceivable.ToListAsync(cancellationToken))
+            .GroupBy(a => (CustomerCode: a.CustomerCode.ToUpperInvariant(), a.ChartAccountCode, a.DocumentNumber))
+            .ToDictionary(g => g.Key, g => g.First());
 
         int imported = 0, updated = 0;
         foreach (var row in rows)
