@@ -1,10 +1,12 @@
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Solvedex.Application.Abstractions;
+using Solvedex.Application.Integrations;
 using Solvedex.Application.Parties;
 using Solvedex.Application.Sunat;
 using Solvedex.Application.Utilities.FenrinoWrite;
 using Solvedex.Desktop.ViewModels;
+using Solvedex.DniLookup.StandIn;
 using Solvedex.Domain.Entities;
 using Solvedex.Persistence.Sunat;
 using Solvedex.Persistence.Utilities;
@@ -104,6 +106,27 @@ public sealed class SireDownloadTests(MariaDbServer server)
 
         Assert.Equal([("42123", "PEN"), ("42122", "USD")],
             (await parties.ListAccountsByPartyAsync(Proveedor)).Select(a => (a.AccountCode, a.Currency)));
+    }
+
+    [Fact]
+    public async Task Consultar_SUNAT_counts_as_unknown_only_the_supplier_whose_lookup_failed()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        using var decolecta = new DecolectaStandIn("token-1", new Dictionary<string, Person>(),
+            new Dictionary<string, Taxpayer> { [Proveedor] = new("PROVEEDOR SA", "ACTIVO", "HABIDO", "AV. LIMA 123", false) }, new Dictionary<DateOnly, Rate>());
+        await world.Integration.SaveAsync(new SaveIntegrationConfigurationRequest
+        {
+            SystemKey = IntegrationSystemKey.DniLookup, IsEnabled = true, ApiEndpoint = decolecta.BaseUrl, Credential = "token-1",
+        });
+        await using var services = world.ProgramServices();
+        var cierre = new SireCierreViewModel(services.GetRequiredService<IServiceScopeFactory>(), "202610", "octubre 2026")
+        {
+            Proveedores = { new SireCierreParty(Proveedor, "PROVEEDOR SA"), new SireCierreParty("20555555551", "OTRO SAC") },
+        };
+
+        await cierre.ConsultarProveedoresCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("1 proveedores no se pudieron consultar en SUNAT", cierre.ProveedoresSummary);
     }
 
     [Fact]

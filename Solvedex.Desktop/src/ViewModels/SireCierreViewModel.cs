@@ -473,8 +473,9 @@ public sealed partial class SireCierreViewModel : ObservableObject
         // Only suppliers with data that is both stored and recent are counted here, so a stale
         // entry counts as pending instead.
         int guardados = Proveedores.Count(p => p.HasStoredData && !p.NeedsLookup);
-        // Suppliers whose lookup failed and that have no stored data have an unknown state.
-        int sinConsultar = Proveedores.Count(p => !p.HasStoredData && !p.NeedsLookup);
+        // Suppliers whose lookup failed and that have no stored data have an unknown state; the
+        // lookup marks them with this Estado text.
+        int sinConsultar = Proveedores.Count(p => p.Estado == "No se pudo consultar");
         ProveedoresSummary = Proveedores.Count == 0
             ? "No hay proveedores con RUC en las compras del mes."
             : riesgo > 0
