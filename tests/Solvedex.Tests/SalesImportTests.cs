@@ -111,6 +111,17 @@ public class SalesImportTests
     }
 
     [Fact]
+    public void A_dot_after_a_currency_sign_stays_the_decimal_point()
+    {
+        var row = Sale("10/03/2026", "01", "10", 0, 118);
+        row[8] = "$.50";
+
+        var sale = Assert.Single(FenrinoSalesConverter.Convert(Table(row), Template(), Lookups()).Sales);
+
+        Assert.Equal(0.50m, sale.Igv);
+    }
+
+    [Fact]
     public void A_credit_note_is_written_with_its_sides_swapped()
     {
         var lookups = Lookups();

@@ -105,14 +105,14 @@ public static class SalesValueParser
             return 0m;
         }
 
-        // Keep only digits, the thousands/decimal separators and the sign.
+        // Keep only digits, the thousands/decimal separators and the sign, not the dot of an "S/." prefix.
         System.Text.StringBuilder builder = new(text.Length);
         char previous = ' ';
         bool seenDigit = false;
         foreach (char character in text)
         {
             if (char.IsDigit(character) || character == '-'
-                || (character is ',' or '.' && (seenDigit || previous == '-' || char.IsWhiteSpace(previous))))
+                || (character is ',' or '.' && (seenDigit || previous != '/')))
             {
                 builder.Append(character);
             }
