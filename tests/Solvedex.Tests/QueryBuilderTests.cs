@@ -154,6 +154,22 @@ public class QueryBuilderTests(MariaDbServer server)
         Assert.Equal(["20100070970|AV. LIMA 123\nLIMA|118", "20100000002|JR. PUNO 4|59"], table.Rows.Select(r => string.Join("|", r)));
     }
 
+    [Fact]
+    public async Task A_file_RUC_that_mdh_pc_lacks_is_added_to_the_comparison_as_only_in_the_file()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await world.RowsAsync("INSERT INTO mdh_pc (RUT, NOMBRE) VALUES ('20100000001', 'UNO'), ('20100000002', 'DOS')");
+        var queries = new FenrinoQueryService(world.Integration, world.Company);
+        var schema = await queries.LoadSchemaAsync();
+        var query = new QueryDefinition { BaseTable = "mdh_pc", Columns = [new() { Column = "RUT" }, new() { Column = "NOMBRE" }] };
+        var file = new AttachedTable { Headers = ["RUC"], Rows = [["20100000001"], ["20100000002"], ["20100000003"]] };
+
+        var result = await queries.ExecuteAsync(query, schema, 100);
+        var comparison = FileComparison.Compare(result.Table, 0, null, file, 0, null);
+
+        Assert.Contains("2 coinciden · 0 con diferencia de monto · 1 solo en el archivo", comparison.Summary);
+    }
+
     [Theory]
     [InlineData("tabla", "La tabla «XX» no existe")]
     [InlineData("suma", "«VOU.GLOSA» no es numérica")]

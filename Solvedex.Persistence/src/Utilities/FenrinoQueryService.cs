@@ -239,6 +239,9 @@ public class FenrinoQueryService : IFenrinoQueryService
             command.CommandTimeout = CommandTimeoutSeconds;
             await using var reader = await command.ExecuteReaderAsync(cancellationToken);
             table.Load(reader);
+            // Load copies the database's keys and NOT NULLs; the file comparison adds rows without FENRINO values.
+            table.Constraints.Clear();
+            foreach (DataColumn column in table.Columns) column.AllowDBNull = true;
         }
         catch (DbException exception)
         {
