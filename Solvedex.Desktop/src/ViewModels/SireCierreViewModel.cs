@@ -26,6 +26,9 @@ public sealed partial class SireCierreViewModel : ObservableObject
     /// <summary>A los cuántos días un dato guardado se vuelve a consultar en SUNAT.</summary>
     private const int StoredDataMaxDays = 30;
 
+    /// <summary>Estado de un proveedor sin datos guardados cuya consulta falló.</summary>
+    private const string EstadoNoConsultado = "No se pudo consultar";
+
     /// <summary>
     /// Each command opens its own scope from this factory and disposes the services it resolves
     /// when the command ends.
@@ -341,7 +344,7 @@ public sealed partial class SireCierreViewModel : ObservableObject
                     }
                     else
                     {
-                        party.Estado = "No se pudo consultar";
+                        party.Estado = EstadoNoConsultado;
                     }
 
                     continue;
@@ -474,8 +477,8 @@ public sealed partial class SireCierreViewModel : ObservableObject
         // entry counts as pending instead.
         int guardados = Proveedores.Count(p => p.HasStoredData && !p.NeedsLookup);
         // Suppliers whose lookup failed and that have no stored data have an unknown state; the
-        // lookup marks them with this Estado text.
-        int sinConsultar = Proveedores.Count(p => p.Estado == "No se pudo consultar");
+        // lookup marks them with EstadoNoConsultado.
+        int sinConsultar = Proveedores.Count(p => p.Estado == EstadoNoConsultado);
         ProveedoresSummary = Proveedores.Count == 0
             ? "No hay proveedores con RUC en las compras del mes."
             : riesgo > 0
