@@ -130,6 +130,32 @@ public sealed class SireDownloadTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task A_line_edited_while_an_earlier_save_runs_is_saved_for_its_receipt_after_moving_on()
+    {
+        var xml = Path.GetTempFileName();
+        File.WriteAllText(xml, "<Invoice><InvoiceLine><LineExtensionAmount>100</LineExtensionAmount></InvoiceLine></Invoice>");
+        SireComparisonRow Receipt(string key) => new() { Key = key, Status = SireMatchStatus.SoloSunat, Sunat = new SireProposalRow(), XmlPath = xml };
+        var first = new TaskCompletionSource();
+        var second = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var saved = new List<(string Key, string Cuenta)>();
+        var viewer = new CpeViewerViewModel([Receipt("1"), Receipt("2")], 0, false, _ => { }, saveItems: async (row, choices) =>
+        {
+            saved.Add((row.Key, choices.Single().Cuenta));
+            if (saved.Count == 1) await first.Task;
+            else second.TrySetResult();
+        });
+
+        viewer.ItemRows[0].Cuenta = "6011"; // its save is still running
+        viewer.ItemRows[0].Cuenta = "6012";
+        viewer.NextCommand.Execute(null);
+        first.SetResult();
+        await second.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(("1", "6012"), saved[1]);
+        File.Delete(xml);
+    }
+
+    [Fact]
     public async Task A_wrong_SOL_password_is_refused()
     {
         var (world, sunat, sire, _) = await StartAsync(server, "otra-clave");

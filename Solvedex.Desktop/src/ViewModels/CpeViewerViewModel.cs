@@ -659,12 +659,16 @@ public sealed partial class CpeViewerViewModel : ObservableObject
     public async Task SavePendingItemsAsync()
     {
         if (_saveItems is null || !_itemsDirty) return;
+        // The receipt and its lines are taken before waiting: `MoveTo` does not wait for this
+        // save, so once the lock is free `Row` and `ItemRows` may already be the next receipt's.
+        var row = Row;
+        var items = ItemRows.ToList();
 
         // One save at a time. A second caller waits here until the first has finished writing.
         await _itemsSaveLock.WaitAsync();
         try
         {
-            await SavePendingItemsCoreAsync();
+            await SavePendingItemsCoreAsync(row, items);
         }
         finally
         {
@@ -672,27 +676,30 @@ public sealed partial class CpeViewerViewModel : ObservableObject
         }
     }
 
-    private async Task SavePendingItemsCoreAsync()
+    private async Task SavePendingItemsCoreAsync(SireComparisonRow row, List<CpeItemRow> items)
     {
-        // The dirty flag is checked again after acquiring the lock. A save that finished while
-        // this one waited may already have written the same edits.
-        if (_saveItems is null || !_itemsDirty) return;
+        // The dirty flag is checked again after acquiring the lock, while `row` is still shown. A
+        // save that finished while this one waited may already have written the same edits. Once
+        // the next receipt is loaded, the flag is that receipt's, and the left one is written.
+        var shown = ReferenceEquals(row, Row);
+        if (_saveItems is null || (shown && !_itemsDirty)) return;
         // Unknown codes block the whole save and leave `_itemsDirty` set, so the next edit or
-        // receipt change tries again. What the user typed is kept.
-        if (InvalidItemCodes() is { } mal)
+        // receipt change tries again. What the user typed is kept. A receipt already left gets no
+        // message, because the message area shows the next one.
+        if (InvalidItemCodes(items) is { } mal)
         {
+            if (!shown) return;
             ItemAccountsMessage = mal;
             ItemAccountsIsError = true;
             return;
         }
-        // The flag is cleared before the await. An edit made during the save sets it again and
-        // gets its own save afterwards.
-        _itemsDirty = false;
-        var row = Row;
+        // The flag is cleared before the await, unless it is already the next receipt's. An edit
+        // made during the save sets it again and gets its own save afterwards.
+        if (shown) _itemsDirty = false;
         var previas = (row.ItemsElegidos ?? [])
             .GroupBy(c => c.Linea)
             .ToDictionary(g => g.Key, g => g.Last());
-        var choices = ItemRows
+        var choices = items
             .Select(r =>
             {
                 previas.TryGetValue(r.Linea, out var prev);
@@ -732,7 +739,7 @@ public sealed partial class CpeViewerViewModel : ObservableObject
     /// FENRINO. Con eso el usuario se entera y corrige, sin perder lo tecleado fuera de la
     /// familia. Si el listado no se pudo leer de FENRINO, no hay contra qué validar — se omite.
     /// </summary>
-    private string? InvalidItemCodes()
+    private string? InvalidItemCodes(List<CpeItemRow> items)
     {
         // Validation uses the full chart when it is loaded, so an account outside the document's
         // family is still accepted as existing. Otherwise it falls back to the filtered options.
@@ -740,10 +747,10 @@ public sealed partial class CpeViewerViewModel : ObservableObject
         // An empty catalogue means there is nothing to check against, and every code passes.
         List<string> cuentas = plan.Count == 0
             ? []
-            : ItemRows.Select(r => r.Cuenta.Trim()).Where(c => c.Length > 0 && !ContainsCode(plan, c)).Distinct().ToList();
+            : items.Select(r => r.Cuenta.Trim()).Where(c => c.Length > 0 && !ContainsCode(plan, c)).Distinct().ToList();
         List<string> centros = CostCenterOptions.Count == 0
             ? []
-            : ItemRows.Select(r => r.CentroCosto.Trim()).Where(c => c.Length > 0 && !ContainsCode(CostCenterOptions, c)).Distinct().ToList();
+            : items.Select(r => r.CentroCosto.Trim()).Where(c => c.Length > 0 && !ContainsCode(CostCenterOptions, c)).Distinct().ToList();
         if (cuentas.Count == 0 && centros.Count == 0) return null;
 
         List<string> partes = [];
