@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
 using Solvedex.Application.Abstractions;
 using Solvedex.Application.Integrations;
@@ -106,6 +107,24 @@ public sealed class SireDownloadTests(MariaDbServer server)
 
         Assert.Equal([("42123", "PEN"), ("42122", "USD")],
             (await parties.ListAccountsByPartyAsync(Proveedor)).Select(a => (a.AccountCode, a.Currency)));
+    }
+
+    [Fact]
+    public async Task Automatic_glosas_ask_the_AI_when_it_is_configured()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        // What «Configurar IA» leaves for Claude: the company's key in the credential store (no ia.json means the defaults).
+        await world.Credentials.SetSecretAsync($"Solvedex/IA/{world.Company.CompanyId:N}/Anthropic", "sk-ant-prueba");
+        await using var services = world.ProgramServices();
+
+        // The pass behind the automatic glosas, on a view model left unbuilt: its constructor needs WPF, which does not load here.
+        var vm = (SunatSireViewModel)RuntimeHelpers.GetUninitializedObject(typeof(SunatSireViewModel));
+        typeof(SunatSireViewModel).GetField("_scopeFactory", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, services.GetRequiredService<IServiceScopeFactory>());
+        var stats = Activator.CreateInstance(typeof(SunatSireViewModel).GetNestedType("AutoGlosaStats", BindingFlags.NonPublic)!, true)!;
+        await (Task)typeof(SunatSireViewModel).GetMethod("GenerateAutoGlosasAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(vm, [0, SireBook.Compras, "202603", new List<SireComparisonRow>(), stats, CancellationToken.None])!;
+
+        Assert.True((bool)stats.GetType().GetField("AiOn")!.GetValue(stats)!);
     }
 
     [Fact]

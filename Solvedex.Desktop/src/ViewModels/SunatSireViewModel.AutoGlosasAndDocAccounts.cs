@@ -207,9 +207,9 @@ public sealed partial class SunatSireViewModel : ObservableObject
         var saveGate = new SemaphoreSlim(1, 1);
         try
         {
-            // UsedAi is reset before the previous glosas are loaded; AiOn records whatever state
-            // it has after that call.
-            stats.UsedAi = false;
+            // UsedAi records whether the AI is configured, before the previous glosas are loaded;
+            // AiOn starts from it.
+            stats.UsedAi = await scope.ServiceProvider.GetRequiredService<ISireGlosaService>().IsAiConfiguredAsync(token);
             SirePreviousGlosas previous = await sire.GetPreviousGlosasFromRegisterAsync(book, token);
             stats.AiOn = stats.UsedAi;
 
