@@ -22,11 +22,12 @@ public sealed class SireDownloadTests(MariaDbServer server)
     private const string Proveedor = "20100070970";
     private static readonly DateTime Emision = new(2026, 3, 5);
 
-    private static async Task<(FenrinoWorld World, SunatApiStandIn Sunat, SunatSireService Sire, string Ruc)> StartAsync(MariaDbServer server, string solPassword)
+    private static async Task<(FenrinoWorld World, SunatApiStandIn Sunat, SunatSireService Sire, string Ruc)> StartAsync(MariaDbServer server, string solPassword,
+        Func<string, string>? proposalOf = null)
     {
         var ruc = "20" + Random.Shared.NextInt64(100_000_000, 999_999_999);
         var world = await FenrinoWorld.CreateAsync(server);
-        var proposal =
+        var proposal = proposalOf?.Invoke(ruc) ??
             "RUC|Razón social|Periodo|CAR SUNAT|Fecha de emisión|Tipo CP/Doc.|Serie del CDP|Nro CP o Doc. Nro Inicial (Rango)|Tipo Doc Identidad|Nro Doc Identidad|Apellidos Nombres/ Razón Social|BI Gravado DG|IGV / IPM DG|Total CP|Moneda\r\n" +
             $"{ruc}|MI EMPRESA|202603|C1|05/03/2026|01|F001|1|6|{Proveedor}|PROVEEDOR SA|100.00|18.00|118.00|PEN\r\n" +
             $"{ruc}|MI EMPRESA|202603|C2|05/03/2026|01|F001|2|6|{Proveedor}|PROVEEDOR SA|200.00|36.00|236.00|PEN\r\n" +
@@ -84,6 +85,51 @@ public sealed class SireDownloadTests(MariaDbServer server)
 
         var again = await sire.CompareWithFenrinoAsync(SireBook.Compras, "202603", download.Rows);
         Assert.Equal(SireMatchStatus.Coincide, again.Rows.Single(r => r.Numero == "3").Status);
+        Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Solvedex", "SUNAT", ruc), true);
+    }
+
+    [Fact]
+    public async Task A_batch_number_already_linked_to_its_bank_charge_is_refused_and_its_payment_file_kept()
+    {
+        var (world, sunat, sire, ruc) = await StartAsync(server, "clave-sol", r =>
+            "RUC|Razón social|Periodo|CAR SUNAT|Fecha de emisión|Tipo CP/Doc.|Serie del CDP|Nro CP o Doc. Nro Inicial (Rango)|Tipo Doc Identidad|Nro Doc Identidad|Apellidos Nombres/ Razón Social|BI Gravado DG|IGV / IPM DG|Total CP|Moneda|Detracción\r\n" +
+            $"{r}|MI EMPRESA|202603|C4|05/03/2026|01|F001|4|6|{Proveedor}|PROVEEDOR SA|1000.00|180.00|1180.00|PEN|1\r\n" +
+            $"{r}|MI EMPRESA|202603|C5|05/03/2026|01|F001|5|6|{Proveedor}|PROVEEDOR SA|2000.00|360.00|2360.00|PEN|1\r\n");
+        using var _ = sunat;
+        using var __ = world;
+        await sire.DownloadProposalAsync(SireBook.Compras, "202603");
+        // F001-4 in FENRINO, so the link finds it in Cuentas por Pagar, and the bank charge of its 12 % (142).
+        await new FenrinoBatchWriterService(world.Integration, world.Company).WriteAsync(new FenrinoWriteRequest { Description = "compras", Vouchers = [Compra("4", 1000m, 180m)] }, "tester");
+        await world.AddMovementAsync("DETRACCIONES BN", 142m, DateTime.Today);
+        await using var services = world.ProgramServices();
+        using var company = services.CreateScope();
+        await company.ServiceProvider.GetRequiredService<IPartyProfileService>().SaveProfileAsync(new SavePartyTaxProfileRequest
+        {
+            PartyCode = Proveedor, PartyName = "PROVEEDOR SA", IsDetraccionSubject = true, DetraccionCode = "037", DetraccionPercent = 12m, DetraccionAccountNumber = "00-000-123456",
+        });
+        var detracciones = company.ServiceProvider.GetRequiredService<DetraccionesComprasViewModel>();
+        detracciones.SelectedYear = 2026;
+        detracciones.SelectedMonth = detracciones.Months[2];
+        await detracciones.LoadCommand.ExecuteAsync(null);
+        async Task GenerarAsync(string numero, string? lote = null)
+        {
+            foreach (var row in detracciones.DisplayedRows) row.IsSelected = row.Item.Row.Numero == numero;
+            await detracciones.OpenLoteCommand.ExecuteAsync(null);
+            detracciones.LoteNumero = lote ?? detracciones.LoteNumero;
+            await detracciones.GenerarLoteCommand.ExecuteAsync(null);
+        }
+
+        // The batch of F001-4, paid and linked to its bank charge as the batch window does; then F001-5 under the same number.
+        await GenerarAsync("4");
+        var (primero, archivo) = (detracciones.LoteNumero, detracciones.LoteArchivo);
+        var contenido = await File.ReadAllTextAsync(archivo);
+        await detracciones.LoadCargoCandidatesCommand.ExecuteAsync(null);
+        await detracciones.VincularCargoCommand.ExecuteAsync(null);
+        Assert.True(detracciones.LoteVinculado, detracciones.StatusMessage);
+        await GenerarAsync("5", primero);
+
+        Assert.Equal($"El lote {primero} ya se generó y está vinculado a su cargo del banco. Usa otro número de lote.", detracciones.LoteMessage);
+        Assert.Equal(contenido, await File.ReadAllTextAsync(archivo));
         Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Solvedex", "SUNAT", ruc), true);
     }
 

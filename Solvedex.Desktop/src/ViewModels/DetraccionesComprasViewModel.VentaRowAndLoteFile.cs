@@ -235,9 +235,6 @@ public partial class DetraccionesComprasViewModel
                 LoteMessage = $"Ojo: SOL solo acepta el archivo con el nombre {nombre}.";
                 LoteMessageIsError = true;
             }
-            // ASCII encoding writes any character outside ASCII as '?', so text in the content
-            // should already be plain ASCII.
-            await File.WriteAllTextAsync(destino, contenido, System.Text.Encoding.ASCII);
 
             // Un lote ya generado no se reemplaza por accidente: sus depósitos ya están vinculados al cargo del banco.
             var existente = await ReadJsonAsync<DetraccionLoteGuardado>(LotePath(PerTributario, lote));
@@ -247,6 +244,9 @@ public partial class DetraccionesComprasViewModel
             {
                 throw new InvalidOperationException($"El lote {lote} ya se generó y está vinculado a su cargo del banco. Usa otro número de lote.");
             }
+            // ASCII encoding writes any character outside ASCII as '?', so text in the content
+            // should already be plain ASCII.
+            await File.WriteAllTextAsync(destino, contenido, System.Text.Encoding.ASCII);
 
             await SaveLoteUsedAsync(lote);
 
