@@ -224,13 +224,12 @@ public partial class IntegrationOutboxViewModel : ObservableObject
                 () => scope.ServiceProvider.GetRequiredService<IFenrinoVouWriterService>()
                     .SendAsync(item.Id));
 
+            await LoadAsync();
             StatusMessage = result.Succeeded
                 ? $"Contabilizado — Comprobante {result.ExternalVou}."
                 : string.Empty;
             if (!result.Succeeded)
                 ErrorMessage = result.ErrorMessage ?? "No se pudo enviar la operación.";
-
-            await LoadAsync();
         }
         catch (Exception ex)
         {
