@@ -270,13 +270,12 @@ public partial class IntegrationOutboxViewModel : ObservableObject
                 () => scope.ServiceProvider.GetRequiredService<IFenrinoVouWriterService>()
                     .SendConfirmedAsync(item.Id));
 
+            await LoadAsync();
             if (result.Succeeded)
                 StatusMessage = $"Contabilizado — Comprobante {result.ExternalVou}.";
             else
                 ErrorMessage = (result.ErrorMessage ?? "No se pudo enviar la operación.")
                                + " Quedó en la Cola para volver a enviarla.";
-
-            await LoadAsync();
         }
         catch (Exception ex)
         {
