@@ -280,10 +280,10 @@ public partial class IntegrationOutboxViewModel : ObservableObject
         catch (Exception ex)
         {
             Log.Error(ex, "Error al reabrir y enviar la operación {OutboxId}", item.Id);
-            ErrorMessage = "No se pudo enviar la operación.";
             // The reload also runs after an exception, because the reopen may already have changed
             // the row's status.
             await LoadAsync();
+            ErrorMessage = "No se pudo enviar la operación.";
         }
         finally
         {
