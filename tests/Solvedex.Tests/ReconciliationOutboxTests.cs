@@ -149,6 +149,28 @@ public sealed class ReconciliationOutboxTests(MariaDbServer server)
     }
 
     [Fact]
+    public async Task Sent_entry_is_not_listed_as_deleted_when_fenrino_cannot_be_read()
+    {
+        using var world = await FenrinoWorld.CreateAsync(server);
+        await using var master = await server.NewMasterAsync();
+        var services = Wire(world, master);
+        var movement = await MovementAsync(world, "COMISION MANTENIMIENTO", 25m);
+        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
+        {
+            db.ChartOfAccounts.Add(new ChartOfAccount { Id = Guid.NewGuid(), Code = "6011", Name = "MERCADERIAS" });
+            await db.SaveChangesAsync();
+        }
+        await services.Reconciliation.SetDirectExpenseAsync(new SetDirectExpenseRequest { BankTransactionId = movement.Id, AccountCode = "6011" });
+        var prepared = await services.Journal.PrepareAsync(movement.Id);
+        Assert.True((await services.Writer.SendAsync(prepared.OutboxId!.Value)).Succeeded);
+        await world.RowsAsync("RENAME TABLE mdh_vou TO mdh_vou_away");
+
+        await services.Outbox.VerifySentOperationsAsync();
+
+        Assert.Empty(await services.Outbox.ListDeletedInFenrinoAsync(null));
+    }
+
+    [Fact]
     public async Task Cancelled_entry_of_a_direct_expense_split_over_accounts_goes_back_to_direct_allocation()
     {
         using var world = await FenrinoWorld.CreateAsync(server);

@@ -367,8 +367,9 @@ public partial class IntegrationOutboxService : IIntegrationOutboxService
 						else
 						{
 							// An existing note is not overwritten, so UpdatedAt keeps the time the
-							// missing voucher was first detected rather than the last check.
-							if (o.ErrorMessage?.StartsWith(DeletedInFenrinoNote) != true)
+							// missing voucher was first detected rather than the last check. A failed
+							// check writes no note: the voucher may still exist.
+							if (exists == false && o.ErrorMessage?.StartsWith(DeletedInFenrinoNote) != true)
 							{
 								o.ErrorMessage = $"{DeletedInFenrinoNote} (comprobante {vou[i].Text})";
 								o.UpdatedAt = DateTime.UtcNow;
