@@ -39,7 +39,7 @@ public sealed class MariaDbServer : IDisposable
         listener.Stop();
 
         _process = Process.Start(new ProcessStartInfo("/usr/sbin/mariadbd",
-            $"--no-defaults --datadir={_dataDir} --user=root --port={Port} --bind-address=127.0.0.1 --socket={_dataDir}/sock")
+            $"--no-defaults --datadir={_dataDir} --user=root --port={Port} --bind-address=127.0.0.1 --max-connections=1000 --socket={_dataDir}/sock")
         { RedirectStandardOutput = true, RedirectStandardError = true })!;
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
