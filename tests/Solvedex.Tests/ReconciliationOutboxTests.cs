@@ -136,6 +136,11 @@ public sealed class ReconciliationOutboxTests(MariaDbServer server)
         var prepared = await services.Journal.PrepareAsync(movement.Id);
         var sent = await services.Writer.SendAsync(prepared.OutboxId!.Value);
         Assert.True(sent.Succeeded, sent.ErrorMessage);
+        // A check that cannot read FENRINO lists nothing as deleted.
+        await world.RowsAsync("RENAME TABLE mdh_vou TO mdh_vou_away");
+        await services.Outbox.VerifySentOperationsAsync();
+        Assert.Empty(await services.Outbox.ListDeletedInFenrinoAsync(null));
+        await world.RowsAsync("RENAME TABLE mdh_vou_away TO mdh_vou");
         await world.RowsAsync($"DELETE FROM mdh_vou WHERE T = '21' AND VOU = {sent.ExternalVou}");
 
         var missing = Assert.Single(await services.Outbox.FindMissingInFenrinoAsync(null));
@@ -146,28 +151,6 @@ public sealed class ReconciliationOutboxTests(MariaDbServer server)
             Assert.Equal(BankTransactionStatus.DirectAllocation, (await db.BankTransactions.SingleAsync()).Status);
         var again = await services.Journal.PrepareAsync(movement.Id);
         Assert.True(again.Succeeded, again.ErrorMessage);
-    }
-
-    [Fact]
-    public async Task Sent_entry_is_not_listed_as_deleted_when_fenrino_cannot_be_read()
-    {
-        using var world = await FenrinoWorld.CreateAsync(server);
-        await using var master = await server.NewMasterAsync();
-        var services = Wire(world, master);
-        var movement = await MovementAsync(world, "COMISION MANTENIMIENTO", 25m);
-        await using (var db = await world.Companies.CreateAsync(world.Company.CompanyId))
-        {
-            db.ChartOfAccounts.Add(new ChartOfAccount { Id = Guid.NewGuid(), Code = "6011", Name = "MERCADERIAS" });
-            await db.SaveChangesAsync();
-        }
-        await services.Reconciliation.SetDirectExpenseAsync(new SetDirectExpenseRequest { BankTransactionId = movement.Id, AccountCode = "6011" });
-        var prepared = await services.Journal.PrepareAsync(movement.Id);
-        Assert.True((await services.Writer.SendAsync(prepared.OutboxId!.Value)).Succeeded);
-        await world.RowsAsync("RENAME TABLE mdh_vou TO mdh_vou_away");
-
-        await services.Outbox.VerifySentOperationsAsync();
-
-        Assert.Empty(await services.Outbox.ListDeletedInFenrinoAsync(null));
     }
 
     [Fact]
